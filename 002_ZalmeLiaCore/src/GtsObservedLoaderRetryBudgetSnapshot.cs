@@ -1,0 +1,16 @@
+namespace ZalmeLia.Core;
+
+internal sealed record GtsObservedLoaderRetryBudgetSnapshot(
+    GtsBrowserWindowIdentity Identity,
+    int CommittedAttempts,
+    int ConfirmedAbsenceInventories,
+    GtsObservedLoaderRetryBudgetDisposition Disposition,
+    GtsObservedLoaderRetryPhase Phase)
+{
+    /// <summary>
+    /// Dispatch needs both an open budget and the ready phase; either alone is not enough.
+    /// </summary>
+    internal bool MayDispatch =>
+        Disposition == GtsObservedLoaderRetryBudgetDisposition.Open
+        && Phase == GtsObservedLoaderRetryPhase.Ready;
+}

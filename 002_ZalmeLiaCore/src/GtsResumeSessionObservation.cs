@@ -1,0 +1,17 @@
+namespace ZalmeLia.Core;
+
+/// <summary>
+/// One snapshot of the hosted browser session taken while resuming. The defaults describe a single
+/// sample whose session identity counts as stable.
+/// </summary>
+internal sealed record GtsResumeSessionObservation(
+    bool HasBrowserHostedSession,
+    bool LoadingScreenVisible,
+    int ResponsiveProcessCount,
+    int UnresponsiveProcessCount,
+    bool CanSafelyRestartBrowserSession,
+    IReadOnlyList<GtsBrowserWindowIdentity>? SessionIdentities = null,
+    int UnknownProcessCount = 0,
+    int SampleCount = 1,
+    IReadOnlyDictionary<GtsBrowserWindowIdentity, GtsBrowserOwnershipScope>? OwnershipByIdentity = null,
+    bool SessionIdentityStableAcrossSamples = true);

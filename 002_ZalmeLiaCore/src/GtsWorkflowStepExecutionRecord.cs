@@ -1,0 +1,21 @@
+namespace ZalmeLia.Core;
+
+/// <summary>
+/// One selected child-action execution attempt. Vehicle-capable records identify whether a physical write may have occurred.
+/// </summary>
+public sealed record GtsWorkflowStepExecutionRecord(
+    int Sequence,
+    Guid ParentStepId,
+    int ParentStepNumber,
+    WorkflowStepKind ParentStepKind,
+    string ParentStepName,
+    CustomWorkflowExecutableStepKind StepKind,
+    string DisplayName,
+    IReadOnlyList<string> ContractNames,
+    IReadOnlyList<GtsScreenAction> Actions,
+    IReadOnlyDictionary<string, string> Options,
+    IReadOnlyDictionary<string, string> Data,
+    bool RequiresDesktopLock,
+    bool IsVehicleWriteOperation,
+    GtsWorkflowStepExecutionStatus Status,
+    string Message);
