@@ -502,15 +502,18 @@ internal sealed record MongooseVimProfile(
     string DisplayName,
     string FunctionLibraryPath)
 {
+    // Points the selected profile at another J2534 library file, such as the stand-in device of stubs/j2534.
+    private const string LibraryOverrideVariable = "ZALMELIA_J2534_LIBRARY";
+
     private static readonly MongooseVimProfile Mfc = new(
         Argument: "mfc",
         DisplayName: "MFC Mongoose Cable",
-        FunctionLibraryPath: @"C:\Program Files (x86)\Drew Technologies, Inc\J2534\MongoosePro MFC\monpm432.dll");
+        FunctionLibraryPath: Environment.GetEnvironmentVariable(LibraryOverrideVariable) ?? @"C:\Program Files (x86)\Drew Technologies, Inc\J2534\MongoosePro MFC\monpm432.dll");
 
     private static readonly MongooseVimProfile Mfc3 = new(
         Argument: "mfc3",
         DisplayName: "MFC3 Mongoose Cable",
-        FunctionLibraryPath: @"C:\Program Files (x86)\Drew Technologies, Inc\J2534\Mongoose-Plus MFC3\mongooseplus_mfc3_0404_32.dll");
+        FunctionLibraryPath: Environment.GetEnvironmentVariable(LibraryOverrideVariable) ?? @"C:\Program Files (x86)\Drew Technologies, Inc\J2534\Mongoose-Plus MFC3\mongooseplus_mfc3_0404_32.dll");
 
     public static bool TryParse(IReadOnlyList<string> arguments, out MongooseVimProfile profile, out string? error)
     {

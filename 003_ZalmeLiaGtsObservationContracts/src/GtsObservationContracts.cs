@@ -135,7 +135,7 @@ public static class GtsObservationProtocol
         // The configured GTS target is pinned to port 50005 and the local mock must use any other
         // valid port, so the two environments cannot share a port.
         if (request.ConfiguredLoopbackPort is <= 0 or > 65_535
-            || (request.TargetEnvironment == GtsObservationTargetEnvironment.ConfiguredGts
+            || (request.TargetEnvironment == GtsObservationTargetEnvironment.RealLocalGts
                 && request.ConfiguredLoopbackPort != 50005)
             || (request.TargetEnvironment == GtsObservationTargetEnvironment.LocalMock
                 && request.ConfiguredLoopbackPort == 50005))
@@ -443,11 +443,11 @@ public static class GtsObservationProtocol
         GtsObservationWindow owner,
         string? loaderStatus)
     {
-        // Only suspended or cancellable prompts on a responsive, unambiguous configured-origin
-        // loader window qualify, and the prompt, affirmative and cancel runtime ids must be valid
+        // Only a resolved form-resubmission or reload-site prompt on a responsive, unambiguous
+        // configured-origin loader window qualifies, and the prompt, affirmative and cancel runtime ids must be valid
         // and pairwise distinct.
-        if ((prompt.Kind is not GtsObservedReloadPromptKind.Suspended
-                and not GtsObservedReloadPromptKind.Cancellable)
+        if ((prompt.Kind is not GtsObservedReloadPromptKind.ConfirmFormResubmission
+                and not GtsObservedReloadPromptKind.ReloadSite)
             || !Enum.IsDefined(prompt.Topology)
             || owner.Origin != GtsObservedOrigin.ConfiguredGts
             || owner.Screen != GtsObservedScreen.Loader

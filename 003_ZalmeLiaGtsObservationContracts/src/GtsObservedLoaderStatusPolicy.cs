@@ -159,7 +159,7 @@ public static class GtsObservedLoaderDocumentPolicy
             // Any qualifying text whose owning document is unknown or has an unusable runtime id
             // makes the whole result indeterminate, so a loader window is never attributed to the
             // wrong document.
-            if (observation.Scope != GtsObservedLoaderTextScope.SameDocument ||
+            if (observation.Scope != GtsObservedLoaderTextScope.InsideDocument ||
                 !IsValidRuntimeId(observation.DocumentRuntimeId)) return Indeterminate();
 
             var runtimeId = observation.DocumentRuntimeId.ToArray();
