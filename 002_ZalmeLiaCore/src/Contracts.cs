@@ -170,7 +170,7 @@ public static class CustomWorkflowLicensePolicy
 
         // Offline customers are told to sign in or upgrade; every other state passes the
         // snapshot's own message through.
-        if (snapshot.Access == LicenseAccessState.CustomerOffline)
+        if (snapshot.Access == LicenseAccess.SignedOut)
         {
             return new(
                 CustomWorkflowLicenseAccess.SignInOrUpgradeRequired,

@@ -71,7 +71,7 @@ public partial class MainWindow : Window
         }
 
         EvaluateStoredLicense(updateStatusText: false);
-        // Any state other than SignedOut, including Locked, Invalid or RefreshRequired, counts as
+        // Any state other than SignedOut, including Locked, Invalid or Expired, counts as
         // signed in for free features.
         if (_licenseSnapshot.Access != LicenseAccess.SignedOut)
         {
@@ -171,8 +171,8 @@ public partial class MainWindow : Window
         {
             LicenseAccess.Active => "Active",
             LicenseAccess.PastDue => "Payment attention needed",
-            LicenseAccess.Offline => "Offline grace",
-            LicenseAccess.RefreshRequired => "Refresh required",
+            LicenseAccess.OfflineGrace => "Offline grace",
+            LicenseAccess.Expired => "Refresh required",
             LicenseAccess.Locked => "Locked",
             LicenseAccess.Invalid => "Invalid",
             _ => "Signed out"
