@@ -63,7 +63,7 @@ public sealed class BackendStub : IAsyncDisposable
                 ? Unknown()
                 : Error(StatusCodes.Status403Forbidden, "No license is assigned to this device.", "no_license"));
 
-        app.MapPost("/api/feedback", (FeedbackSubmission feedback) =>
+        app.MapPost("/api/feedback", (ReceivedFeedback feedback) =>
         {
             if (string.IsNullOrWhiteSpace(feedback.Type) || string.IsNullOrWhiteSpace(feedback.Message))
             {
@@ -178,6 +178,8 @@ public sealed class BackendStub : IAsyncDisposable
     private sealed record EmailBody(string? Email);
 
     private sealed record RevokeBody(string? MobileDeviceId);
+
+    private sealed record LegalAcceptanceSubmission(string? MachineHash, string? DeviceLabel, string? AppVersion, List<LegalAcceptance>? Acceptances);
 
     private sealed record CaptureBatchBody(List<JsonElement>? Captures);
 }

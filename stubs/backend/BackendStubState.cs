@@ -8,7 +8,7 @@ namespace ZalmeLia.Stubs.Backend;
 
 public sealed record Desktop(string Id, string DeviceToken);
 
-public sealed record FeedbackSubmission(
+public sealed record ReceivedFeedback(
     string? Type,
     string? Message,
     string? Contact,
@@ -23,8 +23,6 @@ public sealed record FeedbackSubmission(
     bool SupportBundleCreated);
 
 public sealed record LegalAcceptance(string? NoticeKind, string? NoticeVersion, string? TextHash, string? BrandId, string? AcceptedAtUtc);
-
-public sealed record LegalAcceptanceSubmission(string? MachineHash, string? DeviceLabel, string? AppVersion, List<LegalAcceptance>? Acceptances);
 
 public sealed record StoredLegalAcceptance(string MachineHash, string? DesktopId, LegalAcceptance Acceptance);
 
@@ -72,7 +70,7 @@ public sealed class BackendStubState
 
     private readonly object _gate = new();
     private readonly Dictionary<string, Desktop> _desktops = new(StringComparer.Ordinal);
-    private readonly List<FeedbackSubmission> _feedback = [];
+    private readonly List<ReceivedFeedback> _feedback = [];
     private readonly Dictionary<string, StoredLegalAcceptance> _acceptances = new(StringComparer.Ordinal);
     private readonly Dictionary<string, MobilePairing> _pairings = new(StringComparer.Ordinal);
     private readonly List<MobileDevice> _devices = [];
@@ -103,7 +101,7 @@ public sealed class BackendStubState
         lock (_gate) return deviceToken is not null && _desktops.TryGetValue(deviceToken, out var desktop) ? desktop : null;
     }
 
-    public IReadOnlyList<FeedbackSubmission> Feedback
+    public IReadOnlyList<ReceivedFeedback> Feedback
     {
         get { lock (_gate) return _feedback.ToArray(); }
     }
@@ -113,7 +111,7 @@ public sealed class BackendStubState
         get { lock (_gate) return _acceptances.Values.ToArray(); }
     }
 
-    public void AddFeedback(FeedbackSubmission feedback)
+    public void AddFeedback(ReceivedFeedback feedback)
     {
         lock (_gate) _feedback.Add(feedback);
     }
