@@ -514,8 +514,8 @@ public sealed partial class GtsServerLoginAutomator
                         "#connect",
                         targetUrl: "GetResource/gts",
                         timeoutMs: 2000,
-                        frameName: null,
-                        expectedActionLabel: "Connect to Vehicle",
+                        title: null,
+                        label: "Connect to Vehicle",
                         cancellationToken),
                     IsSensitiveUiaActionSessionQuarantined,
                     cancellationToken);

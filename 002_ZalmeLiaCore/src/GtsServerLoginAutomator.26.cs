@@ -97,7 +97,7 @@ public sealed partial class GtsServerLoginAutomator
     /// </summary>
     private static readonly PlaywrightPresentationOptions LocalMockCdpPresentation =
         new(
-            ShowWindow: true,
+            Enabled: true,
             WindowWidth: 900,
             WindowHeight: 650,
             WindowX: 80,

@@ -49,7 +49,8 @@ public sealed class PlaywrightDriverException : Exception
 
 /// <summary>
 /// Only Enabled must be supplied; the delays default to 900, 650, 80 and 1200 milliseconds, so a
-/// bare flag turns on the full pacing.
+/// bare flag turns on the full pacing. Window bounds, when given, place and raise the browser window
+/// at connect.
 /// </summary>
 public sealed record PlaywrightPresentationOptions(
     [property: JsonPropertyName("enabled")]
@@ -61,7 +62,15 @@ public sealed record PlaywrightPresentationOptions(
     [property: JsonPropertyName("typeDelayMs")]
     int TypeDelayMs = 80,
     [property: JsonPropertyName("highlightMs")]
-    int HighlightMs = 1200);
+    int HighlightMs = 1200,
+    [property: JsonPropertyName("windowWidth")]
+    int? WindowWidth = null,
+    [property: JsonPropertyName("windowHeight")]
+    int? WindowHeight = null,
+    [property: JsonPropertyName("windowX")]
+    int? WindowX = null,
+    [property: JsonPropertyName("windowY")]
+    int? WindowY = null);
 
 public sealed record PlaywrightLocalNetworkGuard(
     [property: JsonPropertyName("allowedOrigin")]
