@@ -1,4 +1,3 @@
-using ZalmeLia.WorkflowCapture;
 
 namespace ZalmeLia.Core;
 

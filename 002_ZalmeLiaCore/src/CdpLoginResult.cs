@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using ZalmeLia.WorkflowCapture;
 
 namespace ZalmeLia.Core;
 

@@ -91,7 +91,7 @@ internal static class GtsExistingSessionResetPolicy
         // Take(2) is enough to tell zero, one, or several matches apart without scanning every
         // step.
         CustomWorkflowExecutableStep[] initialHealthCheckStarts = workflowStepExecution.ExecutableSteps
-            .Where(step => step.Kind == CustomWorkflowStepKind.HealthCheck
+            .Where(step => step.Kind == CustomWorkflowExecutableStepKind.StartHealthCheck
                 && step.Options.TryGetValue("phase", out string? phase)
                 && phase.Equals("initial", StringComparison.OrdinalIgnoreCase))
             .Take(2)

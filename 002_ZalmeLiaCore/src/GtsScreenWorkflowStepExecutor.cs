@@ -70,15 +70,15 @@ public sealed class GtsScreenWorkflowStepExecutor : IGtsWorkflowStepExecutor
         }
 
         GtsScreenExecutionContext screenContext = new(
-            bridgeContext: null,
+            workflowStepExecution: null,
             executableStep: executableStep,
             resumeDispatchEntry: null,
-            existingSessionResetState: null,
+            launchTarget: null,
             simulationMode: context.SimulationMode,
-            deadlineUtc: DateTimeOffset.Now.Add(_screenExecutor.Contract.TimeoutBudget),
+            deadline: DateTimeOffset.Now.Add(_screenExecutor.Contract.TimeoutBudget),
             progress: progress,
             cancellationToken: cancellationToken,
-            expectedData: CreateContextData(context, executableStep));
+            data: CreateContextData(context, executableStep));
         if (!_screenExecutor.CanHandle(screenContext))
         {
             return new GtsWorkflowStepExecutionOutcome(

@@ -450,7 +450,7 @@ public sealed partial class GtsServerLoginAutomator
             ? configuredPhase
             : "initial";
         HealthCheckAdditionalInformationChoice additionalInformationChoice = workflowPhase.Equals("post-clear", StringComparison.OrdinalIgnoreCase)
-            ? HealthCheckAdditionalInformationChoice.No
+            ? HealthCheckAdditionalInformationChoice.Skip
             : HealthCheckAdditionalInformationChoice.Retrieve;
         DateTimeOffset deadline = DateTimeOffset.Now.Add(HealthCheckResultPrintTimeout);
         string reportFileName = CreateHealthCheckReportFileName(workflowPhase, context.RunId);
@@ -473,7 +473,7 @@ public sealed partial class GtsServerLoginAutomator
             ? configuredPhase
             : "initial";
         HealthCheckAdditionalInformationChoice additionalInformationChoice = workflowPhase.Equals("post-clear", StringComparison.OrdinalIgnoreCase)
-            ? HealthCheckAdditionalInformationChoice.No
+            ? HealthCheckAdditionalInformationChoice.Skip
             : HealthCheckAdditionalInformationChoice.Retrieve;
         DateTimeOffset deadline = DateTimeOffset.Now.Add(HealthCheckResultPrintTimeout);
         // A missing or unparsable workflowRunId gives no run id, so the file name has no run

@@ -43,6 +43,13 @@ public sealed partial class GtsServerLoginAutomator
             GtsWorkflowScreen.SavePrintOutputAs,
         ];
 
+        /// <summary>
+        /// Owns a print-report step that names every screen of the print/save flow.
+        /// </summary>
+        public bool CanOwnStep(CustomWorkflowExecutableStep executableStep)
+            => executableStep.Kind == CustomWorkflowExecutableStepKind.PrintHealthCheckReport
+                && RequiredPrintContracts.All(executableStep.Contracts.Contains);
+
         public bool CanHandle(GtsScreenExecutionContext context)
         {
             // With neither a step nor a resume entry, this executor still takes part so that it

@@ -11,7 +11,6 @@ using System.Net.WebSockets;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Automation.Windows;
 using Microsoft.Win32;
 using MimeKit;
 using MailKit;

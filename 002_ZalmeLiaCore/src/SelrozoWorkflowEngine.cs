@@ -39,7 +39,7 @@ public sealed class SelrozoWorkflowEngine
         // Must come first: every later persist, event and file record writes to this database.
         await _database.InitializeAsync(cancellationToken);
         var runId = Guid.NewGuid();
-        var runDirectory = _reportFileManager.CreateRunDirectory(runId, kind);
+        var runDirectory = _reportFileManager.CreateRunDirectory(runId, kind, string.Empty);
         var run = new WorkflowRun(
             runId,
             kind,

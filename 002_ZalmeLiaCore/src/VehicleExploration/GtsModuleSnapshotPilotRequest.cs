@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZalmeLia.Core.Automation;
 using ZalmeLia.GtsObservation.Contracts;
 
 namespace ZalmeLia.Core.VehicleExploration;

@@ -172,7 +172,7 @@ public sealed record GtsModuleSnapshotPilotDefinition
         // Step order matters: Health Check must come first and the module step second, with
         // nothing else.
         if (workflow.Steps.Count != 2 ||
-            workflow.Steps[0].Kind != WorkflowStepKind.GtsExecution ||
+            workflow.Steps[0].Kind != WorkflowStepKind.HealthCheck ||
             workflow.Steps[1].Kind != WorkflowStepKind.ModuleLiveData)
         {
             reason = "The supervised pilot requires exactly Health Check -> Module Snapshot.";
