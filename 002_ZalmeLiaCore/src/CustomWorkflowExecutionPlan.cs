@@ -418,11 +418,11 @@ public sealed record CustomWorkflowExecutionPlan
                 Sequence: executableSteps.Count + 1,
                 ParentStepId: snapshot.StepId,
                 ParentStepNumber: Steps.Count,
-                ParentKind: WorkflowStepKind.ModuleLiveData,
-                ParentName: "Module Snapshot",
+                ParentStepKind: WorkflowStepKind.ModuleLiveData,
+                ParentStepName: "Module Snapshot",
                 Kind: CustomWorkflowExecutableStepKind.CaptureModuleSnapshot,
                 DisplayName: "Capture selected modules",
-                ExpectedScreenContracts: new[] { GtsWorkflowScreen.HealthCheckResult },
+                Contracts: new[] { GtsWorkflowScreen.HealthCheckResult },
                 Actions: Array.Empty<GtsScreenAction>(),
                 Options: new Dictionary<string, string>
                 {
@@ -605,11 +605,11 @@ public sealed record CustomWorkflowExecutionPlan
             Sequence: sequence,
             ParentStepId: parent.Id,
             ParentStepNumber: parentStepNumber,
-            ParentKind: parent.Kind,
-            ParentName: parentName,
+            ParentStepKind: parent.Kind,
+            ParentStepName: parentName,
             Kind: kind,
             DisplayName: displayName,
-            ExpectedScreenContracts: contracts,
+            Contracts: contracts,
             Actions: actions,
             Options: new Dictionary<string, string>(options, StringComparer.OrdinalIgnoreCase));
     }

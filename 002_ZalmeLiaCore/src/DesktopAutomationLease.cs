@@ -10,6 +10,12 @@ public sealed class DesktopAutomationLease : IDisposable
     private readonly DesktopAutomationLeaseRetention _retention;
     public bool IsHeld => _retention.IsHeld;
 
+    /// <summary>True once the desktop owner has been released.</summary>
+    public bool IsExpired => !IsHeld;
+
+    /// <summary>Checked between UI Automation calls: throws once the desktop owner is released.</summary>
+    internal DesktopAutomationLeaseRetention Guard => _retention;
+
     private readonly ManualResetEvent _release = new(false);
 
     private DesktopAutomationLease() =>
@@ -106,6 +112,12 @@ internal sealed class DesktopAutomationLeaseRetention(Action release)
     internal bool IsHeld
     {
         get { lock (_gate) return !_released; }
+    }
+
+    internal void ThrowIfInvalidated()
+    {
+        if (!IsHeld)
+            throw new InvalidOperationException("The desktop automation lease was released; no further GTS action is allowed.");
     }
 
     internal void RetainUntilProcessExit()

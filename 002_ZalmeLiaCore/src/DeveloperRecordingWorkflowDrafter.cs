@@ -12,7 +12,11 @@ public enum DeveloperRecordingDraftPromotionStatus
 {
     DraftOnly,
     ReadyForReviewOnly,
-    Blocked
+    Blocked,
+    ReviewOnly,
+    DesignerCandidate,
+    RuntimeCandidate,
+    GuardedWrite
 }
 
 /// <summary>

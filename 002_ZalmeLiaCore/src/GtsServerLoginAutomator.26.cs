@@ -408,9 +408,4 @@ public sealed partial class GtsServerLoginAutomator
             }
         }
     }
-
-    private sealed partial record GtsLoadingWindowIdentity(
-        int NativeWindowHandle,
-        int ProcessId,
-        long ProcessStartTimeUtcTicks);
 }

@@ -25,8 +25,6 @@ namespace ZalmeLia.Core;
 
 public sealed partial class GtsServerLoginAutomator
 {
-    private sealed partial record GtsOwnedBrowserRootScan;
-
     /// <summary>
     /// The process start time is stored with the PID so that a reused process id is not taken for
     /// the same browser.

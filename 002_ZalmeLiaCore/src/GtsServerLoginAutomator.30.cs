@@ -4,12 +4,6 @@ namespace ZalmeLia.Core;
 
 public sealed partial class GtsServerLoginAutomator
 {
-    private sealed partial record GtsResumeProgressProbe(
-        GtsResumeProgressStateKind StateKind,
-        string SessionKey,
-        string SignatureKey,
-        string ProgressText);
-
     /// <summary>
     /// Handles the Connect to Vehicle screen by clicking its button. It gives way to the
     /// low-voltage and VIN wizards, which have their own executors.

@@ -166,13 +166,13 @@ public sealed partial class GtsServerLoginAutomator
                             // happened.
                             if (IsSensitiveUiaActionSessionQuarantined())
                             {
-                                result = CreateSensitiveUiaActionQuarantineResult(dtcClearClicked: false, fst.launchTarget);
+                                result = CreateSensitiveUiaActionQuarantineResult(launched: false, fst.launchTarget);
                             }
                             else if (!clearClicked)
                             {
                                 // No DTC write was confirmed here, so dtcClearClicked stays false
                                 // and the episode receipt is not attached.
-                                result = BuildResult(retried: false, clicked: false, success: false, "Health Check Result screen was visible, but Clear All DTCs was not found or could not be clicked.", fst.launchTarget, LoginAutomationResult.Empty with
+                                result = BuildResult(false, false, false, "Health Check Result screen was visible, but Clear All DTCs was not found or could not be clicked.", fst.launchTarget, LoginAutomationResult.Empty with
                                 {
                                     Message = "Health Check Result screen was visible, but Clear All DTCs was not found or could not be clicked."
                                 });
@@ -198,7 +198,7 @@ public sealed partial class GtsServerLoginAutomator
                                 // The report file name uses the run id, so the post-clear report
                                 // of each run gets a distinct name; a null scope yields a name
                                 // without it.
-                                printAwaiter = WaitForAndAcceptHealthCheckCompletionAndPrintAsync(fsx, gtsServerLoginAutomator.WorkflowStepExecution, "post-clear", fst.progress, cancellationToken, postClearHealthCheck.AdditionalInformationChoice, dtcClear.ConfirmClearPrompts, postClearHealthCheck.PrintReport, CreateHealthCheckReportFileName("post-clear", gtsServerLoginAutomator.WorkflowStepExecution?.Context.RunId), fst.fny, fst.fnz).GetAwaiter();
+                                printAwaiter = WaitForAndAcceptHealthCheckCompletionAndPrintAsync(fsx, gtsServerLoginAutomator.WorkflowStepExecution, "post-clear", fst.progress, cancellationToken, postClearHealthCheck.AdditionalInformationChoice, dtcClear.ConfirmClearPrompts, postClearHealthCheck.PrintReport, CreateHealthCheckReportFileName("post-clear", gtsServerLoginAutomator.WorkflowStepExecution?.Context.RunId), fst.VerifyDestinationAsync, fst.ObservePhaseAuthorityAsync).GetAwaiter();
                                 if (!printAwaiter.IsCompleted)
                                 {
                                     num = (fsq = 3);
@@ -222,7 +222,7 @@ public sealed partial class GtsServerLoginAutomator
                                 // Once the clear was clicked, even a quarantine result keeps
                                 // DtcClearClicked and the receipt, so the clear is never repeated
                                 // automatically.
-                                result = CreateSensitiveUiaActionQuarantineResult(dtcClearClicked: false, fst.launchTarget) with
+                                result = CreateSensitiveUiaActionQuarantineResult(launched: false, fst.launchTarget) with
                                 {
                                     DtcClearClicked = true,
                                     DtcClearReceipt = fst.episode.Receipt
@@ -234,7 +234,7 @@ public sealed partial class GtsServerLoginAutomator
                                 // still leaves the result unrefreshed, and an unverified one goes
                                 // to manual review.
                                 string reason = (fst.episode.Receipt.RefreshDeclinedVerified ? "Verified DTC Clear completion and the No refresh response; the existing result remains unrefreshed. No post-clear scan, capture or print was requested." : "DTC Clear refresh decline did not reach a verified same-session destination; preserve for manual review without repeating the clear.");
-                                result = new GtsServerLoginResult(success: false, loginClicked: false, retried: false, reason, fst.launchTarget, new Dictionary<string, string>(), healthCheckCompletionSupported: false, healthCheckCompletionAccepted: false, healthCheckPrintSupported: false, healthCheckPrintClicked: false, downloadsScanned: false, printCompletionAccepted: false, dtcClearCompleted: false, dtcReloadCompleted: false, clearMessageDetected: false, dtcClearClicked: true)
+                                result = new GtsServerLoginResult(false, false, false, reason, fst.launchTarget, new Dictionary<string, string>(), DtcClearClicked: true)
                                 {
                                     DtcClearReceipt = fst.episode.Receipt
                                 };
@@ -247,7 +247,7 @@ public sealed partial class GtsServerLoginAutomator
                             bool item2 = printOutcome.PrintClicked;
                             if (IsSensitiveUiaActionSessionQuarantined())
                             {
-                                result = CreateSensitiveUiaActionQuarantineResult(dtcClearClicked: false, fst.launchTarget) with
+                                result = CreateSensitiveUiaActionQuarantineResult(launched: false, fst.launchTarget) with
                                 {
                                     DtcClearClicked = true
                                 };
@@ -263,7 +263,7 @@ public sealed partial class GtsServerLoginAutomator
                                 // then unverified scan, then print clicked, print timed out, or
                                 // print disabled.
                                 string humanDetail = (!flag ? "Clear All DTCs was clicked, but this run has no verified clear-confirmation receipt. The visible result cannot prove a completed clear; the action will not be repeated automatically." : (item ? (item2 ? "Clicked Clear All DTCs, confirmed the clear, verified the post-clear Health Check result, and printed its report." : (postClearHealthCheck.PrintReport ? "Clicked Clear All DTCs, confirmed the clear and verified the post-clear Health Check result, but did not print before timeout." : "Clicked Clear All DTCs, confirmed the clear and verified the post-clear Health Check result; report printing was disabled for this workflow step.")) : "Clicked Clear All DTCs, but the requested post-clear scan and destination were not verified before the deadline."));
-                                result = BuildResult(retried: false, clicked: false, success: false, humanDetail, fst.launchTarget, LoginAutomationResult.Empty with
+                                result = BuildResult(false, false, false, humanDetail, fst.launchTarget, LoginAutomationResult.Empty with
                                 {
                                     HealthCheckCompletionAccepted = item,
                                     HealthCheckPrintClicked = item2,
@@ -281,7 +281,7 @@ public sealed partial class GtsServerLoginAutomator
                         // A stopped wait still reports the clear as clicked, but drops the
                         // destination and its time, so no later step treats the stopped phase as
                         // verified.
-                        result = new GtsServerLoginResult(success: false, loginClicked: false, retried: false, ex.Message, fst.launchTarget, new Dictionary<string, string>(), healthCheckCompletionSupported: false, healthCheckCompletionAccepted: false, healthCheckPrintSupported: false, healthCheckPrintClicked: false, downloadsScanned: false, printCompletionAccepted: false, dtcClearCompleted: false, dtcReloadCompleted: false, clearMessageDetected: false, dtcClearClicked: true)
+                        result = new GtsServerLoginResult(false, false, false, ex.Message, fst.launchTarget, new Dictionary<string, string>(), DtcClearClicked: true)
                         {
                             DtcClearReceipt = (fst.episode.Receipt with
                             {
@@ -326,9 +326,9 @@ public sealed partial class GtsServerLoginAutomator
         /// </summary>
         private GtsServerLoginResult? PrepareDtcClear(GtsServerLoginAutomator gtsServerLoginAutomator)
         {
-            fst = new kz
+            fst = new DtcClearPhaseCallbacks
             {
-                fnx = fss
+                automator = fss
             };
             fst.progress = progress;
             HealthCheckStepConfig? healthCheckStepConfig = postClearHealthCheck;
@@ -346,14 +346,14 @@ public sealed partial class GtsServerLoginAutomator
             // without any workflow lookups.
             if (IsSensitiveUiaActionSessionQuarantined())
             {
-                return CreateSensitiveUiaActionQuarantineResult(dtcClearClicked: false, fst.launchTarget);
+                return CreateSensitiveUiaActionQuarantineResult(launched: false, fst.launchTarget);
             }
 
             if (!TryAuthorizeDtcClearWorkflow(gtsServerLoginAutomator.WorkflowStepExecution, dtcClear, out string declineLegacyProtocolReason))
             {
                 string humanDetail = "DTC Clear was not started: " + declineLegacyProtocolReason;
                 fst.progress?.Report(humanDetail);
-                return BuildResult(retried: false, clicked: false, success: false, humanDetail, fst.launchTarget, LoginAutomationResult.Empty with
+                return BuildResult(false, false, false, humanDetail, fst.launchTarget, LoginAutomationResult.Empty with
                 {
                     Message = humanDetail
                 });
@@ -369,7 +369,7 @@ public sealed partial class GtsServerLoginAutomator
             // are refused before version detection.
             if (!dtcClear.PostClearHealthCheck && !IsLocalMockLaunchTarget(fst.launchTarget))
             {
-                return new GtsServerLoginResult(success: false, loginClicked: false, retried: false, "DTC Clear was not started: declining the post-clear refresh is pending supervised destination promotion for real GTS. No vehicle write was dispatched; use manual review.", fst.launchTarget, new Dictionary<string, string> { ["dtcClear.noRefreshPromotionRequired"] = "True" });
+                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: declining the post-clear refresh is pending supervised destination promotion for real GTS. No vehicle write was dispatched; use manual review.", fst.launchTarget, new Dictionary<string, string> { ["dtcClear.noRefreshPromotionRequired"] = "True" });
             }
 
             // The mock target uses the configured simulation release instead of probing the
@@ -378,14 +378,14 @@ public sealed partial class GtsServerLoginAutomator
             fsu = text;
             if (!GtsVersionPolicy.CanExecute(GtsVersionPolicy.Select(fsu)))
             {
-                return new GtsServerLoginResult(success: false, loginClicked: false, retried: false, "DTC Clear was not started: the fixture has no explicitly supported GTS release binding.", fst.launchTarget, new Dictionary<string, string>());
+                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: the fixture has no explicitly supported GTS release binding.", fst.launchTarget, new Dictionary<string, string>());
             }
 
             // Refresh decline is accepted only for the one release profile with a reviewed decline
             // contract, even when another release can run.
             if (!dtcClear.PostClearHealthCheck && GtsVersionPolicy.Select(fsu) != GtsWorkflowProfile.Release20260300202)
             {
-                return new GtsServerLoginResult(success: false, loginClicked: false, retried: false, "DTC Clear was not started: this legacy protocol has no reviewed refresh-decline contract.", fst.launchTarget, new Dictionary<string, string>());
+                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: this legacy protocol has no reviewed refresh-decline contract.", fst.launchTarget, new Dictionary<string, string>());
             }
 
             // The scope is stored only after every refusal check has passed; later steps read
@@ -403,7 +403,7 @@ public sealed partial class GtsServerLoginAutomator
             DtcClearSessionBinding? dtcClearSessionBinding = ((dtcClearDestinationObservation == null) ? null : DtcClearPhasePolicy.ResultSession(dtcClearDestinationObservation.Response));
             if (dtcClearSessionBinding == null || dtcClearDestinationObservation == null || !dtcClearDestinationObservation.HeaderVerified || !DtcClearPhaseReceipt.IsFullVin(dtcClearDestinationObservation.VehicleVin))
             {
-                return new GtsServerLoginResult(success: false, loginClicked: false, retried: false, "DTC Clear was not started: the current result has no complete exact-session and vehicle identity binding. Preserve it for manual review.", fst.launchTarget, new Dictionary<string, string>());
+                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: the current result has no complete exact-session and vehicle identity binding. Preserve it for manual review.", fst.launchTarget, new Dictionary<string, string>());
             }
 
             fst.episode = new DtcClearRuntimeEpisode(fst.scope.Context.RunId, fst.scope.Context.RunDirectory, dtcClear.PostClearHealthCheck, dtcClearSessionBinding, dtcClearDestinationObservation.VehicleVin, fsu, fst.launchTarget);
@@ -608,7 +608,7 @@ public sealed partial class GtsServerLoginAutomator
                             state = -1;
                             // Gives up with no elements when the session is unavailable or the
                             // lease cannot be taken, so windows are never read without the lease.
-                            if (IsSensitiveUiaActionSessionUnavailable() || !TryAcquireGtsAutomationOperationLease(out var acquiredLease, requestCallerAuthority: true) || acquiredLease == null)
+                            if (IsSensitiveUiaActionSessionUnavailable() || !TryAcquireGtsAutomationOperationLease(out var acquiredLease, bindToCurrentContext: true) || acquiredLease == null)
                             {
                                 return false;
                             }
@@ -814,7 +814,7 @@ public sealed partial class GtsServerLoginAutomator
                     case 0:
                         {
                             state = -1;
-                            if (!TryAcquireGtsAutomationOperationLease(out var acquiredLease, requestCallerAuthority: true) || acquiredLease == null)
+                            if (!TryAcquireGtsAutomationOperationLease(out var acquiredLease, bindToCurrentContext: true) || acquiredLease == null)
                             {
                                 return false;
                             }
@@ -910,83 +910,5 @@ public sealed partial class GtsServerLoginAutomator
         {
             return ((IEnumerable<AutomationElement>)this).GetEnumerator();
         }
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private partial struct ox : IAsyncStateMachine
-    {
-        public int ggr;
-
-        public AsyncTaskMethodBuilder<bool> ggs;
-
-        public CancellationToken cancellationToken;
-
-        private iu ggt;
-
-        public IProgress<string>? progress;
-
-        private TaskAwaiter<bool> ggu;
-
-        private GtsAutomationOperationLease? ggv;
-
-        private object? ggw;
-
-        private int ggx;
-
-        private bool ggy;
-
-        private TaskAwaiter<DriverObservation?> ggz;
-
-        private object? gha;
-
-        private int ghb;
-
-        private TaskAwaiter ghc;
-
-        private ValueTaskAwaiter ghd;
-
-        [DebuggerHidden]
-        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
-        {
-            ggs.SetStateMachine(stateMachine);
-        }
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private partial struct pb : IAsyncStateMachine
-    {
-        public int gib;
-
-        public AsyncTaskMethodBuilder<GtsSessionCleanupResult> gic;
-
-        public CancellationToken cancellationToken;
-
-        public GtsServerLoginAutomator gid;
-
-        public string launchTarget;
-
-        public IReadOnlyList<GtsContentProviderUnavailableObservation> confirmedSamples;
-
-        public DateTimeOffset outerDeadline;
-
-        private mg gie;
-
-        public IProgress<string>? progress;
-
-        private GtsAutomationOperationLease? gif;
-
-        private DateTimeOffset gig;
-
-        private HashSet<GtsBrowserWindowIdentity> gih;
-
-        private DateTimeOffset gii;
-
-        private List<GtsContentProviderAbsenceObservation> gij;
-
-        private ConfiguredTaskAwaitable<GtsObservationProbeRunResult>.ConfiguredTaskAwaiter gik;
-
-        private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter gil;
-
-        private int gim;
     }
 }

@@ -18,4 +18,8 @@ public sealed record GtsWorkflowStepExecutionRecord(
     bool RequiresDesktopLock,
     bool IsVehicleWriteOperation,
     GtsWorkflowStepExecutionStatus Status,
-    string Message);
+    string Message)
+{
+    /// <summary>The reviewed intent the step answered, when its executor names one; null otherwise.</summary>
+    public string? IntentId { get; init; }
+}

@@ -89,3 +89,13 @@ public enum WorkflowEventSeverity
     Warning,
     Error
 }
+
+/// <summary>How a GTS automation run ended, before it is mapped to a WorkflowRunStatus.</summary>
+public enum GtsAutomationRunDisposition
+{
+    Completed,
+    Partial,
+    WaitingForUser,
+    ManualTakeover,
+    Failed
+}
