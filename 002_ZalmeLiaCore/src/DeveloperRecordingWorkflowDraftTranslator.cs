@@ -186,7 +186,7 @@ public static class DeveloperRecordingWorkflowDraftTranslator
             SelrozoWorkflowState.HealthCheckReady => GtsWorkflowScreen.MainMenu,
             SelrozoWorkflowState.PostClearHealthCheckReady => GtsWorkflowScreen.HealthCheckCompletionPrompt,
             SelrozoWorkflowState.HealthCheckResults or SelrozoWorkflowState.ReportReady => GtsWorkflowScreen.HealthCheckResult,
-            SelrozoWorkflowState.ClearDtcConfirmation or SelrozoWorkflowState.ClearDtcRunning => GtsWorkflowScreen.DtcClearInterimPrompt,
+            SelrozoWorkflowState.DtcClearConfirmation or SelrozoWorkflowState.ClearingDtcs => GtsWorkflowScreen.DtcClearInterimPrompt,
             SelrozoWorkflowState.LoginRequired => GtsWorkflowScreen.UsernameEntry,
             SelrozoWorkflowState.ManualTakeoverRequired when proposedKind == WorkflowStepKind.DtcClear => GtsWorkflowScreen.DtcClearInterimPrompt,
             _ => null
@@ -316,7 +316,7 @@ public static class DeveloperRecordingWorkflowDraftTranslator
         }
 
         if (ContainsAny(text, "clear dtc", "clear dtcs", "clear all dtc", "dtc clear", "erase code", "erase dtc")
-            || recordingEvent.State is SelrozoWorkflowState.ClearDtcConfirmation or SelrozoWorkflowState.ClearDtcRunning)
+            || recordingEvent.State is SelrozoWorkflowState.DtcClearConfirmation or SelrozoWorkflowState.ClearingDtcs)
         {
             return WorkflowStepKind.DtcClear;
         }

@@ -23,9 +23,7 @@ public enum SelrozoWorkflowState
     ScanDataCaptured,
     ReportReady,
     DtcClearConfirmation,
-    ClearDtcConfirmation,
     ClearingDtcs,
-    ClearDtcRunning,
     DtcClearBlocked,
     DtcsCleared,
     PostClearHealthCheckReady,
@@ -47,7 +45,6 @@ public enum ScanWorkflowKind
 {
     Inspection,
     Completion,
-    InspectionScan,
     HealthCheck,
     HealthCheckDtcClear,
     ControllerScan
@@ -58,12 +55,9 @@ public enum WorkflowRunStatus
     Running,
     WaitingForUser,
     Completed,
-    CompletedWithWarnings,
-    Success,
     Partial,
     Cancelled,
-    Failed,
-    FailedVehicleMismatch
+    Failed
 }
 
 /// <summary>The sign-in path used for the OEM login.</summary>
@@ -71,9 +65,7 @@ public enum SelrozoLoginKind
 {
     Public,
     DealerSet,
-    DealerUser1,
-    China,
-    Lexus
+    DealerUser1
 }
 
 /// <summary>What the technician meant by a taught event.</summary>
