@@ -4,7 +4,6 @@ namespace ZalmeLia.Core;
 public enum DeveloperCapturePhase
 {
     Manual,
-    Observed,
     BeforeAction,
     Action,
     AfterAction,

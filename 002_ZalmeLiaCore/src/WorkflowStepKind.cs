@@ -15,14 +15,10 @@ public enum CustomWorkflowExecutableStepKind
 {
     StartHealthCheck,
     AnswerHealthCheckCompletionPrompt,
-    CaptureHealthCheckResult,
     CaptureStructuredHealthCheckData,
-    HealthCheckPrint,
     PrintHealthCheckReport,
-    RequestBuiltInPdfReport,
     ClickClearAllDtcs,
     AcceptDtcClearPrompts,
-    ModuleSnapshot,
     CaptureModuleSnapshot
 }
 
@@ -43,8 +39,7 @@ public enum CustomWorkflowLicenseAccess
 
 public enum CustomWorkflowLicenseAction
 {
-    Execute,
-    RunAgainstDiagnosticApp
+    Execute
 }
 
 public enum GtsWorkflowStepExecutionStatus
