@@ -103,7 +103,9 @@ public sealed class SelrozoStateDetector
             vin.Success ? vin.Value.ToUpperInvariant() : null,
             voltage.Success ? voltage.Groups["voltage"].Value + " V" : null,
             connectionState,
-            Make: "Selrozo");
+            Year: null,
+            Make: "Selrozo",
+            Model: null);
     }
 
     private static void ApplyTextRules(
