@@ -103,7 +103,7 @@ public sealed class VehicleInterfaceDetector
             using var searcher = new ManagementObjectSearcher(
                 @"root\CIMV2",
                 "SELECT DeviceID, Name, HardwareID, ConfigManagerErrorCode FROM Win32_PnPEntity WHERE Present = TRUE AND (PNPClass = 'VehiclePassThru' OR Name LIKE '%Mongoose%' OR Name LIKE '%J2534%' OR DeviceID LIKE 'USB\\\\VID_18E1&PID_0100%' OR DeviceID LIKE 'USB\\\\VID_18E1&PID_018A%')",
-                new EnumerationOptions { ReturnImmediately = false, Timeout = TimeSpan.FromSeconds(3) });
+                new System.Management.EnumerationOptions { ReturnImmediately = false, Timeout = TimeSpan.FromSeconds(3) });
             using var results = searcher.Get();
             var devices = new List<PresentVehicleInterface>();
             foreach (ManagementObject device in results)

@@ -1,0 +1,11 @@
+namespace ZalmeLia.Core;
+
+/// <summary>The vehicle interface (VIM) the technician selects or the device inventory identifies.</summary>
+public enum VehicleInterfaceModule
+{
+    Unknown,
+    VehicleCommunicationInterface,
+    AutelMaxiSys,
+    MongooseMfc,
+    MongooseMfc3
+}
