@@ -138,16 +138,18 @@ public partial class MainWindow : Window
             // Version detection is synchronous, so it is pushed to the thread pool to run
             // alongside the async interface probe.
             Task<GtsVersionDetection> versionTask = Task.Run(_gtsServerLoginAutomator.DetectVersion, cancellationToken);
-            Task<GtsInterfaceDetection> interfaceTask = _interfaceDetector.DetectAsync(cancellationToken);
+            Task<VehicleInterfaceDetection> interfaceTask = _interfaceDetector.DetectAsync(cancellationToken);
             await Task.WhenAll(versionTask, interfaceTask);
 
             // UI-bound fields and text are assigned on the dispatcher thread; Result is safe here
             // because WhenAll has already completed both tasks.
             await Dispatcher.InvokeAsync(() =>
             {
-                _activeGtsVersion = versionTask.Result;
-                InterfaceDetectionText.Text = interfaceTask.Result.DisplayText;
-                ApplyActiveGtsVersionToReport();
+                _detectedGtsVersion = versionTask.Result;
+                _detectedInterfaces = interfaceTask.Result;
+                InterfaceDetectionText.Text = interfaceTask.Result.Message;
+                ApplyDetectedInterface();
+                UpdateHomeEnvironmentDisplay();
             });
             // The timestamp is set only after a successful refresh, so a failed or cancelled
             // detection does not suppress the next attempt.
@@ -200,7 +202,7 @@ public partial class MainWindow : Window
                     $"{plan.UnautomatedSteps.Count} step(s) will be skipped as not yet automated: {string.Join(", ", plan.UnautomatedSteps.Select(step => step.DisplayName ?? WorkflowStepKindInfo.DisplayName(step.Kind)))}.");
             }
 
-            await LaunchServerLoginAsync(false, false, workflow, null);
+            await RunGtsLoginAutomationAsync(false, false, workflow, null);
             return;
         }
 

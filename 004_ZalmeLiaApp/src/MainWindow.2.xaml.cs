@@ -741,7 +741,7 @@ public partial class MainWindow : Window
     {
         await StopRelayInternalAsync();
         RemoteControlStatusText.Text = statusText;
-        RefreshPairedPhonePresenceUi(connected: false, phoneCount: 0);
+        RefreshPairedPhonePresenceUi(desktopOnline: false, phoneCount: 0);
     }
 
     private async Task StopRelayInternalAsync()

@@ -142,9 +142,9 @@ public partial class MainWindow
 
         // Show the Workflows page so the user can follow along.
         NavigateToWorkflowsPage();
-        // skipConfirmation is false, so a remote start still goes through the local confirmation
+        // fromSmartScan is false, so a remote start still goes through the local confirmation
         // step.
-        await ExecuteArmedScanAsync(skipConfirmation: false, requestedVin: normalizedVin);
+        await ExecuteArmedScanAsync(fromSmartScan: false, runVinCandidate: normalizedVin);
     }
 
     /// <summary>

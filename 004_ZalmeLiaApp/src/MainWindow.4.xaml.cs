@@ -521,14 +521,14 @@ public partial class MainWindow : Window
             case ScanCardKind.HealthCheckAutomation:
                 AppendWorkflowLine("SCAN", $"Executing {scan.Name}{(fromSmartScan ? " (triggered by Smart Scan)" : "")}.");
                 NavigateToWorkflowsPage();
-                await LaunchServerLoginAsync(false, false, null, runVinCandidate);
+                await RunGtsLoginAutomationAsync(false, false, null, runVinCandidate);
                 break;
             case ScanCardKind.HealthCheckDtcClear:
                 AppendWorkflowLine("SCAN", $"Executing {scan.Name}{(fromSmartScan ? " (triggered by Smart Scan)" : "")}.");
                 NavigateToWorkflowsPage();
                 // The DTC-clear run passes null where the health-check run passes the VIN
                 // candidate.
-                await LaunchServerLoginAsync(false, true, null, null);
+                await RunGtsLoginAutomationAsync(false, true, null, null);
                 break;
             case ScanCardKind.VehicleExplorationPreview:
                 NavigateToWorkflowsPage();

@@ -137,7 +137,7 @@ public partial class MainWindow
                 "terms",
                 "2026.06.30",
                 LegalNotices.ComputeSha256(LegalNotices.TermsText)),
-            requireAcceptance: false)
+            requireCheckbox: false)
         {
             Owner = this
         };
@@ -182,8 +182,8 @@ public partial class MainWindow
             "AutOEMate Legal Notices",
             "Please review and accept the following notices to continue.",
             sections,
-            requireAcceptance: true,
-            acceptanceText: "I understand and accept these notices.")
+            requireCheckbox: true,
+            checkboxText: "I understand and accept these notices.")
         {
             Owner = this
         };
@@ -263,7 +263,7 @@ public partial class MainWindow
                 "brand notice",
                 "2026.07.06",
                 brandHash),
-            requireAcceptance: false)
+            requireCheckbox: false)
         {
             Owner = this
         };
@@ -553,7 +553,7 @@ public partial class MainWindow
     {
         // The workflow line is suppressed while shell state loads, so restoring settings does not
         // log a target change.
-        UpdateAutomationTarget(sendWorkflowLine: !_loadingShellState);
+        UpdateAutomationTarget(writeEvent: !_loadingShellState);
         SaveShellSettings();
     }
 
@@ -598,7 +598,7 @@ public partial class MainWindow
 
     private async void AccountRefreshLicenseButton_Click(object sender, RoutedEventArgs e)
     {
-        await RefreshLicenseOnceAsync(manual: true);
+        await RefreshLicenseOnceAsync(userInitiated: true);
     }
 
     private async void LogoutButton_Click(object sender, RoutedEventArgs e)

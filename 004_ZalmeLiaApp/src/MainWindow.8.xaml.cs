@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         DataFolderTextBox.Text = _storageOptions.BaseDirectory;
 
         InitializeShell();
-        UpdateAutomationTarget(requirePrototypeConfirmation: false);
+        UpdateAutomationTarget(writeEvent: false);
         UpdateVehicleStatusIndicators(null, "Unknown");
         UpdateDeveloperRecorderUi();
 
@@ -153,12 +153,12 @@ public partial class MainWindow : Window
 
     private async void LaunchServerLoginButton_Click(object sender, RoutedEventArgs e)
     {
-        await RunAutomationRequestAsync(() => LaunchServerLoginAsync(connectExisting: false));
+        await RunAutomationRequestAsync(() => RunGtsLoginAutomationAsync(resumeOnly: false));
     }
 
     private async void ContinueLoginButton_Click(object sender, RoutedEventArgs e)
     {
-        await RunAutomationRequestAsync(() => LaunchServerLoginAsync(connectExisting: true));
+        await RunAutomationRequestAsync(() => RunGtsLoginAutomationAsync(resumeOnly: true));
     }
 
     private void SimulationModeCheckBox_Changed(object sender, RoutedEventArgs e)
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
         ApplySimulationModeDemoDefaults();
         // Prototype confirmation is skipped while saved shell state is being restored, so loading
         // settings never triggers the confirmation path.
-        UpdateAutomationTarget(requirePrototypeConfirmation: !_loadingShellState);
+        UpdateAutomationTarget(writeEvent: !_loadingShellState);
         UpdateHomeEnvironmentDisplay();
     }
 

@@ -230,7 +230,7 @@ public partial class MainWindow
             // The draft file is saved even when no workflow could be inferred; the designer opens
             // only for a suggested workflow that loads successfully.
             if (draft.SuggestedWorkflow is not null &&
-                await LoadWorkflowIntoDesignerAsync(draft.SuggestedWorkflow, "Drafted from recorder", isNew: true))
+                await LoadWorkflowIntoDesignerAsync(draft.SuggestedWorkflow, "Drafted from recorder", openDesignerPage: true))
             {
                 DesignerStatusText.Text = "Recorder draft loaded. Review the steps, then Save to promote it into the workflow library.";
             }
@@ -489,7 +489,7 @@ public partial class MainWindow
         EnvironmentStatusText.Text = "Checking diagnostic environment...";
         // The home environment refresh finishes before the full discovery runs, so the status text
         // is overwritten only after both are done.
-        await RefreshHomeEnvironmentAsync(default, true);
+        await EnsureEnvironmentRefreshedAsync(true, default);
 
         var snapshot = await _discovery.DiscoverAsync();
         _currentDiscovery = snapshot;

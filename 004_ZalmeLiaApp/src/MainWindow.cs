@@ -322,7 +322,7 @@ public partial class MainWindow : Window
         // The app moves itself to the background before any UI driving, so its own window does not
         // cover the diagnostic app.
         SendAppToBackgroundForAutomation();
-        await WriteGtsRunMetadataAsync(runLabel, simulationMode, "running", null);
+        await PersistInitialRunMetadataAsync(runLabel, "running", null, simulationMode);
         await CaptureGtsEnvironmentSnapshotAsync("start");
 
         var modeName = resumeOnly
@@ -892,7 +892,7 @@ public partial class MainWindow : Window
                             MessageBoxImage.Warning);
                     }
                 }
-                await WriteGtsRunMetadataAsync(runLabel, simulationMode, assessment.MetadataStatus, outcomeMessage);
+                await PersistInitialRunMetadataAsync(runLabel, assessment.MetadataStatus, outcomeMessage, simulationMode);
                 // The vehicle snapshot is rebuilt from the resolved VIN only, replacing the
                 // candidate VIN seeded at start.
                 workflowRun = workflowRun with
@@ -920,7 +920,7 @@ public partial class MainWindow : Window
                     true,
                     null);
                 await AppendGtsLoginLogAsync(new { Event = "cancelled", Timestamp = DateTimeOffset.Now });
-                await WriteGtsRunMetadataAsync(runLabel, simulationMode, "cancelled", "Diagnostic automation stopped.");
+                await PersistInitialRunMetadataAsync(runLabel, "cancelled", "Diagnostic automation stopped.", simulationMode);
                 workflowRun = workflowRun with
                 {
                     CompletedAt = DateTimeOffset.Now,
@@ -954,7 +954,7 @@ public partial class MainWindow : Window
                     HResult = $"0x{ex.HResult:X8}",
                     ex.StackTrace
                 });
-                await WriteGtsRunMetadataAsync(runLabel, simulationMode, "failed", outcomeMessage);
+                await PersistInitialRunMetadataAsync(runLabel, "failed", outcomeMessage, simulationMode);
                 workflowRun = workflowRun with
                 {
                     CompletedAt = DateTimeOffset.Now,

@@ -517,7 +517,7 @@ public partial class MainWindow
             try
             {
                 var smartScanProbing = await Dispatcher.InvokeAsync(() => _smartScanLoopRunning && !_smartScanWaitingForWorkflow);
-                await RefreshHomeEnvironmentAsync(cancellationToken, refreshGtsProcessState: false);
+                await EnsureEnvironmentRefreshedAsync(false, cancellationToken);
 
                 if (!smartScanProbing)
                 {
@@ -555,7 +555,7 @@ public partial class MainWindow
 
     private async Task<VehicleVoltageReading> ReadVoltageWithTimeoutAsync(CancellationToken cancellationToken)
     {
-        await RefreshHomeEnvironmentAsync(cancellationToken, refreshGtsProcessState: false);
+        await EnsureEnvironmentRefreshedAsync(false, cancellationToken);
         var voltageReader = _voltageReader;
         if (voltageReader is null)
         {
