@@ -298,7 +298,7 @@ public partial class MainWindow
         }
 
         var submission = new LegalAcceptanceSubmission(
-            MachineIdentity.CreateMachineHash(),
+            LegalNotices.ComputeLocalMachineHash(),
             MachineIdentity.CreateDeviceLabel(),
             GetAppVersionText(),
             records.Select(r => new LegalAcceptanceUpload(

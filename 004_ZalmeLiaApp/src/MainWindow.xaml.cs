@@ -301,7 +301,7 @@ public partial class MainWindow : Window
             LicenseSignInResult result = await _licenseClient.VerifyCodeAsync(
                 email,
                 code,
-                MachineIdentity.CreateMachineHash(),
+                LegalNotices.ComputeLocalMachineHash(),
                 MachineIdentity.CreateDeviceLabel(),
                 CurrentAppVersion,
                 CancellationToken.None);
