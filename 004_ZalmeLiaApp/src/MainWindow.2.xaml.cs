@@ -450,7 +450,7 @@ public partial class MainWindow : Window
                 var batchTotal = await service.SyncAllPendingAsync(
                     license.LicenseToken,
                     licenseId,
-                    maxBatchesPerVehicle: 10,
+                    batchSize: 10,
                     cancellationToken);
                 // Sums counters across passes so one summary line reports every batch; the first
                 // pass seeds the total directly.

@@ -573,7 +573,7 @@ public partial class MainWindow
             RefreshPdfDestinationLabels();
             // A zoom of zero or less counts as unset and falls back to 1.0; it is not written back
             // here.
-            ApplyUiZoom(_appSettings.UiZoom > 0 ? _appSettings.UiZoom : 1.0, saveSetting: false);
+            ApplyUiZoom(_appSettings.UiZoom > 0 ? _appSettings.UiZoom : 1.0, save: false);
             // An out-of-range stored value is replaced with Unknown and written back into the
             // settings.
             var vim = Enum.IsDefined(_appSettings.Vim) ? _appSettings.Vim : VehicleInterfaceModule.Unknown;

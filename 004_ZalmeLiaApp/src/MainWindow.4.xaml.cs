@@ -258,7 +258,7 @@ public partial class MainWindow : Window
     }
 
     private async Task OpenWorkflowInDesignerAsync(CustomWorkflow workflow)
-        => await LoadWorkflowIntoDesignerAsync(workflow, "Editing", switchToPage: true);
+        => await LoadWorkflowIntoDesignerAsync(workflow, "Editing", openDesignerPage: true);
 
     private UIElement BuildCardContent(string glyph, string title, string description, string? badge)
     {

@@ -20,7 +20,7 @@ public partial class MainWindow : Window
 
     private GtsVersionDetection _detectedGtsVersion = GtsVersionDetection.Unknown("Checking GTS version.");
     private VehicleInterfaceDetection _detectedInterfaces = VehicleInterfaceDetection.Unknown;
-    private VehicleInterfaceSelection _selectedInterface = new(null, "Detecting interface…");
+    private VehicleInterfaceSelection _selectedInterface = new(null, "Detecting interface…", null);
     private readonly CancellationTokenSource _updateMonitorCancellation = new();
     private readonly CancellationTokenSource _licenseMonitorCancellation = new();
     private readonly LicenseTokenValidator _licenseTokenValidator = new();
