@@ -1,27 +1,35 @@
 namespace ZalmeLia.Core;
 
 /// <summary>
-/// Runs compiled workflow steps through the first executor that owns each step, in the order the
-/// executors were given (contract-owned screen executors before the app's own), and turns every
-/// attempt into an execution record.
+/// Runs compiled workflow steps through the first registered executor that can execute each one,
+/// in registration order, and turns every outcome into an execution record.
 /// </summary>
-public sealed class GtsWorkflowStepRunner(IEnumerable<IGtsWorkflowStepExecutor> executors)
+public sealed class GtsWorkflowStepRunner
 {
-    private static readonly IReadOnlyDictionary<string, string> NoData = new Dictionary<string, string>();
-    private readonly IReadOnlyList<IGtsWorkflowStepExecutor> _executors = executors.ToArray();
+    private static readonly IReadOnlyDictionary<string, string> EmptyData = new Dictionary<string, string>();
+    private readonly IReadOnlyList<IGtsWorkflowStepExecutor> _executors;
+
+    public GtsWorkflowStepRunner(IEnumerable<IGtsWorkflowStepExecutor> executors)
+    {
+        ArgumentNullException.ThrowIfNull(executors);
+        _executors = executors.ToArray();
+    }
 
     /// <summary>
-    /// One Planned record per step that an executor owns; a step no executor owns is recorded as
-    /// Skipped before anything runs.
+    /// One Planned record per step that an executor owns; a step nobody owns is Blocked up front.
     /// </summary>
     public IReadOnlyList<GtsWorkflowStepExecutionRecord> CreateExecutionPlan(
         IReadOnlyList<CustomWorkflowExecutableStep> executableSteps,
         GtsWorkflowStepExecutionContext context)
-        => executableSteps
+    {
+        ArgumentNullException.ThrowIfNull(executableSteps);
+        ArgumentNullException.ThrowIfNull(context);
+        return executableSteps
             .Select(step => FindExecutor(step) is null
-                ? CreateRecord(step, GtsWorkflowStepExecutionStatus.Skipped, $"No executor owns {step.DisplayName} in the {context.PlanKind} plan.", NoData)
-                : CreateRecord(step, GtsWorkflowStepExecutionStatus.Planned, $"{step.DisplayName} is planned.", NoData))
-            .ToList();
+                ? CreateRecord(step, GtsWorkflowStepExecutionStatus.Blocked, $"No executor is registered for {step.Kind}.", EmptyData)
+                : CreateRecord(step, GtsWorkflowStepExecutionStatus.Planned, $"{step.DisplayName} is planned for {context.WorkflowName}.", EmptyData))
+            .ToArray();
+    }
 
     public async Task<GtsWorkflowStepExecutionRecord> ExecuteAsync(
         CustomWorkflowExecutableStep executableStep,
@@ -29,20 +37,24 @@ public sealed class GtsWorkflowStepRunner(IEnumerable<IGtsWorkflowStepExecutor> 
         IProgress<string>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        var executor = FindExecutor(executableStep);
+        ArgumentNullException.ThrowIfNull(executableStep);
+        ArgumentNullException.ThrowIfNull(context);
+        cancellationToken.ThrowIfCancellationRequested();
+        IGtsWorkflowStepExecutor? executor = FindExecutor(executableStep);
         if (executor is null)
         {
-            return CreateRecord(executableStep, GtsWorkflowStepExecutionStatus.Skipped, $"No executor owns {executableStep.DisplayName}.", NoData);
+            return CreateRecord(executableStep, GtsWorkflowStepExecutionStatus.Blocked, $"No executor is registered for {executableStep.Kind}.", EmptyData);
         }
 
-        var outcome = await executor.ExecuteAsync(executableStep, context, progress, cancellationToken);
-        return CreateRecord(executableStep, outcome.Status, outcome.Message, outcome.Data ?? NoData);
+        progress?.Report($"Workflow step {executableStep.Sequence}: {executableStep.DisplayName}.");
+        GtsWorkflowStepExecutionOutcome outcome = await executor.ExecuteAsync(executableStep, context, progress, cancellationToken);
+        return CreateRecord(executableStep, outcome.Status, outcome.Message, outcome.Data);
     }
 
-    private IGtsWorkflowStepExecutor? FindExecutor(CustomWorkflowExecutableStep step) =>
-        _executors.FirstOrDefault(executor => executor.CanExecute(step));
+    private IGtsWorkflowStepExecutor? FindExecutor(CustomWorkflowExecutableStep executableStep)
+        => _executors.FirstOrDefault(executor => executor.CanExecute(executableStep));
 
-    private static GtsWorkflowStepExecutionRecord CreateRecord(
+    internal static GtsWorkflowStepExecutionRecord CreateRecord(
         CustomWorkflowExecutableStep step,
         GtsWorkflowStepExecutionStatus status,
         string message,
