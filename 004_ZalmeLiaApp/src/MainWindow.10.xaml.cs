@@ -42,13 +42,13 @@ public partial class MainWindow : Window
     private sealed record ScanCardInfo(string Id, string Name, string Description, string Glyph, ScanCardKind Kind, CustomWorkflow? Workflow = null);
 
     /// <summary>
-    /// Takes only health-check print steps and hands them to the owning window's capture, passing
+    /// Takes only structured Health Check capture steps and hands them to the owning window's capture, passing
     /// the optional "phase" option, or null when it is absent.
     /// </summary>
     private sealed class StructuredHealthCheckCaptureStepExecutor(MainWindow owner) : IGtsWorkflowStepExecutor
     {
         public bool CanExecute(CustomWorkflowExecutableStep executableStep)
-            => executableStep.Kind == CustomWorkflowExecutableStepKind.HealthCheckPrint;
+            => executableStep.Kind == CustomWorkflowExecutableStepKind.CaptureStructuredHealthCheckData;
         public Task<GtsWorkflowStepExecutionOutcome> ExecuteAsync(CustomWorkflowExecutableStep executableStep, GtsWorkflowStepExecutionContext context, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
             => owner.CaptureHealthCheckScanDataAsync(
                 context.RunId,

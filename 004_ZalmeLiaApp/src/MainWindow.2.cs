@@ -208,7 +208,7 @@ public partial class MainWindow : Window
 
         // For an all-snapshot workflow in simulation mode, the validation error replaces the
         // executor-match reason passed to the placeholder run.
-        if (SimulationModeCheckBox.IsChecked == true && workflow.Steps.All(step => step.Kind == WorkflowStepKind.ModuleSnapshot))
+        if (SimulationModeCheckBox.IsChecked == true && workflow.Steps.All(step => step.Kind == WorkflowStepKind.ModuleLiveData))
         {
             ModuleSnapshotWorkflowDefinition.TryCreate(workflow, out _, out reason);
         }
@@ -300,8 +300,8 @@ public sealed class ReportRow
         }
         else
         {
-            // Any kind other than InspectionScan is labelled Completion Scan.
-            type = run.Kind == ZalmeLia.Core.ScanWorkflowKind.InspectionScan ? "Inspection Scan" : "Completion Scan";
+            // Any kind other than Inspection is labelled Completion Scan.
+            type = run.Kind == ZalmeLia.Core.ScanWorkflowKind.Inspection ? "Inspection Scan" : "Completion Scan";
         }
 
         return new ReportRow
@@ -315,9 +315,9 @@ public sealed class ReportRow
             StatusText = run.Status.ToString(),
             StatusKind = run.Status switch
             {
-                ZalmeLia.Core.WorkflowRunStatus.Success => "Success",
-                ZalmeLia.Core.WorkflowRunStatus.CompletedWithWarnings => "Warning",
-                ZalmeLia.Core.WorkflowRunStatus.Failed or ZalmeLia.Core.WorkflowRunStatus.FailedVehicleMismatch => "Failed",
+                ZalmeLia.Core.WorkflowRunStatus.Completed => "Success",
+                ZalmeLia.Core.WorkflowRunStatus.Partial => "Warning",
+                ZalmeLia.Core.WorkflowRunStatus.Failed => "Failed",
                 _ => "Neutral"
             }
         };

@@ -89,13 +89,13 @@ public partial class MainWindow : Window
     private async Task<bool> EnsureCustomWorkflowExecutionAccessAsync(string workflowName)
     {
         var simulationMode = SimulationModeCheckBox.IsChecked == true;
-        var decision = Core.CustomWorkflowLicensePolicy.Evaluate(_licenseSnapshot, Core.CustomWorkflowLicenseAction.RunAgainstDiagnosticApp, simulationMode);
+        var decision = Core.CustomWorkflowLicensePolicy.Evaluate(_licenseSnapshot, Core.CustomWorkflowLicenseAction.Execute, simulationMode);
         // Only retry online when the policy says the license needs attention; users who just need
         // to sign in or upgrade skip the network round trip.
         if (!decision.IsAllowed && !decision.ShouldShowSignInOrUpgrade)
         {
             await RefreshLicenseOnceAsync(userInitiated: false, CancellationToken.None);
-            decision = Core.CustomWorkflowLicensePolicy.Evaluate(_licenseSnapshot, Core.CustomWorkflowLicenseAction.RunAgainstDiagnosticApp, simulationMode);
+            decision = Core.CustomWorkflowLicensePolicy.Evaluate(_licenseSnapshot, Core.CustomWorkflowLicenseAction.Execute, simulationMode);
         }
 
         if (decision.IsAllowed)

@@ -558,15 +558,15 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// True for a workflow that's just a module snapshot operation - either a single
-    /// <see cref="WorkflowStepKind.ModuleSnapshotOperation"/> step on its own, or a VIN
+    /// <see cref="WorkflowStepKind.ModuleLiveData"/> step on its own, or a VIN
     /// validation step followed by one. Any other shape is a general workflow instead.
     /// </summary>
     private static bool IsModuleSnapshotShape(CustomWorkflow workflow)
         => workflow.Steps.Count switch
         {
-            1 => workflow.Steps[0].Kind == WorkflowStepKind.ModuleSnapshotOperation,
+            1 => workflow.Steps[0].Kind == WorkflowStepKind.ModuleLiveData,
             2 => workflow.Steps[0].Kind == WorkflowStepKind.VinValidation
-                && workflow.Steps[1].Kind == WorkflowStepKind.ModuleSnapshotOperation,
+                && workflow.Steps[1].Kind == WorkflowStepKind.ModuleLiveData,
             _ => false
         };
 }

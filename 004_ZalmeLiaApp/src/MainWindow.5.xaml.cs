@@ -308,7 +308,7 @@ public partial class MainWindow
 
         // Controller rows depend on the vehicle, so only a selected ModuleCapture step reloads
         // them. This call isn't awaited.
-        if (DesignerStepsListBox.SelectedItem is DesignerStepRow selected && selected.Step.Kind == WorkflowStepKind.ModuleCapture)
+        if (DesignerStepsListBox.SelectedItem is DesignerStepRow selected && selected.Step.Kind == WorkflowStepKind.ModuleLiveData)
         {
             _ = LoadDesignerVehicleModulesAsync(selected.Step);
         }
@@ -398,8 +398,8 @@ public partial class MainWindow
     }
 
     // Embedded Health Check additional-information toggle: on asks for
-    // How it works and Status (HowItWorksAndStatus); off makes no changes
-    // (NoAdditionalDataChanges).
+    // How it works and Status (Retrieve); off makes no changes
+    // (Skip).
     private void DesignerHealthCheckAdditionalInfoToggle_Changed(object sender, RoutedEventArgs e)
     {
         if (_suppressDesignerEvents)
@@ -413,11 +413,11 @@ public partial class MainWindow
         }
 
         row.Step.HealthCheck.AdditionalInformationChoice = DesignerHealthCheckAdditionalInfoToggle.IsChecked == true
-            ? HealthCheckAdditionalInformationChoice.HowItWorksAndStatus
-            : HealthCheckAdditionalInformationChoice.NoAdditionalDataChanges;
+            ? HealthCheckAdditionalInformationChoice.Retrieve
+            : HealthCheckAdditionalInformationChoice.Skip;
         // The clear option only applies to the How it works path; any non-HIW
         // answer turns it back off.
-        if (row.Step.HealthCheck.AdditionalInformationChoice != HealthCheckAdditionalInformationChoice.HowItWorksAndStatus)
+        if (row.Step.HealthCheck.AdditionalInformationChoice != HealthCheckAdditionalInformationChoice.Retrieve)
         {
             // RoB clear is stored as off whenever the choice isn't How it works and Status, so the
             // saved workflow never asks for a clear on a path that doesn't allow it.
@@ -445,14 +445,14 @@ public partial class MainWindow
         // Status. The sync step below then shows the value that was actually stored.
         row.Step.HealthCheck.RobDataClear =
             DesignerRobClearToggle.IsChecked == true &&
-            row.Step.HealthCheck.AdditionalInformationChoice == HealthCheckAdditionalInformationChoice.HowItWorksAndStatus;
+            row.Step.HealthCheck.AdditionalInformationChoice == HealthCheckAdditionalInformationChoice.Retrieve;
         SyncDesignerRobClearToggle(row.Step.HealthCheck);
         OnDesignerStepModulesChanged(row.Step);
     }
 
     private void SyncDesignerRobClearToggle(HealthCheckStepConfig config)
     {
-        var h01Selected = config.AdditionalInformationChoice == HealthCheckAdditionalInformationChoice.HowItWorksAndStatus;
+        var h01Selected = config.AdditionalInformationChoice == HealthCheckAdditionalInformationChoice.Retrieve;
         _suppressDesignerEvents = true;
         try
         {

@@ -64,7 +64,7 @@ public partial class MainWindow : Window
             || _updatingDesignerSelectAllState
             || DesignerStepsListBox?.SelectedItem is not DesignerStepRow
             {
-                Step.Kind: WorkflowStepKind.ControllerDtcCapture
+                Step.Kind: WorkflowStepKind.ModuleLiveData
             } row)
         {
             return;
@@ -156,11 +156,11 @@ public partial class MainWindow : Window
             seconds += step.Kind switch
             {
                 WorkflowStepKind.HealthCheck => 120,
-                WorkflowStepKind.ClearDtcs => 60,
+                WorkflowStepKind.DtcClear => 60,
                 _ => 45
             };
 
-            if (step.Kind == WorkflowStepKind.ControllerDtcCapture)
+            if (step.Kind == WorkflowStepKind.ModuleLiveData)
             {
                 seconds += 20 * step.Modules.Count;
             }
@@ -194,10 +194,10 @@ public partial class MainWindow : Window
                     }
 
                     break;
-                case WorkflowStepKind.ClearDtcs:
+                case WorkflowStepKind.DtcClear:
                     lines.AppendLine("• DTCs (cleared)");
                     break;
-                case WorkflowStepKind.ControllerDtcCapture:
+                case WorkflowStepKind.ModuleLiveData:
                     lines.AppendLine($"• Controller DTC capture ({step.Modules.Count} controller{(step.Modules.Count == 1 ? "" : "s")})");
                     if (step.Modules.Any(module => module.CaptureLiveData))
                     {

@@ -193,13 +193,13 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The indices must follow the combo box item order. Any unexpected index, including -1 for no
-    /// selection, falls back to Selrozo.
+    /// selection, falls back to Public.
     /// </summary>
     private SelrozoLoginKind SelectedSelrozoLoginKind => SelrozoLoginKindComboBox.SelectedIndex switch
     {
-        1 => SelrozoLoginKind.China,
-        2 => SelrozoLoginKind.Lexus,
-        _ => SelrozoLoginKind.Selrozo
+        1 => SelrozoLoginKind.DealerSet,
+        2 => SelrozoLoginKind.DealerUser1,
+        _ => SelrozoLoginKind.Public
     };
 
     /// <summary>
@@ -216,8 +216,8 @@ public partial class MainWindow : Window
 
     private static int SelrozoLoginKindComboIndex(SelrozoLoginKind kind) => kind switch
     {
-        SelrozoLoginKind.China => 1,
-        SelrozoLoginKind.Lexus => 2,
+        SelrozoLoginKind.DealerSet => 1,
+        SelrozoLoginKind.DealerUser1 => 2,
         _ => 0
     };
 
@@ -473,7 +473,7 @@ public partial class MainWindow : Window
         var knownNames = _retargetLoadedModules.Select(module => module.Name).ToList();
         // _retargetModuleStep is the inventory row; any other inventory step stays
         // conservative so an empty result can't wipe it.
-        foreach (var moduleStep in workflow.Steps.Where(step => step.Kind == WorkflowStepKind.InventoryRefresh))
+        foreach (var moduleStep in workflow.Steps.Where(step => step.Kind == WorkflowStepKind.ModuleLiveData))
         {
             // Only the step the slide-out edited is rebuilt. Its non-universal selections are
             // replaced with the user's picks, filtered to names in the loaded inventory; universal

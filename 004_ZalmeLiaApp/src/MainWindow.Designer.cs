@@ -97,7 +97,7 @@ public partial class MainWindow
         try
         {
             DesignerHealthCheckAdditionalInfoToggle.IsChecked = step?.Kind == WorkflowStepKind.HealthCheck
-                && step.HealthCheck.AdditionalInformationChoice == HealthCheckAdditionalInformationChoice.HowItWorksAndStatus;
+                && step.HealthCheck.AdditionalInformationChoice == HealthCheckAdditionalInformationChoice.Retrieve;
             DesignerHealthCheckPrintCheckBox.IsChecked = step?.Kind == WorkflowStepKind.HealthCheck && step.HealthCheck.PrintReport;
             DesignerHealthCheckCaptureCheckBox.IsChecked = step?.Kind == WorkflowStepKind.HealthCheck && step.HealthCheck.CaptureStructuredData;
             DesignerDtcClearPostCheckToggle.IsChecked = step?.Kind == WorkflowStepKind.DtcClear && step.DtcClear.PostClearHealthCheck;
@@ -110,7 +110,7 @@ public partial class MainWindow
         SyncDesignerRobClearToggle(step?.Kind == WorkflowStepKind.HealthCheck ? step.HealthCheck : HealthCheckStepConfig.CreateDefault());
         DesignerModuleRowsPanel.Children.Clear();
         DesignerModuleNoticeBorder.Visibility = Visibility.Collapsed;
-        if (step is not null && step.Kind is WorkflowStepKind.ModuleCapture or WorkflowStepKind.ControllerDtcCapture)
+        if (step is not null && step.Kind == WorkflowStepKind.ModuleLiveData)
         {
             _ = LoadDesignerVehicleModulesAsync(step);
         }

@@ -27,7 +27,7 @@ public partial class MainWindow
 
         // Only the first step matching both the kind and the phase (case-insensitive) is run.
         var step = executableSteps.FirstOrDefault(candidate =>
-            candidate.Kind == CustomWorkflowExecutableStepKind.CaptureHealthCheckResult &&
+            candidate.Kind == CustomWorkflowExecutableStepKind.CaptureStructuredHealthCheckData &&
             StepOptionEquals(candidate, "phase", phase!));
         if (step is null)
         {
@@ -36,7 +36,7 @@ public partial class MainWindow
                 {
                     @event = "workflow-step-skipped",
                     timestamp = DateTimeOffset.Now,
-                    stepKind = CustomWorkflowExecutableStepKind.CaptureHealthCheckResult.ToString(),
+                    stepKind = CustomWorkflowExecutableStepKind.CaptureStructuredHealthCheckData.ToString(),
                     phase,
                     reason = "No matching structured Health Check capture child step was compiled for this workflow.",
                 });
@@ -321,7 +321,7 @@ public partial class MainWindow
         cancellationToken.ThrowIfCancellationRequested();
         // Only a completed PDF report step with an existing file and an active run is copied into
         // the run's reports folder and registered.
-        if (run.StepKind == CustomWorkflowExecutableStepKind.RequestBuiltInPdfReport &&
+        if (run.StepKind == CustomWorkflowExecutableStepKind.PrintHealthCheckReport &&
             run.Status == GtsWorkflowStepExecutionStatus.Completed &&
             run.Data.TryGetValue("reportPath", out var pdfPath) &&
             File.Exists(pdfPath) &&
@@ -429,13 +429,13 @@ public partial class MainWindow
         }
 
         var kind = SelectedSelrozoLoginKind;
-        if (kind == SelrozoLoginKind.DealerUserSetLogin)
+        if (kind == SelrozoLoginKind.DealerSet)
         {
             AppendWorkflowLine(
                 "DIAG",
                 "Dealer User (SET Login) selected - automation clicks the SET Login link and signs in through SET Dealer Daily; a verification code, if prompted, is entered manually.");
         }
-        else if (kind == SelrozoLoginKind.DealerUser1Login)
+        else if (kind == SelrozoLoginKind.DealerUser1)
         {
             AppendWorkflowLine(
                 "DIAG",

@@ -372,7 +372,7 @@ public partial class MainWindow
             return phase;
         }
 
-        return DeveloperCapturePhase.Observed;
+        return DeveloperCapturePhase.Manual;
     }
 
     private static string FormatDeveloperDraftStatus(

@@ -203,7 +203,7 @@ public partial class MainWindow : Window
         {
             new StructuredHealthCheckCaptureStepExecutor(this),
             new DelegateGtsWorkflowStepExecutor(
-                CustomWorkflowExecutableStepKind.ModuleSnapshot,
+                CustomWorkflowExecutableStepKind.CaptureModuleSnapshot,
                 (step, context, stepProgress, cancellationToken) => ExecuteModuleSnapshotWorkflowStepAsync(
                     step,
                     context,
@@ -755,7 +755,7 @@ public partial class MainWindow : Window
                 {
                     moduleDtcClearResult = dtcClearResult;
                     moduleSnapshotRecord = await stepExecutionScope.ExecuteAsync(
-                        CustomWorkflowExecutableStepKind.ModuleSnapshot,
+                        CustomWorkflowExecutableStepKind.CaptureModuleSnapshot,
                         "module-snapshot",
                         progress,
                         _gtsLoginCancellation.Token);

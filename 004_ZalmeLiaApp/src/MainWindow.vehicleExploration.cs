@@ -176,7 +176,7 @@ public partial class MainWindow
     {
         RetargetKeepButton.Content = keepLabel;
         _retargetWorkflow = workflow;
-        _retargetModuleStep = workflow.Steps.FirstOrDefault(step => step.Kind == WorkflowStepKind.SelectModules);
+        _retargetModuleStep = workflow.Steps.FirstOrDefault(step => step.Kind == WorkflowStepKind.ModuleLiveData);
         // Seed the picker with a copy of the step's vehicle-specific module choices; universal entries are left out.
         _retargetSelections = _retargetModuleStep is null
             ? new List<ModuleSelection>()
