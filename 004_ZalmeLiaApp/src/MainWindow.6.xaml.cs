@@ -576,7 +576,7 @@ public partial class MainWindow : Window
     private async Task LoadHistoryRunAsync(ReportRow row)
     {
         var run = row.Run;
-        var finished = run.FinishedAt;
+        var finished = run.CompletedAt;
         HistoryVehicleText.Text = row.VehicleText;
         HistoryVinText.Text = $"VIN {row.VinDisplay}";
         // With no finish time there is no duration, which covers runs still in progress or runs
