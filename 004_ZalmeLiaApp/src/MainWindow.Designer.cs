@@ -90,6 +90,20 @@ public partial class MainWindow
         UpdateDesignerSummary();
     }
 
+    /// <summary>
+    /// A step picked by the user loads into the editor; selections the code makes while rebuilding
+    /// the list are guarded and load it themselves.
+    /// </summary>
+    private void DesignerStepsListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_suppressDesignerEvents)
+        {
+            return;
+        }
+
+        LoadDesignerStepEditor();
+    }
+
     private void LoadDesignerStepEditor()
     {
         var step = (DesignerStepsListBox.SelectedItem as DesignerStepRow)?.Step;
