@@ -26,7 +26,8 @@ public partial class MainWindow : Window
     private static readonly IReadOnlyList<ScanCardInfo> DefaultScanCards =
     [
         new("health-check", "Health Check", "Essential systems health overview.", "\uEB51", ScanCardKind.HealthCheckAutomation),
-        new("health-check-dtc-clear", "Health Check / DTC Clear", "Print, clear DTCs, then print post-clear results.", "\uE7BA", ScanCardKind.HealthCheckDtcClear)
+        new("health-check-dtc-clear", "Health Check / DTC Clear", "Print, clear DTCs, then print post-clear results.", "\uE7BA", ScanCardKind.HealthCheckDtcClear),
+        new("vehicle-exploration", "Vehicle Exploration Preview", "Simulation only: a technician report from the synthetic fixture.", "\uE721", ScanCardKind.VehicleExplorationPreview)
     ];
     private static readonly TimeSpan VoltageStaleAfter = TimeSpan.FromSeconds(30);
 
