@@ -138,16 +138,18 @@ public partial class MainWindow : Window
             // Version detection is synchronous, so it is pushed to the thread pool to run
             // alongside the async interface probe.
             Task<GtsVersionDetection> versionTask = Task.Run(_gtsServerLoginAutomator.DetectVersion, cancellationToken);
-            Task<GtsInterfaceDetection> interfaceTask = _interfaceDetector.DetectAsync(cancellationToken);
+            Task<VehicleInterfaceDetection> interfaceTask = _interfaceDetector.DetectAsync(cancellationToken);
             await Task.WhenAll(versionTask, interfaceTask);
 
             // UI-bound fields and text are assigned on the dispatcher thread; Result is safe here
             // because WhenAll has already completed both tasks.
             await Dispatcher.InvokeAsync(() =>
             {
-                _activeGtsVersion = versionTask.Result;
-                InterfaceDetectionText.Text = interfaceTask.Result.DisplayText;
-                ApplyActiveGtsVersionToReport();
+                _detectedGtsVersion = versionTask.Result;
+                _detectedInterfaces = interfaceTask.Result;
+                InterfaceDetectionText.Text = interfaceTask.Result.Message;
+                ApplyDetectedInterface();
+                UpdateHomeEnvironmentDisplay();
             });
             // The timestamp is set only after a successful refresh, so a failed or cancelled
             // detection does not suppress the next attempt.
@@ -200,13 +202,13 @@ public partial class MainWindow : Window
                     $"{plan.UnautomatedSteps.Count} step(s) will be skipped as not yet automated: {string.Join(", ", plan.UnautomatedSteps.Select(step => step.DisplayName ?? WorkflowStepKindInfo.DisplayName(step.Kind)))}.");
             }
 
-            await LaunchServerLoginAsync(false, false, workflow, null);
+            await RunGtsLoginAutomationAsync(false, false, workflow, null);
             return;
         }
 
         // For an all-snapshot workflow in simulation mode, the validation error replaces the
         // executor-match reason passed to the placeholder run.
-        if (SimulationModeCheckBox.IsChecked == true && workflow.Steps.All(step => step.Kind == WorkflowStepKind.ModuleSnapshot))
+        if (SimulationModeCheckBox.IsChecked == true && workflow.Steps.All(step => step.Kind == WorkflowStepKind.ModuleLiveData))
         {
             ModuleSnapshotWorkflowDefinition.TryCreate(workflow, out _, out reason);
         }
@@ -298,8 +300,8 @@ public sealed class ReportRow
         }
         else
         {
-            // Any kind other than InspectionScan is labelled Completion Scan.
-            type = run.Kind == ZalmeLia.Core.ScanWorkflowKind.InspectionScan ? "Inspection Scan" : "Completion Scan";
+            // Any kind other than Inspection is labelled Completion Scan.
+            type = run.Kind == ZalmeLia.Core.ScanWorkflowKind.Inspection ? "Inspection Scan" : "Completion Scan";
         }
 
         return new ReportRow
@@ -313,9 +315,9 @@ public sealed class ReportRow
             StatusText = run.Status.ToString(),
             StatusKind = run.Status switch
             {
-                ZalmeLia.Core.WorkflowRunStatus.Success => "Success",
-                ZalmeLia.Core.WorkflowRunStatus.CompletedWithWarnings => "Warning",
-                ZalmeLia.Core.WorkflowRunStatus.Failed or ZalmeLia.Core.WorkflowRunStatus.FailedVehicleMismatch => "Failed",
+                ZalmeLia.Core.WorkflowRunStatus.Completed => "Success",
+                ZalmeLia.Core.WorkflowRunStatus.Partial => "Warning",
+                ZalmeLia.Core.WorkflowRunStatus.Failed => "Failed",
                 _ => "Neutral"
             }
         };
