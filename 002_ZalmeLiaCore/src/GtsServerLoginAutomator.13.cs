@@ -82,7 +82,7 @@ public sealed partial class GtsServerLoginAutomator
         if (!TryInvokeOrForegroundClick(
             verifyButton,
             verificationWindow,
-            bringWindowToForeground: true,
+            bringToForeground: true,
             progress,
             "Entered the dealer verification code, but could not bring the Verify button to the foreground.",
             GtsSensitiveActionSafety.Conservative))
@@ -225,7 +225,7 @@ public sealed partial class GtsServerLoginAutomator
         // The live dealer sentence can include descendants that mention a
         // masked phone number. Accept only a Text-first accessible name,
         // never arbitrary text containing the word.
-        string normalized = NormalizeWhitespace(name);
+        string normalized = NormalizeUiText(name);
         // An example match is "Text  me" normalized to "Text me". A name such as "Send text to
         // ***" does not match, and an empty or null name never matches.
         return normalized.Equals("text", StringComparison.OrdinalIgnoreCase)
@@ -313,9 +313,9 @@ public sealed partial class GtsServerLoginAutomator
     }
 
     internal static bool DealerSetLoginLinkNameMatches(string? name)
-        => NormalizeWhitespace(name).Contains("set login", StringComparison.OrdinalIgnoreCase);
+        => NormalizeUiText(name).Contains("set login", StringComparison.OrdinalIgnoreCase);
 
-    private static string NormalizeWhitespace(string? value)
+    private static string NormalizeUiText(string? value)
         => string.Join(' ', (value ?? string.Empty).Split(default(char[])!, StringSplitOptions.RemoveEmptyEntries));
 
     private static bool ContainsDescendantText(AutomationElement root, string text)

@@ -42,7 +42,7 @@ public sealed partial class GtsServerLoginAutomator
         if (window is null || okButton is null || !TryInvokeOrForegroundClick(
                 okButton,
                 window,
-                activateWindow: true,
+                bringToForeground: true,
                 context.Progress,
                 "Detected exact S30101-DL-001, but could not foreground the diagnostic window for its sole OK.",
                 GtsSensitiveActionSafety.Conservative))
