@@ -19,7 +19,7 @@ public sealed partial class GtsServerLoginAutomator
     /// are never taken for a diagnostic session.
     /// </summary>
     private static bool IsAutomationHostProcess(string processName)
-        => processName.Equals(Process.GetCurrentProcess().ProcessName, StringComparison.OrdinalIgnoreCase)
+        => processName.Equals(Path.GetFileNameWithoutExtension(Environment.ProcessPath), StringComparison.OrdinalIgnoreCase)
            || new[] { "node", "cmd", "powershell", "pwsh", "conhost", "WindowsTerminal" }
                .Contains(processName, StringComparer.OrdinalIgnoreCase);
 
