@@ -7,11 +7,6 @@ namespace ZalmeLia.Core;
 public sealed partial class GtsServerLoginAutomator
 {
     /// <summary>
-    /// Lazily yields the candidate windows while holding an automation lease (see <see cref="nl"/>).
-    /// </summary>
-    private static IEnumerable<AutomationElement> FindCandidateTopLevelWindows() => new nl(-2);
-
-    /// <summary>
     /// One cached walk of the desktop's top-level windows. The tool's own windows and hidden or
     /// zero-size windows are never candidates; a failed walk yields none.
     /// </summary>
