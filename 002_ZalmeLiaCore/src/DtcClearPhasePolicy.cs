@@ -54,7 +54,7 @@ internal static class DtcClearPhasePolicy
     {
         // Any incomplete, truncated, loading or multi-window observation is rejected outright,
         // since the single window could not be tied to the session.
-        if (response.Outcome != GtsObservationOutcome.SpecificWindowsOrigin ||
+        if (response.Outcome != GtsObservationOutcome.Complete ||
             !response.InventoryComplete || !response.TraversalComplete || response.Truncated ||
             response.LoaderStatus != null || response.ContentProviderUnavailable.Count != 0 ||
             response.Windows.Count != 1)
@@ -62,8 +62,8 @@ internal static class DtcClearPhasePolicy
         var window = response.Windows[0];
         // The session is compared by record value equality, so all three identity fields must
         // match, and the same window must also appear among the browser windows.
-        return window is not null && window.Origin == GtsObservedOrigin.Specific &&
-            window.HasExactlyOneBrowserTab && window.Liveness == GtsObservedProcessLiveness.Live &&
+        return window is not null && window.Origin == GtsObservedOrigin.ConfiguredGts &&
+            window.HasExactlyOneBrowserTab && window.Liveness == GtsObservedProcessLiveness.Responsive &&
             !window.ScreenAmbiguous && !window.ReloadPromptEvidenceIndeterminate &&
             window.ReloadPrompt is null &&
             session == new DtcClearSessionBinding(
@@ -85,9 +85,8 @@ internal static class DtcClearPhasePolicy
         var window = response.Windows[0];
         // Checking-for-trouble-codes progress counts as a scan even when the screen reads Unknown
         // or already shows the result layout.
-        return window.Screen == GtsObservedScreen.ScanInProgress ||
-            (window.ProgressKind == GtsObservedProgressKind.CheckingForTroubleCodes &&
-            window.Screen is GtsObservedScreen.Unknown or GtsObservedScreen.HealthCheckResult);
+        return window.ProgressKind == GtsObservedProgressKind.HealthCheck &&
+            window.Screen is GtsObservedScreen.Unknown or GtsObservedScreen.HealthCheckResult;
     }
 
     internal static bool IsLegacyScanTransition(
@@ -127,7 +126,7 @@ internal static class DtcClearPhasePolicy
 
     internal static DtcClearSessionBinding? ResultSession(GtsObservationResponse? response)
     {
-        if (response is null || response.Outcome != GtsObservationOutcome.SpecificWindowsOrigin ||
+        if (response is null || response.Outcome != GtsObservationOutcome.Complete ||
             !response.InventoryComplete || !response.TraversalComplete || response.Truncated ||
             response.LoaderStatus != null || response.ContentProviderUnavailable.Count != 0 ||
             response.Windows.Count != 1)
@@ -135,10 +134,10 @@ internal static class DtcClearPhasePolicy
         var window = response.Windows[0];
         // A result screen counts only when it is settled: no progress kind or text, no reload
         // prompt, and no ambiguity.
-        if (window is null || window.Origin != GtsObservedOrigin.Specific ||
-            !window.HasExactlyOneBrowserTab || window.Liveness != GtsObservedProcessLiveness.Live ||
+        if (window is null || window.Origin != GtsObservedOrigin.ConfiguredGts ||
+            !window.HasExactlyOneBrowserTab || window.Liveness != GtsObservedProcessLiveness.Responsive ||
             window.Screen != GtsObservedScreen.HealthCheckResult || window.ScreenAmbiguous ||
-            window.ProgressKind != GtsObservedProgressKind.Unknown || window.ProgressText != null ||
+            window.ProgressKind != GtsObservedProgressKind.None || window.ProgressText != null ||
             window.ReloadPromptEvidenceIndeterminate || window.ReloadPrompt != null) return null;
         var binding = new DtcClearSessionBinding(
             window.ProcessId, window.ProcessStartedAtUtcTicks, window.NativeWindowHandle);
@@ -195,7 +194,7 @@ internal static class DtcClearPhasePolicy
         };
         var receipt = new DtcClearPhaseReceipt(runId, confirmationReturn is not null,
             completion is not null, choice, refreshReturn is not null,
-            DtcClearDestination.Unverified, session, vehicleVin)
+            DtcClearDestination.Unverified, session, vehicleVin, null)
         {
             ClearConfirmationDispatchedAtUtc = confirmation?.AtUtc,
             RefreshResponseDispatchedAtUtc = refreshReturn?.AtUtc

@@ -73,8 +73,8 @@ public sealed record DtcClearPhaseReceipt(
                 && refreshResponseDispatched > confirmationDispatched
                 && refreshResponseDispatched < destinationVerified
                 && RefreshChoice == (refreshRequested
-                    ? DtcClearRefreshChoice.Accepted
-                    : DtcClearRefreshChoice.Declined))
+                    ? DtcClearRefreshChoice.Refresh
+                    : DtcClearRefreshChoice.Decline))
             || (refreshRequested
                 && !RefreshResponseDispatched
                 && RefreshChoice == DtcClearRefreshChoice.LegacyAutomaticRefresh
@@ -92,8 +92,8 @@ public sealed record DtcClearPhaseReceipt(
             && scanTransitionObserved > RefreshResponseDispatchedAtUtc.GetValueOrDefault(confirmationDispatched)
             && scanTransitionObserved < destinationVerified)
         && Destination == (refreshRequested
-            ? DtcClearDestination.VerifiedScanOptions
-            : DtcClearDestination.VerifiedServiceProcedures);
+            ? DtcClearDestination.RefreshedHealthCheckResult
+            : DtcClearDestination.DeclinedHealthCheckResult);
 
     /// <summary>
     /// VIN rule: exactly 17 uppercase letters or digits, excluding I, O and Q; lowercase or null is
@@ -105,4 +105,20 @@ public sealed record DtcClearPhaseReceipt(
             character is >= '0' and <= '9'
             or >= 'A' and <= 'Z'
             and not ('I' or 'O' or 'Q'));
+}
+
+/// <summary>The answer given to the post-clear refresh prompt.</summary>
+public enum DtcClearRefreshChoice
+{
+    Unresolved,
+    Refresh,
+    Decline,
+    LegacyAutomaticRefresh,
+}
+
+public enum DtcClearDestination
+{
+    Unverified,
+    RefreshedHealthCheckResult,
+    DeclinedHealthCheckResult,
 }

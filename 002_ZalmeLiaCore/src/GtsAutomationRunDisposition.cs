@@ -305,3 +305,12 @@ public static class GtsAutomationRunDispositionPolicy
             : null;
     }
 }
+
+public enum GtsAutomationRunDisposition
+{
+    Completed,
+    Partial,
+    WaitingForUser,
+    ManualTakeover,
+    Failed,
+}

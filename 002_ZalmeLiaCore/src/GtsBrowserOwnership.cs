@@ -348,6 +348,48 @@ internal static partial class GtsBrowserCommandLineValidator
             && matchingPositionalOccurrences == 1;
     }
 
+    /// <summary>
+    /// Splits a command line as Windows does for a new process. Unbalanced quotes, or more than
+    /// MaximumArgumentCount arguments, refuse the whole line.
+    /// </summary>
+    internal static bool TryTokenizeWindowsCommandLine(
+        string commandLine,
+        out IReadOnlyList<string> arguments)
+    {
+        arguments = Array.Empty<string>();
+        if (string.IsNullOrWhiteSpace(commandLine) || !HasBalancedWindowsQuotes(commandLine))
+        {
+            return false;
+        }
+
+        var argv = CommandLineToArgvW(commandLine, out var argumentCount);
+        if (argv == 0)
+        {
+            return false;
+        }
+
+        try
+        {
+            if (argumentCount <= 0 || argumentCount > MaximumArgumentCount)
+            {
+                return false;
+            }
+
+            var parsed = new string[argumentCount];
+            for (var index = 0; index < argumentCount; index++)
+            {
+                parsed[index] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(argv, index * IntPtr.Size)) ?? string.Empty;
+            }
+
+            arguments = parsed;
+            return true;
+        }
+        finally
+        {
+            LocalFree(argv);
+        }
+    }
+
     private static bool HasCredibleChromiumProgram(IReadOnlyList<string> arguments)
     {
         if (arguments.Count == 0)
@@ -475,4 +517,29 @@ internal static partial class GtsBrowserCommandLineValidator
 
         return !insideQuotes;
     }
+}
+
+/// <summary>
+/// How far automation owns an observed browser: not at all, its single tab (the window), or the
+/// whole process started with the dedicated automation profile.
+/// </summary>
+internal enum GtsBrowserOwnershipScope
+{
+    ObservedOnly,
+    TabOwned,
+    ProcessOwned,
+}
+
+internal enum GtsBrowserCandidateMatch
+{
+    None,
+    Exact,
+}
+
+internal enum GtsBrowserTabCountEvidence
+{
+    Unknown,
+    ExactlyOne,
+    Multiple,
+    NotExactlyOne,
 }

@@ -59,3 +59,10 @@ internal static class GtsBrowserReloadPromptPolicy
             _ => throw new ArgumentOutOfRangeException(nameof(contract))
         };
 }
+
+/// <summary>The browser reload prompts automation may answer.</summary>
+internal enum GtsBrowserReloadPromptContract
+{
+    ConfirmFormResubmission,
+    ReloadSite,
+}

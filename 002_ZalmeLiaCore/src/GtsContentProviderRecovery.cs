@@ -48,11 +48,11 @@ internal static class GtsContentProviderRecoveryPolicy
 		return !string.IsNullOrWhiteSpace(observation.RequestId) &&
 			observation.ObservedAtUtc.Offset == TimeSpan.Zero &&
 			observation.Identity.IsUsable &&
-			observation.Origin == GtsObservedOrigin.Content &&
+			observation.Origin == GtsObservedOrigin.ConfiguredGts &&
 			observation.BrowserChromeTraversalComplete &&
 			observation.HasExactlyOneBrowserTab &&
-			observation.ShellLiveness == GtsObservedProcessLiveness.Live &&
-			observation.BrowserChromePromptState == GtsObservedBrowserChromePromptState.Clear &&
+			observation.ShellLiveness == GtsObservedProcessLiveness.Responsive &&
+			observation.BrowserChromePromptState == GtsObservedBrowserChromePromptState.NoPromptObserved &&
 			observation.InventoryComplete &&
 			!observation.TraversalComplete &&
 			!observation.Truncated &&
@@ -115,7 +115,7 @@ internal static class GtsContentProviderRecoveryPolicy
 		// nowUtc.
 		if (!HasStableConfirmation(confirmedSamples) ||
 			!IsEligible(freshBoundary) ||
-			targetEnvironment != GtsObservationTargetEnvironment.Corpnet ||
+			targetEnvironment != GtsObservationTargetEnvironment.LocalMock ||
 			existingOwnershipScope != GtsBrowserOwnershipScope.ProcessOwned ||
 			hasPendingObservedAction ||
 			sensitiveUiaQuarantined ||

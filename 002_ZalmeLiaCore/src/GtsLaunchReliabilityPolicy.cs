@@ -70,15 +70,15 @@ internal static class GtsLaunchReliabilityPolicy
                     && freshLaunchMonitorElapsed < FreshLaunchObservationStabilizationGrace));
 
     /// <summary>
-    /// Only a confirmed child exit routes to the fallback. Any other or unknown liveness value
+    /// Only an affirmatively unresponsive browser routes to the fallback. Any other or unknown liveness value
     /// keeps the state indeterminate instead of acting.
     /// </summary>
     internal static GtsObservedAutomationLivenessDisposition DecideObservedAutomationLiveness(
         GtsObservedProcessLiveness liveness)
         => liveness switch
         {
-            GtsObservedProcessLiveness.ChildAlive => GtsObservedAutomationLivenessDisposition.HandleReviewedState,
-            GtsObservedProcessLiveness.ChildExitedConfirmed => GtsObservedAutomationLivenessDisposition.RouteToUnresponsiveFallback,
+            GtsObservedProcessLiveness.Responsive => GtsObservedAutomationLivenessDisposition.HandleReviewedState,
+            GtsObservedProcessLiveness.Unresponsive => GtsObservedAutomationLivenessDisposition.RouteToUnresponsiveFallback,
             _ => GtsObservedAutomationLivenessDisposition.PreserveIndeterminate
         };
 
@@ -466,4 +466,18 @@ internal static class GtsLaunchReliabilityPolicy
 
         return result;
     }
+}
+
+internal enum BrowserPromptOwnerChainObservation
+{
+    NotLinked,
+    ExactLoaderLinked,
+    Indeterminate,
+}
+
+internal enum GtsObservedAutomationLivenessDisposition
+{
+    HandleReviewedState,
+    RouteToUnresponsiveFallback,
+    PreserveIndeterminate,
 }

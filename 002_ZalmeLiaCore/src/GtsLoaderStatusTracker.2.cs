@@ -167,7 +167,7 @@ internal sealed class GtsLoaderStatusTracker
             TimeSpan.Zero,
             _authoritativeStatusChangeCount,
             _consecutiveStaticSamples,
-            isNewSession: false,
-            isAuthoritative: false);
+            BindingReset: false,
+            IsAuthoritativeStatus: false);
     }
 }

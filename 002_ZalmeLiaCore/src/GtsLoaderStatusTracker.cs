@@ -48,3 +48,12 @@ internal sealed record GtsLoaderStatusEvaluation(
     int ConsecutiveStaticSamples,
     bool BindingReset,
     bool IsAuthoritativeStatus);
+
+internal enum GtsLoaderStatusDisposition
+{
+    Initializing,
+    StatusUpdating,
+    Stabilizing,
+    RecoveryAllowed,
+    Indeterminate,
+}

@@ -34,3 +34,33 @@ internal sealed class GtsObservationProbeStartException : Exception
 
     internal IGtsObservationProbeProcess StartedProcess { get; }
 }
+
+/// <summary>
+/// Completed is the default value: callers test a run with <c>Disposition != default</c>.
+/// </summary>
+internal enum GtsObservationProbeRunDisposition
+{
+    Completed,
+    Indeterminate,
+    ExitedWithoutResponse,
+    MalformedResponse,
+    TimedOut,
+    StartFailed,
+}
+
+/// <summary>
+/// One started observation probe whose request has been written and whose input is closed.
+/// </summary>
+internal interface IGtsObservationProbeProcess : IDisposable
+{
+    /// <summary>Reads standard output to its end, stopping once more than maximumBytes arrived.</summary>
+    Task<byte[]> ReadResponseAsync(int maximumBytes, CancellationToken cancellationToken);
+
+    Task WaitForExitAsync(CancellationToken cancellationToken);
+
+    int ExitCode { get; }
+
+    string StandardError { get; }
+
+    void Kill();
+}

@@ -24,7 +24,7 @@ internal static class GtsObservedActionPostconditionPolicy
         destinationScreen = GtsWorkflowScreen.Unknown;
         // Any incomplete, truncated or unattested snapshot is rejected before windows are
         // inspected, so partial evidence never yields a destination.
-        if (response.Outcome != GtsObservationOutcome.AttestedUiSnapshot
+        if (response.Outcome != GtsObservationOutcome.Complete
             || !response.InventoryComplete
             || !response.TraversalComplete
             || response.Truncated
@@ -36,13 +36,13 @@ internal static class GtsObservedActionPostconditionPolicy
         // Unlike the receipt-based overload, this also requires an official title, since no
         // pending receipt anchors the process identity.
         var exactlyOneAuthentic = response.Windows.Where(window =>
-            window.Origin == GtsObservedOrigin.AgentObservation
-            && window.TitleKind == GtsObservedTitleKind.Official
+            window.Origin == GtsObservedOrigin.SelrozoLogin
+            && window.TitleKind == GtsObservedTitleKind.SelrozoLogin
             && window.HasExactlyOneBrowserTab
-            && window.Liveness == GtsObservedProcessLiveness.Alive
+            && window.Liveness == GtsObservedProcessLiveness.Responsive
             && !window.ScreenAmbiguous
-            && window.Screen is GtsObservedScreen.ServerLoginReady
-                or GtsObservedScreen.LoggedInReady).ToArray();
+            && window.Screen is GtsObservedScreen.UsernameEntry
+                or GtsObservedScreen.ConnectToVehicle).ToArray();
         if (exactlyOneAuthentic.Length != 1)
         {
             return false;
@@ -56,11 +56,11 @@ internal static class GtsObservedActionPostconditionPolicy
             Identity(window) != selectedIdentity
             && window.ProcessId == selected.ProcessId
             && window.ProcessStartedAtUtcTicks == selected.ProcessStartedAtUtcTicks
-            && window.Origin == GtsObservedOrigin.Receipt
+            && window.Origin == GtsObservedOrigin.ConfiguredGts
             && window.HasExactlyOneBrowserTab
-            && window.Liveness == GtsObservedProcessLiveness.Alive
+            && window.Liveness == GtsObservedProcessLiveness.Responsive
             && !window.ScreenAmbiguous
-            && window.Screen == GtsObservedScreen.HandshakeReady).ToArray();
+            && window.Screen == GtsObservedScreen.ServerLogin).ToArray();
         if (companions.Length != 1)
         {
             return false;
@@ -86,7 +86,7 @@ internal static class GtsObservedActionPostconditionPolicy
         destination = selected;
         // A logged-in window maps to ServerLoginCompleted; a login-ready window maps to
         // ServerLogin.
-        destinationScreen = selected.Screen == GtsObservedScreen.LoggedInReady
+        destinationScreen = selected.Screen == GtsObservedScreen.ConnectToVehicle
             ? GtsWorkflowScreen.ServerLoginCompleted
             : GtsWorkflowScreen.ServerLogin;
         return true;
@@ -108,9 +108,9 @@ internal static class GtsObservedActionPostconditionPolicy
         destination = null;
         destinationScreen = GtsWorkflowScreen.Unknown;
         if (pending.Screen != GtsWorkflowScreen.ServerLogin
-            || pending.Origin != GtsObservedOrigin.Receipt
+            || pending.Origin != GtsObservedOrigin.ConfiguredGts
             || !string.Equals(pending.Action, "OpenServerLogin", StringComparison.Ordinal)
-            || response.Outcome != GtsObservationOutcome.AttestedUiSnapshot
+            || response.Outcome != GtsObservationOutcome.Complete
             || !response.InventoryComplete
             || !response.TraversalComplete
             || response.Truncated
@@ -120,12 +120,12 @@ internal static class GtsObservedActionPostconditionPolicy
         }
 
         var exactlyOneAuthentic = response.Windows.Where(window =>
-            window.Origin == GtsObservedOrigin.AgentObservation
+            window.Origin == GtsObservedOrigin.SelrozoLogin
             && window.HasExactlyOneBrowserTab
-            && window.Liveness == GtsObservedProcessLiveness.Alive
+            && window.Liveness == GtsObservedProcessLiveness.Responsive
             && !window.ScreenAmbiguous
-            && window.Screen is GtsObservedScreen.ServerLoginReady
-                or GtsObservedScreen.LoggedInReady).ToArray();
+            && window.Screen is GtsObservedScreen.UsernameEntry
+                or GtsObservedScreen.ConnectToVehicle).ToArray();
         if (exactlyOneAuthentic.Length != 1)
         {
             return false;
@@ -158,11 +158,11 @@ internal static class GtsObservedActionPostconditionPolicy
         // alive and at the handshake screen.
         var oldAuthenticExists = response.Windows.Any(window =>
             Identity(window) == pending.Identity
-            && window.Origin == GtsObservedOrigin.Receipt
+            && window.Origin == GtsObservedOrigin.ConfiguredGts
             && window.HasExactlyOneBrowserTab
-            && window.Liveness == GtsObservedProcessLiveness.Alive
+            && window.Liveness == GtsObservedProcessLiveness.Responsive
             && !window.ScreenAmbiguous
-            && window.Screen == GtsObservedScreen.HandshakeReady);
+            && window.Screen == GtsObservedScreen.ServerLogin);
         if (selectedIdentity != pending.Identity && !oldAuthenticExists)
         {
             return false;
@@ -178,11 +178,11 @@ internal static class GtsObservedActionPostconditionPolicy
                 return true;
             }
             return identity == pending.Identity
-                && window.Origin == GtsObservedOrigin.Receipt
+                && window.Origin == GtsObservedOrigin.ConfiguredGts
                 && window.HasExactlyOneBrowserTab
-                && window.Liveness == GtsObservedProcessLiveness.Alive
+                && window.Liveness == GtsObservedProcessLiveness.Responsive
                 && !window.ScreenAmbiguous
-                && window.Screen == GtsObservedScreen.HandshakeReady;
+                && window.Screen == GtsObservedScreen.ServerLogin;
         });
         var browserWindowIdentities = response.BrowserWindows
             .Select(window => new GtsBrowserWindowIdentity(
@@ -196,7 +196,7 @@ internal static class GtsObservedActionPostconditionPolicy
         }
 
         destination = selected;
-        destinationScreen = selected.Screen == GtsObservedScreen.LoggedInReady
+        destinationScreen = selected.Screen == GtsObservedScreen.ConnectToVehicle
             ? GtsWorkflowScreen.ServerLoginCompleted
             : GtsWorkflowScreen.ServerLogin;
         return true;

@@ -267,8 +267,8 @@ internal sealed class GtsObservedActionReceiptLedger
                                          "OpenServerLogin",
                                          StringComparison.Ordinal)
                                      && expectedReceipt.Origin
-                                         == GtsObservedOrigin.DevToolsEndpointBoundDirectProcess
-                                     && observedOrigin == GtsObservedOrigin.Direct
+                                         == GtsObservedOrigin.ConfiguredGts
+                                     && observedOrigin == GtsObservedOrigin.SelrozoLogin
                                      && observedScreen is
                                          GtsWorkflowScreen.ToolServer
                                          or GtsWorkflowScreen.ServerLogin;
@@ -322,8 +322,8 @@ internal sealed class GtsObservedActionReceiptLedger
         ArgumentNullException.ThrowIfNull(expectedReceipt);
         ArgumentNullException.ThrowIfNull(observedIdentity);
         // Each action accepts exactly one progress kind. StartHealthCheck on MainMenu needs
-        // StopHealthCheck. ConnectToVehicle and AdvanceVehicleConnection need
-        // CancelVehicleDiscovery. Any other combination never resolves here.
+        // HealthCheck. ConnectToVehicle and AdvanceVehicleConnection need
+        // VehicleConnection. Any other combination never resolves here.
         var reviewedProgressControl = observedScreen
                                           != GtsObservedScreen.Unknown
                                       && ((expectedReceipt.Screen
@@ -334,7 +334,7 @@ internal sealed class GtsObservedActionReceiptLedger
                                                StringComparison.Ordinal)
                                            && progressKind
                                                == GtsObservedProgressKind
-                                                   .StopHealthCheck)
+                                                   .HealthCheck)
                                           || (expectedReceipt.Screen
                                                   == GtsWorkflowScreen.ConnectToVehicle
                                               && string.Equals(
@@ -343,7 +343,7 @@ internal sealed class GtsObservedActionReceiptLedger
                                                   StringComparison.Ordinal)
                                               && progressKind
                                                   == GtsObservedProgressKind
-                                                      .CancelVehicleDiscovery)
+                                                      .VehicleConnection)
                                           || (expectedReceipt.Screen
                                                   == GtsWorkflowScreen
                                                       .VehicleConnection
@@ -353,7 +353,7 @@ internal sealed class GtsObservedActionReceiptLedger
                                                   StringComparison.Ordinal)
                                               && progressKind
                                                   == GtsObservedProgressKind
-                                                      .CancelVehicleDiscovery));
+                                                      .VehicleConnection));
         // Progress resolution never relaxes identity or origin, unlike the launch case of the
         // screen transition.
         if (!observationComplete
@@ -423,7 +423,7 @@ internal sealed class GtsObservedActionReceiptLedger
         // A pass also requires a live process, exactly one tab, an unambiguous screen, and a UTC
         // timestamp strictly after dispatch.
         return identityMatches
-               && observedLiveness == GtsObservedProcessLiveness.Live
+               && observedLiveness == GtsObservedProcessLiveness.Responsive
                && hasExactlyOneBrowserTab
                && !screenAmbiguous
                && observedAtUtc.Offset == TimeSpan.Zero

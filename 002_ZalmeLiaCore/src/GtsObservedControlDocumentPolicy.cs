@@ -93,3 +93,9 @@ internal static class GtsObservedControlDocumentPolicy
     private static GtsObservedControlDocumentResolution Indeterminate() =>
         new(GtsObservedControlDocumentResolutionKind.Indeterminate, null);
 }
+
+internal enum GtsObservedControlDocumentResolutionKind
+{
+    Indeterminate,
+    Ready,
+}

@@ -11,6 +11,20 @@ internal sealed record GtsObservedLoaderRetryBudgetSnapshot(
     /// Dispatch needs both an open budget and the ready phase; either alone is not enough.
     /// </summary>
     internal bool MayDispatch =>
-        Disposition == GtsObservedLoaderRetryBudgetDisposition.Open
+        Disposition == GtsObservedLoaderRetryBudgetDisposition.Ready
         && Phase == GtsObservedLoaderRetryPhase.Ready;
+}
+
+internal enum GtsObservedLoaderRetryBudgetDisposition
+{
+    Ready,
+    IdentityConflict,
+    DegradeExhausted,
+}
+
+internal enum GtsObservedLoaderRetryPhase
+{
+    Ready,
+    HereCommittedPending,
+    PromptCommittedPending,
 }

@@ -9,7 +9,7 @@ namespace ZalmeLia.Core;
 internal static class GtsObservedProgressPolicy
 {
     /// <summary>
-    /// Returns Indeterminate for any expected kind other than HerePrompt or PromptOptions; window
+    /// Returns Indeterminate for any expected kind other than VehicleConnection or HealthCheck; window
     /// is set only once exactly one candidate is found.
     /// </summary>
     internal static GtsObservedProgressCandidateDisposition Classify(
@@ -20,13 +20,13 @@ internal static class GtsObservedProgressPolicy
         ArgumentNullException.ThrowIfNull(response);
 
         window = null;
-        if (expectedKind is not GtsObservedProgressKind.HerePrompt
-            and not GtsObservedProgressKind.PromptOptions)
+        if (expectedKind is not GtsObservedProgressKind.VehicleConnection
+            and not GtsObservedProgressKind.HealthCheck)
         {
             return GtsObservedProgressCandidateDisposition.Indeterminate;
         }
 
-        var successfulCompleteInventory = response.Outcome == GtsObservationOutcome.Succeeded
+        var successfulCompleteInventory = response.Outcome == GtsObservationOutcome.Complete
             && response.InventoryComplete
             && response.TraversalComplete
             && !response.Truncated;
@@ -34,7 +34,7 @@ internal static class GtsObservedProgressPolicy
         // matching window is also present.
         if (!successfulCompleteInventory
             || response.Windows.Any(candidate =>
-                candidate.ProgressKind == GtsObservedProgressKind.Conflict))
+                candidate.ProgressKind == GtsObservedProgressKind.Indeterminate))
         {
             return GtsObservedProgressCandidateDisposition.Indeterminate;
         }
@@ -56,10 +56,9 @@ internal static class GtsObservedProgressPolicy
         // The window is returned even when the checks below reject it, so callers must rely on the
         // disposition, not on window being non-null.
         window = candidateWindow;
-        if (candidateWindow.Origin != GtsObservedOrigin.AcceptedGts
+        if (candidateWindow.Origin != GtsObservedOrigin.ConfiguredGts
             || !candidateWindow.HasExactlyOneBrowserTab
-            || candidateWindow.ScreenAmbiguous
-            || candidateWindow.Screen == GtsObservedScreen.Secondary) {
+            || candidateWindow.ScreenAmbiguous) {
             return GtsObservedProgressCandidateDisposition.Indeterminate;
         }
 
@@ -71,4 +70,12 @@ internal static class GtsObservedProgressPolicy
             _ => GtsObservedProgressCandidateDisposition.Indeterminate,
         };
     }
+}
+
+internal enum GtsObservedProgressCandidateDisposition
+{
+    NotObserved,
+    Indeterminate,
+    ReviewedResponsive,
+    ReviewedUnresponsive,
 }

@@ -124,3 +124,10 @@ internal sealed record GtsHealthCheckCompletionResumeContext(
     HealthCheckAdditionalInformationChoice AdditionalInformationChoice,
     bool PrintReport,
     string ReportFileName);
+
+internal enum GtsExistingSessionResetEntryState
+{
+    Unresolved,
+    Eligible,
+    Closed,
+}

@@ -191,4 +191,30 @@ namespace ZalmeLia.Core
             };
         }
     }
+
+    internal enum GtsResumeFallbackAction
+    {
+        LaunchFresh,
+        RecoverLoadingScreen,
+        RestartUnresponsiveSession,
+        PreserveUnownedUnresponsiveSession,
+        PreserveResponsiveUnknown,
+    }
+
+    internal enum GtsResumeDecisionReason
+    {
+        NoBrowserHostedSessionObserved,
+        LoadingScreenObserved,
+        OwnedSessionAffirmativelyUnresponsive,
+        UnresponsiveSessionNotSafelyOwned,
+        ResponsiveSessionUnrecognized,
+        SessionIdentityChangedDuringSampling,
+        SessionEvidenceIndeterminate,
+    }
+
+    /// <summary>State of one resume attempt that its results carry as evidence.</summary>
+    internal struct GtsOperationState
+    {
+        internal GtsResumeDecisionReceipt? lastResumeDecisionReceipt;
+    }
 }

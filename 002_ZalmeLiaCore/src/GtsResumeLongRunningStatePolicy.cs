@@ -87,3 +87,11 @@ public static class GtsResumeLongRunningStatePolicy
                 term,
                 StringComparison.OrdinalIgnoreCase));
 }
+
+public enum GtsResumeLongRunningState
+{
+    None,
+    LaunchLoading,
+    HealthCheckInProgress,
+    VehicleConnectionInProgress,
+}

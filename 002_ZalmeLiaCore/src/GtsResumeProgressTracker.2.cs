@@ -140,7 +140,7 @@ internal sealed class GtsResumeProgressTracker
             binding.LastAdvancedAtUtc = observation.ObservedAtUtc;
             return Evaluate(
                 binding,
-                GtsResumeProgressDisposition.Advancing,
+                GtsResumeProgressDisposition.Advanced,
                 observation.ObservedAtUtc,
                 bindingReset: false,
                 "The bound progress text or monotonic System X of Y value advanced.");
@@ -185,7 +185,7 @@ internal sealed class GtsResumeProgressTracker
                 observedAtUtc,
                 FirstObservedAtUtc: null,
                 LastAdvancedAtUtc: null,
-                TimeSince: TimeSpan.Zero,
+                StaticDuration: TimeSpan.Zero,
                 CurrentSystem: null,
                 TotalSystems: null,
                 ConsecutiveObservationDropouts: 0,
@@ -352,12 +352,12 @@ internal sealed class GtsResumeProgressTracker
             reason);
 
     /// <summary>
-    /// Every state kind except VehicleConnectionProgress uses the health-check budget.
+    /// Every state kind except VehicleConnection uses the health-check budget.
     /// </summary>
     private TimeSpan GetStaticBudget(GtsResumeProgressStateKind stateKind) =>
         stateKind switch
         {
-            GtsResumeProgressStateKind.VehicleConnectionProgress =>
+            GtsResumeProgressStateKind.VehicleConnection =>
                 _options.VehicleConnectionStaticBudget,
             _ => _options.HealthCheckStaticBudget,
         };

@@ -94,3 +94,17 @@ internal sealed record GtsResumeProgressEvaluation(
     bool BindingReset,
     bool ObservationDropoutPreserved,
     string Reason);
+
+internal enum GtsResumeProgressStateKind
+{
+    HealthCheck,
+    VehicleConnection,
+}
+
+internal enum GtsResumeProgressDisposition
+{
+    Advanced,
+    StaticWithinBudget,
+    Stalled,
+    Indeterminate,
+}

@@ -14,4 +14,9 @@ internal sealed record GtsResumeSessionObservation(
     int UnknownProcessCount = 0,
     int SampleCount = 1,
     IReadOnlyDictionary<GtsBrowserWindowIdentity, GtsBrowserOwnershipScope>? OwnershipByIdentity = null,
-    bool SessionIdentityStableAcrossSamples = true);
+    bool SessionIdentityStableAcrossSamples = true)
+{
+    /// <summary>Each observed browser process as its id paired with its start ticks.</summary>
+    internal IReadOnlySet<KeyValuePair<int, long>> SessionProcessIdentities =>
+        (SessionIdentities ?? []).Select(identity => new KeyValuePair<int, long>(identity.ProcessId, identity.ProcessStartedAtUtcTicks)).ToHashSet();
+}

@@ -919,7 +919,7 @@ public sealed partial class GtsServerLoginAutomator
 
         // Window-level ownership applies only to a browser that shows exactly one tab. A multi-tab
         // window fails because closing it would close other tabs.
-        if (expectedOwnershipScope != GtsBrowserOwnershipScope.WindowOwned ||
+        if (expectedOwnershipScope != GtsBrowserOwnershipScope.TabOwned ||
             GetBrowserTabCountEvidence(expectedWindows[0]) !=
             GtsBrowserTabCountEvidence.ExactlyOne)
         {
@@ -933,7 +933,7 @@ public sealed partial class GtsServerLoginAutomator
             var lease = _activeBrowserOwnershipLease;
             return lease is not null &&
                    lease.GrantsOwnership &&
-                   lease.Scope == GtsBrowserOwnershipScope.WindowOwned &&
+                   lease.Scope == GtsBrowserOwnershipScope.TabOwned &&
                    lease.Identity == expectedIdentity &&
                    DateTimeOffset.UtcNow < lease.ExpiresAtUtc;
         }

@@ -477,7 +477,7 @@ public sealed partial class GtsServerLoginAutomator
                 // Consume the current browser evidence as the pre-launch baseline.
                 // Ambiguous or loader-sensitive evidence must fail closed
                 // before any browser mutation.
-                if (observedLaunchGate.Outcome != GtsObservationOutcome.SessionWindowObserved ||
+                if (observedLaunchGate.Outcome != GtsObservationOutcome.Complete ||
                     !observedLaunchGate.InventoryComplete ||
                     !observedLaunchGate.TraversalComplete ||
                     observedLaunchGate.Truncated ||

@@ -458,7 +458,7 @@ public sealed partial class GtsServerLoginAutomator
             null) with { GtsRelease = episode.Release };
 
         GtsObservationResponse? phaseObservation =
-            observation.Disposition == GtsObservationProbeDisposition.Observed
+            observation.Disposition == GtsObservationProbeRunDisposition.Completed
                 ? observation.Response
                 : null;
         // The scan transition is set only from an observed response the policy recognizes.
@@ -502,7 +502,7 @@ public sealed partial class GtsServerLoginAutomator
             launchTarget,
             DateTimeOffset.UtcNow.AddSeconds(12),
             cancellationToken);
-        if (observation.Disposition != GtsObservationProbeDisposition.Observed
+        if (observation.Disposition != GtsObservationProbeRunDisposition.Completed
             || observation.Response is null)
         {
             return null;
@@ -547,7 +547,7 @@ public sealed partial class GtsServerLoginAutomator
                 launchTarget,
                 DateTimeOffset.UtcNow.AddSeconds(12),
                 cancellationToken);
-            if (reread.Disposition != GtsObservationProbeDisposition.Observed
+            if (reread.Disposition != GtsObservationProbeRunDisposition.Completed
                 || reread.Response is null
                 || DtcClearPhasePolicy.ResultSession(reread.Response) != observedSession)
             {
@@ -634,7 +634,7 @@ public sealed partial class GtsServerLoginAutomator
         // The automatic-refresh adjustment applies only when a refresh was requested and the
         // receipt records the refresh choice as accepted.
         if (episode.RefreshRequested
-            && episode.Receipt.RefreshChoice == RefreshDecisionDisposition.Accepted)
+            && episode.Receipt.RefreshChoice == DtcClearRefreshChoice.Refresh)
         {
             episode.Receipt = DtcClearPhasePolicy.WithLegacyAutomaticRefresh(
                 episode.Receipt,

@@ -477,8 +477,8 @@ public sealed partial class GtsServerLoginAutomator
     internal static bool IsAutomaticObservedReloadPromptDispatchAllowed(string? launchTarget, GtsObservationReloadPrompt prompt)
         => IsAutomaticObservedReloadPromptDispatchAllowed(launchTarget)
            || (!string.IsNullOrWhiteSpace(launchTarget) && IsExactRealLocalGtsConfiguredLaunchTarget(launchTarget)
-               && prompt.Kind == GtsObservedReloadPromptKind.ResourceReload
-               && prompt.Topology == GtsObservedReloadPromptTopology.DomChild
+               && prompt.Kind == GtsObservedReloadPromptKind.ReloadSite
+               && prompt.Topology == GtsObservedReloadPromptTopology.NestedBrowserChrome
                && prompt.PromptNativeWindowHandle == 0);
 
     internal GtsObservedLoaderRetryBudget GetObservedLoaderRetryBudgetForTesting() => ObservedLoaderRetryBudget;

@@ -602,7 +602,7 @@ public sealed partial class GtsServerLoginAutomator
 
         // An inline prompt lives in the browser window's own tree, so a nonzero prompt handle
         // contradicts the topology and is refused.
-        if (expectedPrompt.Topology != GtsObservedReloadPromptTopology.Inline
+        if (expectedPrompt.Topology != GtsObservedReloadPromptTopology.NestedBrowserChrome
             || expectedPrompt.PromptNativeWindowHandle != 0)
         {
             return false;
@@ -769,7 +769,7 @@ public sealed partial class GtsServerLoginAutomator
             // observed kind, and both the affirmative and Cancel buttons must match their runtime
             // ids and labels.
             if (!ZalmeLia.GtsObservation.Contracts.GtsObservedReloadPromptPolicy
-                    .TryResolveActionableContainer(literalNames, resolvedButtons, ref resolvedKind)
+                    .TryResolveActionableContainer(literalNames, resolvedButtons, out resolvedKind)
                 || resolvedKind != expectedPrompt.Kind
                 || !IsExactRuntimeIdButton(
                     buttons,

@@ -38,7 +38,7 @@ namespace ZalmeLia.Core
             // The handle range check has to come before the (int) cast below, because an
             // out-of-range value would wrap silently instead of being rejected. A handle of zero
             // means no prompt was recorded, so nothing could be bound.
-            if (expectedPrompt.Topology != GtsObservedReloadPromptTopology.TopLevelWindow ||
+            if (expectedPrompt.Topology != GtsObservedReloadPromptTopology.OwnedTopLevel ||
                 expectedPrompt.PromptNativeWindowHandle == 0 ||
                 expectedOwnerNativeWindowHandle < int.MinValue ||
                 expectedOwnerNativeWindowHandle > int.MaxValue ||
@@ -553,7 +553,7 @@ namespace ZalmeLia.Core
                 window.ScreenAmbiguous,
                 window.ProgressKind,
                 response.ObservedAtUtc,
-                response.Outcome == GtsObservationOutcome.Responsive &&
+                response.Outcome == GtsObservationOutcome.Complete &&
                     response.InventoryComplete &&
                     response.TraversalComplete &&
                     !response.Truncated);
@@ -625,9 +625,9 @@ namespace ZalmeLia.Core
             // counts as indeterminate. For example, groups {Live, Live}, {Exited} and {Live,
             // Exited} give 1 live, 1 exited and 1 indeterminate.
             var liveProcessCount = processGroups.Count(group => group.All(window =>
-                window.Liveness == GtsObservedProcessLiveness.Live));
+                window.Liveness == GtsObservedProcessLiveness.Responsive));
             var exitedProcessCount = processGroups.Count(group => group.All(window =>
-                window.Liveness == GtsObservedProcessLiveness.ExitedConfirmed));
+                window.Liveness == GtsObservedProcessLiveness.Unresponsive));
             var indeterminateProcessCount = processGroups.Length - liveProcessCount - exitedProcessCount;
             // Restart authority needs at least one window, and every window must be owned beyond
             // ObservedOnly. No windows means no authority.
@@ -637,31 +637,29 @@ namespace ZalmeLia.Core
             // An observation is trusted only when it is responsive, its inventory and traversal
             // are complete, and it is untruncated.
             var trustworthy =
-                response.Outcome == GtsObservationOutcome.Responsive &&
+                response.Outcome == GtsObservationOutcome.Complete &&
                 response.InventoryComplete &&
                 response.TraversalComplete &&
                 !response.Truncated;
             // For an untrusted observation, the indeterminate process count is raised to at least
             // 1. An incomplete scan then never reads as "all processes accounted for".
             return new GtsResumeSessionObservation(
-                hasRecognizedBrowserEvidence: response.Windows.Count > 0,
-                knownPageEvidence: response.LoaderStatus is not null ||
-                    response.Windows.Any(window => window.Screen == GtsObservedScreen.LoginPage),
-                liveBrowserProcessCount: liveProcessCount,
-                exitedBrowserProcessCount: exitedProcessCount,
-                hasConfirmedRestartReplacementDelta: allowRestartAuthority &&
+                HasBrowserHostedSession: response.Windows.Count > 0,
+                LoadingScreenVisible: response.LoaderStatus is not null ||
+                    response.Windows.Any(window => window.Screen == GtsObservedScreen.ServerLogin),
+                ResponsiveProcessCount: liveProcessCount,
+                UnresponsiveProcessCount: exitedProcessCount,
+                CanSafelyRestartBrowserSession: allowRestartAuthority &&
                     trustworthy &&
                     hasRestartAuthority &&
                     indeterminateProcessCount == 0,
-                restartBrowserWindowIdentities: identities,
-                indeterminateBrowserProcessCount: trustworthy
+                SessionIdentities: identities,
+                UnknownProcessCount: trustworthy
                     ? indeterminateProcessCount
                     : Math.Max(1, indeterminateProcessCount),
-                restartOwnershipKnownBrowserWindowCount: 1,
-                windowRestartOwnershipScopes: new ReadOnlyDictionary<
+                OwnershipByIdentity: new ReadOnlyDictionary<
                     GtsBrowserWindowIdentity,
-                    GtsBrowserOwnershipScope>(ownership),
-                windowRestartDOMEvidenceTrusted: true);
+                    GtsBrowserOwnershipScope>(ownership));
         }
     }
 }

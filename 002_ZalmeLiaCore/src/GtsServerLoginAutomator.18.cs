@@ -19,19 +19,19 @@ public sealed partial class GtsServerLoginAutomator
             window.NativeWindowHandle);
         GtsObservationTargetEnvironment environment = IsLocalMockLaunchTarget(launchTarget)
             ? GtsObservationTargetEnvironment.LocalMock
-            : GtsObservationTargetEnvironment.RealGts;
+            : GtsObservationTargetEnvironment.RealLocalGts;
         // Exact-match evidence requires a known origin plus at least one recognised screen or
         // title; a window with neither is treated as an unidentified surface.
         bool hasIdentifiedBrowserEvidence =
-            (window.Origin is GtsObservedOrigin.Local or GtsObservedOrigin.Remote) &&
+            (window.Origin is GtsObservedOrigin.ConfiguredGts or GtsObservedOrigin.SelrozoLogin) &&
             (window.Screen != GtsObservedScreen.Unknown ||
              window.TitleKind != GtsObservedTitleKind.Unknown) &&
-            environment is GtsObservationTargetEnvironment.LocalMock or GtsObservationTargetEnvironment.RealGts;
+            environment is GtsObservationTargetEnvironment.LocalMock or GtsObservationTargetEnvironment.RealLocalGts;
         GtsBrowserSessionCandidate candidate = new(
             identity,
             hasIdentifiedBrowserEvidence
-                ? GtsBrowserCandidateMatch.ExactDedicatedProfileAndEndpoint
-                : GtsBrowserCandidateMatch.UnidentifiedBrowserSurface,
+                ? GtsBrowserCandidateMatch.Exact
+                : GtsBrowserCandidateMatch.None,
             window.HasExactlyOneBrowserTab
                 ? GtsBrowserTabCountEvidence.ExactlyOne
                 : GtsBrowserTabCountEvidence.NotExactlyOne,
@@ -120,7 +120,7 @@ public sealed partial class GtsServerLoginAutomator
         // Loader scrims are ignored, and identical screen and ambiguity pairs collapse, so several
         // windows showing the same clear screen still count as one observation.
         var observations = response.Windows
-            .Where(window => window.Screen != GtsObservedScreen.LoaderPreShellScrim)
+            .Where(window => window.Screen != GtsObservedScreen.Loader)
             .Select(window => (window.Screen, window.ScreenAmbiguous))
             .Distinct()
             .ToArray();
@@ -181,9 +181,9 @@ public sealed partial class GtsServerLoginAutomator
         out GtsResumeProgressProbe observation)
     {
         // Every state other than vehicle connection is read as health-check progress.
-        var expectedKind = stateKind == GtsResumeProgressStateKind.VehicleConnectionProgress
-            ? GtsObservedProgressKind.VehicleConnectionProgress
-            : GtsObservedProgressKind.HealthCheckProgress;
+        var expectedKind = stateKind == GtsResumeProgressStateKind.VehicleConnection
+            ? GtsObservedProgressKind.VehicleConnection
+            : GtsObservedProgressKind.HealthCheck;
 
         var disposition = GtsObservedProgressPolicy.Classify(
             response,
@@ -197,7 +197,7 @@ public sealed partial class GtsServerLoginAutomator
 
         // Absent or reviewed-unresponsive progress is reported as not observed, unlike the
         // indeterminate case above.
-        if (disposition is GtsObservedProgressCandidateDisposition.NotPresent or
+        if (disposition is GtsObservedProgressCandidateDisposition.NotObserved or
             GtsObservedProgressCandidateDisposition.ReviewedUnresponsive)
         {
             observation = EmptyResumeProgressProbe(stateKind);
@@ -222,7 +222,7 @@ public sealed partial class GtsServerLoginAutomator
         // The key distinguishes health-check progress showing the S30700-DL-017 text, matched
         // case-insensitively, from the generic checking state; a null progress text takes the
         // generic key.
-        var observationKey = stateKind == GtsResumeProgressStateKind.VehicleConnectionProgress
+        var observationKey = stateKind == GtsResumeProgressStateKind.VehicleConnection
             ? "vehicle-connection-progress/please-wait"
             : window.ProgressText?.Contains(
                 "S30700-DL-017",
@@ -250,14 +250,14 @@ public sealed partial class GtsServerLoginAutomator
         var window = response.Windows[0];
         // Only a single-tab, local, responding window with an unambiguous non-loader screen and
         // recognised progress qualifies; any other state keeps the budget.
-        if (window.Screen == GtsObservedScreen.LoaderPreShellScrim ||
+        if (window.Screen == GtsObservedScreen.Loader ||
             window.ScreenAmbiguous ||
-            window.Origin != GtsObservedOrigin.Local ||
+            window.Origin != GtsObservedOrigin.ConfiguredGts ||
             !window.HasExactlyOneBrowserTab ||
-            window.Liveness != GtsObservedProcessLiveness.Responding ||
+            window.Liveness != GtsObservedProcessLiveness.Responsive ||
             window.ProgressKind is not
-                (GtsObservedProgressKind.VehicleConnectionProgress or
-                 GtsObservedProgressKind.HealthCheckProgress))
+                (GtsObservedProgressKind.VehicleConnection or
+                 GtsObservedProgressKind.HealthCheck))
         {
             return;
         }

@@ -129,7 +129,7 @@ public sealed partial class GtsServerLoginAutomator
         // Only an indeterminate liveness is turned into a manual preserve.
         if (liveness == GtsObservedAutomationLivenessDisposition.RouteToUnresponsiveFallback)
             return null;
-        if (liveness != GtsObservedAutomationLivenessDisposition.Continue)
+        if (liveness != GtsObservedAutomationLivenessDisposition.HandleReviewedState)
         {
             return CreateObservedManualPreserveResult(
                 response,
@@ -447,7 +447,7 @@ public sealed partial class GtsServerLoginAutomator
         // postcondition, and a snapshot taken at or before DispatchedAtUtc cannot show the result
         // of the click. The comparison is strict, so equal timestamps are rejected.
         var completeSameIdentitySnapshot =
-            response.Outcome == GtsObservationOutcome.Success
+            response.Outcome == GtsObservationOutcome.Complete
             && response.InventoryComplete
             && response.TraversalComplete
             && !response.Truncated

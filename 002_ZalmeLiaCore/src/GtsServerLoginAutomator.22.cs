@@ -509,16 +509,15 @@ public sealed partial class GtsServerLoginAutomator
         if (!TryFindPotentialGtsSessionWindows(launchTarget, out var candidateWindows))
         {
             // If window discovery fails, the inventory counts as complete but unstable.
-            // checkedProcessCount is 1, so the session can never read as stable.
+            // UnknownProcessCount is 1, so the session can never read as stable.
             return new GtsResumeSessionObservation(
-                inventoryComplete: true,
-                loadingScreenVisible: launchTarget != null && TryGetGtsLoadingScreenSignature(launchTarget, out _),
-                responsiveProcessCount: 0,
-                unresponsiveProcessCount: 0,
-                sessionIdentityStable: false,
-                candidateWindows: Array.Empty<GtsBrowserWindowIdentity>(),
-                checkedProcessCount: 1,
-                ownershipAlgorithmVersion: 1);
+                HasBrowserHostedSession: true,
+                LoadingScreenVisible: launchTarget != null && TryGetGtsLoadingScreenSignature(launchTarget, out _),
+                ResponsiveProcessCount: 0,
+                UnresponsiveProcessCount: 0,
+                CanSafelyRestartBrowserSession: false,
+                SessionIdentities: Array.Empty<GtsBrowserWindowIdentity>(),
+                UnknownProcessCount: 1);
         }
 
         var firstStartTicksByProcessId = new Dictionary<int, long>();
@@ -581,7 +580,7 @@ public sealed partial class GtsServerLoginAutomator
 
                 var ownershipScope = GetBrowserOwnershipScope(window, launchTarget);
                 ownershipScopes[identity] = ownershipScope;
-                if (ownershipScope == GtsBrowserOwnershipScope.Unrelated)
+                if (ownershipScope == GtsBrowserOwnershipScope.ObservedOnly)
                 {
                     stableSession = false;
                 }
@@ -652,39 +651,37 @@ public sealed partial class GtsServerLoginAutomator
 
         var candidateWindowSet = candidateWindows.Count;
         return new GtsResumeSessionObservation(
-            inventoryComplete: candidateWindowSet > 0,
-            loadingScreenVisible: launchTarget != null && TryGetGtsLoadingScreenSignature(launchTarget, out _),
-            responsiveProcessCount: responsiveProcessCount,
-            unresponsiveProcessCount: unresponsiveProcessCount,
-            sessionIdentityStable: stableSession &&
+            HasBrowserHostedSession: candidateWindowSet > 0,
+            LoadingScreenVisible: launchTarget != null && TryGetGtsLoadingScreenSignature(launchTarget, out _),
+            ResponsiveProcessCount: responsiveProcessCount,
+            UnresponsiveProcessCount: unresponsiveProcessCount,
+            CanSafelyRestartBrowserSession: stableSession &&
                 candidateIdentities.Count == candidateWindowSet &&
                 checkedProcessCount == 0 &&
                 responsiveProcessCount + unresponsiveProcessCount == firstStartTicksByProcessId.Count,
-            candidateWindows: candidateIdentities
+            SessionIdentities: candidateIdentities
                 .Distinct()
                 .OrderBy(identity => identity.ProcessId)
                 .ThenBy(identity => identity.ProcessStartedAtUtcTicks)
                 .ThenBy(identity => identity.NativeWindowHandle)
                 .ToArray(),
-            checkedProcessCount: checkedProcessCount,
-            ownershipAlgorithmVersion: 1,
-            ownershipScopes: ownershipScopes);
+            UnknownProcessCount: checkedProcessCount,
+            OwnershipByIdentity: ownershipScopes);
     }
 
     /// <summary>
-    /// Marks the session as indeterminate. checkedProcessCount is 1 and sessionIdentityStable is
+    /// Marks the session as indeterminate. UnknownProcessCount is 1 and CanSafelyRestartBrowserSession is
     /// false, so no caller treats it as a bound session.
     /// </summary>
     private static GtsResumeSessionObservation CreateIndeterminateResumeSessionObservation()
     {
         return new GtsResumeSessionObservation(
-            inventoryComplete: true,
-            loadingScreenVisible: false,
-            responsiveProcessCount: 0,
-            unresponsiveProcessCount: 0,
-            sessionIdentityStable: false,
-            candidateWindows: Array.Empty<GtsBrowserWindowIdentity>(),
-            checkedProcessCount: 1,
-            ownershipAlgorithmVersion: 1);
+            HasBrowserHostedSession: true,
+            LoadingScreenVisible: false,
+            ResponsiveProcessCount: 0,
+            UnresponsiveProcessCount: 0,
+            CanSafelyRestartBrowserSession: false,
+            SessionIdentities: Array.Empty<GtsBrowserWindowIdentity>(),
+            UnknownProcessCount: 1);
     }
 }

@@ -21,7 +21,7 @@ public sealed partial class GtsServerLoginAutomator
     {
         foreach (AutomationElement window in FindTrackedAutomationOwnedBrowserWindows())
         {
-            if (GetBrowserOwnershipScope(window, launchTarget) != GtsBrowserOwnershipScope.None)
+            if (GetBrowserOwnershipScope(window, launchTarget) != GtsBrowserOwnershipScope.ObservedOnly)
             {
                 yield return window;
             }
@@ -44,7 +44,7 @@ public sealed partial class GtsServerLoginAutomator
                 continue;
             }
 
-            if (GetBrowserOwnershipScope(window, launchTarget) != GtsBrowserOwnershipScope.None)
+            if (GetBrowserOwnershipScope(window, launchTarget) != GtsBrowserOwnershipScope.ObservedOnly)
             {
                 yield return window;
             }
@@ -216,7 +216,7 @@ public sealed partial class GtsServerLoginAutomator
         AutomationElement? contentFrame = TryFindGtsContentFrame(launchTarget);
         // The content frame must be rebuilt into an identity at the same 2000x1080 size used when
         // the samples were taken. Otherwise the reference comparison below cannot match.
-        if (contentFrame is null || !TryCreateContentFrameIdentity(contentFrame, width: 2000, height: 1080, out GtsContentFrameIdentity? confirmedIdentity)
+        if (contentFrame is null || !TryCreateContentFrameIdentity(contentFrame, width: 2000, height: 1080, out GtsBrowserWindowIdentity? confirmedIdentity)
             || confirmedIdentity is null)
         {
             progress?.Report("The proven-unavailable page identity could not be revalidated; preserving it for supervised review.");
@@ -227,8 +227,8 @@ public sealed partial class GtsServerLoginAutomator
         // them hold this very identity instance. Otherwise the list is empty and the method stops
         // below.
         IReadOnlyList<GtsBrowserWindowIdentity> sourceSessionIdentities = confirmedSamples.Count == 3
-            && confirmedSamples.All(sample => ReferenceEquals(sample.ContentFrameIdentity, confirmedIdentity))
-            ? confirmedSamples[^1].SessionIdentities
+            && confirmedSamples.All(sample => ReferenceEquals(sample.Identity, confirmedIdentity))
+            ? [confirmedSamples[^1].Identity]
             : [];
         // Unusable and duplicate identities are dropped, so a sample made only of unreadable
         // windows yields nothing to close.
@@ -256,9 +256,9 @@ public sealed partial class GtsServerLoginAutomator
                 expectedIdentities);
             // This holds only when every live process in the fallback matches an expected PID and
             // start time pair.
-            bool fallbackLivenessIndicatesTermination = fallbackObservation.HasValue
-                && fallbackObservation.Value.CanSafelyRestartBrowserSession
-                && fallbackObservation.Value.SessionProcessIdentities.All(pair =>
+            bool fallbackLivenessIndicatesTermination = fallbackObservation is not null
+                && fallbackObservation.CanSafelyRestartBrowserSession
+                && fallbackObservation.SessionProcessIdentities.All(pair =>
                     expectedIdentities.Any(identity =>
                         identity.ProcessId == pair.Key
                         && identity.ProcessStartedAtUtcTicks == pair.Value));
@@ -287,9 +287,9 @@ public sealed partial class GtsServerLoginAutomator
             ownershipByIdentity);
         // The observation must cover exactly the expected PID and start-tick pairs. An extra or
         // missing process blocks the close.
-        if (!preMutationObservation.HasValue
-            || !preMutationObservation.Value.CanSafelyRestartBrowserSession
-            || !preMutationObservation.Value.SessionProcessIdentities.SetEquals(
+        if (preMutationObservation is null
+            || !preMutationObservation.CanSafelyRestartBrowserSession
+            || !preMutationObservation.SessionProcessIdentities.SetEquals(
                 expectedIdentities.Select(identity =>
                     new KeyValuePair<int, long>(identity.ProcessId, identity.ProcessStartedAtUtcTicks))))
         {
@@ -311,7 +311,7 @@ public sealed partial class GtsServerLoginAutomator
         foreach (GtsBrowserWindowIdentity expectedIdentity in expectedIdentities)
         {
             if (!ownershipByIdentity.TryGetValue(expectedIdentity, out GtsBrowserOwnershipScope ownership)
-                || ownership == GtsBrowserOwnershipScope.None)
+                || ownership == GtsBrowserOwnershipScope.ObservedOnly)
             {
                 progress?.Report("The proven-unavailable owned window ownership receipt was lost before mutation; preserving the current page and session.");
                 return GtsSessionCleanupResult.NotCompleted;
@@ -536,7 +536,7 @@ public sealed partial class GtsServerLoginAutomator
             }
 
             if (!ownershipByIdentity.TryGetValue(winId, out GtsBrowserOwnershipScope winOwnership)
-                || winOwnership == GtsBrowserOwnershipScope.None)
+                || winOwnership == GtsBrowserOwnershipScope.ObservedOnly)
             {
                 progress?.Report("The diagnostic browser ownership receipt changed at graceful close; preserving it.");
                 return GtsSessionCleanupResult.NotCompleted;
@@ -701,14 +701,14 @@ public sealed partial class GtsServerLoginAutomator
             // A binding that broke before any process read reports no counts, and
             // SessionIdentities shows the surviving bindings.
             return new GtsResumeSessionObservation(
-                SessionDataRead: true,
-                StateDataRead: false,
-                ResponsiveOwnedBrowserSessionProcessCount: 0,
-                NotRespondingOwnedBrowserSessionProcessCount: 0,
+                HasBrowserHostedSession: true,
+                LoadingScreenVisible: false,
+                ResponsiveProcessCount: 0,
+                UnresponsiveProcessCount: 0,
                 CanSafelyRestartBrowserSession: false,
                 SessionIdentities: initialNativeWindowBindings,
-                ContentEvidenceSearchedWindowCount: 1,
-                ContentEvidenceInspectedWindowCount: 1);
+                UnknownProcessCount: 1,
+                SampleCount: 1);
         }
 
         int responding = 0;
@@ -768,16 +768,16 @@ public sealed partial class GtsServerLoginAutomator
         // the observation holds.
         bool exactProcessIdentityRetained = unreadableOrMissing == 0
             && responding + notResponding == scopedProcessCount;
-        // ContentEvidenceSearchedWindowCount carries the miss count here.
+        // UnknownProcessCount carries the miss count here.
         return new GtsResumeSessionObservation(
-            SessionDataRead: true,
-            StateDataRead: false,
-            ResponsiveOwnedBrowserSessionProcessCount: responding,
-            NotRespondingOwnedBrowserSessionProcessCount: notResponding,
+            HasBrowserHostedSession: true,
+            LoadingScreenVisible: false,
+            ResponsiveProcessCount: responding,
+            UnresponsiveProcessCount: notResponding,
             CanSafelyRestartBrowserSession: exactProcessIdentityRetained,
             SessionIdentities: finalNativeWindowBindings,
-            ContentEvidenceSearchedWindowCount: unreadableOrMissing,
-            ContentEvidenceInspectedWindowCount: 1);
+            UnknownProcessCount: unreadableOrMissing,
+            SampleCount: 1);
     }
 
     /// <summary>
@@ -835,7 +835,7 @@ public sealed partial class GtsServerLoginAutomator
             }
 
             GtsBrowserOwnershipScope ownershipScope = GetBrowserOwnershipScope(candidate, launchTarget);
-            if (ownershipScope == GtsBrowserOwnershipScope.None)
+            if (ownershipScope == GtsBrowserOwnershipScope.ObservedOnly)
             {
                 windows = [];
                 ownershipByIdentity = new Dictionary<GtsBrowserWindowIdentity, GtsBrowserOwnershipScope>();

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Windows.Automation;
 using System.Windows.Threading;
 using System.Threading;
-using ZalmeLia.Core.Cdp;
 using ZalmeLia.GtsObservation.Contracts;
 
 namespace ZalmeLia.Core;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Automation;
 using ZalmeLia.Core;
 using ZalmeLia.GtsObservation.Contracts;
-using ZalmeLia.GtsObservation.Semantics;
 
 namespace ZalmeLia.Core;
 

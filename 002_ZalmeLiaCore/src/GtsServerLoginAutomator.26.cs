@@ -36,7 +36,6 @@ using MailKit.Security;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using ZalmeLia.GtsObservation.Contracts;
-using static ZalmeLia.Core.GtsObservations;
 
 namespace ZalmeLia.Core;
 

@@ -52,10 +52,10 @@ public sealed partial class GtsServerLoginAutomator
             {
                 GtsBrowserOwnershipScope ownershipScope = GetBrowserOwnershipScope(alreadyLaunchedWindow, launchTarget);
                 // The identity is taken again at close time and must still match the captured set.
-                // A window whose ownership has dropped to None since the scan is kept open.
+                // A window whose ownership has dropped to ObservedOnly since the scan is kept open.
                 if (!TryCreateBrowserWindowIdentity(alreadyLaunchedWindow, out GtsBrowserWindowIdentity expectedWindowIdentity)
                     || !alreadyLaunchedWindowIdentities.Contains(expectedWindowIdentity) ||
-                    ownershipScope == GtsBrowserOwnershipScope.None)
+                    ownershipScope == GtsBrowserOwnershipScope.ObservedOnly)
                 {
                     progress?.Report("The already-launched browser identity changed at close; preserving it and refusing to relaunch.");
                     return GtsLoadingRecoveryResult.None;
@@ -234,7 +234,7 @@ public sealed partial class GtsServerLoginAutomator
                         failedLaunchWindow,
                         out GtsBrowserWindowIdentity expectedWindowIdentity)
                     || !failedLaunchWindowIdentities.Contains(expectedWindowIdentity)
-                    || ownershipScope == GtsBrowserOwnershipScope.None)
+                    || ownershipScope == GtsBrowserOwnershipScope.ObservedOnly)
                 {
                     progress?.Report("The failed-launch browser identity changed at close; preserving it and refusing to relaunch.");
                     return GtsLoadingRecoveryResult.None;
@@ -333,7 +333,7 @@ public sealed partial class GtsServerLoginAutomator
                         GtsBrowserOwnershipScope ownershipScope = GetBrowserOwnershipScope(
                             remainingFailedWindow,
                             launchTarget);
-                        if (ownershipScope == GtsBrowserOwnershipScope.None)
+                        if (ownershipScope == GtsBrowserOwnershipScope.ObservedOnly)
                         {
                             progress?.Report("The failed-launch browser ownership changed before close; preserving the session and refusing to relaunch.");
                             return GtsLoadingRecoveryResult.None;

@@ -166,7 +166,7 @@ public sealed partial class GtsServerLoginAutomator
                     absenceResponse?.ObservedAtUtc ?? DateTimeOffset.MinValue,
                     absenceResult.Disposition == GtsObservationProbeRunDisposition.Completed &&
                         absenceResponse?.Outcome ==
-                            GtsObservationOutcome.ContentProviderUnavailable,
+                            GtsObservationOutcome.Complete,
                     absenceResponse?.InventoryComplete ?? false,
                     absenceResponse?.TraversalComplete ?? false,
                     absenceResponse?.Truncated != false,
@@ -240,7 +240,7 @@ public sealed partial class GtsServerLoginAutomator
         // result is not false.
         var shouldPrintReport = printReport ??
                                 workflowStepExecution?.ExecutableSteps.Any(
-                                    step => GtsWorkflowPlanner.ResultsPrintingStepIds.Contains(step.Step.Id)) != false;
+                                    step => step.Kind == CustomWorkflowExecutableStepKind.PrintHealthCheckReport) != false;
         if (!shouldPrintReport)
         {
             progress?.Report("Health Check Result printing disabled by workflow step configuration.");

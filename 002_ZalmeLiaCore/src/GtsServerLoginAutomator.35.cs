@@ -24,7 +24,7 @@ public sealed partial class GtsServerLoginAutomator
         string loginInput,
         IProgress<string>? progress,
         CancellationToken cancellationToken,
-        GtsObservedUnresponsiveRecoveryBudget unresponsiveRecoveryBudget,
+        GtsUnresponsiveRecoveryBudget unresponsiveRecoveryBudget,
         GtsFinalLaunchGateHandoffBudget finalLaunchGateHandoffBudget)
     {
         // With extension allowed, the passed deadline stays the first poll limit and this value is
@@ -65,8 +65,8 @@ public sealed partial class GtsServerLoginAutomator
                 {
                     var observationEndedAt = DateTimeOffset.Now;
                     var observerProcessEnded = observationRun.Disposition is
-                        GtsObservationProbeRunDisposition.ProcessEnded
-                        or GtsObservationProbeRunDisposition.FactsOnlyProcessEnded;
+                        GtsObservationProbeRunDisposition.ExitedWithoutResponse
+                        or GtsObservationProbeRunDisposition.MalformedResponse;
                     // Only a launch that did not pick up a preserved loader session counts as
                     // fresh for the dropout policy and the startup grace.
                     var freshLaunchOrigin = launched && !resumingPreservedLoaderSession;
@@ -170,7 +170,7 @@ public sealed partial class GtsServerLoginAutomator
                     resumingPreservedLoaderSession = true;
 
                     var loaderWindows = snapshot.Windows
-                        .Where(window => window.Screen == GtsObservedScreen.S30101_Loader)
+                        .Where(window => window.Screen == GtsObservedScreen.Loader)
                         .ToArray();
 
                     if (loaderWindows.Length > 0)
@@ -206,7 +206,7 @@ public sealed partial class GtsServerLoginAutomator
                         // status.
                         var livenessDisposition =
                             GtsLaunchReliabilityPolicy.DecideObservedAutomationLiveness(loader.Liveness);
-                        if (livenessDisposition != GtsObservedAutomationLivenessDisposition.Responsive)
+                        if (livenessDisposition != GtsObservedAutomationLivenessDisposition.HandleReviewedState)
                         {
                             if (livenessDisposition == GtsObservedAutomationLivenessDisposition.RouteToUnresponsiveFallback)
                             {
@@ -354,16 +354,16 @@ public sealed partial class GtsServerLoginAutomator
                         // stability samples may already exist.
                         if (IsRealLocalGtsConfiguredLaunchTarget(launchTarget)
                             && statusEvaluation.Disposition
-                                is GtsLoaderStatusDisposition.AwaitingStall
-                                or GtsLoaderStatusDisposition.Stalled
+                                is GtsLoaderStatusDisposition.Stabilizing
+                                or GtsLoaderStatusDisposition.RecoveryAllowed
                             && prewarmMonitor is null)
                         {
                             prewarmMonitor = new GtsRealResourcePrewarmMonitor(launchTarget, cancellationToken);
                         }
 
                         if (statusEvaluation.Disposition
-                            is GtsLoaderStatusDisposition.Loading
-                            or GtsLoaderStatusDisposition.Progressing)
+                            is GtsLoaderStatusDisposition.Initializing
+                            or GtsLoaderStatusDisposition.StatusUpdating)
                         {
                             // A loader marker alone is reported as healthy; a missing status is
                             // only treated as a stall after the marker-only window named in the
@@ -376,7 +376,7 @@ public sealed partial class GtsServerLoginAutomator
                                 $"Diagnostic launch is active ({statusDescription}, elapsed {statusEvaluation.VisibleFor.TotalSeconds:0.0}s): {TruncateForProgress(snapshot.LoaderStatus, 140)}");
                         }
 
-                        if (statusEvaluation.Disposition == GtsLoaderStatusDisposition.Stalled)
+                        if (statusEvaluation.Disposition == GtsLoaderStatusDisposition.RecoveryAllowed)
                         {
                             // Checked again here, because the stall branch must never dispatch a
                             // retry while a reload prompt is already present or unknown.
@@ -545,7 +545,7 @@ public sealed partial class GtsServerLoginAutomator
 
                     // Already-launched and failed-launch screens are preserved for review. Closing
                     // or launching again could cost the existing session.
-                    if (snapshot.Windows.Any(window => window.Screen == GtsObservedScreen.S30101_AlreadyLaunched))
+                    if (snapshot.Windows.Any(window => window.Screen == GtsObservedScreen.AlreadyLaunchedFailure))
                     {
                         return CreateObservedSnapshotPreserveResult(
                             snapshot,
@@ -554,7 +554,7 @@ public sealed partial class GtsServerLoginAutomator
                             "GTS reported S30101-DL-002 with an already-launched session. The exact browser was preserved; no blind close or second launch was attempted.");
                     }
 
-                    if (snapshot.Windows.Any(window => window.Screen == GtsObservedScreen.S30101_FailedLaunch))
+                    if (snapshot.Windows.Any(window => window.Screen == GtsObservedScreen.FailedLaunch))
                     {
                         return CreateObservedSnapshotPreserveResult(
                             snapshot,
@@ -569,11 +569,11 @@ public sealed partial class GtsServerLoginAutomator
                     {
                         var workflowMarkerDisposition = GtsObservedProgressPolicy.Classify(
                             snapshot,
-                            GtsObservedProgressKind.WorkflowMarker,
+                            GtsObservedProgressKind.HealthCheck,
                             out _);
                         var progressIndicatorDisposition = GtsObservedProgressPolicy.Classify(
                             snapshot,
-                            GtsObservedProgressKind.ProgressIndicator,
+                            GtsObservedProgressKind.VehicleConnection,
                             out _);
                         var progressDispositions = new[] { workflowMarkerDisposition, progressIndicatorDisposition };
                         if (progressDispositions.Contains(GtsObservedProgressCandidateDisposition.ReviewedUnresponsive))

@@ -293,6 +293,13 @@ public sealed record GtsResumeScreenResolution(
     public bool MayDispatch => Kind == GtsResumeScreenResolutionKind.Dispatch && DispatchEntry is not null;
 }
 
+public enum GtsResumeScreenResolutionKind
+{
+    Dispatch,
+    PreserveKnownManual,
+    PreserveUnknown,
+}
+
 public static class GtsResumeDispatchPlan
 {
     /// <summary>

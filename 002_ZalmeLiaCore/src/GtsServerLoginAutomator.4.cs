@@ -51,7 +51,7 @@ public sealed partial class GtsServerLoginAutomator
             }
 
             if (ObserveExactOwnerLinkedTopLevelBrowserPrompt(loadingWindowIdentity, progress) !=
-                    GtsTopLevelBrowserPromptObservation.NoPrompt ||
+                    BrowserReloadPromptConfirmationResult.None ||
                 !IsExactGtsLoadingWindowNativeEnabled(loadingWindowIdentity))
             {
                 progress?.Report(
@@ -190,7 +190,7 @@ public sealed partial class GtsServerLoginAutomator
                     // The prompt and enabled checks are repeated on every poll because a graceful
                     // close can itself raise a top-level prompt that needs a person.
                     if (ObserveExactOwnerLinkedTopLevelBrowserPrompt(loadingWindowIdentity, progress) !=
-                            GtsTopLevelBrowserPromptObservation.NoPrompt ||
+                            BrowserReloadPromptConfirmationResult.None ||
                         !IsExactGtsLoadingWindowNativeEnabled(loadingWindowIdentity))
                     {
                         progress?.Report(
@@ -244,7 +244,7 @@ public sealed partial class GtsServerLoginAutomator
                 // This final check runs right before any process is ended, since the
                 // graceful-close wait gives a prompt time to appear.
                 if (ObserveExactOwnerLinkedTopLevelBrowserPrompt(loadingWindowIdentity, progress) !=
-                        GtsTopLevelBrowserPromptObservation.NoPrompt ||
+                        BrowserReloadPromptConfirmationResult.None ||
                     !IsExactGtsLoadingWindowNativeEnabled(loadingWindowIdentity))
                 {
                     progress?.Report(

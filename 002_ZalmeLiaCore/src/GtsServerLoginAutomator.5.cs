@@ -755,7 +755,7 @@ public sealed partial class GtsServerLoginAutomator
             // At most one retry, and only when the child process exit was confirmed and time
             // remains. Other failed dispositions fall through to the failure result below.
             if (observed.Disposition
-                    is GtsObservationProbeRunDisposition.ChildExitedWithoutResponse
+                    is GtsObservationProbeRunDisposition.ExitedWithoutResponse
                     or GtsObservationProbeRunDisposition.MalformedResponse
                 && observed.ChildExitConfirmed
                 && dropouts < 1

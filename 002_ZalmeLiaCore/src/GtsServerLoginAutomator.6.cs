@@ -260,16 +260,16 @@ public sealed partial class GtsServerLoginAutomator
             // streak.
             contentProviderUnavailableSamples.Clear();
 
-            if (observationProbeResult.Disposition != GtsObservationProbeRunDisposition.Observed ||
+            if (observationProbeResult.Disposition != GtsObservationProbeRunDisposition.Completed ||
                 observationProbeResult.Response is null)
             {
-                // The pattern binds as "ExitedWithoutResponse or RespondedThenExited", and the
+                // The pattern binds as "ExitedWithoutResponse or MalformedResponse", and the
                 // other conditions are joined with &&. A retry needs a confirmed helper exit,
                 // fewer than two earlier dropouts in a row, and time left to recognize. Every
                 // other probe failure returns at once, with no in-process fallback.
                 if (observationProbeResult.Disposition is
                         GtsObservationProbeRunDisposition.ExitedWithoutResponse or
-                        GtsObservationProbeRunDisposition.RespondedThenExited &&
+                        GtsObservationProbeRunDisposition.MalformedResponse &&
                     observationProbeResult.ChildExitConfirmed &&
                     observationProbeDropouts < 2 &&
                     DateTimeOffset.Now < recognitionDeadline)
@@ -377,7 +377,7 @@ public sealed partial class GtsServerLoginAutomator
                 observationResponse.Windows.Count == 1 &&
                 GtsLaunchReliabilityPolicy.DecideObservedAutomationLiveness(
                     observationResponse.Windows[0].Liveness) ==
-                    GtsFreshLaunchRecoveryAction.ContinuePolling)
+                    GtsObservedAutomationLivenessDisposition.HandleReviewedState)
             {
                 sawDiagnosticSession = true;
                 progress?.Report(

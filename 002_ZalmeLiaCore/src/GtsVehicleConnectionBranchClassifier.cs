@@ -47,3 +47,14 @@ public static class GtsVehicleConnectionBranchClassifier
     private static int CountSignals(string text, params string[] terms)
         => terms.Count(term => text.Contains(term, StringComparison.OrdinalIgnoreCase));
 }
+
+public enum GtsVehicleConnectionBranch
+{
+    None,
+    BatteryVoltageLowWarning,
+    VinInputWizard,
+    BusyOverlay,
+    VehicleConnectionConfirmation,
+    MainMenu,
+    ConnectToVehicleHome,
+}

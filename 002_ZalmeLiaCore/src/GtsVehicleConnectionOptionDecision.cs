@@ -7,3 +7,10 @@ public sealed record GtsVehicleConnectionOptionDecision(
     GtsVehicleConnectionOptionDecisionKind Kind,
     string LabelToSelect,
     string Reason);
+
+public enum GtsVehicleConnectionOptionDecisionKind
+{
+    AlreadySet,
+    SelectWithVariant,
+    Unrecognized,
+}

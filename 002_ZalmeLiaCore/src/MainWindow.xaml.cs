@@ -108,3 +108,18 @@ internal sealed class GtsResumeActionInventoryAuthorization
         return !IsInvalidated;
     }
 }
+
+internal enum GtsResumeAuthorizedOrigin
+{
+    ConfiguredGts,
+    SelrozoLogin,
+    ApprovedHealthCheckResult,
+}
+
+internal enum GtsResumeActionInventoryDecision
+{
+    RefuseIncompleteInventory,
+    NoAuthorizedSession,
+    AuthorizeSingleSession,
+    PreserveReviewedTransition,
+}
