@@ -96,7 +96,7 @@ public sealed partial class GtsServerLoginAutomator
     /// </summary>
     private static readonly PlaywrightPresentationOptions LocalMockCdpPresentation =
         new(
-            ShowWindow: true,
+            Enabled: true,
             WindowWidth: 900,
             WindowHeight: 650,
             WindowX: 80,
@@ -407,9 +407,4 @@ public sealed partial class GtsServerLoginAutomator
             }
         }
     }
-
-    private sealed partial record GtsLoadingWindowIdentity(
-        int NativeWindowHandle,
-        int ProcessId,
-        long ProcessStartTimeUtcTicks);
 }
