@@ -305,12 +305,3 @@ public static class GtsAutomationRunDispositionPolicy
             : null;
     }
 }
-
-public enum GtsAutomationRunDisposition
-{
-    Completed,
-    Partial,
-    WaitingForUser,
-    ManualTakeover,
-    Failed,
-}
