@@ -20,7 +20,7 @@ public partial class MainWindow : Window
 
     private GtsVersionDetection _detectedGtsVersion = GtsVersionDetection.Unknown("Checking GTS version.");
     private VehicleInterfaceDetection _detectedInterfaces = VehicleInterfaceDetection.Unknown;
-    private VehicleInterfaceSelection _selectedInterface = new(null, "Detecting interface…");
+    private VehicleInterfaceSelection _selectedInterface = new(null, "Detecting interface…", null);
     private readonly CancellationTokenSource _updateMonitorCancellation = new();
     private readonly CancellationTokenSource _licenseMonitorCancellation = new();
     private readonly LicenseTokenValidator _licenseTokenValidator = new();
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         DataFolderTextBox.Text = _storageOptions.BaseDirectory;
 
         InitializeShell();
-        UpdateAutomationTarget(requirePrototypeConfirmation: false);
+        UpdateAutomationTarget(writeEvent: false);
         UpdateVehicleStatusIndicators(null, "Unknown");
         UpdateDeveloperRecorderUi();
 
@@ -153,12 +153,12 @@ public partial class MainWindow : Window
 
     private async void LaunchServerLoginButton_Click(object sender, RoutedEventArgs e)
     {
-        await RunAutomationRequestAsync(() => LaunchServerLoginAsync(connectExisting: false));
+        await RunAutomationRequestAsync(() => RunGtsLoginAutomationAsync(resumeOnly: false));
     }
 
     private async void ContinueLoginButton_Click(object sender, RoutedEventArgs e)
     {
-        await RunAutomationRequestAsync(() => LaunchServerLoginAsync(connectExisting: true));
+        await RunAutomationRequestAsync(() => RunGtsLoginAutomationAsync(resumeOnly: true));
     }
 
     private void SimulationModeCheckBox_Changed(object sender, RoutedEventArgs e)
@@ -187,19 +187,19 @@ public partial class MainWindow : Window
         ApplySimulationModeDemoDefaults();
         // Prototype confirmation is skipped while saved shell state is being restored, so loading
         // settings never triggers the confirmation path.
-        UpdateAutomationTarget(requirePrototypeConfirmation: !_loadingShellState);
+        UpdateAutomationTarget(writeEvent: !_loadingShellState);
         UpdateHomeEnvironmentDisplay();
     }
 
     /// <summary>
     /// The indices must follow the combo box item order. Any unexpected index, including -1 for no
-    /// selection, falls back to Selrozo.
+    /// selection, falls back to Public.
     /// </summary>
     private SelrozoLoginKind SelectedSelrozoLoginKind => SelrozoLoginKindComboBox.SelectedIndex switch
     {
-        1 => SelrozoLoginKind.China,
-        2 => SelrozoLoginKind.Lexus,
-        _ => SelrozoLoginKind.Selrozo
+        1 => SelrozoLoginKind.DealerSet,
+        2 => SelrozoLoginKind.DealerUser1,
+        _ => SelrozoLoginKind.Public
     };
 
     /// <summary>
@@ -216,8 +216,8 @@ public partial class MainWindow : Window
 
     private static int SelrozoLoginKindComboIndex(SelrozoLoginKind kind) => kind switch
     {
-        SelrozoLoginKind.China => 1,
-        SelrozoLoginKind.Lexus => 2,
+        SelrozoLoginKind.DealerSet => 1,
+        SelrozoLoginKind.DealerUser1 => 2,
         _ => 0
     };
 
@@ -473,7 +473,7 @@ public partial class MainWindow : Window
         var knownNames = _retargetLoadedModules.Select(module => module.Name).ToList();
         // _retargetModuleStep is the inventory row; any other inventory step stays
         // conservative so an empty result can't wipe it.
-        foreach (var moduleStep in workflow.Steps.Where(step => step.Kind == WorkflowStepKind.InventoryRefresh))
+        foreach (var moduleStep in workflow.Steps.Where(step => step.Kind == WorkflowStepKind.ModuleLiveData))
         {
             // Only the step the slide-out edited is rebuilt. Its non-universal selections are
             // replaced with the user's picks, filtered to names in the loaded inventory; universal
