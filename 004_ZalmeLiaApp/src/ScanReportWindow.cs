@@ -401,7 +401,7 @@ public sealed class ScanReportWindow : Window
         var dtcs = controllers.SelectMany(controller => controller.Dtcs).Select(dtc => Row(page.Label, dtc.Code, dtc.Description, dtc.Status)).Concat(captures.SelectMany(capture => capture.Controller.Dtcs.Select(dtc => Row(Stamp(capture), dtc.Code, dtc.Description, dtc.Status)))).ToArray();
         // "No DTCs" is confirmed by a zero Health Check count or by any capture reporting NoDtcs.
         // A null count alone does not confirm it.
-        var noDtc = module.DtcCount == 0 || captures.Any(capture => capture.Controller.State == VehicleExplorationReportState.NoDtcs);
+        var noDtc = module.DtcCount == 0 || captures.Any(capture => capture.Controller.State == VehicleExplorationReportState.NoDtc);
         tabs.Items.Add(Tab("DTCs", Table(new[] { "Capture", "Code", "Description", "Status" }, dtcs,
             $"{page.Label}: DTC count {(module.DtcCount?.ToString() ?? "not captured")}. {(dtcs.Length == 0 ? (noDtc ? "No DTC entries in the saved results." : "DTC details were not captured.") : "Module captures below are labeled by capture time.")}",
             noDtc ? "No DTCs reported in the saved results." : null), dtcs.Length > 0 || noDtc));

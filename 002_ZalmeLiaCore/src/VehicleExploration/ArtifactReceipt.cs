@@ -9,16 +9,25 @@ public enum ExplorationArtifactKind
     ConfidenceMap,
     CoveragePlan,
     Metadata,
-    Unknown
+    Unknown,
+    ExplorationJson,
+    ScreenshotPng,
+    ScreenshotGif,
+    DtcEvidence,
+    OrdinaryFreezeFrameEvidence,
+    LiveDataDefaultSnapshot,
+    CanBusEvidence
 }
 
 public enum ExplorationArtifactProducer
 {
+    Unspecified,
     VehicleExplorer,
     EcoTextAgent,
     Adapter,
     PlatformReference,
-    Tool
+    Tool,
+    Autoemate
 }
 
 /// <summary>

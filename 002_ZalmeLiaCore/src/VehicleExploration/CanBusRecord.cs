@@ -12,7 +12,7 @@ public sealed record CanBusRecord
     public string BusId { get; init; } = string.Empty;
     public string Name { get; init; } = string.Empty;
     public DateTimeOffset CapturedAt { get; init; }
-    public string JunctionOrSegment { get; init; }
+    public string? JunctionOrSegment { get; init; }
     public IReadOnlyList<CanControllerStatusRecord> Controllers { get; init; } = Array.Empty<CanControllerStatusRecord>();
     public IReadOnlyDictionary<string, string> RawFields { get; init; } = new Dictionary<string, string>();
 }

@@ -14,18 +14,42 @@ public enum ExplorationSurface
     ManeuverDeployability,
     DriveSupportCapabilities,
     AdasFeatures,
-    EcoTelemetry
+    EcoTelemetry,
+    VehicleIdentity,
+    HealthCheck,
+    ControllerInventory,
+    ControllerDtc,
+    ControllerMonitors,
+    OrdinaryFreezeFrame,
+    LiveData,
+    Rob,
+    CanBusCheck,
+    VehicleControlHistory,
+    ArtifactReceipts,
+    SafetyEvidence,
+    Report
 }
 
 public enum ExplorationCompletenessState
 {
+    // Unfinished states stay ahead of NotAttempted and Complete: readers compare by order.
+    Unknown,
+    NotStarted,
+    InProgress,
+    Planned,
     NotAttempted,
     Complete,
     Partial,
     Stopped,
     Unavailable,
     Excluded,
-    Failed
+    Failed,
+    SkippedByPolicy,
+    TimedOut,
+    Ambiguous,
+    NotObserved,
+    NotApplicable,
+    UnknownSchema
 }
 
 /// <summary>

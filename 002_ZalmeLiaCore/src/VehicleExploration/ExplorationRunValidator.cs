@@ -89,9 +89,9 @@ public sealed class ExplorationRunValidator
         ICollection<ExplorationValidationIssue> issues)
     {
         // The comparison is ordinal, so a schema name that differs only in case is rejected.
-        if (!string.Equals(run.Schema, "milevio.vehicle-exploration", StringComparison.Ordinal))
+        if (!string.Equals(run.Schema, "autoemate.vehicle-exploration", StringComparison.Ordinal))
         {
-            Error(issues, "SCHEMA_NAME", "$.schema", "Schema must be 'milevio.vehicle-exploration'.");
+            Error(issues, "SCHEMA_NAME", "$.schema", "Schema must be 'autoemate.vehicle-exploration'.");
         }
 
         // Any version other than 1 is an error rather than a warning, so a newer record is never
@@ -1306,7 +1306,7 @@ public sealed class ExplorationRunValidator
         var hasIdleViolatingNavigation = run.SafetyEvidence.Any(other =>
             other.ActionEvidenceId != evidence.ActionEvidenceId &&
             other.WasDispatched &&
-            other.Intent != ExplorationSemanticIntent.WriteMilevioEvidence &&
+            other.Intent != ExplorationSemanticIntent.WriteAutoemateEvidence &&
             other.OccurredAt > idleWindowStart &&
             other.OccurredAt < evidence.OccurredAt);
         // The declared idle must fit inside the connected session. For example, connecting at

@@ -270,9 +270,9 @@ public static partial class GtsHealthCheckExplorationAdapter
                 Name = name,
                 Address = NullIfWhiteSpace(module.Address),
                 CommunicationState = LooksUnavailable(module.Status)
-                    ? ControllerCommunicationState.Unavailable
+                    ? ControllerCommunicationState.NotResponding
                     : string.Equals(module.Status, "Responding", StringComparison.Ordinal)
-                        ? ControllerCommunicationState.Responded
+                        ? ControllerCommunicationState.Communicating
                         : ControllerCommunicationState.Unknown,
                 HealthCheckStatus = NullIfWhiteSpace(module.Status),
                 MonitorStatus = NullIfWhiteSpace(module.MonitorStatus),
@@ -335,16 +335,16 @@ public static partial class GtsHealthCheckExplorationAdapter
             Entry(ExplorationSurface.ControllerDtc, "health-check-dtc-summary",
                 dtcStateReconciles ? ExplorationCompletenessState.Complete : ExplorationCompletenessState.Partial, displayedDtcCount, capturedDtcTotal,
                 dtcStateReconciles ? null : "Health Check DTC counts did not reconcile by total and/or controller attribution; both totals and each controller discrepancy are retained without treating either as authoritative."),
-            Entry(ExplorationSurface.ControllerMonitor, "controller-monitors", ExplorationCompletenessState.NotStarted,
+            Entry(ExplorationSurface.ControllerMonitors, "controller-monitors", ExplorationCompletenessState.NotStarted,
                 reason: "No real View Monitors traversal is claimed by the Health Check baseline."),
-            Entry(ExplorationSurface.FullFfd, "ordinary-ffd", ExplorationCompletenessState.NotStarted),
+            Entry(ExplorationSurface.OrdinaryFreezeFrame, "ordinary-ffd", ExplorationCompletenessState.NotStarted),
             Entry(ExplorationSurface.LiveData, "live-data", ExplorationCompletenessState.NotStarted),
-            Entry(ExplorationSurface.RobEfd, "rob", ExplorationCompletenessState.NotStarted),
-            Entry(ExplorationSurface.CanBus, "can-bus", ExplorationCompletenessState.NotStarted),
-            Entry(ExplorationSurface.Vch, "vch", ExplorationCompletenessState.NotStarted),
+            Entry(ExplorationSurface.Rob, "rob", ExplorationCompletenessState.NotStarted),
+            Entry(ExplorationSurface.CanBusCheck, "can-bus", ExplorationCompletenessState.NotStarted),
+            Entry(ExplorationSurface.VehicleControlHistory, "vch", ExplorationCompletenessState.NotStarted),
             Entry(ExplorationSurface.StoredData, "stored-data", ExplorationCompletenessState.NotStarted),
-            Entry(ExplorationSurface.Artifacts, "artifacts", ExplorationCompletenessState.NotStarted),
-            Entry(ExplorationSurface.Safety, "safety", ExplorationCompletenessState.NotStarted),
+            Entry(ExplorationSurface.ArtifactReceipts, "artifacts", ExplorationCompletenessState.NotStarted),
+            Entry(ExplorationSurface.SafetyEvidence, "safety", ExplorationCompletenessState.NotStarted),
             Entry(ExplorationSurface.Report, "report", ExplorationCompletenessState.NotStarted)
         };
 

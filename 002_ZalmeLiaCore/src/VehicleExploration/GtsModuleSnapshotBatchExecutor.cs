@@ -1,8 +1,6 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
-using ZalmeLia.Core.WindowsAutomation;
-using ZalmeLia.GtsObservation.Contracts.Navigation;
 
 namespace ZalmeLia.Core.VehicleExploration;
 

@@ -199,8 +199,7 @@ public sealed class GtsModuleSnapshotHandoffExecutor
                 exploration,
                 moduleDirectory,
                 request.Authorization,
-                SimulationPromotedToLive: false,
-                observed.Binding),
+                ExpectedWindowBinding: observed.Binding),
             progress,
             cancellationToken);
     }

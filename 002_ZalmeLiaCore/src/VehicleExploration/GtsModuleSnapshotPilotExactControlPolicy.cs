@@ -114,7 +114,7 @@ public static class GtsModuleSnapshotPilotExactControlPolicy
         return action switch
         {
             GtsModuleSnapshotPilotActionKind.OpenHamburger
-                when screen is GtsModuleSnapshotPilotScreen.FreshMain or GtsModuleSnapshotPilotScreen.ControllerDtc
+                when screen is GtsModuleSnapshotPilotScreen.ConnectedMainMenu or GtsModuleSnapshotPilotScreen.ControllerDtc
                     or GtsModuleSnapshotPilotScreen.HealthCheckResult or GtsModuleSnapshotPilotScreen.HamburgerMenu
                     or GtsModuleSnapshotPilotScreen.ControllerLiveData
                 && control.AutomationId == "h_common_btn_menu"

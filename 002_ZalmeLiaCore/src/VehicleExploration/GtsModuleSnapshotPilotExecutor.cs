@@ -71,7 +71,7 @@ public sealed class GtsModuleSnapshotPilotExecutor
         GtsModuleSnapshotPilotCheckpoint finalized = terminal with
         {
             Revision = checkpoint.Revision + 1L,
-            Status = GtsModuleSnapshotPilotCheckpointStatus.FinalizedPartial,
+            Status = ModuleSnapshotCheckpointStatus.FinalizedPartial,
         };
         // The save expects the revision read at entry. A checkpoint changed by another writer in
         // between makes the store reject the save.
@@ -585,7 +585,7 @@ public sealed class GtsModuleSnapshotPilotExecutor
                 OccurredAt = evidence.OccurredAt,
                 Kind = evidence.Intent switch
                 {
-                    ExplorationSemanticIntent.CaptureVisibleData => VehicleActivityKind.Capture,
+                    ExplorationSemanticIntent.CaptureVisibleData => VehicleActivityKind.DataCapture,
                     _ => VehicleActivityKind.Navigation,
                 },
                 Surface = evidence.Intent switch
@@ -627,7 +627,7 @@ public sealed class GtsModuleSnapshotPilotExecutor
             new()
             {
                 ArtifactReceiptId = StableGuid($"{checkpoint.RunId}:artifact:html"),
-                Kind = ExplorationArtifactKind.HtmlReport,
+                Kind = ExplorationArtifactKind.Report,
                 Producer = ExplorationArtifactProducer.Autoemate,
                 LocalPath = Path.GetFullPath(htmlPath),
                 CreatedAt = at,
@@ -848,7 +848,7 @@ public sealed class GtsModuleSnapshotPilotExecutor
             GtsModuleSnapshotPilotLiveDataCapture? live = checkpoint.LiveDataCapture;
             if (isSelected && live is not null)
             {
-                entries.Add(Entry(ExplorationSurface.ControllerDataList, "controller:" + controller.ControllerId + ":live-data", live.State, controller.ControllerId,
+                entries.Add(Entry(ExplorationSurface.LiveData, "controller:" + controller.ControllerId + ":live-data", live.State, controller.ControllerId,
                     live.ItemIdentityInventory.Count, live.Observations.Count, live.Reason,
                     string.IsNullOrEmpty(live.EvidencePath) ? Array.Empty<string>() : [live.EvidencePath]));
             }
@@ -858,17 +858,17 @@ public sealed class GtsModuleSnapshotPilotExecutor
                 // SkippedByPolicy and not NotAttempted.
                 bool monitorsStopped = isSelected && !selectionUnavailable && !liveDataRequested;
                 entries.Add(Entry(
-                    ExplorationSurface.ControllerDataList,
+                    ExplorationSurface.LiveData,
                     "controller:" + controller.ControllerId + ":live-data",
                     monitorsStopped ? ExplorationCompletenessState.SkippedByPolicy : monitorState,
                     controller.ControllerId,
                     reason: monitorsStopped ? "Data List capture was not requested for this controller." : monitorReason));
             }
-            entries.Add(Entry(ExplorationSurface.ControllerFreezeFrame, "controller:" + controller.ControllerId + ":ordinary-ffd", monitorState, controller.ControllerId, reason: monitorReason));
+            entries.Add(Entry(ExplorationSurface.OrdinaryFreezeFrame, "controller:" + controller.ControllerId + ":ordinary-ffd", monitorState, controller.ControllerId, reason: monitorReason));
             if (isSelected && checkpoint.RobCapture is { } robCapture)
             {
                 entries.Add(Entry(
-                    ExplorationSurface.ControllerRob,
+                    ExplorationSurface.Rob,
                     "controller:" + controller.ControllerId + ":rob",
                     robCapture.State,
                     controller.ControllerId,
@@ -880,7 +880,7 @@ public sealed class GtsModuleSnapshotPilotExecutor
             else
             {
                 entries.Add(Entry(
-                    ExplorationSurface.ControllerRob,
+                    ExplorationSurface.Rob,
                     "controller:" + controller.ControllerId + ":rob",
                     monitorState,
                     controller.ControllerId,

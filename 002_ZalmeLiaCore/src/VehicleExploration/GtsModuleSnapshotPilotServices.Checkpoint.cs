@@ -21,7 +21,7 @@ public sealed record GtsModuleSnapshotPilotCheckpoint
     /// of the same run.
     /// </summary>
     public long Revision { get; init; }
-    public GtsModuleSnapshotPilotCheckpointStatus Status { get; init; }
+    public ModuleSnapshotCheckpointStatus Status { get; init; }
     public Guid RunId { get; init; }
     public Guid SourceRunId { get; init; }
     public Guid WorkflowId { get; init; }
@@ -51,5 +51,5 @@ public sealed record GtsModuleSnapshotPilotCheckpoint
     /// Only FinalizedPartial counts as terminal here; every other status, including ones that look
     /// finished, still reports false.
     /// </summary>
-    public bool IsTerminal => Status == GtsModuleSnapshotPilotCheckpointStatus.FinalizedPartial;
+    public bool IsTerminal => Status == ModuleSnapshotCheckpointStatus.FinalizedPartial;
 }

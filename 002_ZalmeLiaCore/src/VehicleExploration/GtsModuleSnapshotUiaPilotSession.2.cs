@@ -452,7 +452,7 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
                 // a candidate.
                 var bounded = FindSingleGtsDocument(window, controllerName, cancellationToken, maximumElements: 800, failIfTruncated: false);
                 var observation = Classify(bounded?.Elements ?? [], controllerName);
-                if (observation.Item1 != GtsModuleSnapshotPilotScreen.Ambiguous)
+                if (observation.Item1 != GtsModuleSnapshotPilotScreen.Unknown)
                 {
                     matches.Add(window);
                 }

@@ -151,8 +151,8 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
     private static bool ScreenMayCoverVin(GtsModuleSnapshotPilotScreen screen) =>
         screen is GtsModuleSnapshotPilotScreen.ControllerUnavailablePrompt or GtsModuleSnapshotPilotScreen.RobCollectionPrompt
             or GtsModuleSnapshotPilotScreen.RobCollectionFailurePrompt or GtsModuleSnapshotPilotScreen.RobClearConfirmation
-            or GtsModuleSnapshotPilotScreen.RobClearCompletion
-            or GtsModuleSnapshotPilotScreen.RefreshScopePrompt;
+            or GtsModuleSnapshotPilotScreen.RobClearCompletionPrompt
+            or GtsModuleSnapshotPilotScreen.RobClearRefreshScopePrompt;
 
     private static string GetRuntimeIdString(AutomationElement element)
     {
@@ -168,10 +168,10 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
     }
 
     private static bool RequiresVerifiedVin(GtsModuleSnapshotPilotScreen screen) =>
-        screen is GtsModuleSnapshotPilotScreen.MainMenu or GtsModuleSnapshotPilotScreen.HamburgerMenu
-            or GtsModuleSnapshotPilotScreen.SystemSelectRead
+        screen is GtsModuleSnapshotPilotScreen.ConnectedMainMenu or GtsModuleSnapshotPilotScreen.HamburgerMenu
+            or GtsModuleSnapshotPilotScreen.SystemSelect
             or GtsModuleSnapshotPilotScreen.HealthCheckResult or GtsModuleSnapshotPilotScreen.ControllerDtc
-            or GtsModuleSnapshotPilotScreen.ControllerRob
+            or GtsModuleSnapshotPilotScreen.RobVehicleControlHistory
             or GtsModuleSnapshotPilotScreen.ControllerLiveData
             or GtsModuleSnapshotPilotScreen.HealthCheckPreviousResultPrompt;
 

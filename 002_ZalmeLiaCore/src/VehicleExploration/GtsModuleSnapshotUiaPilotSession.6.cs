@@ -267,7 +267,7 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
               viewportVerified &&
               viewport.LastVisibleOrdinal is int last &&
               identity.TraversalOrder > last
-                ? DataListRowPosition.BelowVerifiedViewport
+                ? DataListRowPosition.BelowViewport
                 : observedTarget.Control.IsOffscreen &&
                   viewport.FirstVisibleOrdinal is int first &&
                   identity.TraversalOrder < first

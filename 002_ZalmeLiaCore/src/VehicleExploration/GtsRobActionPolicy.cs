@@ -3,7 +3,7 @@ namespace ZalmeLia.Core.VehicleExploration;
 public static class GtsRobActionPolicy
 {
     /// <summary>
-    /// Read actions return Allowed without looking at the authorization; clear actions go through
+    /// Read actions return RoutineReadAllowed without looking at the authorization; clear actions go through
     /// RequireClearAuthorization. The authorization object must be non-null even for read actions.
     /// </summary>
     public static ExplorationActionDecision Evaluate(
@@ -153,25 +153,25 @@ public static class GtsRobActionPolicy
         ExplorationActionDisposition disposition)
     {
         // Each intent pairs with exactly one rule id and one disposition, matching what Evaluate
-        // emits. A clear intent recorded as plain Allowed, or with DeniedMissingReview, fails
+        // emits. A clear intent recorded as RoutineReadAllowed, or with DeniedMissingReview, fails
         // validation. Unknown and non-RoB intents return false.
         return intent switch
         {
             ExplorationSemanticIntent.OpenRobCollectionFromHealthCheck =>
                 ruleId is "rob-v1:collection-open"
-                    && disposition == ExplorationActionDisposition.Allowed,
+                    && disposition == ExplorationActionDisposition.RoutineReadAllowed,
             ExplorationSemanticIntent.ConfirmRobCollectionPrompt =>
                 ruleId is "rob-v1:collection-yes"
-                    && disposition == ExplorationActionDisposition.Allowed,
+                    && disposition == ExplorationActionDisposition.RoutineReadAllowed,
             ExplorationSemanticIntent.DismissRobCollectionFailurePrompt =>
                 ruleId is "rob-v1:failure-ok"
-                    && disposition == ExplorationActionDisposition.Allowed,
+                    && disposition == ExplorationActionDisposition.RoutineReadAllowed,
             ExplorationSemanticIntent.CaptureRobHistory =>
                 ruleId is "rob-v1:vch-read"
-                    && disposition == ExplorationActionDisposition.Allowed,
+                    && disposition == ExplorationActionDisposition.RoutineReadAllowed,
             ExplorationSemanticIntent.ReturnFromRobHistorySurface =>
                 ruleId is "rob-v1:vch-back"
-                    && disposition == ExplorationActionDisposition.Allowed,
+                    && disposition == ExplorationActionDisposition.RoutineReadAllowed,
             ExplorationSemanticIntent.OpenRobClearWorkflow =>
                 ruleId is "rob-clear-v1:open"
                     && disposition == ExplorationActionDisposition.AllowedByOwnerWriteAuthorization,
@@ -222,7 +222,7 @@ public static class GtsRobActionPolicy
     }
 
     /// <summary>
-    /// Read-only actions need no authorization and always carry the plain Allowed disposition,
+    /// Read-only actions need no authorization and always carry the RoutineReadAllowed disposition,
     /// which ValidatesEvidence expects for rob-v1 intents.
     /// </summary>
     private static ExplorationActionDecision Allowed(
@@ -230,6 +230,6 @@ public static class GtsRobActionPolicy
         string ruleId,
         string reason)
     {
-        return new ExplorationActionDecision(intent, ExplorationActionDisposition.Allowed, ruleId, reason);
+        return new ExplorationActionDecision(intent, ExplorationActionDisposition.RoutineReadAllowed, ruleId, reason);
     }
 }

@@ -189,7 +189,7 @@ public sealed class MockExplorationFixtureLoader
             bool unavailable=communication==ControllerCommunicationState.NotResponding||communication==ControllerCommunicationState.Unsupported;
             // DTCs are complete only when the displayed count equals the number captured. Any
             // difference, in either direction, is Incomplete.
-            ExplorationCompletenessState dtcState=unavailable?ExplorationCompletenessState.Unavailable:displayedDtcCount==dtcs.Length?ExplorationCompletenessState.Complete:ExplorationCompletenessState.Incomplete;
+            ExplorationCompletenessState dtcState=unavailable?ExplorationCompletenessState.Unavailable:displayedDtcCount==dtcs.Length?ExplorationCompletenessState.Complete:ExplorationCompletenessState.Partial;
             completeness.Add(Entry(fixtureId,ExplorationSurface.ControllerDtc,"controller:"+id+":dtc",observedAt,dtcState,id,displayedDtcCount,dtcs.Length,unavailable ? OptionalText(c,"unavailableReason") ?? "Controller did not communicate." : displayedDtcCount!=dtcs.Length ? OptionalText(c,"incompleteReason") ?? "Displayed and captured DTC counts differ." : null));
             completeness.Add(Entry(fixtureId,ExplorationSurface.ControllerMonitors,"controller:"+id+":monitors",observedAt,unavailable?ExplorationCompletenessState.Unavailable:ExplorationCompletenessState.Complete,id,unavailable?null:componentMonitors.Length,unavailable?null:componentMonitors.Length,unavailable?OptionalText(c,"unavailableReason"):null));
             LiveDataCapture? controllerCapture=liveDataCaptures.LastOrDefault(capture=>capture.ControllerId==id);
@@ -200,11 +200,11 @@ public sealed class MockExplorationFixtureLoader
             bool provisionalRob = Bool(robArea,"provisional") && displayedRobCount > 0;
             completeness.Add(Entry(
                 fixtureId,
-                ExplorationSurface.RecordOfBias,
+                ExplorationSurface.Rob,
                 "controller:" + id + ":rob",
                 observedAt,
                 unavailable ? ExplorationCompletenessState.Unavailable
-                    : provisionalRob ? ExplorationCompletenessState.Incomplete
+                    : provisionalRob ? ExplorationCompletenessState.Partial
                     : ExplorationCompletenessState.Complete,
                 id,
                 displayedRobCount,
@@ -234,8 +234,8 @@ public sealed class MockExplorationFixtureLoader
             Entry(fixtureId, ExplorationSurface.VehicleControlHistory, "vch", sessionStarted.AddMinutes(25), ExplorationCompletenessState.Complete, expected: vch.Count, captured: vch.Count),
             Entry(fixtureId, ExplorationSurface.StoredData, "stored-data:current-session", sessionStarted.AddMinutes(30), ExplorationCompletenessState.Complete, expected: storedData.Count, captured: storedData.Count),
             Entry(fixtureId, ExplorationSurface.ArtifactReceipts, "artifact-receipts", finished, ExplorationCompletenessState.Planned, reason: "JSON and HTML receipts are added when the simulation run is materialized."),
-            Entry(fixtureId, ExplorationSurface.SafetyEvidence, "safety-evidence", finished, ExplorationCompletenessState.Incomplete, reason: "Fixture-only preview classifies planned actions; actual dispatch and zero-forbidden telemetry are proven only by the separate browser traversal gate."),
-            Entry(fixtureId, ExplorationSurface.TechnicianReport, "technician-report", finished, ExplorationCompletenessState.Planned, reason: "The report is generated from this typed record after fixture loading.")
+            Entry(fixtureId, ExplorationSurface.SafetyEvidence, "safety-evidence", finished, ExplorationCompletenessState.Partial, reason: "Fixture-only preview classifies planned actions; actual dispatch and zero-forbidden telemetry are proven only by the separate browser traversal gate."),
+            Entry(fixtureId, ExplorationSurface.Report, "technician-report", finished, ExplorationCompletenessState.Planned, reason: "The report is generated from this typed record after fixture loading.")
         });
 
         string fixtureVehicleVin = Text(vehicle, "vin");
@@ -248,7 +248,7 @@ public sealed class MockExplorationFixtureLoader
             // matches, so the item is skipped.
             if (Bool(item, "currentSession") && Bool(item, "safeToOpen")
                 && string.Equals(OptionalText(item, "vehicleVin"), fixtureVehicleVin, StringComparison.Ordinal)) continue;
-            completeness.Add(Entry(fixtureId, ExplorationSurface.StoredData, "stored-data:" + Text(item, "id"), finished, ExplorationCompletenessState.Skipped, reason: OptionalText(item, "skipReason") ?? "Outside current VIN/session or prohibited by privacy policy."));
+            completeness.Add(Entry(fixtureId, ExplorationSurface.StoredData, "stored-data:" + Text(item, "id"), finished, ExplorationCompletenessState.SkippedByPolicy, reason: OptionalText(item, "skipReason") ?? "Outside current VIN/session or prohibited by privacy policy."));
         }
 
         IReadOnlyList<SafetyActionEvidence> safetyEvidence = ParseSafetyEvidence(root, fixtureId, sessionStarted, controllers);

@@ -45,7 +45,7 @@ public sealed class MockModuleSnapshotWorkflowExecutor
         String checkpointPath = Path.Combine(runDirectory, ModuleSnapshotCheckpointStore.CheckpointFileName);
         String jsonPath = Path.Combine(runDirectory, "vehicle-exploration.json");
         String htmlPath = Path.Combine(runDirectory, "reports", "module-snapshot.html");
-        ModuleSnapshotPlan plan = ModuleSnapshotPlanner.CreatePlan(request.SourceRun, request.Definition);
+        ModuleSnapshotPlan plan = ModuleSnapshotPlanCompiler.Compile(request.Definition, request.SourceRun);
 
         ModuleSnapshotCheckpoint? checkpoint = await _checkpointStore.LoadAsync(checkpointPath, request.SourceRun, cancellationToken);
         if (checkpoint is not null)
@@ -70,6 +70,13 @@ public sealed class MockModuleSnapshotWorkflowExecutor
             {
                 RunId = request.SourceRun.RunId,
                 Definition = request.Definition,
+                WorkflowId = request.Definition.WorkflowId,
+                StepId = request.Definition.StepId,
+                SourceRunId = request.SourceRun.RunId,
+                FullVin = request.SourceRun.Vehicle.FullVin,
+                SourceFingerprint = ModuleSnapshotFingerprint.ComputeSource(request.SourceRun),
+                InventoryFingerprint = plan.InventoryFingerprint,
+                SelectionFingerprint = request.Definition.SelectionFingerprint,
                 Revision = 1,
                 Phase = ModuleSnapshotCheckpointPhase.InProgress,
                 CreatedAt = createdAt,
@@ -206,9 +213,9 @@ public sealed class MockModuleSnapshotWorkflowExecutor
         // Order matters: validate, write JSON, write HTML, then mark the checkpoint Completed. If
         // the process stops before the final save, the phase is still InProgress. No NotStarted
         // items remain, so the next call skips the loop and rewrites both artifacts.
-        _validator.EnsureValid(finalRun);
-        await _jsonStore.SaveAsync(finalRun, jsonPath, cancellationToken);
-        await _reportGenerator.GenerateAsync(finalRun, htmlPath, cancellationToken);
+        _validator.Validate(finalRun).ThrowIfInvalid();
+        await _jsonStore.SaveToPathAsync(jsonPath, finalRun, cancellationToken);
+        await _reportGenerator.WriteAsync(finalRun, htmlPath, cancellationToken: cancellationToken);
 
         ModuleSnapshotCheckpoint completed = checkpoint with
         {
@@ -588,7 +595,7 @@ public sealed class MockModuleSnapshotWorkflowExecutor
                 new()
                 {
                     ArtifactReceiptId = StableGuid($"{runId}:artifact:html"),
-                    Kind = ExplorationArtifactKind.HtmlReport,
+                    Kind = ExplorationArtifactKind.Report,
                     Producer = ExplorationArtifactProducer.Autoemate,
                     LocalPath = Path.GetFullPath(htmlPath),
                     CreatedAt = at,
@@ -696,7 +703,7 @@ public sealed class MockModuleSnapshotWorkflowExecutor
             Entry(ExplorationSurface.StoredData, "stored-data", ExplorationCompletenessState.SkippedByPolicy, startedAt, at, reason: "Module Snapshot does not open Stored Data."),
             Entry(ExplorationSurface.ArtifactReceipts, "artifact-receipts", finalized ? ExplorationCompletenessState.Complete : ExplorationCompletenessState.InProgress, startedAt, at, finalized ? 2 : null, finalized ? 2 : null, finalized ? null : "Final JSON/HTML receipts are written after all controller checkpoints."),
             Entry(ExplorationSurface.SafetyEvidence, "safety-evidence", ExplorationCompletenessState.Partial, startedAt, at, reason: "Fixture actions are classified plans with WasDispatched=false; the separate browser gate proves mock dispatch telemetry."),
-            Entry(ExplorationSurface.ModuleSnapshotReport, "module-snapshot-report", finalized ? ExplorationCompletenessState.Complete : ExplorationCompletenessState.InProgress, startedAt, at, finalized ? 1 : null, finalized ? 1 : null, finalized ? null : "The technician report is generated after all controller checkpoints.")
+            Entry(ExplorationSurface.Report, "module-snapshot-report", finalized ? ExplorationCompletenessState.Complete : ExplorationCompletenessState.InProgress, startedAt, at, finalized ? 1 : null, finalized ? 1 : null, finalized ? null : "The technician report is generated after all controller checkpoints.")
         ];
 
         foreach (ModuleSnapshotResolutionIssue issue in resolutionIssues)

@@ -9,3 +9,21 @@ public enum ModuleSnapshotCheckpointStatus
     Active,
     FinalizedPartial
 }
+
+public enum ModuleSnapshotCheckpointPhase
+{
+    InProgress,
+    Completed
+}
+
+/// <summary>Outcome of one attempt at one controller of a Module Snapshot.</summary>
+public enum ModuleSnapshotAttemptStatus
+{
+    InProgress,
+    Complete,
+    Partial,
+    Unavailable,
+    TimedOut,
+    Failed,
+    Interrupted
+}

@@ -26,6 +26,10 @@ public sealed record ModuleSnapshotWorkflowDefinition
     public IReadOnlyList<ModuleSnapshotSelectionDefinition> Selections { get; init; } = Array.Empty<ModuleSnapshotSelectionDefinition>();
     public string SelectionFingerprint { get; init; } = string.Empty;
 
+    /// <summary>What the user confirms before a simulation Module Snapshot runs.</summary>
+    public static IReadOnlyList<string> RequiredConfirmationKeys { get; } =
+        ["module-snapshot.synthetic-fixture-only", "module-snapshot.no-vehicle-dispatch"];
+
     public static bool TryCreate(
         CustomWorkflow workflow,
         out ModuleSnapshotWorkflowDefinition? definition,
@@ -189,10 +193,10 @@ public sealed record ModuleSnapshotControllerWorkItem
     /// revisit items for which this is false.
     /// </summary>
     public bool IsTerminal => State is
-        ExplorationCompletenessState.Completed or
+        ExplorationCompletenessState.Complete or
         ExplorationCompletenessState.Partial or
-        ExplorationCompletenessState.Skipped or
-        ExplorationCompletenessState.Blocked or
+        ExplorationCompletenessState.SkippedByPolicy or
+        ExplorationCompletenessState.Unavailable or
         ExplorationCompletenessState.Failed or
-        ExplorationCompletenessState.Cancelled;
+        ExplorationCompletenessState.Stopped;
 }

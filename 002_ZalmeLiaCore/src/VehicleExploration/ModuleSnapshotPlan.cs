@@ -13,6 +13,8 @@ public sealed record ModuleSnapshotCheckpoint
     public int SchemaVersion { get; init; } = 1;
     public long Revision { get; init; }
     public ModuleSnapshotCheckpointStatus Status { get; init; }
+    public ModuleSnapshotCheckpointPhase Phase { get; init; }
+    public ModuleSnapshotWorkflowDefinition Definition { get; init; } = new();
     public Guid WorkflowId { get; init; }
     public Guid StepId { get; init; }
     public Guid RunId { get; init; }

@@ -6,7 +6,7 @@ namespace ZalmeLia.Core.VehicleExploration;
 public sealed record VehicleControlHistoryRecord
 {
     public Guid HistoryRecordId { get; init; }
-    public string Section { get; init; }
+    public string? Section { get; init; }
     public string? ControllerId { get; init; }
     public string? ControllerName { get; init; }
     public string Event { get; init; } = string.Empty;

@@ -5,7 +5,11 @@ namespace ZalmeLia.Core.VehicleExploration;
 public sealed record ModuleSnapshotPlan(
     IReadOnlyList<ModuleSnapshotControllerWorkItem> Queue,
     IReadOnlyList<ModuleSnapshotResolutionIssue> ResolutionIssues,
-    string InventoryFingerprint);
+    string InventoryFingerprint)
+{
+    /// <summary>Position of each selection key in the definition; the queue runs in this order.</summary>
+    public IReadOnlyDictionary<string, int> EvaluationOrder { get; init; } = new Dictionary<string, int>();
+}
 
 public sealed record ModuleSnapshotControllerAttempt
 {
@@ -97,10 +101,10 @@ public static class ModuleSnapshotPlanCompiler
                 CaptureOrdinaryFreezeFrame = mutable?.CaptureOrdinaryFreezeFrame ?? false,
                 RequestRobData = mutable?.RequestRobData ?? false,
                 State = !isSelected
-                    ? ExplorationCompletenessState.Skipped
+                    ? ExplorationCompletenessState.SkippedByPolicy
                     : unavailable
                         ? ExplorationCompletenessState.Unavailable
-                        : ExplorationCompletenessState.Incomplete,
+                        : ExplorationCompletenessState.NotStarted,
                 Reason = !isSelected
                     ? "Controller was present in the current inventory but was not selected for this Module Snapshot."
                     : unavailable
@@ -112,10 +116,16 @@ public static class ModuleSnapshotPlanCompiler
 
         // The fingerprint is taken over the whole controller list, not just the selected
         // controllers.
+        var evaluationOrder = new Dictionary<string, int>(StringComparer.Ordinal);
+        for (var index = 0; index < definition.Selections.Count; index++)
+        {
+            evaluationOrder.TryAdd(definition.Selections[index].UniversalKey ?? definition.Selections[index].ModuleName, index);
+        }
+
         return new ModuleSnapshotPlan(
             queue,
             issues,
-            ModuleSnapshotFingerprint.ComputeInventory(sourceRun.Controllers));
+            ModuleSnapshotFingerprint.ComputeInventory(sourceRun.Controllers)) { EvaluationOrder = evaluationOrder };
     }
 
     private static IReadOnlyList<ControllerRecord> Resolve(

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using ZalmeLia.Core.VehicleExploration.Report;
 
 namespace ZalmeLia.Core.VehicleExploration.Reporting;
 
@@ -57,7 +56,7 @@ public static class VehicleExplorationReportAdapter
                 GtsVersion = run.Provenance.GtsVersion,
                 AppVersion = run.Provenance.AutoemateVersion,
                 GeneratedAt = generatedAt ?? run.ArtifactReceipts
-                    .Where(receipt => receipt.Kind == ExplorationArtifactKind.HtmlReport)
+                    .Where(receipt => receipt.Kind == ExplorationArtifactKind.Report)
                     .Select(receipt => (DateTimeOffset?)receipt.CreatedAt)
                     .OrderBy(value => value)
                     .LastOrDefault() ?? run.CompletedAt ?? run.StartedAt,
