@@ -10,6 +10,13 @@ public sealed class GtsModuleSnapshotControlMatchException : InvalidOperationExc
 
     /// <summary>Number of exact candidates found when the guard failed closed.</summary>
     public int ControlCount { get; }
+
+    public GtsModuleSnapshotControlMatchException(GtsModuleSnapshotPilotObservation observation, int controlCount)
+        : base($"The {observation.Screen} observation matched {controlCount} exact controls; none was chosen.")
+    {
+        Observation = observation;
+        ControlCount = controlCount;
+    }
 }
 
 /// <summary>

@@ -38,6 +38,198 @@ public sealed class GtsModuleSnapshotPilotExecutor
     }
 
     /// <summary>
+    /// Runs or resumes the one selected controller: every step observes, prepares one exact
+    /// action, records it as pending, executes it and checks its destination before the next.
+    /// An action whose outcome a restart cannot prove ends the run as Indeterminate.
+    /// </summary>
+    public async Task<GtsModuleSnapshotPilotResult> ExecuteAsync(
+        GtsModuleSnapshotPilotRequest request,
+        IProgress<string>? progress = null,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ValidateRequest(request);
+        GtsModuleSnapshotPilotAuthorization authorization = request.Authorization
+            ?? throw new InvalidOperationException("The supervised pilot requires the owner's vehicle-state authorization.");
+        authorization.ThrowIfInvalid(DateTimeOffset.Now);
+        if (request.Definition.RobClearRequested) authorization.ThrowIfRobClearInvalid();
+        string directory = Path.GetFullPath(request.RunDirectory);
+        ExplorationLocalPathPolicy.ThrowIfUnsafeOutputPath(directory, nameof(request.RunDirectory));
+        ModuleSnapshotControllerWorkItem controller = ModuleSnapshotPlanCompiler.Compile(request.Definition.ModuleSnapshot, request.SourceRun)
+            .Queue.SingleOrDefault(item => item.IsSelected && item.State == ExplorationCompletenessState.NotStarted)
+            ?? throw new InvalidOperationException("The supervised pilot needs exactly one available selected controller in the baseline inventory.");
+        ControllerRecord baseline = request.SourceRun.Controllers.Single(item => item.ControllerId == controller.ControllerId);
+        string sourceFingerprint = ModuleSnapshotFingerprint.ComputeSource(request.SourceRun);
+        string checkpointPath = _checkpointStore.GetDefaultPath(directory);
+        string baselinePath = Path.Combine(directory, "source-health-check.json");
+        string jsonPath = Path.Combine(directory, "vehicle-exploration.json");
+        string htmlPath = Path.Combine(directory, "reports", "module-snapshot.html");
+        string evidenceDirectory = Path.Combine(directory, "evidence");
+        string fullVin = request.SourceRun.Vehicle.FullVin;
+
+        GtsModuleSnapshotPilotCheckpoint checkpoint;
+        if (File.Exists(checkpointPath))
+        {
+            checkpoint = await _checkpointStore.LoadAsync(checkpointPath, cancellationToken);
+            EnsureCheckpointBinding(checkpoint, request, controller, sourceFingerprint);
+            if (checkpoint.IsTerminal)
+            {
+                ExplorationRun terminalRun = BuildRun(request, checkpoint, jsonPath, htmlPath, checkpoint.UpdatedAt);
+                await ReuseOrRestoreTerminalArtifactsAsync(terminalRun, jsonPath, htmlPath, cancellationToken);
+                return new GtsModuleSnapshotPilotResult(checkpoint, terminalRun, baselinePath, checkpointPath, jsonPath, htmlPath);
+            }
+        }
+        else
+        {
+            await _jsonStore.SaveToPathAsync(baselinePath, request.SourceRun, cancellationToken);
+            DateTimeOffset createdAt = DateTimeOffset.Now;
+            checkpoint = new GtsModuleSnapshotPilotCheckpoint
+            {
+                Revision = 1,
+                RunId = request.RunId ?? Guid.NewGuid(),
+                SourceRunId = request.SourceRun.RunId,
+                WorkflowId = request.Definition.ModuleSnapshot.WorkflowId,
+                StepId = request.Definition.ModuleSnapshot.StepId,
+                FullVin = fullVin,
+                SourceFingerprint = sourceFingerprint,
+                SelectionFingerprint = request.Definition.ModuleSnapshot.SelectionFingerprint,
+                ControllerId = controller.ControllerId,
+                ControllerName = controller.ControllerName,
+                CreatedAt = createdAt,
+                UpdatedAt = createdAt,
+                WindowBinding = request.ExpectedWindowBinding,
+            };
+            await _checkpointStore.SaveAsync(checkpointPath, checkpoint, 0, cancellationToken);
+        }
+
+        Task<GtsModuleSnapshotPilotResult> Finalize(GtsModuleSnapshotPilotOutcome outcome, string reason) => FinalizeAsync(
+            request, checkpointPath, checkpoint, outcome, reason, baselinePath, jsonPath, htmlPath, progress, cancellationToken);
+        bool liveDataRequested = controller.CaptureLiveData;
+        List<string> clearProgress = [];
+        DateTimeOffset? clearProgressDeadline = null;
+        for (int transition = 0; transition < MaximumStateTransitions; transition++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            authorization.ThrowIfInvalid(DateTimeOffset.Now);
+            GtsModuleSnapshotPilotObservation observation = await _session.ObserveAsync(checkpoint.WindowBinding, controller.ControllerName, evidenceDirectory, cancellationToken);
+            if (checkpoint.WindowBinding is null)
+            {
+                checkpoint = await SaveAsync(checkpointPath, checkpoint, checkpoint with { Revision = checkpoint.Revision + 1, WindowBinding = observation.Binding, UpdatedAt = DateTimeOffset.Now }, cancellationToken);
+            }
+            else if (!BindingEquals(checkpoint.WindowBinding, observation.Binding))
+            {
+                return await Finalize(GtsModuleSnapshotPilotOutcome.Indeterminate, "The bound GTS window changed; nothing further was dispatched.");
+            }
+            if (!ScreenMayCoverVin(observation.Screen) && observation.ObservedFullVin != fullVin)
+            {
+                return await Finalize(GtsModuleSnapshotPilotOutcome.Indeterminate, $"The {observation.Screen} screen did not show the baseline VIN; nothing further was dispatched.");
+            }
+
+            // A pending action is the write-ahead record of a dispatch whose outcome was never
+            // observed: only its exact destination on a fresh look closes it.
+            if (checkpoint.PendingAction is { } pending)
+            {
+                if (!PostconditionMatches(pending.Action, observation, controller.ControllerName, fullVin))
+                {
+                    return await Finalize(GtsModuleSnapshotPilotOutcome.Indeterminate, $"The outcome of {pending.Action} could not be proven after a restart.");
+                }
+                GtsModuleSnapshotPilotActionReceipt recovered = BuildReceipt(checkpoint.ActionReceipts.Count + 1, pending, observation, recoveredAfterUnknownOutcome: true, wasDispatched: false);
+                checkpoint = await SaveAsync(checkpointPath, checkpoint, checkpoint with { Revision = checkpoint.Revision + 1, PendingAction = null, ActionReceipts = [.. checkpoint.ActionReceipts, recovered], UpdatedAt = DateTimeOffset.Now }, cancellationToken);
+                continue;
+            }
+
+            // The RoB clear runs on its own; its progress screen is only watched, within the deadline.
+            if (GtsRobActionPolicy.IsPassiveWaitScreen(observation.Screen))
+            {
+                clearProgressDeadline ??= DateTimeOffset.Now + RobClearProgressDeadline;
+                if (DateTimeOffset.Now > clearProgressDeadline)
+                {
+                    return await Finalize(GtsModuleSnapshotPilotOutcome.Indeterminate, "The RoB clear progress did not finish within its deadline.");
+                }
+                clearProgress.Add(observation.Message);
+                transition--;
+                await Task.Delay(RobClearProgressPollInterval, cancellationToken);
+                continue;
+            }
+
+            GtsModuleSnapshotPilotActionKind? next = NextAction(observation, controller.ControllerName, request.Definition, checkpoint);
+            if (next is null or GtsModuleSnapshotPilotActionKind.None)
+            {
+                bool complete = checkpoint.DtcCapture is not null
+                    && (!liveDataRequested || checkpoint.LiveDataCapture is not null)
+                    && (!controller.RequestRobData || checkpoint.RobCapture is not null)
+                    && (!request.Definition.RobClearRequested || checkpoint.RobClearReceipt is not null);
+                bool verified = checkpoint.DtcCapture?.IsVerifiedComplete() == true
+                    && (!liveDataRequested || checkpoint.LiveDataCapture?.IsVerifiedComplete() == true);
+                return await Finalize(
+                    complete && verified ? GtsModuleSnapshotPilotOutcome.Captured
+                        : checkpoint.DtcCapture is null ? GtsModuleSnapshotPilotOutcome.Indeterminate : GtsModuleSnapshotPilotOutcome.Partial,
+                    complete ? string.Empty : $"No reviewed action continues from {observation.Screen}: {observation.Message}");
+            }
+
+            GtsModuleSnapshotPilotActionKind action = next.Value;
+            int attempt = checkpoint.ActionReceipts.Count(receipt => receipt.Action == action) + 1;
+            if (!OriginMatches(action, observation.Screen) || attempt > MaximumActionAttempts)
+            {
+                return await Finalize(checkpoint.DtcCapture is null ? GtsModuleSnapshotPilotOutcome.Indeterminate : GtsModuleSnapshotPilotOutcome.Partial,
+                    $"{action} is not admitted from {observation.Screen} (attempt {attempt}).");
+            }
+
+            GtsModuleSnapshotPilotPreparedAction prepared = await _session.PrepareActionAsync(action, checkpoint.WindowBinding!, controller.ControllerName, attempt, evidenceDirectory, cancellationToken);
+            if (GtsRobActionPolicy.IsRobAction(action))
+            {
+                prepared = prepared with { SemanticDecision = GtsRobActionPolicy.Evaluate(action, prepared.Precondition.Screen, authorization) };
+            }
+            if (prepared.Precondition.Screen != observation.Screen || !BindingEquals(prepared.Precondition.Binding, checkpoint.WindowBinding!)
+                || !prepared.ExactContract.IsAllowed || !prepared.SemanticDecision.IsAllowed)
+            {
+                return await Finalize(checkpoint.DtcCapture is null ? GtsModuleSnapshotPilotOutcome.Indeterminate : GtsModuleSnapshotPilotOutcome.Partial,
+                    $"{action} was refused before dispatch: {prepared.ExactContract.Reason} {prepared.SemanticDecision.Reason}");
+            }
+
+            checkpoint = await SaveAsync(checkpointPath, checkpoint, checkpoint with { Revision = checkpoint.Revision + 1, PendingAction = prepared, UpdatedAt = DateTimeOffset.Now }, cancellationToken);
+            GtsModuleSnapshotPilotActionExecution execution = await _session.ExecutePreparedActionAsync(
+                prepared, controller.ControllerId, controller.ControllerName, baseline.DisplayedDtcCount, baseline.DisplayedRobCount, evidenceDirectory, cancellationToken);
+            bool capture = action is GtsModuleSnapshotPilotActionKind.CaptureControllerDtc
+                or GtsModuleSnapshotPilotActionKind.CaptureControllerLiveData
+                or GtsModuleSnapshotPilotActionKind.CaptureControllerRob;
+            bool arrived = capture || PostconditionMatches(action, execution.Postcondition, controller.ControllerName, fullVin)
+                || action == GtsModuleSnapshotPilotActionKind.ConfirmRobClear && GtsRobActionPolicy.IsPassiveWaitScreen(execution.Postcondition.Screen);
+            GtsModuleSnapshotPilotActionReceipt receipt = BuildReceipt(checkpoint.ActionReceipts.Count + 1, prepared, execution.Postcondition, recoveredAfterUnknownOutcome: false, wasDispatched: !capture);
+            GtsModuleSnapshotPilotRobClearReceipt? clear = execution.RobClearReceipt is { } refreshed
+                ? refreshed with
+                {
+                    ConfirmedAt = checkpoint.ActionReceipts.LastOrDefault(item => item.Action == GtsModuleSnapshotPilotActionKind.ConfirmRobClear)?.CompletedAt ?? refreshed.ConfirmedAt,
+                    ProgressSamples = clearProgress.ToArray(),
+                    FinalProgressSample = clearProgress.LastOrDefault()!,
+                    CompletionPromptObserved = checkpoint.ActionReceipts.Any(item => item.Action == GtsModuleSnapshotPilotActionKind.ConfirmRobClearCompletion)
+                        || action == GtsModuleSnapshotPilotActionKind.ConfirmRobClearCompletion,
+                }
+                : null;
+            checkpoint = await SaveAsync(checkpointPath, checkpoint, checkpoint with
+            {
+                Revision = checkpoint.Revision + 1,
+                PendingAction = null,
+                ActionReceipts = [.. checkpoint.ActionReceipts, receipt],
+                DtcCapture = NormalizeCapture(execution.DtcCapture) ?? checkpoint.DtcCapture,
+                LiveDataCapture = NormalizeLiveDataCapture(execution.LiveDataCapture) ?? checkpoint.LiveDataCapture,
+                RobCapture = execution.RobCapture ?? checkpoint.RobCapture,
+                RobClearReceipt = clear ?? checkpoint.RobClearReceipt,
+                UpdatedAt = DateTimeOffset.Now,
+            }, cancellationToken);
+            progress?.Report($"{action} {(arrived ? "reached" : "did not reach")} its destination ({execution.Postcondition.Screen}).");
+            if (!arrived && attempt >= MaximumActionAttempts)
+            {
+                return await Finalize(checkpoint.DtcCapture is null ? GtsModuleSnapshotPilotOutcome.Indeterminate : GtsModuleSnapshotPilotOutcome.Partial,
+                    $"{action} did not reach its reviewed destination; observed {execution.Postcondition.Screen}.");
+            }
+        }
+
+        return await Finalize(checkpoint.DtcCapture is null ? GtsModuleSnapshotPilotOutcome.Indeterminate : GtsModuleSnapshotPilotOutcome.Partial,
+            "The supervised pilot exhausted its bounded state transitions.");
+    }
+
+    /// <summary>
     /// Writes the terminal outcome. The run is validated before any file is written, and the
     /// artifacts are written and verified before the checkpoint is committed. A failure at any step
     /// therefore leaves the previous checkpoint revision in force. The finalized status is always

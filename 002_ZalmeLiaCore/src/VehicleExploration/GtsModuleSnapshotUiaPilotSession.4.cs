@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Automation;
+using Condition = System.Windows.Automation.Condition;
 
 namespace ZalmeLia.Core.VehicleExploration;
 

@@ -429,14 +429,14 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
                 (binding, token) => RunBoundedAsync(
                     GtsUiaOperationKind.Observe,
                     "observe-data-list-structure",
-                    operationToken => Observe(binding, operationToken),
+                    operationToken => ObserveCore(binding, controllerName, evidenceDirectory, writeEvidence: false, operationToken),
                     NavigationTimeout,
                     token),
                 (binding, token) => RunBoundedAsync(
                     GtsUiaOperationKind.ReadStructure,
                     "read-data-list-structure",
                     operationToken => ReadDataListStructure(
-                        FindByAutomationId(binding.Root, binding.ObservedAtUtc, "v_datalist_table"),
+                        binding, controllerName,
                         operationToken),
                     NavigationTimeout,
                     token),

@@ -52,7 +52,7 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
                     IsEnabled = node.IsEnabled,
                     IsOffscreen = node.IsOffscreen,
                 },
-                GetStructureNodeBounds(node),
+                GetNodeBounds(node),
                 new DetachedStructureElement()))
             .ToArray(),
             controllerName);

@@ -51,7 +51,7 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
             {
                 // The element is looked up live again instead of being taken from the first read,
                 // because a row seen earlier may since have been recycled to show another item.
-                GtsDocumentSnapshot document = FindSingleGtsDocument(GetBoundWindow(binding), controllerName, token, MaximumElements, strictFatal: true)
+                GtsDocumentSnapshot document = FindSingleGtsDocument(GetBoundWindow(binding), controllerName, token, MaximumElements, failIfTruncated: true)
                     ?? throw new InvalidOperationException("The scoped GTS document disappeared before the scroll-to-end probe.");
                 AutomationElement lastElement = document.Root.FindFirst(
                     TreeScope.Descendants,
@@ -137,7 +137,7 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
         string controllerName,
         CancellationToken cancellationToken)
     {
-        GtsDocumentSnapshot document = FindSingleGtsDocument(GetBoundWindow(binding), controllerName, cancellationToken, MaximumElements, strictFatal: true)
+        GtsDocumentSnapshot document = FindSingleGtsDocument(GetBoundWindow(binding), controllerName, cancellationToken, MaximumElements, failIfTruncated: true)
             ?? throw new InvalidOperationException("The scoped GTS document was not found for the Data List bulk read.");
         Dictionary<string, string> texts = new(StringComparer.Ordinal);
         foreach (LiveElementSnapshot item in document.Elements)
@@ -270,7 +270,7 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
             cancellationToken,
             3,
             settleInterval ?? LiveDataItemSettle,
-            onRead: journal.AppendAsync);
+            persistVerifiedRow: journal.AppendAsync);
         LiveDataObservation[] observations = [.. pass.CapturedRows.Select(row => CreateLiveDataObservation(controllerId, row))];
         int readErrorCount = pass.ReadErrorCount;
         int missingValueCount = pass.MissingRows.Count;
@@ -382,14 +382,14 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        GtsModuleSnapshotPilotObservation observation = ObserveCore(binding, controllerName, evidenceDirectory, page: false, cancellationToken);
+        GtsModuleSnapshotPilotObservation observation = ObserveCore(binding, controllerName, evidenceDirectory, writeEvidence: false, cancellationToken);
         if (observation.Screen != GtsModuleSnapshotPilotScreen.ControllerLiveData
             || !string.Equals(observation.ControllerName, controllerName, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException("The exact selected-controller Data List screen was not present for the cached inventory read.");
         }
 
-        GtsDocumentSnapshot document = FindSingleGtsDocument(GetBoundWindow(binding), controllerName, cancellationToken, maximumElements: MaximumElements, strictFatal: true)
+        GtsDocumentSnapshot document = FindSingleGtsDocument(GetBoundWindow(binding), controllerName, cancellationToken, maximumElements: MaximumElements, failIfTruncated: true)
             ?? throw new InvalidOperationException("The structurally scoped GTS document was not found for the Data List inventory read.");
         List<DataListLayoutRow> layoutRows = [];
         foreach (LiveElementSnapshot item in document.Elements)
@@ -541,7 +541,7 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
         }
 
         // Several plain text children are never treated as verified column slots.
-        return DataListColumnSlots.FromColumns(childTexts, reviewedMockEncoding: false);
+        return DataListColumnSlots.FromColumns(childTexts, valueSlotVerified: false);
     }
 
     internal static LiveDataObservation ParseLiveDataObservation(
