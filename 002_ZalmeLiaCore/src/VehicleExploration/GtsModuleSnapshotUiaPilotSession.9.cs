@@ -61,7 +61,6 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
             var precondition = ObserveCore(binding, controllerName, evidenceDirectory, writeEvidence: true, token);
             var controls = FindLiveActionControls(GetBoundWindow(binding), action, controllerName, token)
                 .Select(element => SnapshotControl(element, includeName: true, scope: ScopeForAction(action, controllerName)))
-                .Where(control => MatchesActionControl(action, control, controllerName))
                 .ToArray();
             if (controls.Length > 1) throw new GtsModuleSnapshotControlMatchException(precondition, controls.Length);
             var control = controls.SingleOrDefault() ?? new GtsModuleSnapshotPilotControl();
