@@ -36,7 +36,6 @@ using MailKit.Security;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using ZalmeLia.GtsObservation.Contracts;
-using static ZalmeLia.Core.GtsObservations;
 
 namespace ZalmeLia.Core;
 
@@ -97,7 +96,7 @@ public sealed partial class GtsServerLoginAutomator
     /// </summary>
     private static readonly PlaywrightPresentationOptions LocalMockCdpPresentation =
         new(
-            ShowWindow: true,
+            Enabled: true,
             WindowWidth: 900,
             WindowHeight: 650,
             WindowX: 80,
@@ -408,9 +407,4 @@ public sealed partial class GtsServerLoginAutomator
             }
         }
     }
-
-    private sealed partial record GtsLoadingWindowIdentity(
-        int NativeWindowHandle,
-        int ProcessId,
-        long ProcessStartTimeUtcTicks);
 }

@@ -258,7 +258,7 @@ public partial class MainWindow : Window
     }
 
     private async Task OpenWorkflowInDesignerAsync(CustomWorkflow workflow)
-        => await LoadWorkflowIntoDesignerAsync(workflow, "Editing", switchToPage: true);
+        => await LoadWorkflowIntoDesignerAsync(workflow, "Editing", openDesignerPage: true);
 
     private UIElement BuildCardContent(string glyph, string title, string description, string? badge)
     {
@@ -521,14 +521,14 @@ public partial class MainWindow : Window
             case ScanCardKind.HealthCheckAutomation:
                 AppendWorkflowLine("SCAN", $"Executing {scan.Name}{(fromSmartScan ? " (triggered by Smart Scan)" : "")}.");
                 NavigateToWorkflowsPage();
-                await LaunchServerLoginAsync(false, false, null, runVinCandidate);
+                await RunGtsLoginAutomationAsync(false, false, null, runVinCandidate);
                 break;
             case ScanCardKind.HealthCheckDtcClear:
                 AppendWorkflowLine("SCAN", $"Executing {scan.Name}{(fromSmartScan ? " (triggered by Smart Scan)" : "")}.");
                 NavigateToWorkflowsPage();
                 // The DTC-clear run passes null where the health-check run passes the VIN
                 // candidate.
-                await LaunchServerLoginAsync(false, true, null, null);
+                await RunGtsLoginAutomationAsync(false, true, null, null);
                 break;
             case ScanCardKind.VehicleExplorationPreview:
                 NavigateToWorkflowsPage();
@@ -558,15 +558,15 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// True for a workflow that's just a module snapshot operation - either a single
-    /// <see cref="WorkflowStepKind.ModuleSnapshotOperation"/> step on its own, or a VIN
+    /// <see cref="WorkflowStepKind.ModuleLiveData"/> step on its own, or a VIN
     /// validation step followed by one. Any other shape is a general workflow instead.
     /// </summary>
     private static bool IsModuleSnapshotShape(CustomWorkflow workflow)
         => workflow.Steps.Count switch
         {
-            1 => workflow.Steps[0].Kind == WorkflowStepKind.ModuleSnapshotOperation,
+            1 => workflow.Steps[0].Kind == WorkflowStepKind.ModuleLiveData,
             2 => workflow.Steps[0].Kind == WorkflowStepKind.VinValidation
-                && workflow.Steps[1].Kind == WorkflowStepKind.ModuleSnapshotOperation,
+                && workflow.Steps[1].Kind == WorkflowStepKind.ModuleLiveData,
             _ => false
         };
 }
