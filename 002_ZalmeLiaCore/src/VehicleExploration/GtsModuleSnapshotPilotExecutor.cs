@@ -56,8 +56,8 @@ public sealed class GtsModuleSnapshotPilotExecutor
         string directory = Path.GetFullPath(request.RunDirectory);
         ExplorationLocalPathPolicy.ThrowIfUnsafeOutputPath(directory, nameof(request.RunDirectory));
         ModuleSnapshotControllerWorkItem controller = ModuleSnapshotPlanCompiler.Compile(request.Definition.ModuleSnapshot, request.SourceRun)
-            .Queue.SingleOrDefault(item => item.IsSelected && item.State == ExplorationCompletenessState.NotStarted)
-            ?? throw new InvalidOperationException("The supervised pilot needs exactly one available selected controller in the baseline inventory.");
+            .Queue.SingleOrDefault(item => item.IsSelected)
+            ?? throw new InvalidOperationException("The supervised pilot's selection matched no controller of the baseline inventory.");
         ControllerRecord baseline = request.SourceRun.Controllers.Single(item => item.ControllerId == controller.ControllerId);
         string sourceFingerprint = ModuleSnapshotFingerprint.ComputeSource(request.SourceRun);
         string checkpointPath = _checkpointStore.GetDefaultPath(directory);
