@@ -22,11 +22,11 @@ public sealed class WorkflowLiveDataCollector(VehicleLiveDataCaptureOutboxStore 
         CancellationToken token = default)
     {
         ArgumentNullException.ThrowIfNull(workflow);
-        if (workflow.Status != AutomationStatus.Succeeded)
+        if (workflow.Status != WorkflowRunStatus.Completed)
             return new WorkflowLiveDataCollectionResult(0, ["Live-data capture was not queued because the repair workflow did not complete successfully."]);
         // Skipped steps count as resolved; any other status, including one still pending, blocks
         // queuing even when the workflow itself reports success.
-        if (workflow.Steps.Any(step => step.Status is not (AutomationStatus.Succeeded or AutomationStatus.Skipped)))
+        if (workflow.Steps.Any(step => step.Status is not (GtsWorkflowStepExecutionStatus.Succeeded or GtsWorkflowStepExecutionStatus.Skipped)))
             return new WorkflowLiveDataCollectionResult(0, ["Live-data capture was not queued because the repair workflow contains unresolved steps."]);
         if (workflow.Outputs is not { Count: > 0 })
             return new WorkflowLiveDataCollectionResult(0, ["Live-data capture was not queued because Automation did not return an exploration run identifier."]);
@@ -37,7 +37,7 @@ public sealed class WorkflowLiveDataCollector(VehicleLiveDataCaptureOutboxStore 
             || explorationRunId == Guid.Empty)
             return new WorkflowLiveDataCollectionResult(0, ["Live-data capture was not queued because Automation did not return a valid exploration run identifier."]);
         if (!workflow.Outputs.TryGetValue(VehicleCapabilityOutputKeys.DataCompleteness, out var completenessValue)
-            || !DataCompleteness.TryParse(completenessValue, out var reviewedCompleteness))
+            || !Enum.TryParse<ExplorationCompletenessState>(completenessValue, out var reviewedCompleteness))
             return new WorkflowLiveDataCollectionResult(0, ["Live-data capture was not queued because Automation did not return a valid data-completeness classification."]);
         if (!workflow.Outputs.TryGetValue(VehicleCapabilityOutputKeys.DataAnalysisStatus, out var analysisValue)
             || !DataAnalysisStatusRule.TryParse(analysisValue, out var reviewedDataAnalysisStatus))
@@ -50,11 +50,6 @@ public sealed class WorkflowLiveDataCollector(VehicleLiveDataCaptureOutboxStore 
 
         if (string.IsNullOrWhiteSpace(licenseId))
             return new WorkflowLiveDataCollectionResult(0, ["Live-data capture was not queued because no license ID is configured."]);
-        // A null result means the stored value cannot be unprotected, which is reported separately
-        // from an absent license ID.
-        var licenseIdPlaintext = LicenseIdProtection.Unprotect(licenseId);
-        if (licenseIdPlaintext is null)
-            return new WorkflowLiveDataCollectionResult(0, ["Live-data capture was not queued because the configured license ID cannot be read."]);
 
         // Artifact IDs that do not parse become Guid.Empty and are dropped, as are IDs with no
         // mapped path or whose file no longer exists.
@@ -78,8 +73,8 @@ public sealed class WorkflowLiveDataCollector(VehicleLiveDataCaptureOutboxStore 
                 }
                 // The exploration run is looked up in the export's own directory, which binds the
                 // run to where the artifact was written.
-                var explorationRunStore = new ExplorationRunJsonStore(Path.GetDirectoryName(candidate.Path!)!);
-                var explorationRun = await VehicleArtifactProvenance.LoadBoundAsync(explorationRunStore, workflow, explorationRunId, token);
+                var explorationRunStore = new ExplorationRunJsonStore();
+                var explorationRun = await VehicleArtifactProvenance.LoadBoundAsync(explorationRunStore, Path.GetDirectoryName(candidate.Path!)!, workflow, explorationRunId, token);
                 var providedVersion = workflow.Inputs.GetValueOrDefault("capability_version");
                 if (string.IsNullOrWhiteSpace(providedVersion))
                 {
@@ -116,25 +111,31 @@ public sealed class WorkflowLiveDataCollector(VehicleLiveDataCaptureOutboxStore 
                     warnings.Add("Live-data capture was not queued because Automation's mileage source label differed from the exact vehicle export.");
                     continue;
                 }
-                // The capture count is the total number of snapshots across all systems in the
-                // export.
+                // The captures are all snapshots across all systems in the export, for the vehicle
+                // of the bound exploration run.
+                var snapshots = export.Document.Systems.SelectMany(system => system.Snapshots).ToArray();
+                var vehicle = explorationRun.Vehicle;
                 var record = await outbox.EnqueueAsync(new(
                     Guid.CreateVersion7(),
                     workflow.Id,
-                    candidate.ArtifactId,
-                    explorationRunId,
-                    licenseIdPlaintext,
-                    candidate.Path!,
-                    export.Sha256,
-                    export.Document.Systems.SelectMany(system => system.Snapshots).Count(),
-                    reviewedCompleteness,
-                    reviewedDataAnalysisStatus,
-                    mileageSourceLabel,
-                    DateTimeOffset.UtcNow), token);
-                // A quarantined record is not counted as queued and surfaces its failure category
-                // as a warning.
-                if (record.State == VehicleLiveDataCaptureOutboxState.Quarantined)
-                    warnings.Add($"Live-data capture for '{Path.GetFileName(candidate.Path!)}' is quarantined: {record.LastFailureCategory}.");
+                    licenseId,
+                    explorationRunId.ToString(),
+                    vehicle.FullVin,
+                    VehicleModuleKnowledgeStore.ExtractVinPrefix(vehicle.FullVin) ?? string.Empty,
+                    vehicle.Year ?? string.Empty,
+                    vehicle.Make ?? string.Empty,
+                    vehicle.Model ?? string.Empty,
+                    explorationRun.Provenance.Source.ToString(),
+                    explorationRun.CompletedAt ?? explorationRun.StartedAt,
+                    snapshots.Select(snapshot => new KnownVehicleModule(snapshot.ControllerName)).Distinct().ToArray(),
+                    snapshots,
+                    VehicleLiveDataCaptureOutboxStore.PendingState,
+                    DateTimeOffset.UtcNow,
+                    null), token);
+                // A quarantined (rejected) record is not counted as queued and surfaces its
+                // rejection reason as a warning.
+                if (record.SyncState == VehicleLiveDataCaptureOutboxStore.RejectedState)
+                    warnings.Add($"Live-data capture for '{Path.GetFileName(candidate.Path!)}' is quarantined: {record.LastSyncError}.");
                 else
                     queued++;
             }

@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+
 namespace ZalmeLia.Core;
 
 /// <summary>
@@ -12,4 +14,16 @@ public sealed record WorkflowRun(
     VehicleSnapshot Vehicle,
     SelrozoWorkflowState CurrentState,
     string RunDirectory,
-    string Summary);
+    string Summary)
+{
+    /// <summary>
+    /// What Automation reported for the run: its step outcomes, the inputs it was given, its named
+    /// outputs, and its artifacts (IDs in order, each ID mapped to its file). Empty unless set;
+    /// the shared empty defaults keep runs that never set them equal.
+    /// </summary>
+    public IReadOnlyList<GtsWorkflowStepExecutionRecord> Steps { get; init; } = [];
+    public IReadOnlyDictionary<string, string> Inputs { get; init; } = ReadOnlyDictionary<string, string>.Empty;
+    public IReadOnlyDictionary<string, string> Outputs { get; init; } = ReadOnlyDictionary<string, string>.Empty;
+    public IReadOnlyList<string> ArtifactIds { get; init; } = [];
+    public IReadOnlyDictionary<string, string> Artifacts { get; init; } = ReadOnlyDictionary<string, string>.Empty;
+}

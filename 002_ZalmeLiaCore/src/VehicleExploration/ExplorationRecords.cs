@@ -17,6 +17,9 @@ public sealed record ExplorationRun
     /// </summary>
     public DateTimeOffset? CompletedAt { get; init; }
     public ExplorationProvenance Provenance { get; init; } = new();
+    /// <summary>The capability release the run was made under and its matrix digest; null when unnamed.</summary>
+    public string? CapabilityVersion { get; init; }
+    public string? MatrixSourceDigest { get; init; }
     public ExplorationVehicle Vehicle { get; init; } = new();
     public ExplorationSession Session { get; init; } = new();
     public HealthCheckRecord? HealthCheck { get; init; }
