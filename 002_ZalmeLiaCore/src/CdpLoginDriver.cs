@@ -21,7 +21,7 @@ public sealed class CdpLoginDriver
     /// Null means no automatic code lookup; every code has to be entered in the browser.
     /// </summary>
     private readonly IMfaCodeProvider? _mfaCodeProvider;
-    private const string LocalMockMfaCode = "123456";
+    internal const string LocalMockMfaCode = "123456";
 
     // Consecutive polls on an unchanging screen before we decide the loop has stalled and stop
     // early so the operator can take over manually.

@@ -34,8 +34,8 @@ public sealed partial class GtsServerLoginAutomator
         {
             return BuildResult(
                 context.Launched,
-                preserveExistingSession: false,
-                managedWindowMovedOffScreen: false,
+                serverLoginClicked: false,
+                loginPromptDetected: false,
                 message: outcome.Message,
                 launchTarget: context.LaunchTarget,
                 loginAutomationResult: LoginAutomationResult.Empty with { Message = outcome.Message });
@@ -99,8 +99,8 @@ public sealed partial class GtsServerLoginAutomator
         };
         return BuildResult(
             context.Launched,
-            preserveExistingSession: false,
-            managedWindowMovedOffScreen: false,
+            serverLoginClicked: false,
+            loginPromptDetected: false,
             message: loginAutomationResult.Message,
             launchTarget: context.LaunchTarget,
             loginAutomationResult: loginAutomationResult);

@@ -64,11 +64,11 @@ public sealed partial class GtsServerLoginAutomator
             }
 
             return new LoginAutomationResult(
-                Success: false,
-                FoundMfaPrompt: false,
-                MfaSubmittedAutomatically: false,
-                ProceededPastMfa: false,
-                ManualMfaEntryRequired: false,
+                CredentialsSubmitted: false,
+                MfaRequired: false,
+                MfaSubmitted: false,
+                MfaCompleted: false,
+                ManualMfaCompleted: false,
                 Message: "Username/email field was not detected.");
         }
 
@@ -118,11 +118,11 @@ public sealed partial class GtsServerLoginAutomator
             }
 
             return new LoginAutomationResult(
-                Success: false,
-                FoundMfaPrompt: false,
-                MfaSubmittedAutomatically: false,
-                ProceededPastMfa: false,
-                ManualMfaEntryRequired: false,
+                CredentialsSubmitted: false,
+                MfaRequired: false,
+                MfaSubmitted: false,
+                MfaCompleted: false,
+                ManualMfaCompleted: false,
                 Message: "Password field was not detected.");
         }
 
@@ -130,11 +130,11 @@ public sealed partial class GtsServerLoginAutomator
         if (!TrySetLoginFieldValue(passwordField, input.Password, replaceExisting: false))
         {
             return new LoginAutomationResult(
-                Success: false,
-                FoundMfaPrompt: false,
-                MfaSubmittedAutomatically: false,
-                ProceededPastMfa: false,
-                ManualMfaEntryRequired: false,
+                CredentialsSubmitted: false,
+                MfaRequired: false,
+                MfaSubmitted: false,
+                MfaCompleted: false,
+                ManualMfaCompleted: false,
                 Message: "Password field was detected, but password could not be entered.");
         }
 
@@ -144,11 +144,11 @@ public sealed partial class GtsServerLoginAutomator
         if (!await ClickLoginSubmitAsync(deadline, cancellationToken))
         {
             return new LoginAutomationResult(
-                Success: true,
-                FoundMfaPrompt: false,
-                MfaSubmittedAutomatically: false,
-                ProceededPastMfa: false,
-                ManualMfaEntryRequired: false,
+                CredentialsSubmitted: true,
+                MfaRequired: false,
+                MfaSubmitted: false,
+                MfaCompleted: false,
+                ManualMfaCompleted: false,
                 Message: "Username/password were entered, but the Log In button could not be clicked.");
         }
 
@@ -190,22 +190,22 @@ public sealed partial class GtsServerLoginAutomator
         if (!TrySetLoginFieldValue(usernameField, input.Username, replaceExisting: true))
         {
             return new LoginAutomationResult(
-                Success: false,
-                FoundMfaPrompt: false,
-                MfaSubmittedAutomatically: false,
-                ProceededPastMfa: false,
-                ManualMfaEntryRequired: false,
+                CredentialsSubmitted: false,
+                MfaRequired: false,
+                MfaSubmitted: false,
+                MfaCompleted: false,
+                ManualMfaCompleted: false,
                 Message: "ForgeRock username/email field was detected, but username could not be entered.");
         }
 
         if (!TrySetLoginFieldValue(passwordField, input.Password, replaceExisting: false))
         {
             return new LoginAutomationResult(
-                Success: false,
-                FoundMfaPrompt: false,
-                MfaSubmittedAutomatically: false,
-                ProceededPastMfa: false,
-                ManualMfaEntryRequired: false,
+                CredentialsSubmitted: false,
+                MfaRequired: false,
+                MfaSubmitted: false,
+                MfaCompleted: false,
+                ManualMfaCompleted: false,
                 Message: "ForgeRock password field was detected, but password could not be entered.");
         }
 
@@ -220,11 +220,11 @@ public sealed partial class GtsServerLoginAutomator
                     != UiaActionDispatchResult.Dispatched)
             {
                 return new LoginAutomationResult(
-                    Success: false,
-                    FoundMfaPrompt: false,
-                    MfaSubmittedAutomatically: false,
-                    ProceededPastMfa: false,
-                    ManualMfaEntryRequired: false,
+                    CredentialsSubmitted: false,
+                    MfaRequired: false,
+                    MfaSubmitted: false,
+                    MfaCompleted: false,
+                    ManualMfaCompleted: false,
                     Message: "Credentials were filled, but scoped resume refused the global Enter fallback because an exact reviewed ForgeRock Log In button could not be rebound and invoked. Complete submission manually or use Continue Automation after the page changes.");
             }
 
@@ -238,11 +238,11 @@ public sealed partial class GtsServerLoginAutomator
         if (!windowInForeground && !TryBringWindowToForeground(window))
         {
             return new LoginAutomationResult(
-                Success: false,
-                FoundMfaPrompt: false,
-                MfaSubmittedAutomatically: false,
-                ProceededPastMfa: false,
-                ManualMfaEntryRequired: false,
+                CredentialsSubmitted: false,
+                MfaRequired: false,
+                MfaSubmitted: false,
+                MfaCompleted: false,
+                ManualMfaCompleted: false,
                 Message: "Credentials were filled, but the sign-in window could not be brought to the foreground. Click the sign-in window and use Continue Automation.");
         }
 
@@ -279,11 +279,11 @@ public sealed partial class GtsServerLoginAutomator
             if (!IsSelrozoLoginBrowserWindowVisible())
             {
                 return await CompletePostLoginAsync(new LoginAutomationResult(
-                    Success: true,
-                    FoundMfaPrompt: false,
-                    MfaSubmittedAutomatically: false,
-                    ProceededPastMfa: false,
-                    ManualMfaEntryRequired: false,
+                    CredentialsSubmitted: true,
+                    MfaRequired: false,
+                    MfaSubmitted: false,
+                    MfaCompleted: false,
+                    ManualMfaCompleted: false,
                     Message: "Username/password submitted."), WorkflowStepExecution, progress, cancellationToken);
             }
 
@@ -294,11 +294,11 @@ public sealed partial class GtsServerLoginAutomator
                 if (DateTimeOffset.Now - submittedAt >= TimeSpan.FromSeconds(8))
                 {
                     return new LoginAutomationResult(
-                        Success: true,
-                        FoundMfaPrompt: false,
-                        MfaSubmittedAutomatically: false,
-                        ProceededPastMfa: false,
-                        ManualMfaEntryRequired: false,
+                        CredentialsSubmitted: true,
+                        MfaRequired: false,
+                        MfaSubmitted: false,
+                        MfaCompleted: false,
+                        ManualMfaCompleted: false,
                         Message: "Username/password submit did not advance; the credential form is still visible.");
                 }
             }
@@ -307,11 +307,11 @@ public sealed partial class GtsServerLoginAutomator
         }
 
         return new LoginAutomationResult(
-            Success: true,
-            FoundMfaPrompt: false,
-            MfaSubmittedAutomatically: false,
-            ProceededPastMfa: false,
-            ManualMfaEntryRequired: false,
+            CredentialsSubmitted: true,
+            MfaRequired: false,
+            MfaSubmitted: false,
+            MfaCompleted: false,
+            ManualMfaCompleted: false,
             Message: "Username/password were submitted, but login did not show MFA or return to the diagnostic app before the transition timeout.");
     }
 
@@ -357,11 +357,11 @@ public sealed partial class GtsServerLoginAutomator
                 progress?.Report("Simulation Mode entered the simulator MFA code automatically.");
                 await Task.Delay(UiSettleDelay, cancellationToken);
                 return await CompletePostLoginAsync(new LoginAutomationResult(
-                    Success: true,
-                    FoundMfaPrompt: true,
-                    MfaSubmittedAutomatically: true,
-                    ProceededPastMfa: true,
-                    ManualMfaEntryRequired: false,
+                    CredentialsSubmitted: true,
+                    MfaRequired: true,
+                    MfaSubmitted: true,
+                    MfaCompleted: true,
+                    ManualMfaCompleted: false,
                     Message: "MFA prompt cleared after Simulation Mode entered the mock code. Login automation resumed."), WorkflowStepExecution, progress, cancellationToken);
             }
         }
@@ -388,22 +388,22 @@ public sealed partial class GtsServerLoginAutomator
         // finish by hand.
         var result = proceededPastMfa
             ? new LoginAutomationResult(
-                Success: true,
-                FoundMfaPrompt: true,
-                MfaSubmittedAutomatically: mfaSubmitted,
-                ProceededPastMfa: true,
-                ManualMfaEntryRequired: !mfaSubmitted,
+                CredentialsSubmitted: true,
+                MfaRequired: true,
+                MfaSubmitted: mfaSubmitted,
+                MfaCompleted: true,
+                ManualMfaCompleted: !mfaSubmitted,
                 Message: mockMfaSubmitted
                     ? "MFA prompt cleared after Simulation Mode entered the mock code. Login automation resumed."
                     : emailMfaSubmitted
                     ? "MFA prompt cleared after the emailed code was entered automatically. Login automation resumed."
                     : "MFA prompt cleared after manual entry. Login automation resumed.")
             : new LoginAutomationResult(
-                Success: true,
-                FoundMfaPrompt: true,
-                MfaSubmittedAutomatically: false,
-                ProceededPastMfa: false,
-                ManualMfaEntryRequired: false,
+                CredentialsSubmitted: true,
+                MfaRequired: true,
+                MfaSubmitted: false,
+                MfaCompleted: false,
+                ManualMfaCompleted: false,
                 Message: "MFA prompt did not clear before timeout. Finish login manually or run Continue Automation after the prompt changes.");
 
         return proceededPastMfa
