@@ -70,7 +70,7 @@ public sealed partial class GtsServerLoginAutomator
         TryBringWindowToForeground(verificationWindow);
         Thread.Sleep((int)UiSettleDelay.TotalMilliseconds);
         TryScrollIntoView(codeField);
-        if (!TrySetLoginFieldValue(codeField, codeResult.Code, ensureFocus: true))
+        if (!TrySetLoginFieldValue(codeField, codeResult.Code, verifyValue: true))
         {
             progress?.Report("Dealer flow: received an OTP but could not enter it in the verification field.");
             return false;

@@ -79,12 +79,11 @@ public sealed partial class GtsServerLoginAutomator
                 LoginAutomationResult.Empty with { Message = preservedMessage });
         }
 
-        // Printing is not started here; the print flag only enables verifying a print or save that
-        // occurred during completion.
+        // Printing is not started here.
         var (accepted, printClicked) = await WaitForAndAcceptHealthCheckCompletionAndPrintAsync(
             DateTimeOffset.Now.Add(HealthCheckCompletionTimeout), WorkflowStepExecution, choice.Phase,
             context.Progress, context.CancellationToken, choice.AdditionalInformationChoice, printReport: false,
-            printCompletionVerificationEnabled: choice.PrintReport, completionReportFileName: choice.ReportFileName);
+            reportFileName: choice.ReportFileName);
         var message = accepted
             ? printClicked ? "Health Check finished and its report was printed/saved."
             : choice.PrintReport ? "Health Check finished, but print/save was not verified."

@@ -699,7 +699,7 @@ public sealed partial class GtsServerLoginAutomator
                 {
                     printSession = printSession.MarkNativePrintSubmitted();
                     DateTimeOffset nativeSaveDeadline = DateTimeOffset.Now.AddSeconds(12);
-                    if (await WaitForHealthCheckPdfAsync(nativeSaveDeadline, reportPath, printStartedAt, allowLateSave: true, progress, cancellationToken, ObservePrintStage))
+                    if (await WaitForHealthCheckPdfAsync(nativeSaveDeadline, reportPath, printStartedAt, allowSaveDialog: true, progress, cancellationToken, ObservePrintStage))
                     {
                         printSucceeded = true;
                         break;
@@ -725,7 +725,7 @@ public sealed partial class GtsServerLoginAutomator
                     {
                         printSession = printSession.MarkNativePrintSubmitted();
                         DateTimeOffset saveDeadline = DateTimeOffset.Now.AddSeconds(12);
-                    if (await WaitForHealthCheckPdfAsync(saveDeadline, reportPath, printStartedAt, allowLateSave: true, progress, cancellationToken, ObservePrintStage))
+                    if (await WaitForHealthCheckPdfAsync(saveDeadline, reportPath, printStartedAt, allowSaveDialog: true, progress, cancellationToken, ObservePrintStage))
                         {
                             printSucceeded = true;
                             break;

@@ -1101,8 +1101,8 @@ public sealed partial class GtsServerLoginAutomator
                         : TryToggle(element));
                 return UiaActionDispatchResult.Dispatched;
             },
-            safety: GtsSensitiveActionSafety.Conservative,
-            context: "TryCollapseWithDeadline");
+            actionSafety: GtsSensitiveActionSafety.Conservative,
+            actionName: "TryCollapseWithDeadline");
 
         // Success means either nothing needed collapsing or the guarded action was dispatched; a
         // skipped or timed-out dispatch returns false.

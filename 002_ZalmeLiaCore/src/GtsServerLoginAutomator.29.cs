@@ -131,15 +131,15 @@ public sealed partial class GtsServerLoginAutomator
             // The step is resolved twice: once for the main prompt answer and once for the
             // additional-information answer.
             var outcome = AcceptHealthCheckCompletionPromptStep(
-                ResolveHealthCheckPromptChoice(context.ExecutableStep, additionalInformation: false),
+                ResolveHealthCheckPromptChoice(context.ExecutableStep, isPreparation: false),
                 context.Progress,
                 context.CancellationToken,
-                ResolveHealthCheckPromptChoice(context.ExecutableStep, additionalInformation: true));
+                ResolveHealthCheckPromptChoice(context.ExecutableStep, isPreparation: true));
             return Task.FromResult(
                 ToScreenOutcome(
                     Contract,
                     outcome,
-                    postActionScreen: GtsWorkflowScreen.HealthCheckResult));
+                    nextExpectedScreen: GtsWorkflowScreen.HealthCheckResult));
         }
 
         public Task<GtsScreenExecutionOutcome> VerifyAsync(GtsScreenExecutionContext context, GtsScreenExecutionOutcome actionOutcome)

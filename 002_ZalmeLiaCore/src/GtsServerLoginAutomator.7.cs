@@ -47,7 +47,7 @@ public sealed partial class GtsServerLoginAutomator
         // The wait is capped by ShortLoginFieldDeadline, so a missing field costs at most
         // LoginFieldTransitionTimeout even when the outer deadline is much later.
         var usernameField = await WaitForUsernameFieldAsync(ShortLoginFieldDeadline(deadline), cancellationToken);
-        if (usernameField is null || !TrySetLoginFieldValue(usernameField, input.Username, replaceExisting: true))
+        if (usernameField is null || !TrySetLoginFieldValue(usernameField, input.Username, verifyValue: true))
         {
             // The username step can fail after the page has already moved to the password step.
             // Checking for a password field first avoids falling back to browser-level typing on a
@@ -127,7 +127,7 @@ public sealed partial class GtsServerLoginAutomator
         }
 
         // The password is written with replaceExisting false, unlike the username.
-        if (!TrySetLoginFieldValue(passwordField, input.Password, replaceExisting: false))
+        if (!TrySetLoginFieldValue(passwordField, input.Password, verifyValue: false))
         {
             return new LoginAutomationResult(
                 CredentialsSubmitted: false,
@@ -187,7 +187,7 @@ public sealed partial class GtsServerLoginAutomator
         }
 
         progress?.Report("Submitting username/email and password on the login form.");
-        if (!TrySetLoginFieldValue(usernameField, input.Username, replaceExisting: true))
+        if (!TrySetLoginFieldValue(usernameField, input.Username, verifyValue: true))
         {
             return new LoginAutomationResult(
                 CredentialsSubmitted: false,
@@ -198,7 +198,7 @@ public sealed partial class GtsServerLoginAutomator
                 Message: "ForgeRock username/email field was detected, but username could not be entered.");
         }
 
-        if (!TrySetLoginFieldValue(passwordField, input.Password, replaceExisting: false))
+        if (!TrySetLoginFieldValue(passwordField, input.Password, verifyValue: false))
         {
             return new LoginAutomationResult(
                 CredentialsSubmitted: false,
@@ -732,7 +732,7 @@ public sealed partial class GtsServerLoginAutomator
         var usernameField = FindUsernameField();
         if (usernameField is not null)
         {
-            TrySetLoginFieldValue(usernameField, input.Username, replaceExisting: true);
+            TrySetLoginFieldValue(usernameField, input.Username, verifyValue: true);
         }
     }
 
