@@ -182,7 +182,7 @@ public sealed partial class GtsServerLoginAutomator
                 using (cache.Activate())
                 {
                     var cached = preparation
-                        .FindAll(TreeScope.Descendants, Condition.TrueCondition)
+                        .FindAll(TreeScope.Descendants, System.Windows.Automation.Condition.TrueCondition)
                         .Cast<AutomationElement>()
                         .Where(element => !element.Cached.IsOffscreen)
                         .ToArray();

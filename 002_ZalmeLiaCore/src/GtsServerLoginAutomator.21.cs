@@ -581,7 +581,7 @@ public sealed partial class GtsServerLoginAutomator
         }
         bool printSucceeded = false;
 
-        void ObservePrintStage(string plan) => printSession = printSession.ObserveExecutionStage(plan);
+        void ObservePrintStage(string plan) => printSession = printSession.ObserveStage(plan);
 
         // Polls until the deadline. The loop acts only on what it observes each pass: the
         // completion prompt comes first, then an existing PDF, then the Result Print click, then
