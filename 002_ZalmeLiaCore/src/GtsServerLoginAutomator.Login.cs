@@ -108,32 +108,39 @@ public sealed partial class GtsServerLoginAutomator
             deadline,
             progress,
             cancellationToken);
-        var observedGateOutcome = await ResolveObservedLaunchGateResultAsync(
-            launch,
-            deadline,
-            allowDefaultResumeExtension: !timeout.HasValue,
-            loginInput,
-            progress,
-            cancellationToken,
-            finalLaunchGateHandoffBudget,
-            sharedRecoveryBudget);
-        if (observedGateOutcome is not null)
+        try
         {
-            EndPendingBrowserOwnershipLaunch();
-            return observedGateOutcome;
-        }
+            var observedGateOutcome = await ResolveObservedLaunchGateResultAsync(
+                launch,
+                deadline,
+                allowDefaultResumeExtension: !timeout.HasValue,
+                loginInput,
+                progress,
+                cancellationToken,
+                finalLaunchGateHandoffBudget,
+                sharedRecoveryBudget);
+            if (observedGateOutcome is not null)
+            {
+                return observedGateOutcome;
+            }
 
-        CloseExistingSessionResetPreflightForActiveRun();
-        return await WaitForKnownAutomationStateAfterLaunchAsync(
-            true,
-            launchTarget,
-            deadline,
-            !timeout.HasValue,
-            loginInput,
-            progress,
-            cancellationToken,
-            sharedRecoveryBudget ?? new GtsUnresponsiveRecoveryBudget(deadline.ToUniversalTime()),
-            finalLaunchGateHandoffBudget);
+            CloseExistingSessionResetPreflightForActiveRun();
+            return await WaitForKnownAutomationStateAfterLaunchAsync(
+                true,
+                launchTarget,
+                deadline,
+                !timeout.HasValue,
+                loginInput,
+                progress,
+                cancellationToken,
+                sharedRecoveryBudget ?? new GtsUnresponsiveRecoveryBudget(deadline.ToUniversalTime()),
+                finalLaunchGateHandoffBudget);
+        }
+        finally
+        {
+            // Ownership of this launch ends on every exit after it, as on the CDP path.
+            EndPendingBrowserOwnershipLaunch();
+        }
     }
 
     /// <summary>
