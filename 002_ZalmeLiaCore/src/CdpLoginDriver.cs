@@ -330,7 +330,7 @@ public sealed class CdpLoginDriver
                     // click match. Otherwise the window opens 2 minutes before the prompt was
                     // first seen, for example prompt at 10:05 accepts mail from 10:03 on.
                     var request = new MfaCodeRequest(
-                        ReceivedNoEarlierThan: mfaEmailRequestedAt ?? mfaPromptSince.Value.Subtract(TimeSpan.FromMinutes(2)));
+                        RequestedAt: mfaEmailRequestedAt ?? mfaPromptSince.Value.Subtract(TimeSpan.FromMinutes(2)));
                     progress?.Report($"CDP login: MFA mailbox check {mfaEmailLookupAttempt} looking for a fresh MFA code.");
                     try
                     {

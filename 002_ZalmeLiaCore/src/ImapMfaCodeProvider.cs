@@ -62,6 +62,12 @@ public sealed class ImapMfaCodeProvider : IMfaCodeProvider
             return null;
         }
 
+        return await TryGetLatestCodeAsync(credentials, request, cancellationToken);
+    }
+
+    /// <summary>The mailbox lookup with the credentials already loaded.</summary>
+    internal static async Task<MfaCodeResult?> TryGetLatestCodeAsync(StoredEmailCredentials credentials, MfaCodeRequest request, CancellationToken cancellationToken)
+    {
         using var client = new ImapClient();
         await client.ConnectAsync(credentials.ImapServer, credentials.ImapPort, MailKit.Security.SecureSocketOptions.Auto, cancellationToken);
         await client.AuthenticateAsync(credentials.EmailAddress, credentials.Password, cancellationToken);

@@ -87,7 +87,7 @@ public static class RelayMessages
                     Vin: scanVin?.Trim().ToUpperInvariant(),
                     Workflow: TryString(obj, "workflow"));
             case "cmd.cancel":
-                return new RelayInboundMessage(RelayInboundKind.Cancel, from);
+                return new RelayInboundMessage(RelayInboundKind.CancelRun, from);
             case "vin.set":
                 string? vin = TryString(obj, "vin");
                 if (!IsValidVin(vin))
@@ -97,7 +97,7 @@ public static class RelayMessages
 
                 // VINs are normalised to trimmed upper case so comparisons downstream match
                 // regardless of phone input.
-                return new RelayInboundMessage(RelayInboundKind.VinSet, from, Vin: vin!.Trim().ToUpperInvariant());
+                return new RelayInboundMessage(RelayInboundKind.SetVin, from, Vin: vin!.Trim().ToUpperInvariant());
             case "otp.code":
                 string? code = TryString(obj, "code");
                 string? requestIdOtp = TryString(obj, "requestId");
@@ -109,7 +109,7 @@ public static class RelayMessages
                 return new RelayInboundMessage(
                     RelayInboundKind.OtpCode,
                     from,
-                    Code: code!.Trim(),
+                    OtpCode: code!.Trim(),
                     RequestId: requestIdOtp!.Trim().ToLowerInvariant());
             case "otp.ready":
                 string? readyId = TryString(obj, "requestId");
@@ -119,7 +119,7 @@ public static class RelayMessages
                 }
 
                 return new RelayInboundMessage(
-                    RelayInboundKind.OtpReady,
+                    RelayInboundKind.OtpPhoneReady,
                     from,
                     RequestId: readyId!.Trim().ToLowerInvariant());
             default:
