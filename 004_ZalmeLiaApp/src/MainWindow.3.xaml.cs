@@ -69,8 +69,8 @@ public partial class MainWindow
                         message.RequestId!,
                         message.OtpCode!,
                         DateTimeOffset.Now,
-                        senderDeviceId: message.From?.Id,
-                        senderLabel: message.From?.Label);
+                        sourcePhoneId: message.From?.Id,
+                        sourceLabel: message.From?.Label);
                     AppendWorkflowLine(
                         "REMOTE",
                         accepted

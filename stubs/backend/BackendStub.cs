@@ -134,6 +134,7 @@ public sealed class BackendStub : IAsyncDisposable
                 ? Results.Ok(new { revoked = body.MobileDeviceId })
                 : Error(StatusCodes.Status404NotFound, "No such phone is paired with this desktop.", "not_found");
         });
+        MobileRelay.Map(app, state);
 
         app.MapGet("/v1/module-knowledge/capabilities", (HttpRequest request) =>
             state.FindDesktop(BearerToken(request)) is null

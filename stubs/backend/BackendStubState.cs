@@ -63,7 +63,7 @@ public sealed record KnowledgeRow(string Year, string Make, string Model, string
 
 public sealed record KnowledgePage(List<KnowledgeRow> Rows, bool HasMore, string? NextCursor);
 
-public sealed class BackendStubState
+public sealed partial class BackendStubState
 {
     public const int CaptureSchemaVersion = 3;
     public static readonly TimeSpan PairingLifetime = TimeSpan.FromMinutes(10);
