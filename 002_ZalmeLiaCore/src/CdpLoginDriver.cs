@@ -189,7 +189,7 @@ public sealed class CdpLoginDriver
                         {
                             dealerCodeRequest = MfaCodeRequest.CreateSms(
                                 DateTimeOffset.Now,
-                                hint: ExtractDealerSmsHint(observation.VisibleText));
+                                accountHint: ExtractDealerSmsHint(observation.VisibleText));
                         }
 
                         // The paired phones are given up to 30 seconds to get ready before the
