@@ -131,11 +131,7 @@ public sealed class MobileRelayClient : IAsyncDisposable
                 return;
             }
 
-            // Past the parser's limit the bytes are no longer kept; the parser then drops the message.
-            if (message.Length <= RelayMessages.MaxMessageChars)
-            {
-                message.Write(buffer, 0, received.Count);
-            }
+            message.Write(buffer, 0, received.Count);
 
             if (!received.EndOfMessage)
             {
