@@ -140,7 +140,7 @@ public sealed partial class GtsServerLoginAutomator
                 {
                     return CreateSensitiveUiaActionQuarantineResult(
                         launched: false,
-                        gtsWindowTitle: launchTarget);
+                        launchTarget: launchTarget);
                 }
 
                 if (closeDispatch == GtsBoundWindowCloseDispatchResult.RequiresSupervision)
@@ -182,7 +182,7 @@ public sealed partial class GtsServerLoginAutomator
             {
                 return CreateSensitiveUiaActionQuarantineResult(
                     launched: false,
-                    gtsWindowTitle: launchTarget);
+                    launchTarget: launchTarget);
             }
 
             if (processTreeResult != GtsSessionCleanupResult.Completed)
@@ -204,7 +204,7 @@ public sealed partial class GtsServerLoginAutomator
         {
             return CreateSensitiveUiaActionQuarantineResult(
                 launched: false,
-                gtsWindowTitle: launchTarget);
+                launchTarget: launchTarget);
         }
 
         if (cleanupResult == GtsSessionCleanupResult.RequiresSupervision)
@@ -260,7 +260,7 @@ public sealed partial class GtsServerLoginAutomator
             {
                 return CreateSensitiveUiaActionQuarantineResult(
                     launched: false,
-                    gtsWindowTitle: launchTarget);
+                    launchTarget: launchTarget);
             }
 
             if (processTreeResult != GtsSessionCleanupResult.Completed)
@@ -311,7 +311,7 @@ public sealed partial class GtsServerLoginAutomator
         IProgress<string>? progress,
         CancellationToken cancellationToken)
     {
-        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, throwOnCancellation: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) ||
             operationLease is null)
         {
             return IsSensitiveUiaActionSessionQuarantined()
@@ -461,7 +461,7 @@ public sealed partial class GtsServerLoginAutomator
     /// </summary>
     private IReadOnlyList<AutomationElement> FindRedundantGtsSessionWindows(string launchTarget)
     {
-        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, throwOnCancellation: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) ||
             operationLease is null)
         {
             return [];
@@ -509,7 +509,7 @@ public sealed partial class GtsServerLoginAutomator
         string launchTarget,
         out IReadOnlyList<AutomationElement> windows)
     {
-        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, throwOnCancellation: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) ||
             operationLease is null)
         {
             windows = [];

@@ -441,7 +441,7 @@ public sealed partial class GtsServerLoginAutomator
         {
             return false;
         }
-        if (!TryAcquireGtsAutomationOperationLease(out var launchLease, observableRecovery: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var launchLease, bindToCurrentContext: true) ||
             launchLease is null)
         {
             return false;
@@ -824,7 +824,7 @@ public sealed partial class GtsServerLoginAutomator
     {
         try
         {
-            if (!TryAcquireGtsAutomationOperationLease(out var serverLease, observableRecovery: true) ||
+            if (!TryAcquireGtsAutomationOperationLease(out var serverLease, bindToCurrentContext: true) ||
                 serverLease is null)
             {
                 return;

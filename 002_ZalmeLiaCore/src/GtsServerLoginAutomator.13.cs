@@ -492,7 +492,7 @@ public sealed partial class GtsServerLoginAutomator
         CancellationToken cancellationToken)
     {
         // Without the operation lease, no observation is attempted and the result is null.
-        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? operationLease, userVisibleInteraction: true)
+        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? operationLease, bindToCurrentContext: true)
             || operationLease is null)
         {
             return null;

@@ -47,7 +47,7 @@ public sealed partial class GtsServerLoginAutomator
         if (!observedLoader.MayDispatch
             || !TryAcquireGtsAutomationOperationLease(
                 out var leaseToken,
-                rejectIfSessionQuarantined: true)
+                bindToCurrentContext: true)
             || leaseToken is null)
         {
             // A quarantined session means an earlier sensitive action may have left the UI in an
@@ -110,7 +110,7 @@ public sealed partial class GtsServerLoginAutomator
                         boundaryInvoke.Invoke();
                     });
             },
-            safetyClass: GtsSensitiveActionSafety.Conservative);
+            actionSafety: GtsSensitiveActionSafety.Conservative);
         // The out values are copied only when dispatch is confirmed; on any other result the
         // caller sees a null document id and attempt zero.
         if (result == UiaActionDispatchResult.Dispatched)
@@ -404,7 +404,7 @@ public sealed partial class GtsServerLoginAutomator
 
         if (!TryAcquireGtsAutomationOperationLease(
                 out var leaseToken,
-                rejectIfSessionQuarantined: true)
+                bindToCurrentContext: true)
             || leaseToken is null)
         {
             return IsSensitiveUiaActionSessionQuarantined()
@@ -561,7 +561,7 @@ public sealed partial class GtsServerLoginAutomator
                         Interlocked.Exchange(ref dispatchCommitted, 1);
                     });
             },
-            safetyClass: GtsSensitiveActionSafety.Conservative);
+            actionSafety: GtsSensitiveActionSafety.Conservative);
         boundaryDiagnostic =
             $"stage: {Volatile.Read(in boundaryStage)}; elapsed: {boundaryStopwatch.ElapsedMilliseconds} ms; dispatch committed: {Volatile.Read(in dispatchCommitted) != 0}";
         return result;

@@ -303,7 +303,7 @@ public sealed partial class GtsServerLoginAutomator
 
         // Reusing the agent's existing lease is allowed, but without a lease nothing is
         // dispatched. A quarantine is reported before the ownership conflict.
-        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, allowReusedAgentLease: true) || operationLease is null)
+        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) || operationLease is null)
         {
             return IsSensitiveUiaActionSessionQuarantined()
                 ? CreateSensitiveUiaActionQuarantineResult(launched, launchTarget)

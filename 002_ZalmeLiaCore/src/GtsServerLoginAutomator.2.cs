@@ -325,7 +325,7 @@ public sealed partial class GtsServerLoginAutomator
                             loadingVisibleFor,
                             now - lastLoadingChangedAt,
                             consecutiveStaticLoaderSamples,
-                            requiredConsecutiveStaticSamples: 5) &&
+                            requiredStaticSamples: 5) &&
                             now >= nextLoadingRetryAfter)
                         {
                             brokenLoaderDetected = true;

@@ -498,7 +498,7 @@ public sealed partial class GtsServerLoginAutomator
     {
         // Without the operation lease the inventory could race another automation step. An
         // indeterminate observation is returned instead of a partial one.
-        if (!TryAcquireGtsAutomationOperationLease(out var inventoryOperationLease, blockUntilAvailable: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var inventoryOperationLease, bindToCurrentContext: true) ||
             inventoryOperationLease is null)
         {
             return CreateIndeterminateResumeSessionObservation();

@@ -196,9 +196,9 @@ public sealed partial class GtsServerLoginAutomator
         IProgress<string>? progress,
         CancellationToken cancellationToken)
     {
-        // With acquireIfSessionBusy the lease may still be refused. A quarantined UIA session
+        // The lease may be refused. A quarantined UIA session
         // takes precedence over the generic supervision result.
-        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? cleanupOperation, acquireIfSessionBusy: true)
+        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? cleanupOperation, bindToCurrentContext: true)
             || cleanupOperation is null)
         {
             if (IsSensitiveUiaActionSessionQuarantined())
@@ -489,7 +489,7 @@ public sealed partial class GtsServerLoginAutomator
         IProgress<string>? progress,
         CancellationToken cancellationToken)
     {
-        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? cleanupOperation, acquireIfSessionBusy: true)
+        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? cleanupOperation, bindToCurrentContext: true)
             || cleanupOperation is null)
         {
             if (IsSensitiveUiaActionSessionQuarantined())

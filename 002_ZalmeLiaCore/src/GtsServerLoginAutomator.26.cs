@@ -291,14 +291,14 @@ public sealed partial class GtsServerLoginAutomator
 
         public GtsAutomationOperationLease(
             GtsAutomationOperationContext context,
-            bool ownsGlobalLease,
-            bool boundToCurrentContext,
-            bool tracksNestedLease = false)
+            bool releaseGlobalLease,
+            bool restoreExecutionContext,
+            bool detachedFromCreatingContext = false)
         {
             _context = context;
-            _ownsGlobalLease = ownsGlobalLease;
-            _boundToCurrentContext = boundToCurrentContext;
-            _tracksNestedLease = tracksNestedLease;
+            _ownsGlobalLease = releaseGlobalLease;
+            _boundToCurrentContext = restoreExecutionContext;
+            _tracksNestedLease = detachedFromCreatingContext;
         }
 
         public void Dispose()

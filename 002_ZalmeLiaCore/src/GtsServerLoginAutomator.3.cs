@@ -16,10 +16,10 @@ public sealed partial class GtsServerLoginAutomator
         // With no windows there is nothing to close, and a relaunch is never attempted blind.
         if (alreadyLaunchedWindows.Count == 0)
             return GtsLoadingRecoveryResult.None;
-        // claimRecoveryClose marks this lease as the one allowed to close windows. If the lease is
+        // If the lease is
         // refused, the result depends only on whether the process is quarantined, so a refusal for
         // any other reason just means "not this time".
-        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? recoveryOperation, claimRecoveryClose: true)
+        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? recoveryOperation, bindToCurrentContext: true)
             || recoveryOperation is null)
         {
             return IsSensitiveUiaActionSessionQuarantined()
@@ -182,7 +182,7 @@ public sealed partial class GtsServerLoginAutomator
         // With no failed-launch windows there is nothing to clear or close.
         if (failedLaunchWindows.Count == 0)
             return GtsLoadingRecoveryResult.None;
-        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? recoveryOperation, claimRecoveryClose: true)
+        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? recoveryOperation, bindToCurrentContext: true)
             || recoveryOperation is null)
         {
             return IsSensitiveUiaActionSessionQuarantined()

@@ -69,7 +69,7 @@ public sealed partial class GtsServerLoginAutomator
         cancellationToken.ThrowIfCancellationRequested();
         // Blocks until the automation lease is free. A failed or null lease means another
         // operation's state is unknown, so supervision is required.
-        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, blockUntilAvailable: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) ||
             operationLease is null)
         {
             return IsSensitiveUiaActionSessionQuarantined()

@@ -31,7 +31,7 @@ public sealed partial class GtsServerLoginAutomator
     {
         // The lease serializes UIA operations; waiting for an existing holder keeps this recovery
         // from interleaving with another automation action on the same windows.
-        if (!TryAcquireGtsAutomationOperationLease(out var recoveryOperation, waitForExisting: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var recoveryOperation, bindToCurrentContext: true) ||
             recoveryOperation is null)
         {
             // A failed lease is reported as quarantine only when the session is actually
@@ -364,7 +364,7 @@ public sealed partial class GtsServerLoginAutomator
             cancellationToken.ThrowIfCancellationRequested();
             // The launch callback reports the attempt as no longer current once cancellation is
             // requested, so a cancel arriving at handoff stops the launch.
-            if (!LaunchConfiguredTarget(launchTarget, preferProfile: false, stillCurrent: () => !cancellationToken.IsCancellationRequested))
+            if (!LaunchConfiguredTarget(launchTarget, finalMutationGuard: () => !cancellationToken.IsCancellationRequested))
             {
                 // A false result caused by cancellation is raised as cancellation rather than
                 // reported as another session being found.
@@ -512,7 +512,7 @@ public sealed partial class GtsServerLoginAutomator
     /// </summary>
     private static bool TryCaptureBrowserWindowIdentityBaseline(out IReadOnlyList<GtsBrowserWindowIdentity> baseline)
     {
-        if (!TryAcquireGtsAutomationOperationLease(out var baselineOperation, waitForExisting: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var baselineOperation, bindToCurrentContext: true) ||
             baselineOperation is null)
         {
             baseline = Array.Empty<GtsBrowserWindowIdentity>();

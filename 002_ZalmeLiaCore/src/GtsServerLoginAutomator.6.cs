@@ -190,7 +190,7 @@ public sealed partial class GtsServerLoginAutomator
                 // operation. A failed commit, or a null launch budget, stops the flow before
                 // anything is closed.
                 if (!(unresponsiveRecoveryBudget ??
-                      new GtsUnresponsiveRecoveryBudget(deadline.ToUniversalTime(), replacementCount: 0))
+                      new GtsUnresponsiveRecoveryBudget(deadline.ToUniversalTime(), committedReplacementAttempts: 0))
                         .TryCommitReplacement(
                             contentProviderCommitTimeUtc,
                             OwnedRecoveryCleanupAndReplacementReserve,
@@ -390,10 +390,10 @@ public sealed partial class GtsServerLoginAutomator
                     ? deadline
                     : DateTimeOffset.Now + FreshLaunchTimeout;
                 var activeLoaderResult = await WaitForKnownAutomationStateAfterLaunchAsync(
-                    navigateToModelSelection: false,
+                    launched: false,
                     launchTarget,
                     loaderDeadline,
-                    enforceLaunchTimeout: !timeout.HasValue && unresponsiveRecoveryBudget is null,
+                    allowDeadlineExtension: !timeout.HasValue && unresponsiveRecoveryBudget is null,
                     loginInput,
                     progress,
                     cancellationToken,
@@ -757,7 +757,7 @@ public sealed partial class GtsServerLoginAutomator
                                     DateTimeOffset.Now +
                                         (ExistingSessionRecognitionTimeout +
                                         OwnedRecoveryCleanupAndReplacementReserve)).ToUniversalTime(),
-                            replacementCount: 0);
+                            committedReplacementAttempts: 0);
                     if (!recoveryBudget.TryCommitReplacement(
                             DateTimeOffset.UtcNow,
                             OwnedRecoveryCleanupAndReplacementReserve,

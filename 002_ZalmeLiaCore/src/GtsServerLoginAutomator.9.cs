@@ -301,7 +301,7 @@ public sealed partial class GtsServerLoginAutomator
             return false;
         }
 
-        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, waitForUiaAccessLockForStep: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) ||
             operationLease is null)
         {
             return false;
@@ -885,7 +885,7 @@ public sealed partial class GtsServerLoginAutomator
         // Returns null when the session is unavailable or no lease is held, so a waiting caller
         // simply keeps polling until its deadline.
         if (IsSensitiveUiaActionSessionUnavailable() ||
-            !TryAcquireGtsAutomationOperationLease(out var operationLease, waitForUiaAccessLockForStep: true) ||
+            !TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) ||
             operationLease is null)
         {
             return null;
@@ -909,7 +909,7 @@ public sealed partial class GtsServerLoginAutomator
     private static bool TryPasteValue(AutomationElement element, string value, bool selectExistingText = false)
     {
         if (IsSensitiveUiaActionSessionUnavailable() ||
-            !TryAcquireGtsAutomationOperationLease(out var operationLease, waitForUiaAccessLockForStep: true) ||
+            !TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) ||
             operationLease is null)
         {
             return false;
@@ -985,7 +985,7 @@ public sealed partial class GtsServerLoginAutomator
 
     private static bool TrySetElementValueDirect(AutomationElement element, string value)
     {
-        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, waitForUiaAccessLockForStep: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) ||
             operationLease is null)
         {
             return false;

@@ -238,7 +238,7 @@ public sealed partial class GtsServerLoginAutomator
 
             // One driver client is used for both the login page action and the
             // post-login verification below.
-            if (!TryAcquireGtsAutomationOperationLease(out var cdpLease, waitForCompletion: true) || cdpLease is null)
+            if (!TryAcquireGtsAutomationOperationLease(out var cdpLease, bindToCurrentContext: true) || cdpLease is null)
             {
                 return IsSensitiveUiaActionSessionQuarantined()
                     ? CreateSensitiveUiaActionQuarantineResult(launchAttempted: true, launchTarget)
