@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Windows.Automation;
 using System.Windows.Threading;
 using System.Threading;
-using ZalmeLia.Core.Cdp;
 using ZalmeLia.GtsObservation.Contracts;
 
 namespace ZalmeLia.Core;
@@ -514,8 +513,8 @@ public sealed partial class GtsServerLoginAutomator
                         "#connect",
                         targetUrl: "GetResource/gts",
                         timeoutMs: 2000,
-                        frameName: null,
-                        expectedActionLabel: "Connect to Vehicle",
+                        title: null,
+                        label: "Connect to Vehicle",
                         cancellationToken),
                     IsSensitiveUiaActionSessionQuarantined,
                     cancellationToken);

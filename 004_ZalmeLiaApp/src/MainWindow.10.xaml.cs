@@ -26,7 +26,8 @@ public partial class MainWindow : Window
     private static readonly IReadOnlyList<ScanCardInfo> DefaultScanCards =
     [
         new("health-check", "Health Check", "Essential systems health overview.", "\uEB51", ScanCardKind.HealthCheckAutomation),
-        new("health-check-dtc-clear", "Health Check / DTC Clear", "Print, clear DTCs, then print post-clear results.", "\uE7BA", ScanCardKind.HealthCheckDtcClear)
+        new("health-check-dtc-clear", "Health Check / DTC Clear", "Print, clear DTCs, then print post-clear results.", "\uE7BA", ScanCardKind.HealthCheckDtcClear),
+        new("vehicle-exploration", "Vehicle Exploration Preview", "Simulation only: a technician report from the synthetic fixture.", "\uE721", ScanCardKind.VehicleExplorationPreview)
     ];
     private static readonly TimeSpan VoltageStaleAfter = TimeSpan.FromSeconds(30);
 
@@ -42,13 +43,13 @@ public partial class MainWindow : Window
     private sealed record ScanCardInfo(string Id, string Name, string Description, string Glyph, ScanCardKind Kind, CustomWorkflow? Workflow = null);
 
     /// <summary>
-    /// Takes only health-check print steps and hands them to the owning window's capture, passing
+    /// Takes only structured Health Check capture steps and hands them to the owning window's capture, passing
     /// the optional "phase" option, or null when it is absent.
     /// </summary>
     private sealed class StructuredHealthCheckCaptureStepExecutor(MainWindow owner) : IGtsWorkflowStepExecutor
     {
         public bool CanExecute(CustomWorkflowExecutableStep executableStep)
-            => executableStep.Kind == CustomWorkflowExecutableStepKind.HealthCheckPrint;
+            => executableStep.Kind == CustomWorkflowExecutableStepKind.CaptureStructuredHealthCheckData;
         public Task<GtsWorkflowStepExecutionOutcome> ExecuteAsync(CustomWorkflowExecutableStep executableStep, GtsWorkflowStepExecutionContext context, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
             => owner.CaptureHealthCheckScanDataAsync(
                 context.RunId,

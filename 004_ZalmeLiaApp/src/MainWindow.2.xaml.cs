@@ -89,13 +89,13 @@ public partial class MainWindow : Window
     private async Task<bool> EnsureCustomWorkflowExecutionAccessAsync(string workflowName)
     {
         var simulationMode = SimulationModeCheckBox.IsChecked == true;
-        var decision = Core.CustomWorkflowLicensePolicy.Evaluate(_licenseSnapshot, Core.CustomWorkflowLicenseAction.RunAgainstDiagnosticApp, simulationMode);
+        var decision = Core.CustomWorkflowLicensePolicy.Evaluate(_licenseSnapshot, Core.CustomWorkflowLicenseAction.Execute, simulationMode);
         // Only retry online when the policy says the license needs attention; users who just need
         // to sign in or upgrade skip the network round trip.
         if (!decision.IsAllowed && !decision.ShouldShowSignInOrUpgrade)
         {
             await RefreshLicenseOnceAsync(userInitiated: false, CancellationToken.None);
-            decision = Core.CustomWorkflowLicensePolicy.Evaluate(_licenseSnapshot, Core.CustomWorkflowLicenseAction.RunAgainstDiagnosticApp, simulationMode);
+            decision = Core.CustomWorkflowLicensePolicy.Evaluate(_licenseSnapshot, Core.CustomWorkflowLicenseAction.Execute, simulationMode);
         }
 
         if (decision.IsAllowed)
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
                 var batchTotal = await service.SyncAllPendingAsync(
                     license.LicenseToken,
                     licenseId,
-                    maxBatchesPerVehicle: 10,
+                    batchSize: 10,
                     cancellationToken);
                 // Sums counters across passes so one summary line reports every batch; the first
                 // pass seeds the total directly.
@@ -741,7 +741,7 @@ public partial class MainWindow : Window
     {
         await StopRelayInternalAsync();
         RemoteControlStatusText.Text = statusText;
-        RefreshPairedPhonePresenceUi(connected: false, phoneCount: 0);
+        RefreshPairedPhonePresenceUi(desktopOnline: false, phoneCount: 0);
     }
 
     private async Task StopRelayInternalAsync()
