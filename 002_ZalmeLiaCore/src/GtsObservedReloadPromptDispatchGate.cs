@@ -27,6 +27,10 @@ internal sealed class GtsObservedReloadPromptDispatchGate
     internal bool IsClaimed(string ticket)
         => string.Equals(Volatile.Read(in _claimedTicket), ticket, StringComparison.Ordinal);
 
+    /// <summary>A dispatch is admitted only for the ticket that was claimed.</summary>
+    internal bool CanDispatch(string? ticket)
+        => ticket is not null && IsClaimed(ticket);
+
     internal void Reset()
         => Interlocked.Exchange(ref _claimedTicket, null);
 }

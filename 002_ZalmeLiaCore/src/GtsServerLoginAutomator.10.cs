@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
+using Condition = System.Windows.Automation.Condition;
 
 namespace ZalmeLia.Core;
 
@@ -222,7 +223,7 @@ public sealed partial class GtsServerLoginAutomator
         // originally captured identities is still present, and a complete root scan finds zero
         // roots. The stable-scan check below is then also required.
         var cleanClose = cleanupResult == GtsSessionCleanupResult.Completed &&
-            GetExpectedBrowserWindowPresence(redundantWindowIdentities, out var exactRemainingWindowsAfterClose) == GtsBrowserIdentityPresence.Missing &&
+            GetExpectedBrowserWindowPresence(redundantWindowIdentities, out var exactRemainingWindowsAfterClose) == GtsBrowserIdentityPresence.Absent &&
             FindAutomationOwnedRealGtsBrowserRootProcesses(launchTarget) is { Complete: true, Roots.Count: 0 };
         if (cleanClose &&
             await VerifyNoKnownGtsSessionWindowsAsync(launchTarget, cancellationToken))
@@ -279,7 +280,7 @@ public sealed partial class GtsServerLoginAutomator
         // complete scan must find zero owned roots, and two stable clean scans must pass.
         var remaining = FindRedundantGtsSessionWindows(launchTarget);
         var finalAutomationOwnedRootScan = FindAutomationOwnedRealGtsBrowserRootProcesses(launchTarget);
-        if (GetExpectedBrowserWindowPresence(redundantWindowIdentities, out var exactRemainingWindowsAfterForced) == GtsBrowserIdentityPresence.Missing &&
+        if (GetExpectedBrowserWindowPresence(redundantWindowIdentities, out var exactRemainingWindowsAfterForced) == GtsBrowserIdentityPresence.Absent &&
             remaining.Count == 0 &&
             finalAutomationOwnedRootScan.Complete &&
             finalAutomationOwnedRootScan.Roots.Count == 0 &&
@@ -316,7 +317,7 @@ public sealed partial class GtsServerLoginAutomator
         {
             return IsSensitiveUiaActionSessionQuarantined()
                 ? GtsSessionCleanupResult.UiaSessionQuarantined
-                : GtsSessionCleanupResult.Incomplete;
+                : GtsSessionCleanupResult.NotCompleted;
         }
 
         using (operationLease)
@@ -421,7 +422,7 @@ public sealed partial class GtsServerLoginAutomator
 
         return FindRedundantGtsSessionWindows(launchTarget).Count == 0
             ? GtsSessionCleanupResult.Completed
-            : GtsSessionCleanupResult.Incomplete;
+            : GtsSessionCleanupResult.NotCompleted;
     }
 
     private async Task<bool> VerifyNoKnownGtsSessionWindowsAsync(string launchTarget, CancellationToken cancellationToken)
@@ -698,7 +699,7 @@ public sealed partial class GtsServerLoginAutomator
         {
             var promptSignals = new List<string?>();
             promptSignals.Add(promptContainer.Current.Name);
-            using (var buttonRequest = new CacheRequest())
+            var buttonRequest = new CacheRequest();
             {
                 buttonRequest.Add(AutomationElement.NameProperty);
                 using var activation = buttonRequest.Activate();
@@ -872,7 +873,7 @@ public sealed partial class GtsServerLoginAutomator
         Func<GtsStalledLoaderActionBoundaryResult>? additionalDispatchBoundaryGuard = null)
     {
         // If an action guard is supplied without a dispatch guard, the dispatch boundary defaults
-        // to RequiresSupervision rather than Proceed. Supplying one guard therefore never leaves
+        // to RequiresSupervision rather than Clear. Supplying one guard therefore never leaves
         // the dispatch step unguarded.
         var effectiveDispatchBoundaryGuard = additionalDispatchBoundaryGuard;
         if (additionalActionBoundaryGuard is not null && effectiveDispatchBoundaryGuard is null)
@@ -885,10 +886,10 @@ public sealed partial class GtsServerLoginAutomator
         return TryCloseBoundWindowGracefully(
             expectedIdentity,
             () => TryRevalidateBrowserOwnershipAtCloseBoundary(expectedIdentity, expectedOwnershipScope)
-                ? (additionalActionBoundaryGuard?.Invoke() ?? GtsStalledLoaderActionBoundaryResult.Proceed)
+                ? (additionalActionBoundaryGuard?.Invoke() ?? GtsStalledLoaderActionBoundaryResult.Clear)
                 : GtsStalledLoaderActionBoundaryResult.RequiresSupervision,
             () => TryRevalidateBrowserOwnershipAtCloseBoundary(expectedIdentity, expectedOwnershipScope)
-                ? (effectiveDispatchBoundaryGuard?.Invoke() ?? GtsStalledLoaderActionBoundaryResult.Proceed)
+                ? (effectiveDispatchBoundaryGuard?.Invoke() ?? GtsStalledLoaderActionBoundaryResult.Clear)
                 : GtsStalledLoaderActionBoundaryResult.RequiresSupervision);
     }
 
@@ -944,7 +945,7 @@ public sealed partial class GtsServerLoginAutomator
     {
         return TryCloseBoundWindowGracefully(
             expectedIdentity,
-            additionalActionBoundaryGuard: null,
-            additionalDispatchBoundaryGuard: null);
+            actionBoundaryGuard: null,
+            closeDispatchBoundaryGuard: null);
     }
 }

@@ -166,7 +166,7 @@ public sealed partial class GtsServerLoginAutomator
                 return UiaActionDispatchResult.OutcomeUnknown;
             }
 
-            dispatchLease = new SensitiveUiaActionDispatchLease();
+            dispatchLease = new SensitiveUiaActionDispatchLease { Deadline = deadline };
             // Suppressing flow keeps the worker from inheriting the caller's ambient operation
             // context. The action runs only with the lease it is handed.
             using (ExecutionContext.SuppressFlow())

@@ -517,7 +517,7 @@ public sealed partial class GtsServerLoginAutomator
 
                         boundaryStage = "checking retry budget";
                         // A ticket that cannot be built is passed as null to CanDispatch.
-                        return ObservedReloadPromptRetryBudget.CanDispatch(
+                        return _observedReloadPromptDispatchGate.CanDispatch(
                             TryBuildObservedReloadPromptActionTicket(
                                 response,
                                 loaderWindow,

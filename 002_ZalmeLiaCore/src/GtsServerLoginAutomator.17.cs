@@ -155,7 +155,7 @@ namespace ZalmeLia.Core
                 if (!GtsObservedReloadPromptPolicy.TryResolveActionableContainer(
                         visibleText,
                         buttonEvidence,
-                        ref kind) ||
+                        out kind) ||
                     kind != expectedPrompt.Kind ||
                     !IsExactRuntimeIdButton(
                         buttons,

@@ -734,8 +734,8 @@ public sealed partial class GtsServerLoginAutomator
             out var dispatchedReceipt,
             out var rejectionReason,
             sensitiveAction
-                ? GtsSensitiveActionSafety.RequiresSensitiveUiaActionSafety
-                : GtsSensitiveActionSafety.None);
+                ? GtsSensitiveActionSafety.SafeNavigation
+                : GtsSensitiveActionSafety.Conservative);
         // An unknown outcome means the click may have happened. It is never retried: a reset step
         // with a receipt waits for its postcondition, and anything else sends the session to
         // quarantine.

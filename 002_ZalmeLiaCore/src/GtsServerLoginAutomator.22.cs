@@ -512,7 +512,7 @@ public sealed partial class GtsServerLoginAutomator
             // UnknownProcessCount is 1, so the session can never read as stable.
             return new GtsResumeSessionObservation(
                 HasBrowserHostedSession: true,
-                LoadingScreenVisible: launchTarget != null && TryGetGtsLoadingScreenSignature(launchTarget, out _),
+                LoadingScreenVisible: launchTarget != null && TryGetGtsLoadingScreenSignature(launchTarget, out var _),
                 ResponsiveProcessCount: 0,
                 UnresponsiveProcessCount: 0,
                 CanSafelyRestartBrowserSession: false,
@@ -652,7 +652,7 @@ public sealed partial class GtsServerLoginAutomator
         var candidateWindowSet = candidateWindows.Count;
         return new GtsResumeSessionObservation(
             HasBrowserHostedSession: candidateWindowSet > 0,
-            LoadingScreenVisible: launchTarget != null && TryGetGtsLoadingScreenSignature(launchTarget, out _),
+            LoadingScreenVisible: launchTarget != null && TryGetGtsLoadingScreenSignature(launchTarget, out var _),
             ResponsiveProcessCount: responsiveProcessCount,
             UnresponsiveProcessCount: unresponsiveProcessCount,
             CanSafelyRestartBrowserSession: stableSession &&

@@ -342,8 +342,8 @@ public sealed partial class GtsServerLoginAutomator
                 return GtsSessionCleanupResult.NotCompleted;
             }
 
-            // The first callback re-verifies the pinned page. The second reports PredicateChanged
-            // if the frame was replaced, and ObservedClear if the session no longer qualifies for
+            // The first callback re-verifies the pinned page. The second reports LoaderChanged
+            // if the frame was replaced, and also LoaderChanged if the session no longer qualifies for
             // closing.
             GtsBoundWindowCloseDispatchResult closeResult = TryCloseOwnedBoundWindowGracefully(
                 ownedBindingIdentity,
@@ -357,7 +357,7 @@ public sealed partial class GtsServerLoginAutomator
                     cancellationToken.ThrowIfCancellationRequested();
                     if (!ReferenceEquals(TryFindGtsContentFrame(launchTarget), contentFrame))
                     {
-                        return GtsStalledLoaderActionBoundaryResult.PredicateChanged;
+                        return GtsStalledLoaderActionBoundaryResult.LoaderChanged;
                     }
 
                     GtsResumeSessionObservation liveness =
@@ -365,8 +365,8 @@ public sealed partial class GtsServerLoginAutomator
                     return GtsLaunchReliabilityPolicy.CanCloseUnresponsiveSessionAtBoundary(
                         expectedIdentitySet,
                         liveness)
-                            ? GtsStalledLoaderActionBoundaryResult.PredicatePreserved
-                            : GtsStalledLoaderActionBoundaryResult.ObservedClear;
+                            ? GtsStalledLoaderActionBoundaryResult.Clear
+                            : GtsStalledLoaderActionBoundaryResult.LoaderChanged;
                 });
             cancellationToken.ThrowIfCancellationRequested();
             // An unknown UIA outcome quarantines the session. No later step may kill a process or
@@ -555,13 +555,13 @@ public sealed partial class GtsServerLoginAutomator
                 return GtsSessionCleanupResult.NotCompleted;
             }
 
-            // Both callbacks return Unresolved because this path has no pinned content frame to
+            // Both callbacks return Clear because this path has no pinned content frame to
             // re-verify.
             GtsBoundWindowCloseDispatchResult closeResult = TryCloseOwnedBoundWindowGracefully(
                 identity,
                 ownership,
-                () => GtsStalledLoaderActionBoundaryResult.Unresolved,
-                () => GtsStalledLoaderActionBoundaryResult.Unresolved);
+                () => GtsStalledLoaderActionBoundaryResult.Clear,
+                () => GtsStalledLoaderActionBoundaryResult.Clear);
             cancellationToken.ThrowIfCancellationRequested();
             if (closeResult == GtsBoundWindowCloseDispatchResult.OutcomeUnknown)
             {

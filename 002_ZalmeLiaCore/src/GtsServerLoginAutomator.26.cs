@@ -199,7 +199,23 @@ public sealed partial class GtsServerLoginAutomator
         private const int Available = 0;
         private const int DispatchCommitted = 1;
         private const int Revoked = 2;
+        private readonly CancellationTokenSource _cancellation = new();
         private int _state;
+        private long _timedOutAtUtcTicks;
+
+        /// <summary>The action deadline; the worker checks it between its slower proof steps.</summary>
+        internal DateTimeOffset Deadline { get; init; } = DateTimeOffset.MaxValue;
+
+        /// <summary>Cancelled when the lease is revoked, so a worker still proving its target stops.</summary>
+        public CancellationToken CancellationToken => _cancellation.Token;
+
+        public bool IsTimedOut => TimedOutAtUtc.HasValue || DateTimeOffset.UtcNow >= Deadline;
+
+        /// <summary>When the waiting side revoked the lease; null while it has not.</summary>
+        public DateTimeOffset? TimedOutAtUtc
+            => Interlocked.Read(ref _timedOutAtUtcTicks) is var ticks and not 0
+                ? new DateTimeOffset(ticks, TimeSpan.Zero)
+                : null;
 
         public bool TryDispatch(Action dispatch)
         {
@@ -223,7 +239,16 @@ public sealed partial class GtsServerLoginAutomator
         /// committed or was revoked earlier.
         /// </summary>
         public bool TryRevokeBeforeDispatch()
-            => Interlocked.CompareExchange(ref _state, Revoked, Available) == Available;
+        {
+            if (Interlocked.CompareExchange(ref _state, Revoked, Available) != Available)
+            {
+                return false;
+            }
+
+            Interlocked.CompareExchange(ref _timedOutAtUtcTicks, DateTimeOffset.UtcNow.UtcTicks, 0);
+            _cancellation.Cancel();
+            return true;
+        }
 
         public bool WasDispatchCommitted
             => Volatile.Read(ref _state) == DispatchCommitted;

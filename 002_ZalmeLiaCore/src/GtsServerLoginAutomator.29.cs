@@ -329,6 +329,9 @@ public sealed partial class GtsServerLoginAutomator
         internal string InvalidationReason => Volatile.Read(in _invalidationReason)
             ?? "The exact authorized diagnostic browser identity or origin could not be rebound.";
 
+        /// <summary>The exact window identity this scope was authorized for.</summary>
+        internal GtsBrowserWindowIdentity FreshWindow => _authority.Identity;
+
         internal bool TryValidateCompleteInventory()
         {
             // The whole inventory must pass as one authorised set before windows[0] is trusted.

@@ -549,8 +549,8 @@ public sealed partial class GtsServerLoginAutomator
             // Any prompt evidence, including an incomplete scan (anything other than Inactive), or
             // a disabled loader window blocks the relaunch. Closing the browser could discard a
             // prompt the user still has to answer.
-            if (topLevelPromptResult != BrowserReloadPromptConfirmationResult.Inactive ||
-                promptResult != BrowserReloadPromptConfirmationResult.Inactive ||
+            if (topLevelPromptResult != BrowserReloadPromptConfirmationResult.None ||
+                promptResult != BrowserReloadPromptConfirmationResult.None ||
                 !IsExactGtsLoadingWindowNativeEnabled(loadingWindowIdentity))
             {
                 progress?.Report("Clean relaunch was withheld because loader-tree or owner-linked top-level prompt evidence was present, a prompt scan was incomplete, or the bound loader was not enabled. Preserve the browser and continue manually.");

@@ -14,7 +14,7 @@ public sealed partial class GtsServerLoginAutomator
     /// confirmation, a matching fresh boundary, a successful close dispatch and two stable absence
     /// observations. Every uncertain step leaves the window open.
     /// </summary>
-    public async Task<GtsSessionCleanupResult> TryCleanupContentProviderFailurePageAsync(
+    internal async Task<GtsSessionCleanupResult> TryCleanupContentProviderFailurePageAsync(
         string launchTarget,
         IReadOnlyList<GtsContentProviderUnavailableObservation> confirmedSamples,
         DateTimeOffset outerDeadline,
@@ -90,7 +90,7 @@ public sealed partial class GtsServerLoginAutomator
                     new HashSet<GtsBrowserWindowIdentity> { requiredIdentity },
                     out var browserWindows) != GtsBrowserIdentityPresence.Present ||
                 browserWindows.Count != 1 ||
-                EvaluateActionBoundary() != GtsStalledLoaderActionBoundaryResult.Passed)
+                EvaluateActionBoundary() != GtsStalledLoaderActionBoundaryResult.Clear)
             {
                 return GtsSessionCleanupResult.RequiresSupervision;
             }
@@ -109,7 +109,7 @@ public sealed partial class GtsServerLoginAutomator
             // The action boundary is checked again during the close. If it stopped passing, the
             // state can no longer be trusted, so supervision is required even if the close was
             // dispatched.
-            if (actionResult.ActionBoundary != GtsStalledLoaderActionBoundaryResult.Passed)
+            if (actionResult.ActionBoundary != GtsStalledLoaderActionBoundaryResult.Clear)
             {
                 return GtsSessionCleanupResult.RequiresSupervision;
             }

@@ -21,7 +21,7 @@ public sealed partial class GtsServerLoginAutomator
         string launchTarget,
         DateTimeOffset deadline,
         bool allowDeadlineExtension,
-        string loginInput,
+        SelrozoLoginInput loginInput,
         IProgress<string>? progress,
         CancellationToken cancellationToken,
         GtsUnresponsiveRecoveryBudget unresponsiveRecoveryBudget,

@@ -75,7 +75,8 @@ public sealed partial class GtsServerLoginAutomator
         NotMatched,
         NoBrowserChromeSignal,
         Matched,
-        Indeterminate
+        Indeterminate,
+        Gone
     }
 
     private enum GtsDocumentAncestry
@@ -139,7 +140,7 @@ public sealed partial class GtsServerLoginAutomator
         SafeNavigation
     }
 
-    private enum GtsSessionCleanupResult
+    internal enum GtsSessionCleanupResult
     {
         Completed,
         NotCompleted,

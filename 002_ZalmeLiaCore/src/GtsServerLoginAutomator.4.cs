@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using System.Management;
 using System.Windows;
 using System.Windows.Automation;
+using Condition = System.Windows.Automation.Condition;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using UiAutomationPoint = System.Windows.Point;
@@ -623,7 +624,8 @@ public sealed partial class GtsServerLoginAutomator
         var candidate = new GtsBrowserSessionCandidate(
             identity,
             exactMatch,
-            GetBrowserTabCountEvidence(window));
+            GetBrowserTabCountEvidence(window),
+            automationOwned);
         lock (_browserOwnershipGate)
         {
             // An active lease is revalidated against each candidate, and dropped as soon as it

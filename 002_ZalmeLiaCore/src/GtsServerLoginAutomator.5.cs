@@ -363,7 +363,7 @@ public sealed partial class GtsServerLoginAutomator
             expectedIdentities,
             out var windows);
         // A loader that is gone is not treated as prompt evidence.
-        if (presence == GtsBrowserIdentityPresence.Gone)
+        if (presence == GtsBrowserIdentityPresence.Absent)
         {
             return BrowserReloadPromptConfirmationResult.None;
         }
@@ -544,7 +544,7 @@ public sealed partial class GtsServerLoginAutomator
             expectedIdentities,
             out var windows);
         // Gone is treated as normal loader progression, not as uncertainty.
-        if (presence == GtsBrowserIdentityPresence.Gone)
+        if (presence == GtsBrowserIdentityPresence.Absent)
         {
             return GtsStalledLoaderActionBoundaryResult.LoaderChanged;
         }
@@ -606,7 +606,7 @@ public sealed partial class GtsServerLoginAutomator
                 == BrowserReloadPromptConfirmationResult.TopLevelInspectionIndeterminate
                 && GetExpectedBrowserWindowPresence(
                        expectedIdentities,
-                       out _) == GtsBrowserIdentityPresence.Gone)
+                       out _) == GtsBrowserIdentityPresence.Absent)
             {
                 // A transient top-level scan failure that coincides with the
                 // same loader being gone is the normal Reload-click progression,
@@ -629,7 +629,7 @@ public sealed partial class GtsServerLoginAutomator
             // a benign disappearance into uncertain prompt evidence.
             if (GetExpectedBrowserWindowPresence(
                     expectedIdentities,
-                    out _) == GtsBrowserIdentityPresence.Gone)
+                    out _) == GtsBrowserIdentityPresence.Absent)
             {
                 return GtsStalledLoaderActionBoundaryResult.LoaderChanged;
             }
@@ -643,7 +643,7 @@ public sealed partial class GtsServerLoginAutomator
         {
             if (GetExpectedBrowserWindowPresence(
                     expectedIdentities,
-                    out _) == GtsBrowserIdentityPresence.Gone)
+                    out _) == GtsBrowserIdentityPresence.Absent)
             {
                 return GtsStalledLoaderActionBoundaryResult.LoaderChanged;
             }
@@ -657,7 +657,7 @@ public sealed partial class GtsServerLoginAutomator
         presence = GetExpectedBrowserWindowPresence(
             expectedIdentities,
             out var reboundWindows);
-        if (presence == GtsBrowserIdentityPresence.Gone)
+        if (presence == GtsBrowserIdentityPresence.Absent)
         {
             return GtsStalledLoaderActionBoundaryResult.LoaderChanged;
         }

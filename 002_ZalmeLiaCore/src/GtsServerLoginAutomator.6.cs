@@ -60,6 +60,18 @@ public sealed partial class GtsServerLoginAutomator
         var unresponsiveObservationSamples = new List<GtsResumeSessionObservation>(3);
         var contentProviderUnavailableSamples = new List<GtsContentProviderUnavailableObservation>(3);
         GtsResumeDecisionReceipt? lastResumeDecisionReceipt = null;
+        // Every exit carries the latest resume-decision receipt, and records whether the vehicle
+        // connection was confirmed without a blocking wizard.
+        GtsServerLoginResult ResumeFeedResult(GtsServerLoginResult result)
+        {
+            LastReadyForWorkflowWasConfirmed = result.ConnectToVehicleClicked
+                && !result.VehicleVinWizardDetected
+                && !result.BatteryVoltageLowWizardDetected;
+            return lastResumeDecisionReceipt is not null
+                ? AttachResumeDecisionEvidence(result, lastResumeDecisionReceipt)
+                : result;
+        }
+
         progress?.Report("Detecting current diagnostic automation state.");
 
         while (DateTimeOffset.Now < deadline)
@@ -220,7 +232,7 @@ public sealed partial class GtsServerLoginAutomator
                     return CreateSensitiveUiaActionQuarantineResult(false, launchTarget);
                 }
 
-                if (contentProviderCleanup != GtsSessionCleanupResult.Closed)
+                if (contentProviderCleanup != GtsSessionCleanupResult.Completed)
                 {
                     return CreateContentProviderUnavailablePreserveResult(
                         launchTarget,
@@ -236,7 +248,7 @@ public sealed partial class GtsServerLoginAutomator
                 // deadline, and a launch is skipped when that is zero or less. Null means no
                 // caller timeout, and the launch path applies its own.
                 var contentProviderLaunchTimeout = timeout.HasValue ? deadline - DateTimeOffset.Now : (TimeSpan?)null;
-                if (contentProviderLaunchTimeout is null or > TimeSpan.Zero)
+                if (contentProviderLaunchTimeout is null || contentProviderLaunchTimeout > TimeSpan.Zero)
                 {
                     return await LaunchAndClickServerLoginCoreAsync(
                         loginInput,
@@ -617,7 +629,7 @@ public sealed partial class GtsServerLoginAutomator
             var currentGenerationObservation = CreateResumeSessionObservation(
                 observationResponse,
                 launchTarget,
-                freshIdentityRead: true);
+                allowRestartAuthority: true);
             // A single hung or dropped observation must not decide a terminal close.
             // Repeat the same exact UIA identity over real elapsed time before starting
             // the one owned recovery operation.
@@ -681,7 +693,7 @@ public sealed partial class GtsServerLoginAutomator
                     var freshLaunchTimeout = timeout.HasValue
                         ? deadline - DateTimeOffset.Now
                         : (TimeSpan?)null;
-                    if (freshLaunchTimeout is null or > TimeSpan.Zero)
+                    if (freshLaunchTimeout is null || freshLaunchTimeout > TimeSpan.Zero)
                     {
                         var freshLaunchBudget = unresponsiveRecoveryBudget;
                         // An inherited recovery budget must commit a fresh-launch replacement. If
@@ -835,7 +847,7 @@ public sealed partial class GtsServerLoginAutomator
 
                     // Any result besides Closed, including changed identity or an ownership
                     // mismatch, preserves the window and launches nothing.
-                    if (closeResult != GtsSessionCleanupResult.Closed)
+                    if (closeResult != GtsSessionCleanupResult.Completed)
                     {
                         return ResumeFeedResult(new GtsServerLoginResult(
                             Success: false,
@@ -866,7 +878,7 @@ public sealed partial class GtsServerLoginAutomator
                     var relaunchTimeout = timeout.HasValue
                         ? deadline - DateTimeOffset.Now
                         : (TimeSpan?)null;
-                    if (relaunchTimeout is null or > TimeSpan.Zero)
+                    if (relaunchTimeout is null || relaunchTimeout > TimeSpan.Zero)
                     {
                         // The replacement uses the launch budget committed before the close, so it
                         // cannot commit a second replacement.

@@ -165,7 +165,7 @@ public sealed partial class GtsServerLoginAutomator
         if (IsSensitiveUiaActionSessionQuarantined())
         {
             return CreateSensitiveUiaActionQuarantineResult(
-                launchAttempted: false,
+                launched: false,
                 launchTarget);
         }
 
@@ -241,7 +241,7 @@ public sealed partial class GtsServerLoginAutomator
             if (!TryAcquireGtsAutomationOperationLease(out var cdpLease, bindToCurrentContext: true) || cdpLease is null)
             {
                 return IsSensitiveUiaActionSessionQuarantined()
-                    ? CreateSensitiveUiaActionQuarantineResult(launchAttempted: true, launchTarget)
+                    ? CreateSensitiveUiaActionQuarantineResult(launched: true, launchTarget)
                     : new GtsServerLoginResult(
                         LaunchAttempted: true,
                         false,
@@ -271,7 +271,7 @@ public sealed partial class GtsServerLoginAutomator
                         }) || IsSensitiveUiaActionSessionQuarantined())
                         {
                             return CreateSensitiveUiaActionQuarantineResult(
-                                launchAttempted: true,
+                                launched: true,
                                 launchTarget);
                         }
 
@@ -286,7 +286,7 @@ public sealed partial class GtsServerLoginAutomator
                         if (IsSensitiveUiaActionSessionQuarantined())
                         {
                             return CreateSensitiveUiaActionQuarantineResult(
-                                launchAttempted: true,
+                                launched: true,
                                 launchTarget);
                         }
 
@@ -312,7 +312,7 @@ public sealed partial class GtsServerLoginAutomator
                             if (IsSensitiveUiaActionSessionQuarantined())
                             {
                                 return CreateSensitiveUiaActionQuarantineResult(
-                                    launchAttempted: true,
+                                    launched: true,
                                     launchTarget);
                             }
 
@@ -353,7 +353,7 @@ public sealed partial class GtsServerLoginAutomator
                                     if (IsSensitiveUiaActionSessionQuarantined())
                                     {
                                         return CreateSensitiveUiaActionQuarantineResult(
-                                            launchAttempted: true,
+                                            launched: true,
                                             launchTarget);
                                     }
                                 }
@@ -370,7 +370,7 @@ public sealed partial class GtsServerLoginAutomator
                 catch (OperationCanceledException) when (IsSensitiveUiaActionSessionQuarantined())
                 {
                     return CreateSensitiveUiaActionQuarantineResult(
-                        launchAttempted: true,
+                        launched: true,
                         launchTarget);
                 }
                 catch (OperationCanceledException)
@@ -382,7 +382,7 @@ public sealed partial class GtsServerLoginAutomator
                     if (IsSensitiveUiaActionSessionQuarantined())
                     {
                         return CreateSensitiveUiaActionQuarantineResult(
-                            launchAttempted: true,
+                            launched: true,
                             launchTarget);
                     }
 
@@ -395,7 +395,7 @@ public sealed partial class GtsServerLoginAutomator
             if (IsSensitiveUiaActionSessionQuarantined())
             {
                 return CreateSensitiveUiaActionQuarantineResult(
-                    launchAttempted: true,
+                    launched: true,
                     launchTarget);
             }
 
@@ -463,7 +463,7 @@ public sealed partial class GtsServerLoginAutomator
     {
         try
         {
-            return await WaitForKnownAutomationStateAfterLaunchObservedAsync(
+            return await ResumeObservedAutomationStateAsync(
                 launched,
                 launchTarget,
                 deadline,
