@@ -581,7 +581,7 @@ public sealed partial class GtsServerLoginAutomator
         }
         bool printSucceeded = false;
 
-        void ObservePrintStage(string plan) => printSession = printSession.ObserveExecutionStage(plan);
+        void ObservePrintStage(string plan) => printSession = printSession.ObserveStage(plan);
 
         // Polls until the deadline. The loop acts only on what it observes each pass: the
         // completion prompt comes first, then an existing PDF, then the Result Print click, then
@@ -699,7 +699,7 @@ public sealed partial class GtsServerLoginAutomator
                 {
                     printSession = printSession.MarkNativePrintSubmitted();
                     DateTimeOffset nativeSaveDeadline = DateTimeOffset.Now.AddSeconds(12);
-                    if (await WaitForHealthCheckPdfAsync(nativeSaveDeadline, reportPath, printStartedAt, allowLateSave: true, progress, cancellationToken, ObservePrintStage))
+                    if (await WaitForHealthCheckPdfAsync(nativeSaveDeadline, reportPath, printStartedAt, allowSaveDialog: true, progress, cancellationToken, ObservePrintStage))
                     {
                         printSucceeded = true;
                         break;
@@ -725,7 +725,7 @@ public sealed partial class GtsServerLoginAutomator
                     {
                         printSession = printSession.MarkNativePrintSubmitted();
                         DateTimeOffset saveDeadline = DateTimeOffset.Now.AddSeconds(12);
-                    if (await WaitForHealthCheckPdfAsync(saveDeadline, reportPath, printStartedAt, allowLateSave: true, progress, cancellationToken, ObservePrintStage))
+                    if (await WaitForHealthCheckPdfAsync(saveDeadline, reportPath, printStartedAt, allowSaveDialog: true, progress, cancellationToken, ObservePrintStage))
                         {
                             printSucceeded = true;
                             break;

@@ -33,8 +33,8 @@ public sealed partial class GtsServerLoginAutomator
         {
             return BuildResult(
                 context.Launched,
-                preserveExistingSession: false,
-                managedWindowMovedOffScreen: false,
+                serverLoginClicked: false,
+                loginPromptDetected: false,
                 message: outcome.Message,
                 launchTarget: context.LaunchTarget,
                 loginAutomationResult: LoginAutomationResult.Empty with { Message = outcome.Message });
@@ -98,8 +98,8 @@ public sealed partial class GtsServerLoginAutomator
         };
         return BuildResult(
             context.Launched,
-            preserveExistingSession: false,
-            managedWindowMovedOffScreen: false,
+            serverLoginClicked: false,
+            loginPromptDetected: false,
             message: loginAutomationResult.Message,
             launchTarget: context.LaunchTarget,
             loginAutomationResult: loginAutomationResult);
@@ -1100,8 +1100,8 @@ public sealed partial class GtsServerLoginAutomator
                         : TryToggle(element));
                 return UiaActionDispatchResult.Dispatched;
             },
-            safety: GtsSensitiveActionSafety.Conservative,
-            context: "TryCollapseWithDeadline");
+            actionSafety: GtsSensitiveActionSafety.Conservative,
+            actionName: "TryCollapseWithDeadline");
 
         // Success means either nothing needed collapsing or the guarded action was dispatched; a
         // skipped or timed-out dispatch returns false.
