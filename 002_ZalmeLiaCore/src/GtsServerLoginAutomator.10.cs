@@ -34,12 +34,12 @@ public sealed partial class GtsServerLoginAutomator
         if (!automationOwnedRootScan.Complete)
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "Browser process ownership inspection was incomplete. ZalmeLia preserved every browser and stopped before launching a duplicate GTS session.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "Browser process ownership inspection was incomplete. ZalmeLia preserved every browser and stopped before launching a duplicate GTS session.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         var automationOwnedBrowserRoots = automationOwnedRootScan.Roots;
@@ -48,12 +48,12 @@ public sealed partial class GtsServerLoginAutomator
         if (!TryFindPotentialGtsSessionWindows(launchTarget, out var potentialGtsWindows))
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "Browser session inspection was incomplete. ZalmeLia stopped before launching because uncertainty cannot prove that no GTS session is open.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "Browser session inspection was incomplete. ZalmeLia stopped before launching because uncertainty cannot prove that no GTS session is open.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         // Both sets are converted to exact identities up front. Later steps compare identities
@@ -62,12 +62,12 @@ public sealed partial class GtsServerLoginAutomator
             !TryCaptureBrowserWindowIdentitySet(potentialGtsWindows, out var exactDuplicateExclusionIdentities))
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "An existing or potential GTS window identity could not be captured exactly. ZalmeLia preserved it and stopped before launching a duplicate session.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "An existing or potential GTS window identity could not be captured exactly. ZalmeLia preserved it and stopped before launching a duplicate session.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         // Any potential window that is not also a confirmed redundant window gets no automated
@@ -75,12 +75,12 @@ public sealed partial class GtsServerLoginAutomator
         if (exactDuplicateExclusionIdentities.Where(identity => !redundantWindowIdentities.Contains(identity)).ToArray().Length > 0)
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "A possible GTS browser session is open, but its page is between reviewed states or its origin/content could not be fully confirmed. It was preserved; use Continue Automation or close only that GTS tab manually.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "A possible GTS browser session is open, but its page is between reviewed states or its origin/content could not be fully confirmed. It was preserved; use Continue Automation or close only that GTS tab manually.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         // This is the only early launch path before cleanup. It is taken when there is nothing to
@@ -97,12 +97,12 @@ public sealed partial class GtsServerLoginAutomator
         if (existingKnownGtsWindows.Where(window => GetBrowserOwnershipScope(window, launchTarget) == GtsBrowserOwnershipScope.ObservedOnly).ToList().Count > 0)
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "An existing GTS page is open in an unowned browser window. ZalmeLia preserved it because UIA tab counts cannot prove exclusive ownership; use Continue Automation or close only the GTS tab manually.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "An existing GTS page is open in an unowned browser window. ZalmeLia preserved it because UIA tab counts cannot prove exclusive ownership; use Continue Automation or close only the GTS tab manually.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         if (existingKnownGtsWindows.Count > 0)
@@ -123,12 +123,12 @@ public sealed partial class GtsServerLoginAutomator
                     ownershipScope == GtsBrowserOwnershipScope.ObservedOnly)
                 {
                     return new GtsServerLoginResult(
-                        Success: false,
-                        PageLoad: false,
-                        HandoffDetected: false,
-                        Message: "An existing GTS browser identity changed at compare-and-close. It was preserved and no replacement was launched.",
-                        GtsWindowTitle: launchTarget,
-                        WindowEvidence: CaptureWindowEvidence());
+                        false,
+                        false,
+                        false,
+                        "An existing GTS browser identity changed at compare-and-close. It was preserved and no replacement was launched.",
+                        launchTarget,
+                        CaptureWindowEvidence());
                 }
 
                 // Re-acquire and verify the exact same window, tab scope, and automation
@@ -147,12 +147,12 @@ public sealed partial class GtsServerLoginAutomator
                 if (closeDispatch == GtsBoundWindowCloseDispatchResult.RequiresSupervision)
                 {
                     return new GtsServerLoginResult(
-                        Success: false,
-                        PageLoad: false,
-                        HandoffDetected: false,
-                        Message: "An existing diagnostic browser close requires manual review. It was preserved and no replacement was launched.",
-                        GtsWindowTitle: launchTarget,
-                        WindowEvidence: CaptureWindowEvidence());
+                        false,
+                        false,
+                        false,
+                        "An existing diagnostic browser close requires manual review. It was preserved and no replacement was launched.",
+                        launchTarget,
+                        CaptureWindowEvidence());
                 }
 
                 // Any other result that is not Dispatched is treated as an identity change at the
@@ -160,12 +160,12 @@ public sealed partial class GtsServerLoginAutomator
                 if (closeDispatch != GtsBoundWindowCloseDispatchResult.Dispatched)
                 {
                     return new GtsServerLoginResult(
-                        Success: false,
-                        PageLoad: false,
-                        HandoffDetected: false,
-                        Message: "An existing GTS browser identity changed at compare-and-close. It was preserved and no replacement was launched.",
-                        GtsWindowTitle: launchTarget,
-                        WindowEvidence: CaptureWindowEvidence());
+                        false,
+                        false,
+                        false,
+                        "An existing GTS browser identity changed at compare-and-close. It was preserved and no replacement was launched.",
+                        launchTarget,
+                        CaptureWindowEvidence());
                 }
             }
         }
@@ -189,12 +189,12 @@ public sealed partial class GtsServerLoginAutomator
             if (processTreeResult != GtsSessionCleanupResult.Completed)
             {
                 return new GtsServerLoginResult(
-                    Success: false,
-                    PageLoad: false,
-                    HandoffDetected: false,
-                    Message: "A diagnostic browser process could not be closed safely. It was preserved and no replacement was launched.",
-                    GtsWindowTitle: launchTarget,
-                    WindowEvidence: CaptureWindowEvidence());
+                    false,
+                    false,
+                    false,
+                    "A diagnostic browser process could not be closed safely. It was preserved and no replacement was launched.",
+                    launchTarget,
+                    CaptureWindowEvidence());
             }
         }
 
@@ -211,12 +211,12 @@ public sealed partial class GtsServerLoginAutomator
         if (cleanupResult == GtsSessionCleanupResult.RequiresSupervision)
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "A diagnostic browser close confirmation requires manual review. ZalmeLia preserved the session and will not force-close or launch a replacement. Resolve the visible prompt, then use Continue Automation.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "A diagnostic browser close confirmation requires manual review. ZalmeLia preserved the session and will not force-close or launch a replacement. Resolve the visible prompt, then use Continue Automation.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         // A clean close needs all of the following: cleanup reported Completed, none of the
@@ -239,12 +239,12 @@ public sealed partial class GtsServerLoginAutomator
         if (!automationOwnedRootScan.Complete)
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "Browser process ownership inspection became incomplete after close. ZalmeLia preserved the uncertain state and did not launch a replacement.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "Browser process ownership inspection became incomplete after close. ZalmeLia preserved the uncertain state and did not launch a replacement.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         // The earlier roots list is replaced with the fresh scan, so processes that already exited
@@ -267,12 +267,12 @@ public sealed partial class GtsServerLoginAutomator
             if (processTreeResult != GtsSessionCleanupResult.Completed)
             {
                 return new GtsServerLoginResult(
-                    Success: false,
-                    PageLoad: false,
-                    HandoffDetected: false,
-                    Message: "The surviving diagnostic browser process could not be closed safely. It was preserved and no replacement was launched.",
-                    GtsWindowTitle: launchTarget,
-                    WindowEvidence: CaptureWindowEvidence());
+                    false,
+                    false,
+                    false,
+                    "The surviving diagnostic browser process could not be closed safely. It was preserved and no replacement was launched.",
+                    launchTarget,
+                    CaptureWindowEvidence());
             }
         }
 
@@ -294,12 +294,12 @@ public sealed partial class GtsServerLoginAutomator
         // redundant windows and the exact windows that are still present.
         var remainingTitles = string.Join("; ", remaining.Concat(exactRemainingWindowsAfterForced).Select(SafeName).Where(title => !string.IsNullOrWhiteSpace(title)).Distinct().Take(3));
         return new GtsServerLoginResult(
-            Success: false,
-            PageLoad: false,
-            HandoffDetected: false,
-            Message: $"An existing diagnostic session would not close ({remainingTitles}). Launching a second session breaks Server Login, so the run was stopped. Close it manually and retry, or use Continue Automation to attach to it.",
-            GtsWindowTitle: null,
-            WindowEvidence: CaptureWindowEvidence());
+            false,
+            false,
+            false,
+            $"An existing diagnostic session would not close ({remainingTitles}). Launching a second session breaks Server Login, so the run was stopped. Close it manually and retry, or use Continue Automation to attach to it.",
+            null,
+            CaptureWindowEvidence());
     }
 
     /// <summary>

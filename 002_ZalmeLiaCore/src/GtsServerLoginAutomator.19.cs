@@ -222,14 +222,14 @@ public sealed partial class GtsServerLoginAutomator
             if (IsSensitiveUiaActionSessionQuarantined())
                 return CreateSensitiveUiaActionQuarantineResult(launched, launchTarget);
             return new GtsServerLoginResult(
-                Launched: launched,
-                UiObserved: false,
-                ManualUserInteractionRequired: false,
-                Message: maximized
+                launched,
+                false,
+                false,
+                maximized
                     ? $"The reviewed {screen} window was minimized; restored it and re-observing before any page action."
                     : $"The reviewed {screen} window is minimized and could not be restored. It was preserved; restore it manually, then use Continue Automation.",
-                LaunchTarget: launchTarget,
-                AdditionalEvidence: new ReadOnlyDictionary<string, string>(new Dictionary<string, string>(CreateObservationEvidence(response), StringComparer.Ordinal)
+                launchTarget,
+                new ReadOnlyDictionary<string, string>(new Dictionary<string, string>(CreateObservationEvidence(response), StringComparer.Ordinal)
                 {
                     ["resumeObservedAction"] = "RestoreMinimizedDiagnosticWindow",
                     ["resumeObservedContinuePolling"] = maximized.ToString()
@@ -540,17 +540,12 @@ public sealed partial class GtsServerLoginAutomator
         // Only the receipt is resolved here. No next action is chosen from this snapshot; a later
         // observation must select it.
         return new GtsServerLoginResult(
-            Launched: launched,
-            UiObserved: false,
-            ManualUserInteractionRequired: false,
-            Message: $"The exact {pending.Action} action reached its reviewed responsive {observedPostconditionScreen} postcondition. The one-shot receipt was resolved; a fresh snapshot will select any next action.",
-            LaunchTarget: launchTarget,
-            AdditionalEvidence: new ReadOnlyDictionary<string, string>(evidence),
-            OfflineAccRestartCompleted: false,
-            MfaRequired: false,
-            ResumeCredentials: false,
-            HealthCheckClicked: false,
-            HealthCheckCompletionAccepted: false);
+            launched,
+            false,
+            false,
+            $"The exact {pending.Action} action reached its reviewed responsive {observedPostconditionScreen} postcondition. The one-shot receipt was resolved; a fresh snapshot will select any next action.",
+            launchTarget,
+            new ReadOnlyDictionary<string, string>(evidence));
     }
 
     private static GtsServerLoginResult CreatePendingObservedActionResult(
@@ -575,19 +570,14 @@ public sealed partial class GtsServerLoginAutomator
         // is left for review and is not polled again.
         evidence["resumeObservedContinuePolling"] = (!expired).ToString();
         return new GtsServerLoginResult(
-            Launched: launched,
-            UiObserved: false,
-            ManualUserInteractionRequired: false,
-            Message: expired
+            launched,
+            false,
+            false,
+            expired
                 ? $"The exact {pending.Action} action remains pending after its postcondition deadline. {reason} The action was not repeated; the session was preserved for review."
                 : $"The exact {pending.Action} action is pending. {reason} ZalmeLia will continue bounded observation without repeating it.",
-            LaunchTarget: launchTarget,
-            AdditionalEvidence: new ReadOnlyDictionary<string, string>(evidence),
-            OfflineAccRestartCompleted: false,
-            MfaRequired: false,
-            ResumeCredentials: false,
-            HealthCheckClicked: false,
-            HealthCheckCompletionAccepted: false);
+            launchTarget,
+            new ReadOnlyDictionary<string, string>(evidence));
     }
 
     private GtsServerLoginResult TryExecuteObservedSingleAction(
@@ -787,12 +777,12 @@ public sealed partial class GtsServerLoginAutomator
         // The positional arguments follow the result record's parameter order. Only the flags from
         // the switch above can be true.
         return new GtsServerLoginResult(
-            Launched: context.Launched,
-            UiObserved: screen == GtsWorkflowScreen.ServerLogin,
-            ManualUserInteractionRequired: false,
-            Message: "Dispatched the exact " + operationName + " action once; awaiting a new isolated observation to prove its postcondition.",
-            LaunchTarget: context.LaunchTarget,
-            AdditionalEvidence: new ReadOnlyDictionary<string, string>(evidence),
+            context.Launched,
+            screen == GtsWorkflowScreen.ServerLogin,
+            false,
+            "Dispatched the exact " + operationName + " action once; awaiting a new isolated observation to prove its postcondition.",
+            context.LaunchTarget,
+            new ReadOnlyDictionary<string, string>(evidence),
             false,
             result.MfaRequired,
             false,

@@ -142,12 +142,12 @@ public sealed partial class GtsServerLoginAutomator
                     if (recoveryResult == GtsLoadingRecoveryResult.PromptRequiresSupervision)
                     {
                         return new GtsServerLoginResult(
-                            Launched: launched,
-                            LaunchedNow: false,
-                            ReusedExistingGtsWindow: false,
-                            Message: "A browser close confirmation or its exact state requires manual review. ZalmeLia preserved the current session and did not launch a replacement. Resolve the visible prompt, then use Continue Automation.",
-                            LaunchTarget: launchTarget,
-                            WindowEvidence: CaptureWindowEvidence());
+                            launched,
+                            false,
+                            false,
+                            "A browser close confirmation or its exact state requires manual review. ZalmeLia preserved the current session and did not launch a replacement. Resolve the visible prompt, then use Continue Automation.",
+                            launchTarget,
+                            CaptureWindowEvidence());
                     }
                     // After a relaunch every piece of loader history is cleared, so the new
                     // browser's loader is judged from scratch. The static-sample count is not
@@ -417,12 +417,12 @@ public sealed partial class GtsServerLoginAutomator
                             // later transition be mistaken for launch/login success. Nothing in this
                             // prompt family may be clicked, closed, or used for a fresh relaunch.
                             return new GtsServerLoginResult(
-                                Launched: launched,
-                                LaunchedNow: false,
-                                ReusedExistingGtsWindow: false,
-                                Message: "Browser reload-confirmation evidence was observed in the loader tree or an owner-linked top-level window, or its exact topology could not be safely ruled out. ZalmeLia preserved the loader without clicking a prompt, closing it, or relaunching. If a prompt is visible, confirm it manually, then use Continue Automation.",
-                                LaunchTarget: launchTarget,
-                                WindowEvidence: CaptureWindowEvidence());
+                                launched,
+                                false,
+                                false,
+                                "Browser reload-confirmation evidence was observed in the loader tree or an owner-linked top-level window, or its exact topology could not be safely ruled out. ZalmeLia preserved the loader without clicking a prompt, closing it, or relaunching. If a prompt is visible, confirm it manually, then use Continue Automation.",
+                                launchTarget,
+                                CaptureWindowEvidence());
                         }
 
                         // A recovery that did nothing backs off five seconds; a real action waits
@@ -747,12 +747,12 @@ public sealed partial class GtsServerLoginAutomator
     {
         var message = GetSensitiveUiaActionQuarantineMessage();
         return new GtsServerLoginResult(
-            Launched: launched,
-            LaunchedNow: false,
-            ReusedExistingGtsWindow: false,
-            Message: message,
-            LaunchTarget: launchTarget,
-            WindowEvidence: new Dictionary<string, string?>
+            launched,
+            false,
+            false,
+            message,
+            launchTarget,
+            new Dictionary<string, string?>
             {
                 ["uiaSessionQuarantined"] = bool.TrueString,
                 ["quarantineReason"] = message

@@ -343,24 +343,13 @@ public sealed partial class GtsServerLoginAutomator
         };
 
         return new GtsServerLoginResult(
-            serverLoginClicked: false,
-            credentialsSubmitted: false,
-            vehicleVinWizardDetected: false,
-            message:
-                $"The already-open {stateName} remained responsive but its bound progress status did not advance for {evaluation.StaticDuration.TotalSeconds:0} seconds. " +
+            false,
+            false,
+            false,
+            $"The already-open {stateName} remained responsive but its bound progress status did not advance for {evaluation.StaticDuration.TotalSeconds:0} seconds. " +
                 "The session was preserved with explicit stall evidence; review the GTS page manually, then use Continue Automation after it advances or is safely corrected.",
-            launchTarget: launchTarget,
-            evidence: MergeAutomationEvidence(CaptureWindowEvidence(), diagnostics),
-            connectToVehicleClicked: false,
-            connectToVehicleCompletionAccepted: false,
-            batteryVoltageLowWizardDetected: false,
-            batteryVoltageWarningAccepted: false,
-            healthCheckClicked: false,
-            healthCheckCompletionAccepted: false,
-            healthCheckPrinterSelected: false,
-            healthCheckPrintClicked: false,
-            dtcClearClicked: false,
-            licenseCautionAccepted: false);
+            launchTarget,
+            MergeAutomationEvidence(CaptureWindowEvidence(), diagnostics));
     }
 
     private static GtsServerLoginResult CreateLongRunningProgressEvaluationIndeterminateResult(
@@ -399,24 +388,13 @@ public sealed partial class GtsServerLoginAutomator
         };
 
         return new GtsServerLoginResult(
-            serverLoginClicked: false,
-            credentialsSubmitted: false,
-            vehicleVinWizardDetected: false,
-            message:
-                $"The already-open {stateName} progress sequence became indeterminate ({evaluation.Reason}) " +
+            false,
+            false,
+            false,
+            $"The already-open {stateName} progress sequence became indeterminate ({evaluation.Reason}) " +
                 "The session was preserved with explicit evidence; review the GTS page manually before continuing automation.",
-            launchTarget: launchTarget,
-            evidence: MergeAutomationEvidence(CaptureWindowEvidence(), diagnostics),
-            connectToVehicleClicked: false,
-            connectToVehicleCompletionAccepted: false,
-            batteryVoltageLowWizardDetected: false,
-            batteryVoltageWarningAccepted: false,
-            healthCheckClicked: false,
-            healthCheckCompletionAccepted: false,
-            healthCheckPrinterSelected: false,
-            healthCheckPrintClicked: false,
-            dtcClearClicked: false,
-            licenseCautionAccepted: false);
+            launchTarget,
+            MergeAutomationEvidence(CaptureWindowEvidence(), diagnostics));
     }
 
     /// <summary>
@@ -446,24 +424,13 @@ public sealed partial class GtsServerLoginAutomator
         };
 
         return new GtsServerLoginResult(
-            serverLoginClicked: false,
-            credentialsSubmitted: false,
-            vehicleVinWizardDetected: false,
-            message:
-                $"The already-open {stateName} progress screen could not be bound to one stable session and reviewed signature. " +
+            false,
+            false,
+            false,
+            $"The already-open {stateName} progress screen could not be bound to one stable session and reviewed signature. " +
                 "The session was preserved, no fallback launch or close was attempted, and manual review is required before using Continue Automation again.",
-            launchTarget: launchTarget,
-            evidence: MergeAutomationEvidence(CaptureWindowEvidence(), diagnostics),
-            connectToVehicleClicked: false,
-            connectToVehicleCompletionAccepted: false,
-            batteryVoltageLowWizardDetected: false,
-            batteryVoltageWarningAccepted: false,
-            healthCheckClicked: false,
-            healthCheckCompletionAccepted: false,
-            healthCheckPrinterSelected: false,
-            healthCheckPrintClicked: false,
-            dtcClearClicked: false,
-            licenseCautionAccepted: false);
+            launchTarget,
+            MergeAutomationEvidence(CaptureWindowEvidence(), diagnostics));
     }
 
     private async Task<GtsResumeSessionObservation> ObserveResumeSessionAsync(

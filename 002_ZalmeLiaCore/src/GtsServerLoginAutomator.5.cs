@@ -822,12 +822,12 @@ public sealed partial class GtsServerLoginAutomator
         // The deadline passed without any conclusive observation. No launch is permitted, so
         // callers must not read this as "no session".
         return new GtsServerLoginResult(
-            LoginCompleted: false,
-            EmailFilled: false,
-            PasswordFilled: false,
-            Message: "Existing-session recognition reached its bounded deadline without complete observation evidence. No new diagnostic browser was launched.",
-            LaunchTarget: launchTarget,
-            Diagnostics: new Dictionary<string, string>
+            false,
+            false,
+            false,
+            "Existing-session recognition reached its bounded deadline without complete observation evidence. No new diagnostic browser was launched.",
+            launchTarget,
+            new Dictionary<string, string>
             {
                 ["resumeObservation.action"] = "PreserveSessionAndWithholdLaunch"
             });

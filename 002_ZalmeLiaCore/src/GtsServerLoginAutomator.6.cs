@@ -705,27 +705,12 @@ public sealed partial class GtsServerLoginAutomator
                                 out freshLaunchBudget))
                         {
                             return ResumeFeedResult(new GtsServerLoginResult(
-                                Success: false,
-                                ResumedExistingSession: false,
-                                Cancelled: false,
-                                Message:
-                                    "The inherited unresponsive recovery already consumed its one replacement. No additional browser was launched after the session disappeared.",
-                                LaunchTarget: launchTarget,
-                                Evidence: CaptureWindowEvidence(),
-                                ConfirmedLicenseActionable: false,
-                                ConfirmedHealthCheckMenu: false,
-                                ConfirmedAlreadyLoggedIn: false,
-                                ConfirmedLoggedInMainMenu: false,
-                                ConfirmedActivationCodeRequired: false,
-                                ConfirmedActivationCodeValidated: false,
-                                ConfirmedWorkRequiredPrompt: false,
-                                ConfirmedWorkRequiredMainMenuObserved: false,
-                                ConfirmedComputingVehicleDataObserved: false,
-                                ConfirmedVehicleConnectionConfirmationRequired: false,
-                                ConfirmedVehicleConnectionStartNotificationRequired: false,
-                                ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                                ConfirmedPinProcessActive: false,
-                                ModuleSelectionRequired: false));
+                                false,
+                                false,
+                                false,
+                                "The inherited unresponsive recovery already consumed its one replacement. No additional browser was launched after the session disappeared.",
+                                launchTarget,
+                                CaptureWindowEvidence()));
                         }
 
                         return ResumeFeedResult(await LaunchAndClickServerLoginCoreAsync(
@@ -777,27 +762,12 @@ public sealed partial class GtsServerLoginAutomator
                         contentProviderLaunchBudget is null)
                     {
                         return ResumeFeedResult(new GtsServerLoginResult(
-                            Success: false,
-                            ResumedExistingSession: false,
-                            Cancelled: false,
-                            Message:
-                                "The exact owned diagnostic session remained non-responsive, but this operation already consumed its one replacement or reached its original deadline. It was preserved without another close or launch.",
-                            LaunchTarget: launchTarget,
-                            Evidence: CaptureWindowEvidence(),
-                            ConfirmedLicenseActionable: false,
-                            ConfirmedHealthCheckMenu: false,
-                            ConfirmedAlreadyLoggedIn: false,
-                            ConfirmedLoggedInMainMenu: false,
-                            ConfirmedActivationCodeRequired: false,
-                            ConfirmedActivationCodeValidated: false,
-                            ConfirmedWorkRequiredPrompt: false,
-                            ConfirmedWorkRequiredMainMenuObserved: false,
-                            ConfirmedComputingVehicleDataObserved: false,
-                            ConfirmedVehicleConnectionConfirmationRequired: false,
-                            ConfirmedVehicleConnectionStartNotificationRequired: false,
-                            ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                            ConfirmedPinProcessActive: false,
-                            ModuleSelectionRequired: false));
+                            false,
+                            false,
+                            false,
+                            "The exact owned diagnostic session remained non-responsive, but this operation already consumed its one replacement or reached its original deadline. It was preserved without another close or launch.",
+                            launchTarget,
+                            CaptureWindowEvidence()));
                     }
 
                     progress?.Report(
@@ -822,27 +792,12 @@ public sealed partial class GtsServerLoginAutomator
                     if (closeResult == GtsSessionCleanupResult.RequiresSupervision)
                     {
                         return ResumeFeedResult(new GtsServerLoginResult(
-                            Success: false,
-                            ResumedExistingSession: false,
-                            Cancelled: false,
-                            Message:
-                                "The non-responsive diagnostic session requires manual review at its close boundary. It was preserved and no replacement was launched.",
-                            LaunchTarget: launchTarget,
-                            Evidence: CaptureWindowEvidence(),
-                            ConfirmedLicenseActionable: false,
-                            ConfirmedHealthCheckMenu: false,
-                            ConfirmedAlreadyLoggedIn: false,
-                            ConfirmedLoggedInMainMenu: false,
-                            ConfirmedActivationCodeRequired: false,
-                            ConfirmedActivationCodeValidated: false,
-                            ConfirmedWorkRequiredPrompt: false,
-                            ConfirmedWorkRequiredMainMenuObserved: false,
-                            ConfirmedComputingVehicleDataObserved: false,
-                            ConfirmedVehicleConnectionConfirmationRequired: false,
-                            ConfirmedVehicleConnectionStartNotificationRequired: false,
-                            ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                            ConfirmedPinProcessActive: false,
-                            ModuleSelectionRequired: false));
+                            false,
+                            false,
+                            false,
+                            "The non-responsive diagnostic session requires manual review at its close boundary. It was preserved and no replacement was launched.",
+                            launchTarget,
+                            CaptureWindowEvidence()));
                     }
 
                     // Any result besides Closed, including changed identity or an ownership
@@ -850,27 +805,12 @@ public sealed partial class GtsServerLoginAutomator
                     if (closeResult != GtsSessionCleanupResult.Completed)
                     {
                         return ResumeFeedResult(new GtsServerLoginResult(
-                            Success: false,
-                            ResumedExistingSession: false,
-                            Cancelled: false,
-                            Message:
-                                "The non-responsive diagnostic session changed identity or could not be closed with its proven ownership scope. It was preserved, and no replacement was launched.",
-                            LaunchTarget: launchTarget,
-                            Evidence: CaptureWindowEvidence(),
-                            ConfirmedLicenseActionable: false,
-                            ConfirmedHealthCheckMenu: false,
-                            ConfirmedAlreadyLoggedIn: false,
-                            ConfirmedLoggedInMainMenu: false,
-                            ConfirmedActivationCodeRequired: false,
-                            ConfirmedActivationCodeValidated: false,
-                            ConfirmedWorkRequiredPrompt: false,
-                            ConfirmedWorkRequiredMainMenuObserved: false,
-                            ConfirmedComputingVehicleDataObserved: false,
-                            ConfirmedVehicleConnectionConfirmationRequired: false,
-                            ConfirmedVehicleConnectionStartNotificationRequired: false,
-                            ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                            ConfirmedPinProcessActive: false,
-                            ModuleSelectionRequired: false));
+                            false,
+                            false,
+                            false,
+                            "The non-responsive diagnostic session changed identity or could not be closed with its proven ownership scope. It was preserved, and no replacement was launched.",
+                            launchTarget,
+                            CaptureWindowEvidence()));
                     }
 
                     progress?.Report(
@@ -904,27 +844,12 @@ public sealed partial class GtsServerLoginAutomator
                         fallbackAction,
                         DateTimeOffset.UtcNow);
                     return ResumeFeedResult(new GtsServerLoginResult(
-                        Success: false,
-                        ResumedExistingSession: false,
-                        Cancelled: false,
-                        Message:
-                            "The diagnostic page appears non-responsive, but it is open in a browser session ZalmeLia does not exclusively own. It was preserved to avoid closing unrelated technician tabs; close only the GTS tab/window manually, then continue automation.",
-                        LaunchTarget: launchTarget,
-                        Evidence: CaptureWindowEvidence(),
-                        ConfirmedLicenseActionable: false,
-                        ConfirmedHealthCheckMenu: false,
-                        ConfirmedAlreadyLoggedIn: false,
-                        ConfirmedLoggedInMainMenu: false,
-                        ConfirmedActivationCodeRequired: false,
-                        ConfirmedActivationCodeValidated: false,
-                        ConfirmedWorkRequiredPrompt: false,
-                        ConfirmedWorkRequiredMainMenuObserved: false,
-                        ConfirmedComputingVehicleDataObserved: false,
-                        ConfirmedVehicleConnectionConfirmationRequired: false,
-                        ConfirmedVehicleConnectionStartNotificationRequired: false,
-                        ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                        ConfirmedPinProcessActive: false,
-                        ModuleSelectionRequired: false));
+                        false,
+                        false,
+                        false,
+                        "The diagnostic page appears non-responsive, but it is open in a browser session ZalmeLia does not exclusively own. It was preserved to avoid closing unrelated technician tabs; close only the GTS tab/window manually, then continue automation.",
+                        launchTarget,
+                        CaptureWindowEvidence()));
 
                 // A responsive page the policy cannot classify is polled until recognition ends,
                 // then preserved with evidence, never closed.
@@ -940,27 +865,12 @@ public sealed partial class GtsServerLoginAutomator
                         fallbackAction,
                         DateTimeOffset.UtcNow);
                     return ResumeFeedResult(new GtsServerLoginResult(
-                        Success: false,
-                        ResumedExistingSession: false,
-                        Cancelled: false,
-                        Message:
-                            "A responsive diagnostic browser is open, but its current page is not yet a reviewed resumable state. It was preserved instead of being closed; bounded UI evidence was captured for classification.",
-                        LaunchTarget: launchTarget,
-                        Evidence: CaptureWindowEvidence(),
-                        ConfirmedLicenseActionable: false,
-                        ConfirmedHealthCheckMenu: false,
-                        ConfirmedAlreadyLoggedIn: false,
-                        ConfirmedLoggedInMainMenu: false,
-                        ConfirmedActivationCodeRequired: false,
-                        ConfirmedActivationCodeValidated: false,
-                        ConfirmedWorkRequiredPrompt: false,
-                        ConfirmedWorkRequiredMainMenuObserved: false,
-                        ConfirmedComputingVehicleDataObserved: false,
-                        ConfirmedVehicleConnectionConfirmationRequired: false,
-                        ConfirmedVehicleConnectionStartNotificationRequired: false,
-                        ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                        ConfirmedPinProcessActive: false,
-                        ModuleSelectionRequired: false));
+                        false,
+                        false,
+                        false,
+                        "A responsive diagnostic browser is open, but its current page is not yet a reviewed resumable state. It was preserved instead of being closed; bounded UI evidence was captured for classification.",
+                        launchTarget,
+                        CaptureWindowEvidence()));
             }
             }
         }
@@ -979,25 +889,11 @@ public sealed partial class GtsServerLoginAutomator
         }
 
         return ResumeFeedResult(new GtsServerLoginResult(
-            Success: false,
-            ResumedExistingSession: false,
-            Cancelled: false,
-            Message: "Diagnostic resume did not reach a known actionable state before its bounded timeout.",
-            LaunchTarget: launchTarget,
-            Evidence: CaptureWindowEvidence(),
-            ConfirmedLicenseActionable: false,
-            ConfirmedHealthCheckMenu: false,
-            ConfirmedAlreadyLoggedIn: false,
-            ConfirmedLoggedInMainMenu: false,
-            ConfirmedActivationCodeRequired: false,
-            ConfirmedActivationCodeValidated: false,
-            ConfirmedWorkRequiredPrompt: false,
-            ConfirmedWorkRequiredMainMenuObserved: false,
-            ConfirmedComputingVehicleDataObserved: false,
-            ConfirmedVehicleConnectionConfirmationRequired: false,
-            ConfirmedVehicleConnectionStartNotificationRequired: false,
-            ConfirmedVehicleConnectionSkipNotificationRequired: false,
-            ConfirmedPinProcessActive: false,
-            ModuleSelectionRequired: false));
+            false,
+            false,
+            false,
+            "Diagnostic resume did not reach a known actionable state before its bounded timeout.",
+            launchTarget,
+            CaptureWindowEvidence()));
     }
 }

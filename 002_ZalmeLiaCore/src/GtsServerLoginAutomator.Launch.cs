@@ -67,11 +67,6 @@ public sealed partial class GtsServerLoginAutomator
         return IsPortListening(50005) ? RealLocalGtsFallbackUrl : null;
     }
 
-    public bool CanUseCdpLoginForConfiguredTarget()
-        => ResolveConfiguredLaunchTarget() is { } launchTarget && CanUseCdpLoginForLaunchTarget(launchTarget);
-
-    public GtsVersionDetection DetectVersion() => new GtsVersionDetector().Detect();
-
     /// <summary>
     /// Null when the installed GTS release has a supported workflow (or the target is the demo
     /// simulator, which carries its own release); otherwise a refusal that started nothing.
@@ -90,7 +85,7 @@ public sealed partial class GtsServerLoginAutomator
             return null;
         }
 
-        var message = $"GTS+ {detection.Release ?? "version unknown"}: {GtsVersionPolicy.Describe(detection.Profile)}. The workflow was not started.";
+        var message = $"GTS+ {detection.Release ?? "version unknown"}: {GtsVersionPolicy.Describe(detection.Profile)}. No automation was started.";
         progress?.Report(message);
         return new GtsServerLoginResult(
             false,

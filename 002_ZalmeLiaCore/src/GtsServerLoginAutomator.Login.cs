@@ -257,28 +257,7 @@ public sealed partial class GtsServerLoginAutomator
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var launchTarget = ResolveConfiguredLaunchTarget();
-        if (launchTarget is null || !IsLocalMockLaunchTarget(launchTarget))
-        {
-            var version = DetectVersion();
-            if (!GtsVersionPolicy.CanExecute(version.Profile))
-            {
-                return new GtsServerLoginResult(
-                    false,
-                    false,
-                    false,
-                    $"GTS+ {version.Release ?? "version unknown"}: {GtsVersionPolicy.Describe(version.Profile)}. No automation was started.",
-                    launchTarget,
-                    new Dictionary<string, string>
-                    {
-                        ["gtsVersion.release"] = version.Release ?? string.Empty,
-                        ["gtsVersion.profile"] = version.Profile.ToString(),
-                        ["gtsVersion.source"] = version.Source
-                    });
-            }
-        }
-
-        return await workflow().ConfigureAwait(false);
+        return CheckWorkflowVersion(progress: null) ?? await workflow().ConfigureAwait(false);
     }
 
     /// <summary>Maps a login/step result onto the run result, with the current window evidence.</summary>

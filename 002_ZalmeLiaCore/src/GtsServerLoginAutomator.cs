@@ -243,7 +243,7 @@ public sealed partial class GtsServerLoginAutomator
                 return IsSensitiveUiaActionSessionQuarantined()
                     ? CreateSensitiveUiaActionQuarantineResult(launched: true, launchTarget)
                     : new GtsServerLoginResult(
-                        LaunchAttempted: true,
+                        true,
                         false,
                         false,
                         "CDP login was withheld because another GTS operation is still in flight.",
