@@ -67,9 +67,8 @@ public sealed partial class GtsServerLoginAutomator
             LastReadyForWorkflowWasConfirmed = result.ConnectToVehicleClicked
                 && !result.VehicleVinWizardDetected
                 && !result.BatteryVoltageLowWizardDetected;
-            return lastResumeDecisionReceipt is not null
-                ? AttachResumeDecisionEvidence(result, lastResumeDecisionReceipt)
-                : result;
+            var state = new GtsOperationState { lastResumeDecisionReceipt = lastResumeDecisionReceipt };
+            return With(result, ref state);
         }
 
         progress?.Report("Detecting current diagnostic automation state.");
