@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
+using Condition = System.Windows.Automation.Condition;
 
 namespace ZalmeLia.Core;
 
@@ -33,12 +34,12 @@ public sealed partial class GtsServerLoginAutomator
         if (!automationOwnedRootScan.Complete)
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "Browser process ownership inspection was incomplete. ZalmeLia preserved every browser and stopped before launching a duplicate GTS session.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "Browser process ownership inspection was incomplete. ZalmeLia preserved every browser and stopped before launching a duplicate GTS session.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         var automationOwnedBrowserRoots = automationOwnedRootScan.Roots;
@@ -47,12 +48,12 @@ public sealed partial class GtsServerLoginAutomator
         if (!TryFindPotentialGtsSessionWindows(launchTarget, out var potentialGtsWindows))
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "Browser session inspection was incomplete. ZalmeLia stopped before launching because uncertainty cannot prove that no GTS session is open.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "Browser session inspection was incomplete. ZalmeLia stopped before launching because uncertainty cannot prove that no GTS session is open.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         // Both sets are converted to exact identities up front. Later steps compare identities
@@ -61,12 +62,12 @@ public sealed partial class GtsServerLoginAutomator
             !TryCaptureBrowserWindowIdentitySet(potentialGtsWindows, out var exactDuplicateExclusionIdentities))
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "An existing or potential GTS window identity could not be captured exactly. ZalmeLia preserved it and stopped before launching a duplicate session.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "An existing or potential GTS window identity could not be captured exactly. ZalmeLia preserved it and stopped before launching a duplicate session.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         // Any potential window that is not also a confirmed redundant window gets no automated
@@ -74,12 +75,12 @@ public sealed partial class GtsServerLoginAutomator
         if (exactDuplicateExclusionIdentities.Where(identity => !redundantWindowIdentities.Contains(identity)).ToArray().Length > 0)
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "A possible GTS browser session is open, but its page is between reviewed states or its origin/content could not be fully confirmed. It was preserved; use Continue Automation or close only that GTS tab manually.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "A possible GTS browser session is open, but its page is between reviewed states or its origin/content could not be fully confirmed. It was preserved; use Continue Automation or close only that GTS tab manually.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         // This is the only early launch path before cleanup. It is taken when there is nothing to
@@ -96,12 +97,12 @@ public sealed partial class GtsServerLoginAutomator
         if (existingKnownGtsWindows.Where(window => GetBrowserOwnershipScope(window, launchTarget) == GtsBrowserOwnershipScope.ObservedOnly).ToList().Count > 0)
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "An existing GTS page is open in an unowned browser window. ZalmeLia preserved it because UIA tab counts cannot prove exclusive ownership; use Continue Automation or close only the GTS tab manually.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "An existing GTS page is open in an unowned browser window. ZalmeLia preserved it because UIA tab counts cannot prove exclusive ownership; use Continue Automation or close only the GTS tab manually.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         if (existingKnownGtsWindows.Count > 0)
@@ -122,12 +123,12 @@ public sealed partial class GtsServerLoginAutomator
                     ownershipScope == GtsBrowserOwnershipScope.ObservedOnly)
                 {
                     return new GtsServerLoginResult(
-                        Success: false,
-                        PageLoad: false,
-                        HandoffDetected: false,
-                        Message: "An existing GTS browser identity changed at compare-and-close. It was preserved and no replacement was launched.",
-                        GtsWindowTitle: launchTarget,
-                        WindowEvidence: CaptureWindowEvidence());
+                        false,
+                        false,
+                        false,
+                        "An existing GTS browser identity changed at compare-and-close. It was preserved and no replacement was launched.",
+                        launchTarget,
+                        CaptureWindowEvidence());
                 }
 
                 // Re-acquire and verify the exact same window, tab scope, and automation
@@ -140,18 +141,18 @@ public sealed partial class GtsServerLoginAutomator
                 {
                     return CreateSensitiveUiaActionQuarantineResult(
                         launched: false,
-                        gtsWindowTitle: launchTarget);
+                        launchTarget: launchTarget);
                 }
 
                 if (closeDispatch == GtsBoundWindowCloseDispatchResult.RequiresSupervision)
                 {
                     return new GtsServerLoginResult(
-                        Success: false,
-                        PageLoad: false,
-                        HandoffDetected: false,
-                        Message: "An existing diagnostic browser close requires manual review. It was preserved and no replacement was launched.",
-                        GtsWindowTitle: launchTarget,
-                        WindowEvidence: CaptureWindowEvidence());
+                        false,
+                        false,
+                        false,
+                        "An existing diagnostic browser close requires manual review. It was preserved and no replacement was launched.",
+                        launchTarget,
+                        CaptureWindowEvidence());
                 }
 
                 // Any other result that is not Dispatched is treated as an identity change at the
@@ -159,12 +160,12 @@ public sealed partial class GtsServerLoginAutomator
                 if (closeDispatch != GtsBoundWindowCloseDispatchResult.Dispatched)
                 {
                     return new GtsServerLoginResult(
-                        Success: false,
-                        PageLoad: false,
-                        HandoffDetected: false,
-                        Message: "An existing GTS browser identity changed at compare-and-close. It was preserved and no replacement was launched.",
-                        GtsWindowTitle: launchTarget,
-                        WindowEvidence: CaptureWindowEvidence());
+                        false,
+                        false,
+                        false,
+                        "An existing GTS browser identity changed at compare-and-close. It was preserved and no replacement was launched.",
+                        launchTarget,
+                        CaptureWindowEvidence());
                 }
             }
         }
@@ -182,18 +183,18 @@ public sealed partial class GtsServerLoginAutomator
             {
                 return CreateSensitiveUiaActionQuarantineResult(
                     launched: false,
-                    gtsWindowTitle: launchTarget);
+                    launchTarget: launchTarget);
             }
 
             if (processTreeResult != GtsSessionCleanupResult.Completed)
             {
                 return new GtsServerLoginResult(
-                    Success: false,
-                    PageLoad: false,
-                    HandoffDetected: false,
-                    Message: "A diagnostic browser process could not be closed safely. It was preserved and no replacement was launched.",
-                    GtsWindowTitle: launchTarget,
-                    WindowEvidence: CaptureWindowEvidence());
+                    false,
+                    false,
+                    false,
+                    "A diagnostic browser process could not be closed safely. It was preserved and no replacement was launched.",
+                    launchTarget,
+                    CaptureWindowEvidence());
             }
         }
 
@@ -204,25 +205,25 @@ public sealed partial class GtsServerLoginAutomator
         {
             return CreateSensitiveUiaActionQuarantineResult(
                 launched: false,
-                gtsWindowTitle: launchTarget);
+                launchTarget: launchTarget);
         }
 
         if (cleanupResult == GtsSessionCleanupResult.RequiresSupervision)
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "A diagnostic browser close confirmation requires manual review. ZalmeLia preserved the session and will not force-close or launch a replacement. Resolve the visible prompt, then use Continue Automation.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "A diagnostic browser close confirmation requires manual review. ZalmeLia preserved the session and will not force-close or launch a replacement. Resolve the visible prompt, then use Continue Automation.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         // A clean close needs all of the following: cleanup reported Completed, none of the
         // originally captured identities is still present, and a complete root scan finds zero
         // roots. The stable-scan check below is then also required.
         var cleanClose = cleanupResult == GtsSessionCleanupResult.Completed &&
-            GetExpectedBrowserWindowPresence(redundantWindowIdentities, out var exactRemainingWindowsAfterClose) == GtsBrowserIdentityPresence.Missing &&
+            GetExpectedBrowserWindowPresence(redundantWindowIdentities, out var exactRemainingWindowsAfterClose) == GtsBrowserIdentityPresence.Absent &&
             FindAutomationOwnedRealGtsBrowserRootProcesses(launchTarget) is { Complete: true, Roots.Count: 0 };
         if (cleanClose &&
             await VerifyNoKnownGtsSessionWindowsAsync(launchTarget, cancellationToken))
@@ -238,12 +239,12 @@ public sealed partial class GtsServerLoginAutomator
         if (!automationOwnedRootScan.Complete)
         {
             return new GtsServerLoginResult(
-                Success: false,
-                PageLoad: false,
-                HandoffDetected: false,
-                Message: "Browser process ownership inspection became incomplete after close. ZalmeLia preserved the uncertain state and did not launch a replacement.",
-                GtsWindowTitle: launchTarget,
-                WindowEvidence: CaptureWindowEvidence());
+                false,
+                false,
+                false,
+                "Browser process ownership inspection became incomplete after close. ZalmeLia preserved the uncertain state and did not launch a replacement.",
+                launchTarget,
+                CaptureWindowEvidence());
         }
 
         // The earlier roots list is replaced with the fresh scan, so processes that already exited
@@ -260,18 +261,18 @@ public sealed partial class GtsServerLoginAutomator
             {
                 return CreateSensitiveUiaActionQuarantineResult(
                     launched: false,
-                    gtsWindowTitle: launchTarget);
+                    launchTarget: launchTarget);
             }
 
             if (processTreeResult != GtsSessionCleanupResult.Completed)
             {
                 return new GtsServerLoginResult(
-                    Success: false,
-                    PageLoad: false,
-                    HandoffDetected: false,
-                    Message: "The surviving diagnostic browser process could not be closed safely. It was preserved and no replacement was launched.",
-                    GtsWindowTitle: launchTarget,
-                    WindowEvidence: CaptureWindowEvidence());
+                    false,
+                    false,
+                    false,
+                    "The surviving diagnostic browser process could not be closed safely. It was preserved and no replacement was launched.",
+                    launchTarget,
+                    CaptureWindowEvidence());
             }
         }
 
@@ -279,7 +280,7 @@ public sealed partial class GtsServerLoginAutomator
         // complete scan must find zero owned roots, and two stable clean scans must pass.
         var remaining = FindRedundantGtsSessionWindows(launchTarget);
         var finalAutomationOwnedRootScan = FindAutomationOwnedRealGtsBrowserRootProcesses(launchTarget);
-        if (GetExpectedBrowserWindowPresence(redundantWindowIdentities, out var exactRemainingWindowsAfterForced) == GtsBrowserIdentityPresence.Missing &&
+        if (GetExpectedBrowserWindowPresence(redundantWindowIdentities, out var exactRemainingWindowsAfterForced) == GtsBrowserIdentityPresence.Absent &&
             remaining.Count == 0 &&
             finalAutomationOwnedRootScan.Complete &&
             finalAutomationOwnedRootScan.Roots.Count == 0 &&
@@ -293,12 +294,12 @@ public sealed partial class GtsServerLoginAutomator
         // redundant windows and the exact windows that are still present.
         var remainingTitles = string.Join("; ", remaining.Concat(exactRemainingWindowsAfterForced).Select(SafeName).Where(title => !string.IsNullOrWhiteSpace(title)).Distinct().Take(3));
         return new GtsServerLoginResult(
-            Success: false,
-            PageLoad: false,
-            HandoffDetected: false,
-            Message: $"An existing diagnostic session would not close ({remainingTitles}). Launching a second session breaks Server Login, so the run was stopped. Close it manually and retry, or use Continue Automation to attach to it.",
-            GtsWindowTitle: null,
-            WindowEvidence: CaptureWindowEvidence());
+            false,
+            false,
+            false,
+            $"An existing diagnostic session would not close ({remainingTitles}). Launching a second session breaks Server Login, so the run was stopped. Close it manually and retry, or use Continue Automation to attach to it.",
+            null,
+            CaptureWindowEvidence());
     }
 
     /// <summary>
@@ -311,12 +312,12 @@ public sealed partial class GtsServerLoginAutomator
         IProgress<string>? progress,
         CancellationToken cancellationToken)
     {
-        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, throwOnCancellation: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) ||
             operationLease is null)
         {
             return IsSensitiveUiaActionSessionQuarantined()
                 ? GtsSessionCleanupResult.UiaSessionQuarantined
-                : GtsSessionCleanupResult.Incomplete;
+                : GtsSessionCleanupResult.NotCompleted;
         }
 
         using (operationLease)
@@ -421,7 +422,7 @@ public sealed partial class GtsServerLoginAutomator
 
         return FindRedundantGtsSessionWindows(launchTarget).Count == 0
             ? GtsSessionCleanupResult.Completed
-            : GtsSessionCleanupResult.Incomplete;
+            : GtsSessionCleanupResult.NotCompleted;
     }
 
     private async Task<bool> VerifyNoKnownGtsSessionWindowsAsync(string launchTarget, CancellationToken cancellationToken)
@@ -461,7 +462,7 @@ public sealed partial class GtsServerLoginAutomator
     /// </summary>
     private IReadOnlyList<AutomationElement> FindRedundantGtsSessionWindows(string launchTarget)
     {
-        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, throwOnCancellation: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) ||
             operationLease is null)
         {
             return [];
@@ -509,7 +510,7 @@ public sealed partial class GtsServerLoginAutomator
         string launchTarget,
         out IReadOnlyList<AutomationElement> windows)
     {
-        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, throwOnCancellation: true) ||
+        if (!TryAcquireGtsAutomationOperationLease(out var operationLease, bindToCurrentContext: true) ||
             operationLease is null)
         {
             windows = [];
@@ -698,7 +699,7 @@ public sealed partial class GtsServerLoginAutomator
         {
             var promptSignals = new List<string?>();
             promptSignals.Add(promptContainer.Current.Name);
-            using (var buttonRequest = new CacheRequest())
+            var buttonRequest = new CacheRequest();
             {
                 buttonRequest.Add(AutomationElement.NameProperty);
                 using var activation = buttonRequest.Activate();
@@ -872,7 +873,7 @@ public sealed partial class GtsServerLoginAutomator
         Func<GtsStalledLoaderActionBoundaryResult>? additionalDispatchBoundaryGuard = null)
     {
         // If an action guard is supplied without a dispatch guard, the dispatch boundary defaults
-        // to RequiresSupervision rather than Proceed. Supplying one guard therefore never leaves
+        // to RequiresSupervision rather than Clear. Supplying one guard therefore never leaves
         // the dispatch step unguarded.
         var effectiveDispatchBoundaryGuard = additionalDispatchBoundaryGuard;
         if (additionalActionBoundaryGuard is not null && effectiveDispatchBoundaryGuard is null)
@@ -885,10 +886,10 @@ public sealed partial class GtsServerLoginAutomator
         return TryCloseBoundWindowGracefully(
             expectedIdentity,
             () => TryRevalidateBrowserOwnershipAtCloseBoundary(expectedIdentity, expectedOwnershipScope)
-                ? (additionalActionBoundaryGuard?.Invoke() ?? GtsStalledLoaderActionBoundaryResult.Proceed)
+                ? (additionalActionBoundaryGuard?.Invoke() ?? GtsStalledLoaderActionBoundaryResult.Clear)
                 : GtsStalledLoaderActionBoundaryResult.RequiresSupervision,
             () => TryRevalidateBrowserOwnershipAtCloseBoundary(expectedIdentity, expectedOwnershipScope)
-                ? (effectiveDispatchBoundaryGuard?.Invoke() ?? GtsStalledLoaderActionBoundaryResult.Proceed)
+                ? (effectiveDispatchBoundaryGuard?.Invoke() ?? GtsStalledLoaderActionBoundaryResult.Clear)
                 : GtsStalledLoaderActionBoundaryResult.RequiresSupervision);
     }
 
@@ -944,7 +945,7 @@ public sealed partial class GtsServerLoginAutomator
     {
         return TryCloseBoundWindowGracefully(
             expectedIdentity,
-            additionalActionBoundaryGuard: null,
-            additionalDispatchBoundaryGuard: null);
+            actionBoundaryGuard: null,
+            closeDispatchBoundaryGuard: null);
     }
 }

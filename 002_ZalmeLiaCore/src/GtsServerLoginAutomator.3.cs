@@ -16,10 +16,10 @@ public sealed partial class GtsServerLoginAutomator
         // With no windows there is nothing to close, and a relaunch is never attempted blind.
         if (alreadyLaunchedWindows.Count == 0)
             return GtsLoadingRecoveryResult.None;
-        // claimRecoveryClose marks this lease as the one allowed to close windows. If the lease is
+        // If the lease is
         // refused, the result depends only on whether the process is quarantined, so a refusal for
         // any other reason just means "not this time".
-        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? recoveryOperation, claimRecoveryClose: true)
+        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? recoveryOperation, bindToCurrentContext: true)
             || recoveryOperation is null)
         {
             return IsSensitiveUiaActionSessionQuarantined()
@@ -182,7 +182,7 @@ public sealed partial class GtsServerLoginAutomator
         // With no failed-launch windows there is nothing to clear or close.
         if (failedLaunchWindows.Count == 0)
             return GtsLoadingRecoveryResult.None;
-        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? recoveryOperation, claimRecoveryClose: true)
+        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? recoveryOperation, bindToCurrentContext: true)
             || recoveryOperation is null)
         {
             return IsSensitiveUiaActionSessionQuarantined()
@@ -549,8 +549,8 @@ public sealed partial class GtsServerLoginAutomator
             // Any prompt evidence, including an incomplete scan (anything other than Inactive), or
             // a disabled loader window blocks the relaunch. Closing the browser could discard a
             // prompt the user still has to answer.
-            if (topLevelPromptResult != BrowserReloadPromptConfirmationResult.Inactive ||
-                promptResult != BrowserReloadPromptConfirmationResult.Inactive ||
+            if (topLevelPromptResult != BrowserReloadPromptConfirmationResult.None ||
+                promptResult != BrowserReloadPromptConfirmationResult.None ||
                 !IsExactGtsLoadingWindowNativeEnabled(loadingWindowIdentity))
             {
                 progress?.Report("Clean relaunch was withheld because loader-tree or owner-linked top-level prompt evidence was present, a prompt scan was incomplete, or the bound loader was not enabled. Preserve the browser and continue manually.");

@@ -60,6 +60,17 @@ public sealed partial class GtsServerLoginAutomator
         var unresponsiveObservationSamples = new List<GtsResumeSessionObservation>(3);
         var contentProviderUnavailableSamples = new List<GtsContentProviderUnavailableObservation>(3);
         GtsResumeDecisionReceipt? lastResumeDecisionReceipt = null;
+        // Every exit carries the latest resume-decision receipt, and records whether the vehicle
+        // connection was confirmed without a blocking wizard.
+        GtsServerLoginResult ResumeFeedResult(GtsServerLoginResult result)
+        {
+            LastReadyForWorkflowWasConfirmed = result.ConnectToVehicleClicked
+                && !result.VehicleVinWizardDetected
+                && !result.BatteryVoltageLowWizardDetected;
+            var state = new GtsOperationState { lastResumeDecisionReceipt = lastResumeDecisionReceipt };
+            return With(result, ref state);
+        }
+
         progress?.Report("Detecting current diagnostic automation state.");
 
         while (DateTimeOffset.Now < deadline)
@@ -190,7 +201,7 @@ public sealed partial class GtsServerLoginAutomator
                 // operation. A failed commit, or a null launch budget, stops the flow before
                 // anything is closed.
                 if (!(unresponsiveRecoveryBudget ??
-                      new GtsUnresponsiveRecoveryBudget(deadline.ToUniversalTime(), replacementCount: 0))
+                      new GtsUnresponsiveRecoveryBudget(deadline.ToUniversalTime(), committedReplacementAttempts: 0))
                         .TryCommitReplacement(
                             contentProviderCommitTimeUtc,
                             OwnedRecoveryCleanupAndReplacementReserve,
@@ -220,7 +231,7 @@ public sealed partial class GtsServerLoginAutomator
                     return CreateSensitiveUiaActionQuarantineResult(false, launchTarget);
                 }
 
-                if (contentProviderCleanup != GtsSessionCleanupResult.Closed)
+                if (contentProviderCleanup != GtsSessionCleanupResult.Completed)
                 {
                     return CreateContentProviderUnavailablePreserveResult(
                         launchTarget,
@@ -236,7 +247,7 @@ public sealed partial class GtsServerLoginAutomator
                 // deadline, and a launch is skipped when that is zero or less. Null means no
                 // caller timeout, and the launch path applies its own.
                 var contentProviderLaunchTimeout = timeout.HasValue ? deadline - DateTimeOffset.Now : (TimeSpan?)null;
-                if (contentProviderLaunchTimeout is null or > TimeSpan.Zero)
+                if (contentProviderLaunchTimeout is null || contentProviderLaunchTimeout > TimeSpan.Zero)
                 {
                     return await LaunchAndClickServerLoginCoreAsync(
                         loginInput,
@@ -390,10 +401,10 @@ public sealed partial class GtsServerLoginAutomator
                     ? deadline
                     : DateTimeOffset.Now + FreshLaunchTimeout;
                 var activeLoaderResult = await WaitForKnownAutomationStateAfterLaunchAsync(
-                    navigateToModelSelection: false,
+                    launched: false,
                     launchTarget,
                     loaderDeadline,
-                    enforceLaunchTimeout: !timeout.HasValue && unresponsiveRecoveryBudget is null,
+                    allowDeadlineExtension: !timeout.HasValue && unresponsiveRecoveryBudget is null,
                     loginInput,
                     progress,
                     cancellationToken,
@@ -617,7 +628,7 @@ public sealed partial class GtsServerLoginAutomator
             var currentGenerationObservation = CreateResumeSessionObservation(
                 observationResponse,
                 launchTarget,
-                freshIdentityRead: true);
+                allowRestartAuthority: true);
             // A single hung or dropped observation must not decide a terminal close.
             // Repeat the same exact UIA identity over real elapsed time before starting
             // the one owned recovery operation.
@@ -681,7 +692,7 @@ public sealed partial class GtsServerLoginAutomator
                     var freshLaunchTimeout = timeout.HasValue
                         ? deadline - DateTimeOffset.Now
                         : (TimeSpan?)null;
-                    if (freshLaunchTimeout is null or > TimeSpan.Zero)
+                    if (freshLaunchTimeout is null || freshLaunchTimeout > TimeSpan.Zero)
                     {
                         var freshLaunchBudget = unresponsiveRecoveryBudget;
                         // An inherited recovery budget must commit a fresh-launch replacement. If
@@ -693,27 +704,12 @@ public sealed partial class GtsServerLoginAutomator
                                 out freshLaunchBudget))
                         {
                             return ResumeFeedResult(new GtsServerLoginResult(
-                                Success: false,
-                                ResumedExistingSession: false,
-                                Cancelled: false,
-                                Message:
-                                    "The inherited unresponsive recovery already consumed its one replacement. No additional browser was launched after the session disappeared.",
-                                LaunchTarget: launchTarget,
-                                Evidence: CaptureWindowEvidence(),
-                                ConfirmedLicenseActionable: false,
-                                ConfirmedHealthCheckMenu: false,
-                                ConfirmedAlreadyLoggedIn: false,
-                                ConfirmedLoggedInMainMenu: false,
-                                ConfirmedActivationCodeRequired: false,
-                                ConfirmedActivationCodeValidated: false,
-                                ConfirmedWorkRequiredPrompt: false,
-                                ConfirmedWorkRequiredMainMenuObserved: false,
-                                ConfirmedComputingVehicleDataObserved: false,
-                                ConfirmedVehicleConnectionConfirmationRequired: false,
-                                ConfirmedVehicleConnectionStartNotificationRequired: false,
-                                ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                                ConfirmedPinProcessActive: false,
-                                ModuleSelectionRequired: false));
+                                false,
+                                false,
+                                false,
+                                "The inherited unresponsive recovery already consumed its one replacement. No additional browser was launched after the session disappeared.",
+                                launchTarget,
+                                CaptureWindowEvidence()));
                         }
 
                         return ResumeFeedResult(await LaunchAndClickServerLoginCoreAsync(
@@ -757,7 +753,7 @@ public sealed partial class GtsServerLoginAutomator
                                     DateTimeOffset.Now +
                                         (ExistingSessionRecognitionTimeout +
                                         OwnedRecoveryCleanupAndReplacementReserve)).ToUniversalTime(),
-                            replacementCount: 0);
+                            committedReplacementAttempts: 0);
                     if (!recoveryBudget.TryCommitReplacement(
                             DateTimeOffset.UtcNow,
                             OwnedRecoveryCleanupAndReplacementReserve,
@@ -765,27 +761,12 @@ public sealed partial class GtsServerLoginAutomator
                         contentProviderLaunchBudget is null)
                     {
                         return ResumeFeedResult(new GtsServerLoginResult(
-                            Success: false,
-                            ResumedExistingSession: false,
-                            Cancelled: false,
-                            Message:
-                                "The exact owned diagnostic session remained non-responsive, but this operation already consumed its one replacement or reached its original deadline. It was preserved without another close or launch.",
-                            LaunchTarget: launchTarget,
-                            Evidence: CaptureWindowEvidence(),
-                            ConfirmedLicenseActionable: false,
-                            ConfirmedHealthCheckMenu: false,
-                            ConfirmedAlreadyLoggedIn: false,
-                            ConfirmedLoggedInMainMenu: false,
-                            ConfirmedActivationCodeRequired: false,
-                            ConfirmedActivationCodeValidated: false,
-                            ConfirmedWorkRequiredPrompt: false,
-                            ConfirmedWorkRequiredMainMenuObserved: false,
-                            ConfirmedComputingVehicleDataObserved: false,
-                            ConfirmedVehicleConnectionConfirmationRequired: false,
-                            ConfirmedVehicleConnectionStartNotificationRequired: false,
-                            ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                            ConfirmedPinProcessActive: false,
-                            ModuleSelectionRequired: false));
+                            false,
+                            false,
+                            false,
+                            "The exact owned diagnostic session remained non-responsive, but this operation already consumed its one replacement or reached its original deadline. It was preserved without another close or launch.",
+                            launchTarget,
+                            CaptureWindowEvidence()));
                     }
 
                     progress?.Report(
@@ -810,55 +791,25 @@ public sealed partial class GtsServerLoginAutomator
                     if (closeResult == GtsSessionCleanupResult.RequiresSupervision)
                     {
                         return ResumeFeedResult(new GtsServerLoginResult(
-                            Success: false,
-                            ResumedExistingSession: false,
-                            Cancelled: false,
-                            Message:
-                                "The non-responsive diagnostic session requires manual review at its close boundary. It was preserved and no replacement was launched.",
-                            LaunchTarget: launchTarget,
-                            Evidence: CaptureWindowEvidence(),
-                            ConfirmedLicenseActionable: false,
-                            ConfirmedHealthCheckMenu: false,
-                            ConfirmedAlreadyLoggedIn: false,
-                            ConfirmedLoggedInMainMenu: false,
-                            ConfirmedActivationCodeRequired: false,
-                            ConfirmedActivationCodeValidated: false,
-                            ConfirmedWorkRequiredPrompt: false,
-                            ConfirmedWorkRequiredMainMenuObserved: false,
-                            ConfirmedComputingVehicleDataObserved: false,
-                            ConfirmedVehicleConnectionConfirmationRequired: false,
-                            ConfirmedVehicleConnectionStartNotificationRequired: false,
-                            ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                            ConfirmedPinProcessActive: false,
-                            ModuleSelectionRequired: false));
+                            false,
+                            false,
+                            false,
+                            "The non-responsive diagnostic session requires manual review at its close boundary. It was preserved and no replacement was launched.",
+                            launchTarget,
+                            CaptureWindowEvidence()));
                     }
 
                     // Any result besides Closed, including changed identity or an ownership
                     // mismatch, preserves the window and launches nothing.
-                    if (closeResult != GtsSessionCleanupResult.Closed)
+                    if (closeResult != GtsSessionCleanupResult.Completed)
                     {
                         return ResumeFeedResult(new GtsServerLoginResult(
-                            Success: false,
-                            ResumedExistingSession: false,
-                            Cancelled: false,
-                            Message:
-                                "The non-responsive diagnostic session changed identity or could not be closed with its proven ownership scope. It was preserved, and no replacement was launched.",
-                            LaunchTarget: launchTarget,
-                            Evidence: CaptureWindowEvidence(),
-                            ConfirmedLicenseActionable: false,
-                            ConfirmedHealthCheckMenu: false,
-                            ConfirmedAlreadyLoggedIn: false,
-                            ConfirmedLoggedInMainMenu: false,
-                            ConfirmedActivationCodeRequired: false,
-                            ConfirmedActivationCodeValidated: false,
-                            ConfirmedWorkRequiredPrompt: false,
-                            ConfirmedWorkRequiredMainMenuObserved: false,
-                            ConfirmedComputingVehicleDataObserved: false,
-                            ConfirmedVehicleConnectionConfirmationRequired: false,
-                            ConfirmedVehicleConnectionStartNotificationRequired: false,
-                            ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                            ConfirmedPinProcessActive: false,
-                            ModuleSelectionRequired: false));
+                            false,
+                            false,
+                            false,
+                            "The non-responsive diagnostic session changed identity or could not be closed with its proven ownership scope. It was preserved, and no replacement was launched.",
+                            launchTarget,
+                            CaptureWindowEvidence()));
                     }
 
                     progress?.Report(
@@ -866,7 +817,7 @@ public sealed partial class GtsServerLoginAutomator
                     var relaunchTimeout = timeout.HasValue
                         ? deadline - DateTimeOffset.Now
                         : (TimeSpan?)null;
-                    if (relaunchTimeout is null or > TimeSpan.Zero)
+                    if (relaunchTimeout is null || relaunchTimeout > TimeSpan.Zero)
                     {
                         // The replacement uses the launch budget committed before the close, so it
                         // cannot commit a second replacement.
@@ -892,27 +843,12 @@ public sealed partial class GtsServerLoginAutomator
                         fallbackAction,
                         DateTimeOffset.UtcNow);
                     return ResumeFeedResult(new GtsServerLoginResult(
-                        Success: false,
-                        ResumedExistingSession: false,
-                        Cancelled: false,
-                        Message:
-                            "The diagnostic page appears non-responsive, but it is open in a browser session ZalmeLia does not exclusively own. It was preserved to avoid closing unrelated technician tabs; close only the GTS tab/window manually, then continue automation.",
-                        LaunchTarget: launchTarget,
-                        Evidence: CaptureWindowEvidence(),
-                        ConfirmedLicenseActionable: false,
-                        ConfirmedHealthCheckMenu: false,
-                        ConfirmedAlreadyLoggedIn: false,
-                        ConfirmedLoggedInMainMenu: false,
-                        ConfirmedActivationCodeRequired: false,
-                        ConfirmedActivationCodeValidated: false,
-                        ConfirmedWorkRequiredPrompt: false,
-                        ConfirmedWorkRequiredMainMenuObserved: false,
-                        ConfirmedComputingVehicleDataObserved: false,
-                        ConfirmedVehicleConnectionConfirmationRequired: false,
-                        ConfirmedVehicleConnectionStartNotificationRequired: false,
-                        ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                        ConfirmedPinProcessActive: false,
-                        ModuleSelectionRequired: false));
+                        false,
+                        false,
+                        false,
+                        "The diagnostic page appears non-responsive, but it is open in a browser session ZalmeLia does not exclusively own. It was preserved to avoid closing unrelated technician tabs; close only the GTS tab/window manually, then continue automation.",
+                        launchTarget,
+                        CaptureWindowEvidence()));
 
                 // A responsive page the policy cannot classify is polled until recognition ends,
                 // then preserved with evidence, never closed.
@@ -928,27 +864,12 @@ public sealed partial class GtsServerLoginAutomator
                         fallbackAction,
                         DateTimeOffset.UtcNow);
                     return ResumeFeedResult(new GtsServerLoginResult(
-                        Success: false,
-                        ResumedExistingSession: false,
-                        Cancelled: false,
-                        Message:
-                            "A responsive diagnostic browser is open, but its current page is not yet a reviewed resumable state. It was preserved instead of being closed; bounded UI evidence was captured for classification.",
-                        LaunchTarget: launchTarget,
-                        Evidence: CaptureWindowEvidence(),
-                        ConfirmedLicenseActionable: false,
-                        ConfirmedHealthCheckMenu: false,
-                        ConfirmedAlreadyLoggedIn: false,
-                        ConfirmedLoggedInMainMenu: false,
-                        ConfirmedActivationCodeRequired: false,
-                        ConfirmedActivationCodeValidated: false,
-                        ConfirmedWorkRequiredPrompt: false,
-                        ConfirmedWorkRequiredMainMenuObserved: false,
-                        ConfirmedComputingVehicleDataObserved: false,
-                        ConfirmedVehicleConnectionConfirmationRequired: false,
-                        ConfirmedVehicleConnectionStartNotificationRequired: false,
-                        ConfirmedVehicleConnectionSkipNotificationRequired: false,
-                        ConfirmedPinProcessActive: false,
-                        ModuleSelectionRequired: false));
+                        false,
+                        false,
+                        false,
+                        "A responsive diagnostic browser is open, but its current page is not yet a reviewed resumable state. It was preserved instead of being closed; bounded UI evidence was captured for classification.",
+                        launchTarget,
+                        CaptureWindowEvidence()));
             }
             }
         }
@@ -967,25 +888,11 @@ public sealed partial class GtsServerLoginAutomator
         }
 
         return ResumeFeedResult(new GtsServerLoginResult(
-            Success: false,
-            ResumedExistingSession: false,
-            Cancelled: false,
-            Message: "Diagnostic resume did not reach a known actionable state before its bounded timeout.",
-            LaunchTarget: launchTarget,
-            Evidence: CaptureWindowEvidence(),
-            ConfirmedLicenseActionable: false,
-            ConfirmedHealthCheckMenu: false,
-            ConfirmedAlreadyLoggedIn: false,
-            ConfirmedLoggedInMainMenu: false,
-            ConfirmedActivationCodeRequired: false,
-            ConfirmedActivationCodeValidated: false,
-            ConfirmedWorkRequiredPrompt: false,
-            ConfirmedWorkRequiredMainMenuObserved: false,
-            ConfirmedComputingVehicleDataObserved: false,
-            ConfirmedVehicleConnectionConfirmationRequired: false,
-            ConfirmedVehicleConnectionStartNotificationRequired: false,
-            ConfirmedVehicleConnectionSkipNotificationRequired: false,
-            ConfirmedPinProcessActive: false,
-            ModuleSelectionRequired: false));
+            false,
+            false,
+            false,
+            "Diagnostic resume did not reach a known actionable state before its bounded timeout.",
+            launchTarget,
+            CaptureWindowEvidence()));
     }
 }
