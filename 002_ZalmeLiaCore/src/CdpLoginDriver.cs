@@ -223,16 +223,16 @@ public sealed class CdpLoginDriver
                     }
                     else if (DateTimeOffset.Now - dealerCodePromptSince.Value > MfaWaitTimeout)
                     {
-                        // The dealer wait timing out is still reported as Completed with manual
-                        // takeover, like the email MFA timeout. The outstanding request is
+                        // The dealer wait timing out is still reported as having reached code
+                        // entry, with manual takeover, like the email MFA timeout. The outstanding request is
                         // released first.
                         CompleteDealerCodeRequest(dealerCodeRequest);
                         return new CdpLoginResult(
                             serverLoginClicked,
                             credentialsSubmitted,
                             mfaMethodContinued,
-                            Completed: true,
-                            NeedsManualTakeover: true,
+                            ReachedMfaCodeEntry: true,
+                            RequiresUser: true,
                             GtsWorkflowScreen.MfaCodePrompt,
                             "Dealer verification code was not entered within the wait window; finish login manually.");
                     }
@@ -312,8 +312,8 @@ public sealed class CdpLoginDriver
                         serverLoginClicked,
                         credentialsSubmitted,
                         mfaMethodContinued,
-                        Completed: true,
-                        NeedsManualTakeover: true,
+                        ReachedMfaCodeEntry: true,
+                        RequiresUser: true,
                         screen,
                         "MFA one-time code was not entered within the wait window; finish login manually.");
                 }
@@ -378,8 +378,8 @@ public sealed class CdpLoginDriver
                     serverLoginClicked,
                     credentialsSubmitted,
                     mfaMethodContinued,
-                    Completed: false,
-                    NeedsManualTakeover: true,
+                    ReachedMfaCodeEntry: false,
+                    RequiresUser: true,
                     screen,
                     $"CDP login stalled on {screen}; manual takeover required.");
             }
@@ -451,8 +451,8 @@ public sealed class CdpLoginDriver
                             serverLoginClicked,
                             credentialsSubmitted,
                             mfaMethodContinued,
-                            Completed: mfaPromptSince is not null || dealerCodePromptSince is not null,
-                            NeedsManualTakeover: false,
+                            ReachedMfaCodeEntry: mfaPromptSince is not null || dealerCodePromptSince is not null,
+                            RequiresUser: false,
                             screen,
                             $"Login complete; reached {screen}.");
 
@@ -491,8 +491,8 @@ public sealed class CdpLoginDriver
             serverLoginClicked,
             credentialsSubmitted,
             mfaMethodContinued,
-            Completed: false,
-            NeedsManualTakeover: true,
+            ReachedMfaCodeEntry: false,
+            RequiresUser: true,
             lastScreen,
             "CDP login did not reach MFA / home before timeout.");
     }

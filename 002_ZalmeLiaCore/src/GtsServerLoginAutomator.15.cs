@@ -288,6 +288,7 @@ public sealed partial class GtsServerLoginAutomator
             data["okDispatch"] = okResult.ToString();
             var accepted = okResult == UiaActionDispatchResult.Dispatched;
             data["accepted"] = accepted.ToString();
+            if (accepted) data["intentId"] = DestinationDtcHealthCheckSystemAuthority.GtsHealthCheckScanStartPromptIntentId;
             // Only a confirmed OK dispatch counts as success; the message names the first stage
             // that did not complete.
             return new(accepted ? GtsWorkflowStepExecutionStatus.Succeeded : GtsWorkflowStepExecutionStatus.Failed,
@@ -376,46 +377,17 @@ public sealed partial class GtsServerLoginAutomator
             ArgumentNullException.ThrowIfNull(desktopLease);
             if (desktopLease.IsExpired) throw new InvalidOperationException("The Desktop automation lease has expired before module handoff.");
 
-            GtsResumeSourceSnapshot? snapshot = WorkflowStepExecution?.Context.SourceSnapshot
-                ?? GtsResumeSourceProvider.LoadLatestCompletedSnapshot();
-            // Handoff needs a fully successful source whose evidence records both an accepted
-            // completion and a clicked print; a missing key compares unequal and throws.
-            if (snapshot?.Status != GtsWorkflowRunOutcomeStatus.Succeeded
-                || snapshot.Completion != GtsWorkflowCompletionState.CompleteSuccess
-                || snapshot.Evidence.GetValueOrDefault("healthCheckCompletionAccepted") != bool.TrueString
-                || snapshot.Evidence.GetValueOrDefault("healthCheckPrintClicked") != bool.TrueString)
+            // The bound handoff observes the completed Health Check window, checks it against the
+            // recorded browser identity, writes the binding record and runs the executor on it.
+            return await new BoundModuleSnapshotHandoff<T>
             {
-                throw new InvalidOperationException("No same-session printed/saved complete Health Check/Cleanse/DTC source was found for module handoff.");
-            }
-
-            GtsModuleSnapshotPilotWindowBinding binding = GetModuleSnapshotHandoffBinding(snapshot.Evidence);
-            string? launchTarget = WorkflowStepExecution?.Context.LaunchTarget;
-            string? scenarioPath = GtsWorkflowCatalog.TryGetFullPath(GtsWorkflowIds.HealthCheckCleanse);
-            // For a local mock launch target the canonical scenario path must resolve; otherwise
-            // the handoff would run without its scenario.
-            if (launchTarget is not null && IsLocalMockLaunchTarget(launchTarget) && scenarioPath is null)
-            {
-                throw new InvalidOperationException("The canonical local-mock workflow/scenario is unavailable for module handoff.");
-            }
-            // The binding, launch target and scenario come from recorded evidence, overriding
-            // anything the caller set on the request.
-            GtsModuleSnapshotHandoffRequest verifiedRequest = request with
-            {
-                PilotWindowBinding = binding,
-                LaunchTarget = launchTarget,
-                LocalMockScenarioPath = scenarioPath,
-                VehicleContext = snapshot.Evidence.GetValueOrDefault("vehicleIdentity")
-                    ?? snapshot.Evidence.GetValueOrDefault("vehiclePath"),
-            };
-            using GtsModuleSnapshotHandoffExecutor executor = new();
-            T result = await execute(executor, verifiedRequest);
-            // CreateNew throws if a binding file already exists in the evidence directory, so a
-            // second run for the same source fails after the capture rather than overwriting the
-            // earlier record.
-            string path = Path.Combine(snapshot.EvidenceDirectory, bindingFileName);
-            await using (FileStream binding2Stream = new(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            await GtsModuleSnapshotCanonicalJson.WriteAsync(binding2Stream, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(verifiedRequest.PilotWindowBinding, ObservationJson.Options)));
-            return result;
+                desktopLease = desktopLease,
+                automator = this,
+                request = request,
+                cancellationToken = cancellationToken,
+                bindingFileName = bindingFileName,
+                execute = execute,
+            }.RunBoundModuleSnapshotHandoffAsync();
         }, cancellationToken);
     }
 

@@ -135,7 +135,7 @@ public sealed partial class GtsServerLoginAutomator
                 scanned.Select(element => element.Snapshot).ToArray(),
                 "S30101-DL-001",
                 "Unable to read user information. Opening setting screen now.",
-                beforeImagePresent: false);
+                rejectLaterEnabledDialogActions: false);
             // A window qualifies only when the policy classifies it as the exact prompt and
             // exactly one enabled button exists. That button's index in the scan list is what gets
             // clicked.
@@ -266,15 +266,15 @@ public sealed partial class GtsServerLoginAutomator
             requiredDefaultValues,
             exactDecisionCount);
         return new GtsRedactedUserConfigurationSnapshot(
-            UserIdPopulated: !string.IsNullOrWhiteSpace(userIdValue),
-            UserNamePopulated: !string.IsNullOrWhiteSpace(userNameValue),
-            BrandSelrozoSelected: selrozoSelected,
-            LanguagePopulated: !string.IsNullOrWhiteSpace(languageValue),
+            UserIdPresentAndPopulated: !string.IsNullOrWhiteSpace(userIdValue),
+            UserNamePresentAndPopulated: !string.IsNullOrWhiteSpace(userNameValue),
+            SelrozoBrandPresentAndSelected: selrozoSelected,
+            LanguagePresentAndPopulated: !string.IsNullOrWhiteSpace(languageValue),
             RequiredDefaultsPopulated: populatedFields,
-            ElementsMissing: false,
-            StateUnavailable: false,
+            DirtyValidationStateKnown: false,
+            DirtyOrValidationMarkerPresent: false,
             exactDecisionCount,
-            RedactedFingerprint: fingerprint);
+            NonLoggingStabilityFingerprint: fingerprint);
     }
 
     /// <summary>

@@ -1061,44 +1061,49 @@ public sealed partial class GtsServerLoginAutomator
         var result = RunSensitiveUiaActionWithDeadline(
             lease =>
             {
-                var actionKey = GetSensitiveUiaActionKey(element);
-                if (actionKey is not null
-                    && IsSensitiveUiaActionKeyQuarantinedAfterTimeout(lease.TimeoutQuarantineKey, actionKey))
+                if (lease.IsTimedOut)
                 {
-                    return UiaActionDispatchResult.SkippedUnsafe;
+                    return UiaActionDispatchResult.NotDispatched;
                 }
 
                 // Treats a control that is unusable or no longer expanded as already collapsed, so
                 // a dropdown that closed on its own counts as success without sending another
-                // action.
-                if (!IsUiaActionTargetCurrentlyUsable(element)
+                // action. Nothing is dispatched then, so the lease stays uncommitted.
+                if (!IsElementEnabled(element)
                     || !IsControlCurrentlyExpanded(element))
                 {
                     alreadyCollapsed = true;
-                    return UiaActionDispatchResult.Dispatched;
+                    return UiaActionDispatchResult.NotDispatched;
                 }
 
-                // The quarantine and expansion checks repeat just before the collapse because the
+                // The timeout and expansion checks repeat just before the collapse because the
                 // state can change between the first check and the action.
-                if (actionKey is not null
-                    && IsSensitiveUiaActionKeyQuarantinedAfterTimeout(lease.TimeoutQuarantineKey, actionKey))
+                if (lease.IsTimedOut)
                 {
-                    return UiaActionDispatchResult.SkippedUnsafe;
+                    return UiaActionDispatchResult.NotDispatched;
                 }
 
-                if (!IsUiaActionTargetCurrentlyUsable(element)
+                if (!IsElementEnabled(element)
                     || !IsControlCurrentlyExpanded(element))
                 {
                     alreadyCollapsed = true;
-                    return UiaActionDispatchResult.Dispatched;
+                    return UiaActionDispatchResult.NotDispatched;
                 }
 
-                CollapseWithVerifiedPostcondition(
-                    () => element.SetFocus(),
-                    () => element.Current.ControlType == ControlType.ComboBox
-                        ? TryCollapse(element)
-                        : TryToggle(element));
-                return UiaActionDispatchResult.Dispatched;
+                var collapse = element.Current.ControlType == ControlType.ComboBox
+                    ? TryCollapse(element)
+                    : TryToggle(element);
+                if (collapse is null)
+                {
+                    return UiaActionDispatchResult.NotDispatched;
+                }
+
+                return TryDispatchSensitiveUiaAction(
+                    lease,
+                    actionBoundaryGuard,
+                    () => CollapseWithVerifiedPostcondition(
+                        collapse,
+                        () => !IsControlCurrentlyExpanded(element)));
             },
             actionSafety: GtsSensitiveActionSafety.Conservative,
             actionName: "TryCollapseWithDeadline");
@@ -1106,6 +1111,36 @@ public sealed partial class GtsServerLoginAutomator
         // Success means either nothing needed collapsing or the guarded action was dispatched; a
         // skipped or timed-out dispatch returns false.
         return alreadyCollapsed || result == UiaActionDispatchResult.Dispatched;
+    }
+
+    /// <summary>The Collapse of the element's ExpandCollapsePattern, not yet called; null when it has none.</summary>
+    private static Action? TryCollapse(AutomationElement element)
+        => element.TryGetCurrentPattern(ExpandCollapsePattern.Pattern, out var pattern)
+           && pattern is ExpandCollapsePattern expandCollapse
+            ? expandCollapse.Collapse
+            : null;
+
+    /// <summary>The Toggle of the element's TogglePattern, not yet called; null when it has none.</summary>
+    private static Action? TryToggle(AutomationElement element)
+        => element.TryGetCurrentPattern(TogglePattern.Pattern, out var pattern)
+           && pattern is TogglePattern toggle
+            ? toggle.Toggle
+            : null;
+
+    /// <summary>Expanded or partly expanded through ExpandCollapsePattern; unreadable counts as not expanded.</summary>
+    private static bool IsControlCurrentlyExpanded(AutomationElement element)
+    {
+        try
+        {
+            return element.TryGetCurrentPattern(ExpandCollapsePattern.Pattern, out var pattern)
+                   && pattern is ExpandCollapsePattern expandCollapse
+                   && expandCollapse.Current.ExpandCollapseState
+                       is ExpandCollapseState.Expanded or ExpandCollapseState.PartiallyExpanded;
+        }
+        catch
+        {
+            return false;
+        }
     }
 
     // Verify the exact control's exit state before treating a throwing collapse as success.

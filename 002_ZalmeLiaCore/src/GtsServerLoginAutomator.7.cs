@@ -665,8 +665,8 @@ public sealed partial class GtsServerLoginAutomator
     {
         return new GtsServerLoginResult(
             launched,
-            AutomationCompleted: false,
-            MonitoringFocusPrepared: false,
+            ServerLoginClicked: false,
+            LoginPromptDetected: false,
             Message: "Multiple diagnostic browser sessions or conflicting reviewed pages are open. ZalmeLia preserved them and did not choose a page for automation; close the stale GTS tab/window, then use Continue Automation.",
             LaunchTarget: launchTarget,
             Evidence: new Dictionary<string, string>
@@ -682,8 +682,8 @@ public sealed partial class GtsServerLoginAutomator
     {
         return new GtsServerLoginResult(
             launched,
-            AutomationCompleted: false,
-            MonitoringFocusPrepared: false,
+            ServerLoginClicked: false,
+            LoginPromptDetected: false,
             Message: reason + " The session will be re-detected within the bounded resume loop; no action was reported as successful.",
             LaunchTarget: launchTarget,
             Evidence: MergeAutomationEvidence(

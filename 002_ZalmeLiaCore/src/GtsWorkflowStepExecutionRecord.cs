@@ -20,6 +20,6 @@ public sealed record GtsWorkflowStepExecutionRecord(
     GtsWorkflowStepExecutionStatus Status,
     string Message)
 {
-    /// <summary>The reviewed intent the step answered, when its executor names one; null otherwise.</summary>
-    public string? IntentId { get; init; }
+    /// <summary>The reviewed intent the step answered, when its executor names one in its data; null otherwise.</summary>
+    public string? IntentId => Data.GetValueOrDefault("intentId");
 }
