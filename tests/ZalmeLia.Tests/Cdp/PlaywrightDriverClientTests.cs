@@ -27,11 +27,21 @@ public sealed class HeadlessChromium : IDisposable
     private readonly string _profile = Directory.CreateTempSubdirectory("zalmelia-chromium-").FullName;
 
     public HeadlessChromium()
+        : this(null)
     {
-        var httpPort = FreePort();
-        _listener.Prefixes.Add($"http://127.0.0.1:{httpPort}/");
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
+    }
+
+    /// <summary>Shows <paramref name="startUrl"/>, or the fixture's own form page when it is null.</summary>
+    internal HeadlessChromium(string? startUrl)
+    {
+        if (startUrl is null)
+        {
+            var httpPort = FreePort();
+            _listener.Prefixes.Add($"http://127.0.0.1:{httpPort}/");
+            _listener.Start();
+            _ = Task.Run(ServeAsync);
+            startUrl = $"http://127.0.0.1:{httpPort}/form.html";
+        }
 
         var debugPort = FreePort();
         Endpoint = $"http://127.0.0.1:{debugPort}";
@@ -41,7 +51,7 @@ public sealed class HeadlessChromium : IDisposable
                      "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run",
                      "--disable-background-networking", "--disable-component-update", "--disable-sync",
                      $"--user-data-dir={_profile}", "--remote-debugging-address=127.0.0.1", $"--remote-debugging-port={debugPort}",
-                     $"http://127.0.0.1:{httpPort}/form.html"
+                     startUrl
                  })
         {
             start.ArgumentList.Add(argument);
