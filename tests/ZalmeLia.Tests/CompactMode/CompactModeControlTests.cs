@@ -49,7 +49,7 @@ public sealed class CompactModeControlTests : IDisposable
         Assert.True(gate.ResolveSimulationMode(false));
 
         control.Resume();
-        Assert.True(await request);
+        Assert.True(await request.WaitAsync(TimeSpan.FromSeconds(30)));
         Assert.Equal(WorkflowRunStatus.WaitingForUser, finished!.Status);
         Assert.Equal(["Capture scan data", "Selrozo database", "Finish"], steps.Seen.SkipWhile(step => step != "Capture scan data"));
 
@@ -62,7 +62,7 @@ public sealed class CompactModeControlTests : IDisposable
         Assert.Throws<OperationCanceledException>(gate.ThrowIfStopRequested);
         stop.Cancel();
 
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => stopped);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => stopped.WaitAsync(TimeSpan.FromSeconds(30)));
         Assert.False(gate.IsActive || gate.IsStopRequested);
         var runs = await database.GetRecentRunsAsync(10);
         Assert.Equal([WorkflowRunStatus.Cancelled, WorkflowRunStatus.WaitingForUser], runs.Select(run => run.Status));
