@@ -16,6 +16,9 @@ public sealed record WorkflowRun(
     string RunDirectory,
     string Summary)
 {
+    /// <summary>The run folder's event log, one JSON entry a line (ReportFileManager.AppendEventAsync).</summary>
+    public const string RunLogFileName = "events.jsonl";
+
     /// <summary>
     /// What Automation reported for the run: its step outcomes, the inputs it was given, its named
     /// outputs, and its artifacts (IDs in order, each ID mapped to its file). Empty unless set;

@@ -576,7 +576,7 @@ public partial class MainWindow
             ApplyUiZoom(_appSettings.UiZoom > 0 ? _appSettings.UiZoom : 1.0, save: false);
             // An out-of-range stored value is replaced with Unknown and written back into the
             // settings.
-            var vim = Enum.IsDefined(_appSettings.Vim) ? _appSettings.Vim : VehicleInterfaceModule.Unknown;
+            var vim = _appSettings.Vim is { } stored && Enum.IsDefined(stored) ? stored : VehicleInterfaceModule.Unknown;
             _appSettings.Vim = vim;
             VimComboBox.SelectedIndex = VehicleInterfaceModuleComboIndex(vim);
             AutoDetectVimCheckBox.IsChecked = _appSettings.AutoDetectVim;

@@ -558,14 +558,14 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// True for a workflow that's just a module snapshot operation - either a single
-    /// <see cref="WorkflowStepKind.ModuleLiveData"/> step on its own, or a VIN
-    /// validation step followed by one. Any other shape is a general workflow instead.
+    /// <see cref="WorkflowStepKind.ModuleLiveData"/> step on its own, or a Health Check
+    /// (which validates the VIN) followed by one. Any other shape is a general workflow instead.
     /// </summary>
     private static bool IsModuleSnapshotShape(CustomWorkflow workflow)
         => workflow.Steps.Count switch
         {
             1 => workflow.Steps[0].Kind == WorkflowStepKind.ModuleLiveData,
-            2 => workflow.Steps[0].Kind == WorkflowStepKind.VinValidation
+            2 => workflow.Steps[0].Kind == WorkflowStepKind.HealthCheck
                 && workflow.Steps[1].Kind == WorkflowStepKind.ModuleLiveData,
             _ => false
         };

@@ -152,6 +152,86 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// The Simulation-only Module Snapshot: the selected controllers are captured from the synthetic
+    /// fixture through the mock executor (nothing is dispatched), resuming an interrupted run's checkpoint.
+    /// The run folder and the history entry carry the fixture run's id, which the checkpoint is bound to.
+    /// </summary>
+    private async Task RunModuleSnapshotWorkflowAsync(CustomWorkflow workflow, ModuleSnapshotWorkflowDefinition definition)
+    {
+        if (_workflowRunning || _gtsLoginRunning) return;
+        _workflowRunning = true;
+        _automationPresentation.Begin();
+        _workflowCancellation = new CancellationTokenSource();
+        var cancellationToken = _workflowCancellation.Token;
+        SetWorkflowButtons(true);
+        StepText.Text = "Running the Simulation Module Snapshot from the synthetic fixture...";
+        AppendWorkflowLine("MODULE SNAPSHOT", $"Running '{workflow.Name}' on the synthetic fixture. Real GTS, UIA, J2534, and the vehicle are not used.");
+        var startedAt = DateTimeOffset.Now;
+        WorkflowRun? run = null;
+        var terminalStatus = WorkflowRunStatus.Failed;
+        try
+        {
+            var fixturePath = Path.Combine(AppContext.BaseDirectory, "Fixtures", "vehicle-exploration.json");
+            var sourceRun = await new MockExplorationFixtureLoader().LoadAsync(fixturePath, cancellationToken);
+            var resumable = await FindResumableModuleSnapshotAsync(definition, sourceRun, cancellationToken);
+            if (resumable is not null) AppendWorkflowLine("MODULE SNAPSHOT", "Resuming the interrupted Module Snapshot in " + resumable.Value.RecoveryRoot);
+            var runDirectory = resumable?.RecoveryRoot
+                ?? _reportFileManager.CreateAutomationRunDirectory(sourceRun.RunId, workflow.Name, sourceRun.Vehicle.FullVin);
+            var vehicle = new VehicleSnapshot(sourceRun.Vehicle.FullVin, null, "Synthetic simulation fixture", sourceRun.Vehicle.Year, sourceRun.Vehicle.Make, sourceRun.Vehicle.Model);
+            run = new WorkflowRun(sourceRun.RunId, ScanWorkflowKind.ControllerScan, startedAt, null, WorkflowRunStatus.Running, vehicle, SelrozoWorkflowState.Idle, runDirectory,
+                $"Module Snapshot '{workflow.Name}' is running on the synthetic fixture.");
+            await _database.UpsertRunAsync(run, cancellationToken);
+            var result = await new MockModuleSnapshotWorkflowExecutor().ExecuteAsync(
+                new MockModuleSnapshotWorkflowRequest(sourceRun, definition, runDirectory,
+                    new ModuleSnapshotConfirmations(["module-snapshot.synthetic-fixture-only", "module-snapshot.no-vehicle-dispatch"]),
+                    new MockModuleSnapshotAdapter(sourceRun)),
+                new Progress<string>(line => AppendWorkflowLine("MODULE SNAPSHOT", line)),
+                cancellationToken);
+            run = run with
+            {
+                CompletedAt = DateTimeOffset.Now, Status = WorkflowRunStatus.Completed, CurrentState = SelrozoWorkflowState.CompletedSuccessfully,
+                Summary = $"Module Snapshot '{workflow.Name}' completed on the synthetic fixture ({result.Checkpoint.Queue.Count(item => item.IsSelected)} selected controllers)."
+            };
+            await _database.PersistRunBundleAsync(run,
+                WorkflowEvent.Info(run.Id, "Module Snapshot", SelrozoWorkflowState.CompletedSuccessfully, run.Summary, new Dictionary<string, string> { ["source"] = "mock-gts" }),
+                new Dictionary<string, string> { ["vehicle-exploration-json"] = result.JsonPath, ["vehicle-exploration-html"] = result.HtmlReportPath }.ToArray(),
+                CancellationToken.None);
+            terminalStatus = WorkflowRunStatus.Completed;
+            StepText.Text = "Module Snapshot report is ready.";
+            AppendWorkflowLine("MODULE SNAPSHOT", "Report ready: " + result.HtmlReportPath);
+            await LoadRecentRunsAsync();
+            await OpenSavedAutomationReportAsync(run, true);
+        }
+        catch (Exception exception)
+        {
+            var cancelled = exception is OperationCanceledException;
+            if (terminalStatus != WorkflowRunStatus.Completed) terminalStatus = cancelled ? WorkflowRunStatus.Cancelled : WorkflowRunStatus.Failed;
+            StepText.Text = cancelled ? "Module Snapshot cancelled." : "Module Snapshot failed.";
+            AppendWorkflowLine(cancelled ? "CANCEL" : "ERROR", "Module Snapshot: " + exception.Message);
+            // A started run keeps its checkpoint for the next attempt; its history entry records how it ended.
+            if (run is { CompletedAt: null })
+            {
+                try
+                {
+                    await _database.UpsertRunAsync(run with { CompletedAt = DateTimeOffset.Now, Status = terminalStatus, CurrentState = SelrozoWorkflowState.Aborted, Summary = "Module Snapshot stopped: " + exception.Message });
+                    await LoadRecentRunsAsync();
+                }
+                catch (Exception persistException) { AppendWorkflowLine("WARN", "Could not save the Module Snapshot receipt: " + persistException.Message); }
+            }
+        }
+        finally
+        {
+            _workflowCancellation.Dispose();
+            _workflowCancellation = null;
+            _workflowRunning = false;
+            SetWorkflowButtons(false);
+            DisarmSmartScanAfterAutomation();
+            EndAutomationPresentation(terminalStatus);
+            ExpandIfIdle();
+        }
+    }
+
     private void UpdateArmedVehicleUi()
     {
         if (HomeChangeVehicleButton is null) return;
