@@ -33,18 +33,6 @@ public sealed record GtsServerLoginResult(
     /// Init-only and outside the positional list, so it stays null unless set explicitly.
     /// </summary>
     public DtcClearPhaseReceipt? DtcClearReceipt { get; init; }
-
-    public bool VehiclePrepared { get; init; }
-
-    public bool SelectedHealthCheckProcedure { get; init; }
-
-    public bool WorkflowCatalogFailedConservatively { get; init; }
-
-    public bool HealthCheckReportReady { get; init; }
-
-    public bool DtcClearScreenDetected { get; init; }
-
-    public bool DtcClearCompletionConfirmed { get; init; }
 }
 
 /// <summary>
