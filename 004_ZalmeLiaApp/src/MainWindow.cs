@@ -1002,6 +1002,8 @@ public partial class MainWindow : Window
             }
             UpdateExecuteState();
             EndAutomationPresentation(workflowRun.Status);
+            // Paired phones (a remote start lands here) get the run's outcome.
+            PublishRelayRunResult(workflowRun.Status == WorkflowRunStatus.Completed, workflowRun.Summary);
             await QueueWorkflowLiveDataAsync(workflowRun, liveDataLicenseId);
             ExpandIfIdle();
             // The saved report is not opened when the UI Automation session is unavailable.
