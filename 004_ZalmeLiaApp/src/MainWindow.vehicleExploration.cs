@@ -178,7 +178,7 @@ public partial class MainWindow
             if (resumable is not null) AppendWorkflowLine("MODULE SNAPSHOT", "Resuming the interrupted Module Snapshot in " + resumable.Value.RecoveryRoot);
             var runDirectory = resumable?.RecoveryRoot
                 ?? _reportFileManager.CreateAutomationRunDirectory(sourceRun.RunId, workflow.Name, sourceRun.Vehicle.FullVin);
-            var vehicle = new VehicleSnapshot(sourceRun.Vehicle.FullVin, null, "Synthetic simulation fixture", sourceRun.Vehicle.Year, sourceRun.Vehicle.Make, sourceRun.Vehicle.Model);
+            var vehicle = new VehicleSnapshot(sourceRun.Vehicle.FullVin, sourceRun.Vehicle.VoltageDisplayText, "Synthetic simulation fixture", sourceRun.Vehicle.Year, sourceRun.Vehicle.Make, sourceRun.Vehicle.Model);
             run = new WorkflowRun(sourceRun.RunId, ScanWorkflowKind.ControllerScan, startedAt, null, WorkflowRunStatus.Running, vehicle, SelrozoWorkflowState.Idle, runDirectory,
                 $"Module Snapshot '{workflow.Name}' is running on the synthetic fixture.");
             await _database.UpsertRunAsync(run, cancellationToken);
