@@ -21,7 +21,7 @@ public sealed class CdpLoginDriver
     /// Null means no automatic code lookup; every code has to be entered in the browser.
     /// </summary>
     private readonly IMfaCodeProvider? _mfaCodeProvider;
-    private const string LocalMockMfaCode = "123456";
+    internal const string LocalMockMfaCode = "123456";
 
     // Consecutive polls on an unchanging screen before we decide the loop has stalled and stop
     // early so the operator can take over manually.
@@ -189,7 +189,7 @@ public sealed class CdpLoginDriver
                         {
                             dealerCodeRequest = MfaCodeRequest.CreateSms(
                                 DateTimeOffset.Now,
-                                hint: ExtractDealerSmsHint(observation.VisibleText));
+                                accountHint: ExtractDealerSmsHint(observation.VisibleText));
                         }
 
                         // The paired phones are given up to 30 seconds to get ready before the
@@ -223,16 +223,16 @@ public sealed class CdpLoginDriver
                     }
                     else if (DateTimeOffset.Now - dealerCodePromptSince.Value > MfaWaitTimeout)
                     {
-                        // The dealer wait timing out is still reported as Completed with manual
-                        // takeover, like the email MFA timeout. The outstanding request is
+                        // The dealer wait timing out is still reported as having reached code
+                        // entry, with manual takeover, like the email MFA timeout. The outstanding request is
                         // released first.
                         CompleteDealerCodeRequest(dealerCodeRequest);
                         return new CdpLoginResult(
                             serverLoginClicked,
                             credentialsSubmitted,
                             mfaMethodContinued,
-                            Completed: true,
-                            NeedsManualTakeover: true,
+                            ReachedMfaCodeEntry: true,
+                            RequiresUser: true,
                             GtsWorkflowScreen.MfaCodePrompt,
                             "Dealer verification code was not entered within the wait window; finish login manually.");
                     }
@@ -312,8 +312,8 @@ public sealed class CdpLoginDriver
                         serverLoginClicked,
                         credentialsSubmitted,
                         mfaMethodContinued,
-                        Completed: true,
-                        NeedsManualTakeover: true,
+                        ReachedMfaCodeEntry: true,
+                        RequiresUser: true,
                         screen,
                         "MFA one-time code was not entered within the wait window; finish login manually.");
                 }
@@ -330,7 +330,7 @@ public sealed class CdpLoginDriver
                     // click match. Otherwise the window opens 2 minutes before the prompt was
                     // first seen, for example prompt at 10:05 accepts mail from 10:03 on.
                     var request = new MfaCodeRequest(
-                        ReceivedNoEarlierThan: mfaEmailRequestedAt ?? mfaPromptSince.Value.Subtract(TimeSpan.FromMinutes(2)));
+                        RequestedAt: mfaEmailRequestedAt ?? mfaPromptSince.Value.Subtract(TimeSpan.FromMinutes(2)));
                     progress?.Report($"CDP login: MFA mailbox check {mfaEmailLookupAttempt} looking for a fresh MFA code.");
                     try
                     {
@@ -378,8 +378,8 @@ public sealed class CdpLoginDriver
                     serverLoginClicked,
                     credentialsSubmitted,
                     mfaMethodContinued,
-                    Completed: false,
-                    NeedsManualTakeover: true,
+                    ReachedMfaCodeEntry: false,
+                    RequiresUser: true,
                     screen,
                     $"CDP login stalled on {screen}; manual takeover required.");
             }
@@ -451,8 +451,8 @@ public sealed class CdpLoginDriver
                             serverLoginClicked,
                             credentialsSubmitted,
                             mfaMethodContinued,
-                            Completed: mfaPromptSince is not null || dealerCodePromptSince is not null,
-                            NeedsManualTakeover: false,
+                            ReachedMfaCodeEntry: mfaPromptSince is not null || dealerCodePromptSince is not null,
+                            RequiresUser: false,
                             screen,
                             $"Login complete; reached {screen}.");
 
@@ -491,8 +491,8 @@ public sealed class CdpLoginDriver
             serverLoginClicked,
             credentialsSubmitted,
             mfaMethodContinued,
-            Completed: false,
-            NeedsManualTakeover: true,
+            ReachedMfaCodeEntry: false,
+            RequiresUser: true,
             lastScreen,
             "CDP login did not reach MFA / home before timeout.");
     }

@@ -70,7 +70,7 @@ public sealed partial class GtsServerLoginAutomator
         TryBringWindowToForeground(verificationWindow);
         Thread.Sleep((int)UiSettleDelay.TotalMilliseconds);
         TryScrollIntoView(codeField);
-        if (!TrySetLoginFieldValue(codeField, codeResult.Code, ensureFocus: true))
+        if (!TrySetLoginFieldValue(codeField, codeResult.Code, verifyValue: true))
         {
             progress?.Report("Dealer flow: received an OTP but could not enter it in the verification field.");
             return false;
@@ -492,7 +492,7 @@ public sealed partial class GtsServerLoginAutomator
         CancellationToken cancellationToken)
     {
         // Without the operation lease, no observation is attempted and the result is null.
-        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? operationLease, userVisibleInteraction: true)
+        if (!TryAcquireGtsAutomationOperationLease(out GtsAutomationOperationLease? operationLease, bindToCurrentContext: true)
             || operationLease is null)
         {
             return null;

@@ -131,15 +131,15 @@ public sealed partial class GtsServerLoginAutomator
             // The step is resolved twice: once for the main prompt answer and once for the
             // additional-information answer.
             var outcome = AcceptHealthCheckCompletionPromptStep(
-                ResolveHealthCheckPromptChoice(context.ExecutableStep, additionalInformation: false),
+                ResolveHealthCheckPromptChoice(context.ExecutableStep, isPreparation: false),
                 context.Progress,
                 context.CancellationToken,
-                ResolveHealthCheckPromptChoice(context.ExecutableStep, additionalInformation: true));
+                ResolveHealthCheckPromptChoice(context.ExecutableStep, isPreparation: true));
             return Task.FromResult(
                 ToScreenOutcome(
                     Contract,
                     outcome,
-                    postActionScreen: GtsWorkflowScreen.HealthCheckResult));
+                    nextExpectedScreen: GtsWorkflowScreen.HealthCheckResult));
         }
 
         public Task<GtsScreenExecutionOutcome> VerifyAsync(GtsScreenExecutionContext context, GtsScreenExecutionOutcome actionOutcome)
@@ -328,6 +328,9 @@ public sealed partial class GtsServerLoginAutomator
         internal bool IsInvalidated => Volatile.Read(in _invalidationReason) is not null;
         internal string InvalidationReason => Volatile.Read(in _invalidationReason)
             ?? "The exact authorized diagnostic browser identity or origin could not be rebound.";
+
+        /// <summary>The exact window identity this scope was authorized for.</summary>
+        internal GtsBrowserWindowIdentity FreshWindow => _authority.Identity;
 
         internal bool TryValidateCompleteInventory()
         {

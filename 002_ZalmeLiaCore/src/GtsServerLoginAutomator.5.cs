@@ -363,7 +363,7 @@ public sealed partial class GtsServerLoginAutomator
             expectedIdentities,
             out var windows);
         // A loader that is gone is not treated as prompt evidence.
-        if (presence == GtsBrowserIdentityPresence.Gone)
+        if (presence == GtsBrowserIdentityPresence.Absent)
         {
             return BrowserReloadPromptConfirmationResult.None;
         }
@@ -544,7 +544,7 @@ public sealed partial class GtsServerLoginAutomator
             expectedIdentities,
             out var windows);
         // Gone is treated as normal loader progression, not as uncertainty.
-        if (presence == GtsBrowserIdentityPresence.Gone)
+        if (presence == GtsBrowserIdentityPresence.Absent)
         {
             return GtsStalledLoaderActionBoundaryResult.LoaderChanged;
         }
@@ -606,7 +606,7 @@ public sealed partial class GtsServerLoginAutomator
                 == BrowserReloadPromptConfirmationResult.TopLevelInspectionIndeterminate
                 && GetExpectedBrowserWindowPresence(
                        expectedIdentities,
-                       out _) == GtsBrowserIdentityPresence.Gone)
+                       out _) == GtsBrowserIdentityPresence.Absent)
             {
                 // A transient top-level scan failure that coincides with the
                 // same loader being gone is the normal Reload-click progression,
@@ -629,7 +629,7 @@ public sealed partial class GtsServerLoginAutomator
             // a benign disappearance into uncertain prompt evidence.
             if (GetExpectedBrowserWindowPresence(
                     expectedIdentities,
-                    out _) == GtsBrowserIdentityPresence.Gone)
+                    out _) == GtsBrowserIdentityPresence.Absent)
             {
                 return GtsStalledLoaderActionBoundaryResult.LoaderChanged;
             }
@@ -643,7 +643,7 @@ public sealed partial class GtsServerLoginAutomator
         {
             if (GetExpectedBrowserWindowPresence(
                     expectedIdentities,
-                    out _) == GtsBrowserIdentityPresence.Gone)
+                    out _) == GtsBrowserIdentityPresence.Absent)
             {
                 return GtsStalledLoaderActionBoundaryResult.LoaderChanged;
             }
@@ -657,7 +657,7 @@ public sealed partial class GtsServerLoginAutomator
         presence = GetExpectedBrowserWindowPresence(
             expectedIdentities,
             out var reboundWindows);
-        if (presence == GtsBrowserIdentityPresence.Gone)
+        if (presence == GtsBrowserIdentityPresence.Absent)
         {
             return GtsStalledLoaderActionBoundaryResult.LoaderChanged;
         }
@@ -822,12 +822,12 @@ public sealed partial class GtsServerLoginAutomator
         // The deadline passed without any conclusive observation. No launch is permitted, so
         // callers must not read this as "no session".
         return new GtsServerLoginResult(
-            LoginCompleted: false,
-            EmailFilled: false,
-            PasswordFilled: false,
-            Message: "Existing-session recognition reached its bounded deadline without complete observation evidence. No new diagnostic browser was launched.",
-            LaunchTarget: launchTarget,
-            Diagnostics: new Dictionary<string, string>
+            false,
+            false,
+            false,
+            "Existing-session recognition reached its bounded deadline without complete observation evidence. No new diagnostic browser was launched.",
+            launchTarget,
+            new Dictionary<string, string>
             {
                 ["resumeObservation.action"] = "PreserveSessionAndWithholdLaunch"
             });
