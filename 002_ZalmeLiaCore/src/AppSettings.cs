@@ -4,7 +4,7 @@ namespace ZalmeLia.Core;
 
 public sealed class AppSettings
 {
-    public VehicleInterfaceModule Vim { get; set; }
+    public VehicleInterfaceModule? Vim { get; set; }
     /// <summary>
     /// These defaults also apply to properties absent from an existing file.
     /// </summary>
