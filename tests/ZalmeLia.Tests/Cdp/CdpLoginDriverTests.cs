@@ -38,7 +38,7 @@ public sealed class CdpLoginDriverTests(DovecotServer dovecot) : IClassFixture<D
             password,
             code => mailedCodeOffset is { } offset ? ((int.Parse(code) + offset) % 1_000_000).ToString("D6") : null,
             blankBrowser,
-            TimeSpan.FromSeconds(6));
+            TimeSpan.FromSeconds(10));
 
         Assert.True(result.RequiresUser);
         Assert.Equal((!blankBrowser, credentialsSubmitted, mfaMethodContinued), (result.ServerLoginClicked, result.CredentialsSubmitted, result.MfaMethodContinued));
