@@ -17,14 +17,7 @@ public sealed class LicenseTokenValidator
     /// </summary>
     private static readonly LicensePublicKey[] ServiceKeys = [];
 
-    private readonly IReadOnlyList<LicensePublicKey> _keys;
-
-    public LicenseTokenValidator()
-        : this(ServiceKeys)
-    {
-    }
-
-    internal LicenseTokenValidator(IReadOnlyList<LicensePublicKey> keys) => _keys = keys;
+    private readonly IReadOnlyList<LicensePublicKey> _keys = ServiceKeys;
 
     public LicenseTokenValidationResult Validate(string? token)
     {

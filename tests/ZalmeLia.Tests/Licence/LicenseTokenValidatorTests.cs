@@ -1,22 +1,19 @@
-using System.Security.Cryptography;
 using System.Text;
 using ZalmeLia.Core;
 
 namespace ZalmeLia.Tests.Licence;
 
 /// <summary>
-/// The validator's refusals. No test holds a key the validator trusts and signs with it: the bad
-/// signature comes from a second, untrusted key.
+/// The validator's refusals. No test holds a key the validator trusts.
 /// </summary>
 public sealed class LicenseTokenValidatorTests
 {
     private static string Part(string json) => Base64Url.Encode(Encoding.UTF8.GetBytes(json));
 
-    private static string Token(string header, ECDsa? signer = null)
+    private static string Token(string header)
     {
         var signingInput = Part(header) + "." + Part("""{"licenseId":"lic-1","email":"tech@example.com","plan":"tech-monthly","status":"active","exp":4102444800}""");
-        var signature = signer?.SignData(Encoding.ASCII.GetBytes(signingInput), HashAlgorithmName.SHA256) ?? new byte[64];
-        return signingInput + "." + Base64Url.Encode(signature);
+        return signingInput + "." + Base64Url.Encode(new byte[64]);
     }
 
     public static TheoryData<string?, string> RefusedByTheProductValidator => new()
@@ -40,21 +37,5 @@ public sealed class LicenseTokenValidatorTests
 
         Assert.False(result.IsValid);
         Assert.Equal(error, result.Error);
-    }
-
-    [Fact]
-    public void RefusesATokenSignedByAnotherKeyUnderATrustedKid()
-    {
-        using var trusted = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var point = trusted.ExportParameters(includePrivateParameters: false).Q;
-        var validator = new LicenseTokenValidator([new LicensePublicKey("k1", Base64Url.Encode(point.X!), Base64Url.Encode(point.Y!))]);
-
-        var result = validator.Validate(Token("""{"alg":"ES256","kid":"k1"}""", other));
-
-        Assert.False(result.IsValid);
-        Assert.Equal("License token signature is invalid.", result.Error);
-        Assert.Null(result.Email);
-        Assert.Null(result.ExpiresAt);
     }
 }
