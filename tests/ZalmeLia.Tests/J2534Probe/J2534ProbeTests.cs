@@ -23,12 +23,12 @@ public sealed class J2534ProbeTests
     [Fact]
     public void PrintsDeviceVersionsAndBatteryVoltage()
     {
-        var (exitCode, output) = RunProbe(new Dictionary<string, string> { ["J2534_STUB_VBATT_MV"] = "12480" });
+        var (exitCode, output) = RunProbe(new Dictionary<string, string> { ["J2534_STUB_VBATT_MV"] = "12600" });
 
         Assert.Equal(0, exitCode);
         Assert.Contains("Firmware: STUB 1.0", output);
-        Assert.Contains("READ_VBATT raw: 12480", output);
-        Assert.Contains("Vehicle battery voltage: 12.5 V", output);
+        Assert.Contains("READ_VBATT raw: 12600", output);
+        Assert.Contains("Vehicle battery voltage: 12.6 V", output);
         Assert.Contains("PassThruClose: STATUS_NOERROR", output);
         Assert.DoesNotContain("Trying VIN", output);
     }
