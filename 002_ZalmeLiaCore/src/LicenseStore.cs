@@ -28,8 +28,12 @@ public sealed class LicenseStore(LocalStorageOptions options)
     {
         var now = DateTimeOffset.UtcNow;
         var license = new StoredLicense(email.Trim().ToLowerInvariant(), deviceToken, licenseToken, plan, status, expiresAt, now, now);
-        await LocalJsonFile.PublishAsync(_path, JsonSerializer.Serialize(license, JsonDefaults.Options), cancellationToken);
+        await SaveAsync(license, cancellationToken);
     }
+
+    /// <summary>Writes the licence as it stands, a local lock included.</summary>
+    public Task SaveAsync(StoredLicense license, CancellationToken cancellationToken = default)
+        => LocalJsonFile.PublishAsync(_path, JsonSerializer.Serialize(license, JsonDefaults.Options), cancellationToken);
 
     public Task ClearAsync(CancellationToken cancellationToken = default)
     {

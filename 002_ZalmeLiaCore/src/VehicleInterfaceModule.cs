@@ -4,7 +4,6 @@ namespace ZalmeLia.Core;
 public enum VehicleInterfaceModule
 {
     Unknown,
-    VehicleCommunicationInterface,
     AutelMaxiSys,
     MongooseMfc,
     MongooseMfc3

@@ -46,7 +46,6 @@ public enum GtsWorkflowStepExecutionStatus
 {
     Planned,
     Succeeded,
-    Completed,
     Partial,
     Skipped,
     Blocked,

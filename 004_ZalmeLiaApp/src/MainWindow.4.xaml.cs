@@ -429,6 +429,8 @@ public partial class MainWindow : Window
         SimulationModeCheckBox.IsEnabled = !unavailable;
         LaunchServerLoginButton.IsEnabled = !unavailable;
         ContinueLoginButton.IsEnabled = !unavailable;
+        InspectionScanButton.IsEnabled = !unavailable;
+        CompletionScanButton.IsEnabled = !unavailable;
         StopServerLoginButton.IsEnabled = stopAvailable;
         CompactStopButton.IsEnabled = stopAvailable;
         PublishAutomationAccessibilityState();

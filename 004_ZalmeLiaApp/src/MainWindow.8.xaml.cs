@@ -203,16 +203,22 @@ public partial class MainWindow : Window
     };
 
     /// <summary>
-    /// Index 1 selects Autel; any other index, including no selection, means the standard
-    /// interface.
+    /// Index 1 selects Autel, index 2 the Mongoose-Plus MFC3; any other index, including no
+    /// selection, means the standard interface, the MongoosePro MFC.
     /// </summary>
-    private VehicleInterfaceModule SelectedVehicleInterfaceModule =>
-        VimComboBox.SelectedIndex == 1
-            ? VehicleInterfaceModule.AutelMaxiSys
-            : VehicleInterfaceModule.VehicleCommunicationInterface;
+    private VehicleInterfaceModule SelectedVehicleInterfaceModule => VimComboBox.SelectedIndex switch
+    {
+        1 => VehicleInterfaceModule.AutelMaxiSys,
+        2 => VehicleInterfaceModule.MongooseMfc3,
+        _ => VehicleInterfaceModule.MongooseMfc
+    };
 
-    private static int VehicleInterfaceModuleComboIndex(VehicleInterfaceModule vim) =>
-        vim == VehicleInterfaceModule.AutelMaxiSys ? 1 : 0;
+    private static int VehicleInterfaceModuleComboIndex(VehicleInterfaceModule vim) => vim switch
+    {
+        VehicleInterfaceModule.AutelMaxiSys => 1,
+        VehicleInterfaceModule.MongooseMfc3 => 2,
+        _ => 0
+    };
 
     private static int SelrozoLoginKindComboIndex(SelrozoLoginKind kind) => kind switch
     {
@@ -311,6 +317,16 @@ public partial class MainWindow : Window
     }
 
     private void StopServerLoginButton_Click(object sender, RoutedEventArgs e) => StopAutomationRequest();
+
+    private async void InspectionScanButton_Click(object sender, RoutedEventArgs e)
+    {
+        await RunAutomationRequestAsync(() => StartWorkflowAsync(ScanWorkflowKind.Inspection));
+    }
+
+    private async void CompletionScanButton_Click(object sender, RoutedEventArgs e)
+    {
+        await RunAutomationRequestAsync(() => StartWorkflowAsync(ScanWorkflowKind.Completion));
+    }
 
     private void PauseButton_Click(object sender, RoutedEventArgs e)
     {

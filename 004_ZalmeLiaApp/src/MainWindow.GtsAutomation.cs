@@ -129,7 +129,7 @@ public partial class MainWindow
             if (string.IsNullOrWhiteSpace(runDirectory))
             {
                 return new GtsWorkflowStepExecutionOutcome(
-                    GtsWorkflowStepExecutionStatus.Completed,
+                    GtsWorkflowStepExecutionStatus.Succeeded,
                     capture.Message,
                     CreateCaptureData(capture, scanDataPath: null, fileRegistered: false));
             }
@@ -208,7 +208,7 @@ public partial class MainWindow
             }
 
             return new GtsWorkflowStepExecutionOutcome(
-                GtsWorkflowStepExecutionStatus.Completed,
+                GtsWorkflowStepExecutionStatus.Succeeded,
                 capture.Message,
                 data);
         }
@@ -322,7 +322,7 @@ public partial class MainWindow
         // Only a completed PDF report step with an existing file and an active run is copied into
         // the run's reports folder and registered.
         if (run.StepKind == CustomWorkflowExecutableStepKind.PrintHealthCheckReport &&
-            run.Status == GtsWorkflowStepExecutionStatus.Completed &&
+            run.Status == GtsWorkflowStepExecutionStatus.Succeeded &&
             run.Data.TryGetValue("reportPath", out var pdfPath) &&
             File.Exists(pdfPath) &&
             _activeGtsRunDirectory is { } runDirectory &&

@@ -41,12 +41,14 @@ public partial class MainWindow
         }
         catch (LicenseClientException exception) when (IsLicenseLockResponse(exception))
         {
+            var locked = stored with { LockedAt = DateTimeOffset.Now, LockedReason = exception.Reason ?? "locked" };
             await Dispatcher.InvokeAsync(() =>
             {
-                _storedLicense = stored with { LockedAt = DateTimeOffset.Now, LockedReason = exception.Reason ?? "locked" };
+                _storedLicense = locked;
                 EvaluateStoredLicense(true);
                 AppendWorkflowLine("LICENSE", "License locked by the license server: " + (exception.Reason ?? exception.Message));
             });
+            await _licenseStore.SaveAsync(locked, CancellationToken.None);
         }
         catch (LicenseClientException exception)
         {

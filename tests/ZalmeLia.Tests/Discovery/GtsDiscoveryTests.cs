@@ -100,6 +100,7 @@ public sealed class GtsDiscoveryTests
     [InlineData(true, true, @"USB\VID_0000&PID_0001", VehicleInterfaceModule.Unknown, null, "Cable 1 — not supported")]
     [InlineData(true, true, Mfc + "|" + Mfc3, VehicleInterfaceModule.Unknown, null, "not supported")]
     [InlineData(true, false, Mfc3, VehicleInterfaceModule.MongooseMfc, null, "MongoosePro MFC is not connected")]
+    [InlineData(true, false, Mfc, VehicleInterfaceModule.AutelMaxiSys, null, "Unknown interface is not connected")]
     [InlineData(true, true, Mfc + "," + Mfc, VehicleInterfaceModule.Unknown, null, "Multiple interfaces of the same model — unplug extras")]
     [InlineData(true, true, Mfc + "," + Mfc3, VehicleInterfaceModule.Unknown, null, "Multiple interfaces connected — select one in Settings")]
     public void TheInterfaceIsPickedOnlyWhenExactlyOneSupportedHealthyCableMatches(

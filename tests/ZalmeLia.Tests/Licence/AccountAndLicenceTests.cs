@@ -45,7 +45,7 @@ public sealed class AccountAndLicenceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task RefreshOfASavedLicenseIsRefusedAndLogoutClearsIt()
+    public async Task RefreshOfASavedLicenseIsRefusedLocksItAcrossARestartAndLogoutClearsIt()
     {
         var store = new LicenseStore(_storage);
         _backend.State.RegisterDeviceToken("device-token-1");
@@ -60,6 +60,11 @@ public sealed class AccountAndLicenceTests : IAsyncLifetime
         var snapshot = LicenseState.Evaluate(stored, new LicenseTokenValidator().Validate(stored.LicenseToken), DateTimeOffset.Now);
         Assert.Equal(LicenseAccess.Invalid, snapshot.Access);
         Assert.False(snapshot.CanRunRealAutomation);
+
+        // The refusal locks the licence (MainWindow.License), saved so that a restart still finds it locked.
+        await store.SaveAsync(stored with { LockedAt = DateTimeOffset.Now, LockedReason = refusal.Reason });
+        var restarted = await new LicenseStore(_storage).LoadAsync();
+        Assert.Equal(LicenseAccess.Locked, LicenseState.Evaluate(restarted, new LicenseTokenValidator().Validate(restarted!.LicenseToken), DateTimeOffset.Now).Access);
 
         await store.ClearAsync();
 

@@ -65,7 +65,7 @@ public sealed class CustomWorkflowDesignerTests : IDisposable
     [Theory]
     [InlineData("2021", "Lexus", "LC500c", null, "2021", "LEXUS", " LC500c. ", true)]
     [InlineData("2021", "Lexus", "LC500c", null, "2022", "Lexus", "LC500c", false)]
-    [InlineData("2021", "Lexus", "LC500c", "JTHKPAAYXMA1", "2022", "Toyota", "Camry", true)]
+    [InlineData("2021", "Lexus", "LC500c", "JTHKPAAYXMA1", "2022", "Selrozo", "Camry", true)]
     [InlineData("2021", "Lexus", "LC500c", "  ", "2021", "Lexus", "LC500c", true)]
     public void AVehicleTagMatchesByVinPrefixWhenBothHaveOneElseByYearMakeModel(
         string year, string make, string model, string? vinPrefix, string liveYear, string liveMake, string liveModel, bool matches)

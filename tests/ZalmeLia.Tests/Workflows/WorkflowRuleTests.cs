@@ -68,6 +68,28 @@ public sealed class WorkflowRuleTests
     }
 
     [Fact]
+    public async Task ASavedHealthCheckPdfIsRecordedWithTheStatusTheAppCopiesItFor()
+    {
+        var workflow = new CustomWorkflow { Name = "PDF", Steps = [WorkflowStepDefinition.Create(Kind.HealthCheck)] };
+        Assert.True(CustomWorkflowExecutionPlan.TryCreateForApp(workflow, out var plan, out _));
+        var records = new List<GtsWorkflowStepExecutionRecord>();
+        var scope = new GtsWorkflowStepExecutionScope(
+            new GtsWorkflowStepRunner([]),
+            new GtsWorkflowStepExecutionContext(Guid.NewGuid(), "PDF", plan!.Kind, false, "run"),
+            plan.ExecutableSteps,
+            (record, _) => { records.Add(record); return Task.CompletedTask; });
+
+        // As the print step records a saved PDF (GtsServerLoginAutomator.RecordHealthCheckPrintStepAsync).
+        await scope.RecordAsync(CustomWorkflowExecutableStepKind.PrintHealthCheckReport, "initial", GtsWorkflowStepExecutionStatus.Succeeded,
+            "saved", new Dictionary<string, string> { ["reportPath"] = "report.pdf" }, default);
+
+        // MainWindow.RecordWorkflowStepResultAsync copies the PDF into the run's reports/ for this kind and status only.
+        var record = Assert.Single(records);
+        Assert.Equal((CustomWorkflowExecutableStepKind.PrintHealthCheckReport, GtsWorkflowStepExecutionStatus.Succeeded, "report.pdf"),
+            (record.StepKind, record.Status, record.Data["reportPath"]));
+    }
+
+    [Fact]
     public void TheAuditReportsOnlyTheScreensThatHaveNoContract()
     {
         var report = GtsScreenContractAudit.Create();
