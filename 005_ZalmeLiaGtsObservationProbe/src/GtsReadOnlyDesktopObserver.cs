@@ -385,7 +385,7 @@ internal static class GtsReadOnlyDesktopObserver
         ambiguous = false;
         // A launch-loading page can show login or menu words; it is no destination yet.
         if (Any(text, "Loading GTS+ Interface Files", "Loading diagnostic interface")
-            && !Any(text, "Server Login", "Connect to Vehicle", "Main Menu", "Health Check"))
+            && !Any(text, "Server Login", "Connect to Vehicle", "Main Menu", "Health Check", "S30101-DL-002"))
         {
             return GtsObservedScreen.Unknown;
         }
@@ -406,6 +406,8 @@ internal static class GtsReadOnlyDesktopObserver
             (GtsObservedScreen.LicenseCaution, 95, Any(text, "caution") && Any(text, "license", "expire")),
             (GtsObservedScreen.UserInformationUnavailablePrompt, 110,
                 All(text, "S30101-DL-001", "Unable to read user information. Opening setting screen now.")),
+            (GtsObservedScreen.AlreadyLaunchedFailure, 110, All(text, "S30101-DL-002") && Any(text, "already")),
+            (GtsObservedScreen.FailedLaunch, 110, All(text, "S30101-DL-002") && !Any(text, "already")),
             (GtsObservedScreen.UserConfiguration, 105, All(text, "User Configuration", "User ID", "User Name", "Brand", "Language", "Decision")),
             (GtsObservedScreen.ReturnToHomeConfirmation, 140,
                 GtsExistingSessionResetContract.ContainsExactReturnHomePrompt(text) && Any(text, "Yes") && Any(text, "No")),

@@ -202,6 +202,8 @@ public sealed class GtsReadOnlyDesktopObserverTests
     [InlineData("idm.selrozo.example/password.html", "Enter password", GtsObservedScreen.PasswordEntry, false)]
     [InlineData("", "Loading diagnostic interface\nSIGN IN", GtsObservedScreen.Unknown, false)]
     [InlineData("", "Caution: your license will expire\nEnter the code", GtsObservedScreen.MfaCodePrompt, true)]
+    [InlineData("", "Loading GTS+ Interface Files\nS30101-DL-002\nGTS+ is already launched.\nOK", GtsObservedScreen.AlreadyLaunchedFailure, false)]
+    [InlineData("", "Loading GTS+ Interface Files\nS30101-DL-002\nFailed to launch GTS+.\nOK", GtsObservedScreen.FailedLaunch, false)]
     public void TheScreenIsTheBestScoredSignalAndATieIsAmbiguous(string url, string text, GtsObservedScreen expected, bool ambiguous)
     {
         Assert.Equal(expected, GtsReadOnlyDesktopObserver.ClassifyScreen(url, text, out bool observedAmbiguous));
