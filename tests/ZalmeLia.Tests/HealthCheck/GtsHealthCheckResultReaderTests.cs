@@ -1,5 +1,6 @@
 using System.Text.Json;
 using ZalmeLia.Core;
+using ZalmeLia.Tests.Storage;
 
 namespace ZalmeLia.Tests.HealthCheck;
 
@@ -13,7 +14,10 @@ public sealed class GtsHealthCheckResultReaderTests
         headers = new[] { "System", "DTC", "RoB", "Calibration ID", "Monitor Status" },
         rows = rows.Select(row => row.Cells),
         rowClasses = rows.Select(row => row.Class),
-        vin = "JTHKPAAYXMA100001"
+        vin = "JTHKPAAYXMA100001",
+        year = "2020",
+        make = "Synthetic",
+        model = "Preview Sedan"
     });
 
     [Fact]
@@ -46,5 +50,22 @@ public sealed class GtsHealthCheckResultReaderTests
 
         Assert.Equal(refused, capture is null);
         Assert.Equal(refused, message.Contains("still running"));
+    }
+
+    [Fact]
+    public async Task ACaptureIsRecordedAsTheModuleListOfTheVehicleBesideItsVin()
+    {
+        using var folder = new TempDataFolder();
+        var store = new VehicleModuleKnowledgeStore(folder.Options);
+        await store.InitializeAsync();
+        var (capture, _) = GtsHealthCheckResultReader.TryBuildCapture(Envelope("100% complete - 2/2 systems",
+            ("v_health_table_row_bgcolor_ecu_connect", ["Engine", "0", "3", "", ""]),
+            ("v_health_table_row_bgcolor_ecu_connect", ["Airbag", "0", "", "", ""])), "GTS CDP");
+
+        // As MainWindow's capture step records it, here without a signed licence.
+        await store.RecordCaptureAsync(capture!.Vehicle, capture.Modules, capture.Source, default, null);
+
+        var lookup = await store.GetModulesAsync("2020", "Synthetic", "Preview Sedan");
+        Assert.Equal(["Engine", "Airbag"], lookup.Modules.Select(module => module.Name));
     }
 }
