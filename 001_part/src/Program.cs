@@ -123,6 +123,18 @@ class Program
             Native.PassThruIoctlRaw(channelId, 7, IntPtr.Zero, IntPtr.Zero);
             Native.PassThruIoctlRaw(channelId, 8, IntPtr.Zero, IntPtr.Zero);
 
+            // One flow control filter per OBD response ID 0x7E8 to 0x7EF, each paired with its
+            // physical request ID 8 below, so the driver passes the replies through.
+            for (uint id = 0x7E8; id <= 0x7EF; id++)
+            {
+                PassThruMsg[] mask = { PassThruMsg.Create(6, 0x40, new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }) };
+                PassThruMsg[] pattern = { PassThruMsg.Create(6, 0x40, new byte[] { 0x00, 0x00, (byte)(id >> 8), (byte)id }) };
+                PassThruMsg[] flowControl = { PassThruMsg.Create(6, 0x40, new byte[] { 0x00, 0x00, (byte)((id - 8) >> 8), (byte)(id - 8) }) };
+                uint filterId = 0;
+                int filterStatus = Native.PassThruStartMsgFilter(channelId, 3, mask, pattern, flowControl, ref filterId);
+                if (filterStatus != 0) Console.WriteLine($"Flow control filter 0x{id:X} failed: " + StatusName(filterStatus));
+            }
+
             // Standard Mode 09 PID 02: request VIN from any ECU on ISO15765 broadcast ID 0x7DF.
             // Payload starts right after Data[0..3].
             var request = PassThruMsg.Create(6, 0x40, new byte[]
@@ -155,7 +167,9 @@ class Program
                 // keeps polling instead of failing.
                 if (readStatus == 16 || received == 0) continue;
 
-                if (readStatus != 0)
+                // Status 9 is ERR_TIMEOUT: fewer messages than asked for arrived in time, and those
+                // that did are still counted in received.
+                if (readStatus != 0 && readStatus != 9)
                 {
                     Console.WriteLine("VIN response read failed: " + StatusName(readStatus));
                     Console.WriteLine(LastError());
@@ -205,6 +219,13 @@ class Program
             Native.PassThruIoctlRaw(channelId, 7, IntPtr.Zero, IntPtr.Zero);
             Native.PassThruIoctlRaw(channelId, 8, IntPtr.Zero, IntPtr.Zero);
 
+            // Pass filter for the OBD response IDs 0x7E8 to 0x7EF.
+            PassThruMsg[] passMask = { PassThruMsg.Create(5, 0, new byte[] { 0xFF, 0xFF, 0xFF, 0xF8 }) };
+            PassThruMsg[] passPattern = { PassThruMsg.Create(5, 0, new byte[] { 0x00, 0x00, 0x07, 0xE8 }) };
+            uint passFilterId = 0;
+            int passFilterStatus = Native.PassThruStartMsgFilter(channelId, 1, passMask, passPattern, null, ref passFilterId);
+            if (passFilterStatus != 0) Console.WriteLine("Raw CAN pass filter failed: " + StatusName(passFilterStatus));
+
             // Mode 09 PID 02 on standard OBD broadcast. ISO-TP single frame: 02 09 02 + filler.
             var request = PassThruMsg.Create(5, 0, new byte[]
             {
@@ -231,7 +252,7 @@ class Program
                 int readStatus = Native.PassThruReadMsgs(channelId, response, ref received, 500);
                 if (readStatus == 16 || received == 0) continue;
 
-                if (readStatus != 0)
+                if (readStatus != 0 && readStatus != 9)
                 {
                     Console.WriteLine("Raw CAN VIN response read failed: " + StatusName(readStatus));
                     Console.WriteLine(LastError());
@@ -454,6 +475,9 @@ static class Native
 
     [DllImport(MongooseImportName, CallingConvention = CallingConvention.StdCall)]
     public static extern int PassThruDisconnect(uint channelId);
+
+    [DllImport(MongooseImportName, CallingConvention = CallingConvention.StdCall)]
+    public static extern int PassThruStartMsgFilter(uint channelId, uint filterType, [In] PassThruMsg[] maskMsg, [In] PassThruMsg[] patternMsg, [In] PassThruMsg[]? flowControlMsg, ref uint filterId);
 
     [DllImport(MongooseImportName, CallingConvention = CallingConvention.StdCall)]
     public static extern int PassThruWriteMsgs(uint channelId, [In, Out] PassThruMsg[] messages, ref uint numMessages, uint timeout);

@@ -1,7 +1,8 @@
 /*
  * Stand-in for a Mongoose J2534 cable and its vendor DLL, which this machine lacks.
  * It exports the PassThru functions that ZalmeLia.J2534Probe and Core's MongooseVoltageReader import
- * and simulates one vehicle on the cable:
+ * and simulates one vehicle on the cable. As on a cable, a channel receives only what one of its pass or
+ * flow-control filters lets through, and a read that gets fewer messages than asked for ends in ERR_TIMEOUT:
  *   J2534_STUB_VBATT_MV      battery millivolts returned by READ_VBATT (default 12600)
  *   J2534_STUB_VIN           the VIN that the vehicle answers Mode 09 PID 02 with (none when unset)
  *   J2534_STUB_ISO15765_FAIL when 1, connecting on ISO 15765 fails, so the raw CAN fallback runs
@@ -19,13 +20,17 @@
 #define ERR_INVALID_PROTOCOL_ID 3
 #define ERR_NULL_PARAMETER 4
 #define ERR_FAILED 7
+#define ERR_TIMEOUT 9
 #define ERR_INVALID_MSG 10
+#define ERR_EXCEEDED_LIMIT 12
 #define ERR_INVALID_IOCTL_ID 15
 #define ERR_BUFFER_EMPTY 16
 #define ERR_INVALID_DEVICE_ID 26
 
 #define PROTOCOL_CAN 5
 #define PROTOCOL_ISO15765 6
+#define PASS_FILTER 1
+#define FLOW_CONTROL_FILTER 3
 #define IOCTL_READ_VBATT 3
 #define IOCTL_CLEAR_TX_BUFFER 7
 #define IOCTL_CLEAR_RX_BUFFER 8
@@ -33,6 +38,7 @@
 #define DEVICE_ID 1
 #define MAX_CHANNELS 4
 #define QUEUE_SIZE 32
+#define MAX_FILTERS 10
 
 typedef struct {
     uint32_t ProtocolID;
@@ -51,6 +57,9 @@ typedef struct {
     int count;
     uint8_t pending[64]; /* raw CAN: consecutive frames held until the flow-control frame */
     int pendingFrames;
+    uint8_t filterMask[MAX_FILTERS][4];
+    uint8_t filterPattern[MAX_FILTERS][4];
+    int filterCount;
 } Channel;
 
 static int deviceOpen;
@@ -68,9 +77,22 @@ static Channel *channelOf(uint32_t id)
     return id >= 1 && id <= MAX_CHANNELS && channels[id].open ? &channels[id] : NULL;
 }
 
+/* A received CAN ID gets through when it matches the pattern of one filter under that filter's mask. */
+static int passesFilter(const Channel *channel, uint32_t canId)
+{
+    uint8_t id[4] = {(uint8_t)(canId >> 24), (uint8_t)(canId >> 16), (uint8_t)(canId >> 8), (uint8_t)canId};
+    for (int f = 0; f < channel->filterCount; f++)
+    {
+        int i = 0;
+        while (i < 4 && (id[i] & channel->filterMask[f][i]) == (channel->filterPattern[f][i] & channel->filterMask[f][i])) i++;
+        if (i == 4) return 1;
+    }
+    return 0;
+}
+
 static void enqueue(Channel *channel, uint32_t canId, const uint8_t *payload, uint32_t length)
 {
-    if (channel->count >= QUEUE_SIZE) return;
+    if (channel->count >= QUEUE_SIZE || !passesFilter(channel, canId)) return;
     PASSTHRU_MSG *msg = &channel->queue[channel->count++];
     memset(msg, 0, sizeof *msg);
     msg->ProtocolID = channel->protocol;
@@ -230,6 +252,23 @@ int PassThruDisconnect(uint32_t channelId)
     return STATUS_NOERROR;
 }
 
+int PassThruStartMsgFilter(uint32_t channelId, uint32_t filterType, const PASSTHRU_MSG *mask, const PASSTHRU_MSG *pattern,
+    const PASSTHRU_MSG *flowControl, uint32_t *filterId)
+{
+    Channel *channel = channelOf(channelId);
+    if (channel == NULL) return fail(ERR_INVALID_CHANNEL_ID, "Channel is not connected.");
+    if (mask == NULL || pattern == NULL || filterId == NULL) return fail(ERR_NULL_PARAMETER, "Filter pointer is null.");
+    if (filterType == FLOW_CONTROL_FILTER && (channel->protocol != PROTOCOL_ISO15765 || flowControl == NULL))
+        return fail(ERR_INVALID_MSG, "A flow control filter needs an ISO 15765 channel and a flow control message.");
+    if (filterType != PASS_FILTER && filterType != FLOW_CONTROL_FILTER) return fail(ERR_FAILED, "Unsupported filter type.");
+    if (mask->DataSize < 4 || pattern->DataSize < 4) return fail(ERR_INVALID_MSG, "Filter messages need a 4-byte CAN ID.");
+    if (channel->filterCount >= MAX_FILTERS) return fail(ERR_EXCEEDED_LIMIT, "No free filter.");
+    memcpy(channel->filterMask[channel->filterCount], mask->Data, 4);
+    memcpy(channel->filterPattern[channel->filterCount], pattern->Data, 4);
+    *filterId = (uint32_t)++channel->filterCount;
+    return STATUS_NOERROR;
+}
+
 int PassThruWriteMsgs(uint32_t channelId, PASSTHRU_MSG *messages, uint32_t *count, uint32_t timeout)
 {
     (void)timeout;
@@ -263,6 +302,14 @@ int PassThruReadMsgs(uint32_t channelId, PASSTHRU_MSG *messages, uint32_t *count
     memcpy(messages, channel->queue, taken * sizeof(PASSTHRU_MSG));
     memmove(channel->queue, channel->queue + taken, (channel->count - taken) * sizeof(PASSTHRU_MSG));
     channel->count -= (int)taken;
+    if (taken < *count && timeout > 0)
+    {
+        /* Fewer messages than asked for: the read waits out its timeout and says so. */
+        usleep(timeout * 1000u);
+        *count = taken;
+        return ERR_TIMEOUT;
+    }
+
     *count = taken;
     return STATUS_NOERROR;
 }
