@@ -835,7 +835,8 @@ public sealed partial class GtsServerLoginAutomator
                 {
                     return;
                 }
-                var uri = new Uri(launchTarget);
+                var uri = new Uri(
+                    TryResolveBrowserLaunchUrl(launchTarget, out var launchUrl) ? launchUrl : launchTarget);
                 var port = uri.Port;
                 if (port != 35005 || !TryLocateMockGtsServerScript(out var serverDirectory))
                 {
@@ -847,7 +848,7 @@ public sealed partial class GtsServerLoginAutomator
                 // stopped, and the port gets three seconds to free before the start is abandoned.
                 if (IsPortListening(port))
                 {
-                    if (IsHttpEndpointReady(launchTarget))
+                    if (IsHttpEndpointReady(uri.AbsoluteUri))
                     {
                         return;
                     }
