@@ -204,7 +204,7 @@ public sealed partial class GtsServerLoginAutomator
                     var ancestry = element.Cached.ControlType == ControlType.Document
                         ? GtsDocumentAncestry.InsideDocument
                         : GetDocumentAncestry(element);
-                    if (ancestry != GtsDocumentAncestry.OutsideDocument)
+                    if (ancestry != GtsDocumentAncestry.InsideDocument)
                     {
                         return false;
                     }
