@@ -90,12 +90,15 @@ public sealed partial class GtsServerLoginAutomator
             {
                 if (verifyDtcDestination is not null)
                 {
-                    await verifyDtcDestination(cancellationToken);
+                    if (await verifyDtcDestination(cancellationToken))
+                    {
+                        progress?.Report("Verified this run's DTC Clear phase and the same-vehicle post-clear result.");
+                        return true;
+                    }
                 }
 
                 // After a prompt has been accepted in verify mode, a prompt that is still visible
-                // is not answered again; the loop waits for verifyDtcDestination to succeed
-                // further down.
+                // is not answered again; the loop waits for verifyDtcDestination to succeed.
                 if (dtcClearConfirmationObserved)
                 {
                     await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
