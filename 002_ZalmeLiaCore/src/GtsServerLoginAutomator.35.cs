@@ -725,7 +725,11 @@ public sealed partial class GtsServerLoginAutomator
                     latestObservationRun.Response!,
                     launched,
                     launchTarget,
-                    "The isolated launch monitor reached its deadline without a verified destination. The last exact session snapshot was preserved.");
+                    "The isolated launch monitor reached its deadline without a verified destination. The last exact session snapshot was preserved.") switch
+                    {
+                        var deadlineResult when serverLoginClicked => deadlineResult with { ServerLoginClicked = true },
+                        var deadlineResult => deadlineResult
+                    };
         }
         finally
         {
