@@ -650,5 +650,7 @@ public static class GtsResumeDispatchPlan
             or GtsResumeDispatchHandler.ClearVehicleExistingSessionDialog
             or GtsResumeDispatchHandler.CloseExistingSessionExitMenu
             or GtsResumeDispatchHandler.ActivateLoginBrowser
-            or GtsResumeDispatchHandler.ActivateLowPaperWarningPrompt;
+            or GtsResumeDispatchHandler.ActivateLowPaperWarningPrompt
+            or GtsResumeDispatchHandler.ExistingSessionResetOpenHealthCheckResultMenu
+            or GtsResumeDispatchHandler.ExistingSessionResetOpenMainMenu;
 }

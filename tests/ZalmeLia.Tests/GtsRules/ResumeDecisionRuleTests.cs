@@ -220,4 +220,13 @@ public sealed class ResumeDecisionRuleTests
 
         Assert.Equal(authorized, last);
     }
+
+    [Fact]
+    public void TheMainMenuResumesThroughItsOneNormalRouteBesideItsResetEntryAndIsProbedOnce()
+    {
+        var resolution = GtsResumeDispatchPlan.ForScreen(GtsWorkflowScreen.MainMenu);
+
+        Assert.Equal((GtsResumeScreenResolutionKind.Dispatch, GtsResumeDispatchHandler.MainMenu), (resolution.Kind, resolution.DispatchEntry?.Handler));
+        Assert.Single(GtsResumeDispatchPlan.ContractProbeOrder, screen => screen == GtsWorkflowScreen.MainMenu);
+    }
 }
