@@ -184,7 +184,7 @@ public static class RelayMessages
 
     private static RelayPeer? ParsePeer(JsonNode? node)
     {
-        if (node is not JsonObject obj || obj["role"]?.GetValue<string>() is not { } role)
+        if (node is not JsonObject obj || obj["role"] is not JsonValue roleValue || !roleValue.TryGetValue<string>(out string? role))
         {
             return null;
         }

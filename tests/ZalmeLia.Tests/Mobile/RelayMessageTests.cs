@@ -17,6 +17,7 @@ public sealed class RelayMessageTests
     [InlineData("""{"type":"cmd.startScan","vin":"SHORTVIN"}""", RelayInboundKind.Unknown, null, null, null)] // a VIN given must be valid
     [InlineData("""{"type":"cmd.startScan"}""", RelayInboundKind.StartScan, null, null, null)]
     [InlineData("""{"type":"cmd.cancel"}""", RelayInboundKind.CancelRun, null, null, null)]
+    [InlineData("""{"type":"cmd.cancel","from":{"role":7}}""", RelayInboundKind.CancelRun, null, null, null)] // a sender without a string role is no sender
     [InlineData("""{"type":"otp.request"}""", RelayInboundKind.Unknown, null, null, null)]
     [InlineData("not json", RelayInboundKind.Unknown, null, null, null)]
     public void ParseKeepsOnlyWellFormedCommands(string raw, RelayInboundKind kind, string? vin, string? code, string? requestId)
