@@ -93,7 +93,7 @@ public sealed class SelrozoStateDetector
         var vin = VinRegex.Match(text);
         var voltage = VoltageRegex.Match(text);
         // "Disconnected" also contains "connected", so the disconnect check must come first.
-        var connectionState = text.Contains("disconnect", StringComparison.OrdinalIgnoreCase)
+        var connectionState = ContainsAny(text, "disconnect", "not connected")
             ? "Disconnected"
             : text.Contains("connected", StringComparison.OrdinalIgnoreCase)
                 ? "Connected"
@@ -124,7 +124,7 @@ public sealed class SelrozoStateDetector
 
         // Rules apply in order and each later match overwrites the state, so the last matching
         // rule wins. Confidence falls back to that rule's value unless it uses Math.Max.
-        if (ContainsAny(text, "sign in", "login", "log in", "password", "sso"))
+        if (ContainsAny(text, "sign in", "login", "log in", "password") || Regex.IsMatch(text, @"\bsso\b", RegexOptions.IgnoreCase))
         {
             state = SelrozoWorkflowState.LoginRequired;
             confidence = 0.82;
@@ -140,8 +140,8 @@ public sealed class SelrozoStateDetector
             evidence.Add("Authentication expiration text detected.");
         }
 
-        // "Not connected" also matches here, and a VIN or voltage found in the same text replaces
-        // this state.
+        // "Not connected" also matches here, and a VIN or voltage found in the same text does not
+        // replace this state.
         if (ContainsAny(text, "vci disconnected", "vehicle interface disconnected", "cable disconnected", "not connected"))
         {
             state = SelrozoWorkflowState.VciDisconnected;
@@ -150,7 +150,7 @@ public sealed class SelrozoStateDetector
             evidence.Add("VCI disconnected text detected.");
         }
 
-        if (!string.IsNullOrWhiteSpace(vehicle.Vin))
+        if (!string.IsNullOrWhiteSpace(vehicle.Vin) && state != SelrozoWorkflowState.VciDisconnected)
         {
             state = SelrozoWorkflowState.VinDetected;
             confidence = Math.Max(confidence, 0.78);
@@ -158,7 +158,7 @@ public sealed class SelrozoStateDetector
             evidence.Add("VIN detected: " + vehicle.Vin);
         }
 
-        if (!string.IsNullOrWhiteSpace(vehicle.Voltage))
+        if (!string.IsNullOrWhiteSpace(vehicle.Voltage) && state != SelrozoWorkflowState.VciDisconnected)
         {
             state = SelrozoWorkflowState.VoltageDetected;
             confidence = Math.Max(confidence, 0.76);
@@ -211,8 +211,9 @@ public sealed class SelrozoStateDetector
         }
 
         // Broad terms such as "update" are checked late, so any page containing them ends up as
-        // calibration lookup unless the information-system rule matches after.
-        if (ContainsAny(text, "calibration", "update", "reprogramming", "campaign"))
+        // calibration lookup unless DTC clearing was detected or the information-system rule matches after.
+        if (ContainsAny(text, "calibration", "update", "reprogramming", "campaign")
+            && state is not (SelrozoWorkflowState.DtcClearBlocked or SelrozoWorkflowState.DtcClearConfirmation))
         {
             state = SelrozoWorkflowState.CalibrationLookupResults;
             confidence = Math.Max(confidence, 0.72);
@@ -220,9 +221,9 @@ public sealed class SelrozoStateDetector
             evidence.Add("Calibration/update lookup text detected.");
         }
 
-        // "tis" is matched as a substring, so any text containing those letters, such as
-        // "statistics", counts as the information system.
-        if (ContainsAny(text, "tis", "techinfo", "selrozo information", "service information"))
+        // "tis" is matched only as a whole word, so text merely containing those letters, such as
+        // "statistics", does not count as the information system.
+        if (Regex.IsMatch(text, @"\btis\b", RegexOptions.IgnoreCase) || ContainsAny(text, "techinfo", "selrozo information", "service information"))
         {
             state = SelrozoWorkflowState.SelrozoDatabaseOpen;
             confidence = Math.Max(confidence, 0.7);

@@ -134,4 +134,17 @@ public sealed class GtsDiscoveryTests
         Assert.Equal([new("DrewTechSvc", "DrewTechSvc", "RUNNING"), new ServiceSnapshot("GtsDataSync", "Data Sync Agent", "STOPPED")],
             SelrozoEnvironmentDiscovery.ParseScQueryOutput(output));
     }
+
+    [Theory]
+    [InlineData("VCI not connected. VIN JTDKB20U093512345, battery 12.6 V", SelrozoWorkflowState.VciDisconnected, "Disconnected")]
+    [InlineData("Clear DTCs? Confirm to continue. A software update is available.", SelrozoWorkflowState.DtcClearConfirmation, null)]
+    [InlineData("Health Check results complete. Controller statistics", SelrozoWorkflowState.HealthCheckResults, null)]
+    public void TheScreenStateKeepsItsGatesAgainstLaterReadingsAndWordsInsideOtherWords(string text, SelrozoWorkflowState state, string? connection)
+    {
+        var environment = new SelrozoEnvironmentSnapshot(DateTimeOffset.Now, "bench", "tech", [], [], [], [], [], []);
+
+        var observation = new SelrozoStateDetector().Detect(environment, new BrowserObservation(null, null, text, null, new Dictionary<string, string>()));
+
+        Assert.Equal((state, connection), (observation.State, observation.Vehicle.ConnectionState));
+    }
 }
