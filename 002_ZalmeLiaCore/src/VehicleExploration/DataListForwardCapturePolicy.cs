@@ -103,7 +103,7 @@ internal static class DataListForwardCapturePolicy
                 // At most one scroll per row, only when the read was clean, the row lies below the
                 // last visible ordinal and at least one fresh read remains to see its effect.
                 if (!scrollConsidered && readError is null && observed.Viewport?.LastVisibleOrdinal is { } viewport &&
-                    observed.Position == DataListRowPosition.BelowViewport && row.TraversalOrder > viewport && attempt < maximumFreshReads)
+                    observed.Position == DataListRowPosition.BelowViewport && row.Ordinal > viewport && attempt < maximumFreshReads)
                 {
                     scrollConsidered = true;
                     cancellationToken.ThrowIfCancellationRequested();
