@@ -340,10 +340,11 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
                 "Exact GTS Hamburger menu with System Select is open.");
         }
         bool hasDataListTable = HasVisibleId("v_c_datalist_table");
-        // Rows are matched by ID prefix alone, with no visibility or actionable-surface filter. A
-        // stale row therefore still routes the result into the Data List branch.
+        // Rows are matched by ID prefix, and only visible actionable rows count. A hidden row
+        // does not route the result into the Data List branch.
         bool hasDataListRow = elements.Any(element =>
-            element.Control.AutomationId.StartsWith("v_datalist_item_", StringComparison.Ordinal));
+            IsActionableSurface(element) && !element.Control.IsOffscreen
+            && element.Control.AutomationId.StartsWith("v_datalist_item_", StringComparison.Ordinal));
         if (hasDataListRow || hasDataListTable)
         {
             // The Data List only counts when the pane title equals the expected controller name,
