@@ -772,7 +772,7 @@ public sealed class MockModuleSnapshotWorkflowExecutor
             _ => surface.ToString().ToLowerInvariant()
         };
         // Checks run in this order: not selected, optional surface not requested, unavailable,
-        // pending, failed or ambiguous. Only captured controllers reach the source completeness
+        // pending, failed, timed out or ambiguous. Only captured controllers reach the source completeness
         // lookup, and only they report a nonzero captured count.
         if (!item.IsSelected)
         {
@@ -792,7 +792,7 @@ public sealed class MockModuleSnapshotWorkflowExecutor
                 item.Reason ?? (item.State == ExplorationCompletenessState.InProgress ? "Controller capture is in progress." : "Controller capture has not started."),
                 item.ControllerId);
         }
-        if (item.State is ExplorationCompletenessState.Failed or ExplorationCompletenessState.Ambiguous)
+        if (item.State is ExplorationCompletenessState.Failed or ExplorationCompletenessState.TimedOut or ExplorationCompletenessState.Ambiguous)
         {
             return Entry(surface, "controller:" + item.ControllerId + ":" + suffix, item.State, startedAt, at, expected, 0,
                 item.Reason ?? "The controller attempt did not produce an atomic accepted snapshot.", item.ControllerId);

@@ -51,6 +51,25 @@ public sealed class ModuleSnapshotWorkflowTests : IDisposable
     }
 
     [Fact]
+    public async Task AControllerThatTimedOutIsReportedTimedOutOnItsSurfacesNotWithTheSourcesCompleteState()
+    {
+        var fixture = await new MockExplorationFixtureLoader().LoadAsync(VehicleExplorationPreviewTests.FixturePath);
+        var source = fixture with
+        {
+            Completeness = fixture.Completeness.Select(entry => entry.ControllerId == "engine" && entry.Surface == ExplorationSurface.ControllerMonitors
+                ? entry with { State = ExplorationCompletenessState.TimedOut }
+                : entry).ToArray()
+        };
+        var request = new MockModuleSnapshotWorkflowRequest(source, Definition(), Path.Combine(_root, $"snapshot_{source.RunId:N}"),
+            new ModuleSnapshotConfirmations(ModuleSnapshotWorkflowDefinition.RequiredConfirmationKeys.ToArray()), new MockModuleSnapshotAdapter(source));
+
+        var run = await new ExplorationRunJsonStore().LoadAsync((await new MockModuleSnapshotWorkflowExecutor().ExecuteAsync(request)).JsonPath);
+
+        var engineDtc = run.Completeness.Single(entry => entry.ControllerId == "engine" && entry.Surface == ExplorationSurface.ControllerDtc);
+        Assert.Equal((ExplorationCompletenessState.TimedOut, 0), (engineDtc.State, engineDtc.CapturedItemCount));
+    }
+
+    [Fact]
     public async Task ARunWithoutItsConfirmationsOrOutsideItsOwnDirectoryNeverStarts()
     {
         var source = await new MockExplorationFixtureLoader().LoadAsync(VehicleExplorationPreviewTests.FixturePath);
