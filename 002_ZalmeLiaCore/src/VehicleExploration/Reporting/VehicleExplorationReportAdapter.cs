@@ -259,10 +259,10 @@ public static class VehicleExplorationReportAdapter
                 && healthCheck.CapturedDtcCount is not null
                 && healthCheck.DisplayedDtcCount != healthCheck.CapturedDtcCount))
         {
-            // When displayed and captured controller or DTC counts differ, a module snapshot is
-            // reported as Healthy and any other run as Failed, whatever the surface state was.
+            // When displayed and captured controller or DTC counts differ, a module snapshot keeps
+            // its surface state and any other run is reported as Failed.
             state = IsModuleSnapshot(run)
-                ? VehicleExplorationReportState.Healthy
+                ? state
                 : VehicleExplorationReportState.Failed;
         }
 
