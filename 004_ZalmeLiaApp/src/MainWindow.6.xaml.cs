@@ -677,6 +677,12 @@ public partial class MainWindow : Window
         {
         }
 
+        // A newer selection owns the panel now, so this load's results are no longer shown.
+        if (!ReferenceEquals(HistoryRunComboBox.SelectedItem, row))
+        {
+            return;
+        }
+
         HistoryStepsPanel.Children.Clear();
         // A run with no Start entries still gets one row, stamped with the run's own start time.
         var displaySteps = steps.Count == 0
