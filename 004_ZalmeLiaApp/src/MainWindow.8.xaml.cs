@@ -507,7 +507,7 @@ public partial class MainWindow : Window
                 // module has that name. Names are compared case-insensitively, so "abs" and "ABS"
                 // count as the same module.
                 moduleStep.Modules.RemoveAll(selection =>
-                    !selection.IsUniversal && knownNames.All(name =>
+                    knownNames.Count > 0 && !selection.IsUniversal && knownNames.All(name =>
                         !string.Equals(name, selection.ModuleName, StringComparison.OrdinalIgnoreCase)));
             }
         }
