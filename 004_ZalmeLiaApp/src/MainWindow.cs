@@ -184,10 +184,25 @@ public partial class MainWindow : Window
                 : null;
         IReadOnlyList<CustomWorkflowExecutableStep> executableSteps = executionPlan?.ExecutableSteps
             ?? Array.Empty<CustomWorkflowExecutableStep>();
-        _activeGtsRunDirectory = _reportFileManager.CreateAutomationRunDirectory(
-            _activeGtsRunId.Value,
-            runLabel,
-            runVinCandidate);
+        try
+        {
+            _activeGtsRunDirectory = _reportFileManager.CreateAutomationRunDirectory(
+                _activeGtsRunId.Value,
+                runLabel,
+                runVinCandidate);
+        }
+        catch
+        {
+            _gtsLoginCancellation.Dispose();
+            _gtsLoginCancellation = null;
+            _gtsLoginRunning = false;
+            _activeGtsRunId = null;
+            UpdateAutomationRequestButtons();
+            PublishAutomationAccessibilityState();
+            UpdateExecuteState();
+            EndAutomationPresentation(WorkflowRunStatus.Failed);
+            throw;
+        }
         var contractExecutors = _gtsServerLoginAutomator.CreateContractOwnedWorkflowStepExecutors();
         DesktopAutomationLease? moduleDesktopLease = null;
         GtsServerLoginResult? moduleInitialResult = null;
@@ -260,155 +275,155 @@ public partial class MainWindow : Window
             SelrozoWorkflowState.Idle,
             _activeGtsRunDirectory,
             runSummary);
-        // The initial "Running" row is best effort. A database failure must not stop the run, and
-        // the finally block upserts the final state anyway.
-        try
-        {
-            await _database.UpsertRunAsync(workflowRun, CancellationToken.None);
-        }
-        catch
-        {
-        }
-
-        UpdateAutomationTarget(false);
-        UpdateAutomationRequestButtons();
-        CompactPauseButton.IsEnabled = false;
-        CompactResumeButton.IsEnabled = false;
-        var cdpLoginRequested = CdpLoginCheckBox.IsChecked.GetValueOrDefault();
-        string? initialCapturedVin = null;
-        string? postClearCapturedVin = null;
-        var loginInput = BuildSelrozoLoginInput(simulationMode);
-        var cdpLoginAvailable = _gtsServerLoginAutomator.CanUseCdpLoginForConfiguredTarget();
-        // CDP login is used only for a fresh launch with credentials available and a target that
-        // supports it. Resume always uses UI Automation.
-        var useCdpLogin = cdpLoginRequested && !resumeOnly && loginInput is not null && cdpLoginAvailable;
-        var startMessage = resumeOnly
-            ? "Detecting the current diagnostic workflow state before resuming."
-            : includesDtcClear
-                ? "Launching diagnostic workflow for Health Check / DTC Clear. Automation will print the first Health Check, clear DTCs, then print post-clear results."
-                : simulationMode
-                    ? useCdpLogin
-                        ? "Launching demo simulator immediately with CDP login."
-                        : "Launching demo simulator immediately."
-                    : useCdpLogin
-                        ? "Launching diagnostic app immediately with CDP login."
-                        : "Launching diagnostic app immediately.";
-        // A custom workflow replaces the generic start message with its own step list.
-        if (!resumeOnly && configuredWorkflowOverride is not null)
-        {
-            var stepNames = executionPlan is not null
-                ? string.Join(", ", executionPlan.Steps.Select(step => step.DisplayName ?? WorkflowStepKindInfo.DisplayName(step.Kind)))
-                : "Health Check";
-            startMessage = $"Running custom workflow '{configuredWorkflowOverride.Name}' against the diagnostic app: {stepNames}.";
-        }
-        StepText.Text = startMessage;
-        AppendWorkflowLine("DIAG", startMessage);
-        if (executionPlan is not null)
-        {
-            AppendWorkflowLine(
-                "WORKFLOW",
-                "Using workflow plan: "
-                + string.Join(" -> ", executionPlan.Steps.Select(step => step.DisplayName ?? WorkflowStepKindInfo.DisplayName(step.Kind)))
-                + ".");
-            AppendWorkflowLine("WORKFLOW", $"Compiled {compiledSteps.Count} executable child step(s) from the workflow plan.");
-            foreach (var skippedStep in executionPlan.UnautomatedSteps)
-            {
-                AppendWorkflowLine(
-                    "WORKFLOW",
-                    $"Step '{skippedStep.DisplayName ?? WorkflowStepKindInfo.DisplayName(skippedStep.Kind)}' will be skipped: {WorkflowStepKindInfo.DisplayName(skippedStep.Kind)} automation is not available yet.");
-            }
-        }
-        AppendWorkflowLine("EVIDENCE", "Recording run evidence: " + _activeGtsRunDirectory);
-        // The app moves itself to the background before any UI driving, so its own window does not
-        // cover the diagnostic app.
-        SendAppToBackgroundForAutomation();
-        await PersistInitialRunMetadataAsync(runLabel, "running", null, simulationMode);
-        await CaptureGtsEnvironmentSnapshotAsync("start");
-
-        var modeName = resumeOnly
-            ? "resume-current-automation"
-            : includesDtcClear ? "health-check-dtc-clear" : "launch-and-login";
-        QueueGtsStepEvidence(
-            "run-start",
-            "before",
-            startMessage,
-            new Dictionary<string, string>
-            {
-                ["mode"] = modeName,
-                ["simulationMode"] = simulationMode.ToString(CultureInfo.InvariantCulture),
-                ["loginDriver"] = useCdpLogin ? "cdp" : "uia",
-                ["workflow"] = workflow?.Name ?? "resume-current-automation",
-                ["workflowPlanKind"] = executionPlan?.Kind.ToString() ?? "resume",
-                ["executableStepCount"] = compiledSteps.Count.ToString(CultureInfo.InvariantCulture),
-                ["firstHealthCheckAdditionalInformationChoice"] = WorkflowStepKindInfo.PromptButtonName(initialHealthCheck.AdditionalInformationChoice),
-                ["postClearHealthCheckAdditionalInformationChoice"] = WorkflowStepKindInfo.PromptButtonName(postClearHealthCheck.AdditionalInformationChoice)
-            },
-            false,
-            300,
-            true,
-            null);
-        // Only HasUsername and HasPassword are logged, never the credential values themselves.
-        await AppendGtsLoginLogAsync(new
-        {
-            Event = resumeOnly ? "resume-start" : "start",
-            Timestamp = DateTimeOffset.Now,
-            Mode = modeName,
-            SimulationMode = simulationMode,
-            LoginDriver = useCdpLogin ? "cdp" : "uia",
-            CdpLoginRequested = cdpLoginRequested,
-            CdpLoginAvailable = cdpLoginAvailable,
-            DtcClearRequested = includesDtcClear,
-            Workflow = workflow?.Name,
-            WorkflowPlanKind = executionPlan?.Kind.ToString(),
-            WorkflowSteps = executionPlan?.Steps
-                .Select(step => new
-                {
-                    step.Id,
-                    step.Kind,
-                    DisplayName = step.DisplayName ?? WorkflowStepKindInfo.DisplayName(step.Kind),
-                    Description = DescribeStep(step)
-                })
-                .ToArray(),
-            SkippedSteps = executionPlan?.UnautomatedSteps
-                .Select(step => new
-                {
-                    step.Id,
-                    step.Kind,
-                    DisplayName = step.DisplayName ?? WorkflowStepKindInfo.DisplayName(step.Kind),
-                    Status = "skipped",
-                    Reason = "not-yet-automated"
-                })
-                .ToArray(),
-            ExecutableSteps = compiledSteps
-                .Select(step => new
-                {
-                    step.Sequence,
-                    step.ParentStepId,
-                    step.ParentStepNumber,
-                    step.ParentStepKind,
-                    step.ParentStepName,
-                    step.StepKind,
-                    step.DisplayName,
-                    ContractNames = step.ContractNames.ToArray(),
-                    Actions = step.Actions.Select(action => action.ToString()).ToArray(),
-                    step.Options,
-                    step.Data,
-                    step.RequiresDesktopLock,
-                    step.IsVehicleWriteOperation,
-                    Status = step.Status.ToString(),
-                    step.Message
-                })
-                .ToArray(),
-            LaunchTarget = _gtsServerLoginAutomator.ResolveConfiguredLaunchTarget(),
-            HasUsername = !string.IsNullOrWhiteSpace(loginInput?.Username),
-            HasPassword = !string.IsNullOrWhiteSpace(loginInput?.Password)
-        });
-
         string? outcomeMessage = null;
         try
         {
             try
             {
+                // The initial "Running" row is best effort. A database failure must not stop the run,
+                // and the finally block upserts the final state anyway.
+                try
+                {
+                    await _database.UpsertRunAsync(workflowRun, CancellationToken.None);
+                }
+                catch
+                {
+                }
+
+                UpdateAutomationTarget(false);
+                UpdateAutomationRequestButtons();
+                CompactPauseButton.IsEnabled = false;
+                CompactResumeButton.IsEnabled = false;
+                var cdpLoginRequested = CdpLoginCheckBox.IsChecked.GetValueOrDefault();
+                string? initialCapturedVin = null;
+                string? postClearCapturedVin = null;
+                var loginInput = BuildSelrozoLoginInput(simulationMode);
+                var cdpLoginAvailable = _gtsServerLoginAutomator.CanUseCdpLoginForConfiguredTarget();
+                // CDP login is used only for a fresh launch with credentials available and a target that
+                // supports it. Resume always uses UI Automation.
+                var useCdpLogin = cdpLoginRequested && !resumeOnly && loginInput is not null && cdpLoginAvailable;
+                var startMessage = resumeOnly
+                    ? "Detecting the current diagnostic workflow state before resuming."
+                    : includesDtcClear
+                        ? "Launching diagnostic workflow for Health Check / DTC Clear. Automation will print the first Health Check, clear DTCs, then print post-clear results."
+                        : simulationMode
+                            ? useCdpLogin
+                                ? "Launching demo simulator immediately with CDP login."
+                                : "Launching demo simulator immediately."
+                            : useCdpLogin
+                                ? "Launching diagnostic app immediately with CDP login."
+                                : "Launching diagnostic app immediately.";
+                // A custom workflow replaces the generic start message with its own step list.
+                if (!resumeOnly && configuredWorkflowOverride is not null)
+                {
+                    var stepNames = executionPlan is not null
+                        ? string.Join(", ", executionPlan.Steps.Select(step => step.DisplayName ?? WorkflowStepKindInfo.DisplayName(step.Kind)))
+                        : "Health Check";
+                    startMessage = $"Running custom workflow '{configuredWorkflowOverride.Name}' against the diagnostic app: {stepNames}.";
+                }
+                StepText.Text = startMessage;
+                AppendWorkflowLine("DIAG", startMessage);
+                if (executionPlan is not null)
+                {
+                    AppendWorkflowLine(
+                        "WORKFLOW",
+                        "Using workflow plan: "
+                        + string.Join(" -> ", executionPlan.Steps.Select(step => step.DisplayName ?? WorkflowStepKindInfo.DisplayName(step.Kind)))
+                        + ".");
+                    AppendWorkflowLine("WORKFLOW", $"Compiled {compiledSteps.Count} executable child step(s) from the workflow plan.");
+                    foreach (var skippedStep in executionPlan.UnautomatedSteps)
+                    {
+                        AppendWorkflowLine(
+                            "WORKFLOW",
+                            $"Step '{skippedStep.DisplayName ?? WorkflowStepKindInfo.DisplayName(skippedStep.Kind)}' will be skipped: {WorkflowStepKindInfo.DisplayName(skippedStep.Kind)} automation is not available yet.");
+                    }
+                }
+                AppendWorkflowLine("EVIDENCE", "Recording run evidence: " + _activeGtsRunDirectory);
+                // The app moves itself to the background before any UI driving, so its own window does not
+                // cover the diagnostic app.
+                SendAppToBackgroundForAutomation();
+                await PersistInitialRunMetadataAsync(runLabel, "running", null, simulationMode);
+                await CaptureGtsEnvironmentSnapshotAsync("start");
+
+                var modeName = resumeOnly
+                    ? "resume-current-automation"
+                    : includesDtcClear ? "health-check-dtc-clear" : "launch-and-login";
+                QueueGtsStepEvidence(
+                    "run-start",
+                    "before",
+                    startMessage,
+                    new Dictionary<string, string>
+                    {
+                        ["mode"] = modeName,
+                        ["simulationMode"] = simulationMode.ToString(CultureInfo.InvariantCulture),
+                        ["loginDriver"] = useCdpLogin ? "cdp" : "uia",
+                        ["workflow"] = workflow?.Name ?? "resume-current-automation",
+                        ["workflowPlanKind"] = executionPlan?.Kind.ToString() ?? "resume",
+                        ["executableStepCount"] = compiledSteps.Count.ToString(CultureInfo.InvariantCulture),
+                        ["firstHealthCheckAdditionalInformationChoice"] = WorkflowStepKindInfo.PromptButtonName(initialHealthCheck.AdditionalInformationChoice),
+                        ["postClearHealthCheckAdditionalInformationChoice"] = WorkflowStepKindInfo.PromptButtonName(postClearHealthCheck.AdditionalInformationChoice)
+                    },
+                    false,
+                    300,
+                    true,
+                    null);
+                // Only HasUsername and HasPassword are logged, never the credential values themselves.
+                await AppendGtsLoginLogAsync(new
+                {
+                    Event = resumeOnly ? "resume-start" : "start",
+                    Timestamp = DateTimeOffset.Now,
+                    Mode = modeName,
+                    SimulationMode = simulationMode,
+                    LoginDriver = useCdpLogin ? "cdp" : "uia",
+                    CdpLoginRequested = cdpLoginRequested,
+                    CdpLoginAvailable = cdpLoginAvailable,
+                    DtcClearRequested = includesDtcClear,
+                    Workflow = workflow?.Name,
+                    WorkflowPlanKind = executionPlan?.Kind.ToString(),
+                    WorkflowSteps = executionPlan?.Steps
+                        .Select(step => new
+                        {
+                            step.Id,
+                            step.Kind,
+                            DisplayName = step.DisplayName ?? WorkflowStepKindInfo.DisplayName(step.Kind),
+                            Description = DescribeStep(step)
+                        })
+                        .ToArray(),
+                    SkippedSteps = executionPlan?.UnautomatedSteps
+                        .Select(step => new
+                        {
+                            step.Id,
+                            step.Kind,
+                            DisplayName = step.DisplayName ?? WorkflowStepKindInfo.DisplayName(step.Kind),
+                            Status = "skipped",
+                            Reason = "not-yet-automated"
+                        })
+                        .ToArray(),
+                    ExecutableSteps = compiledSteps
+                        .Select(step => new
+                        {
+                            step.Sequence,
+                            step.ParentStepId,
+                            step.ParentStepNumber,
+                            step.ParentStepKind,
+                            step.ParentStepName,
+                            step.StepKind,
+                            step.DisplayName,
+                            ContractNames = step.ContractNames.ToArray(),
+                            Actions = step.Actions.Select(action => action.ToString()).ToArray(),
+                            step.Options,
+                            step.Data,
+                            step.RequiresDesktopLock,
+                            step.IsVehicleWriteOperation,
+                            Status = step.Status.ToString(),
+                            step.Message
+                        })
+                        .ToArray(),
+                    LaunchTarget = _gtsServerLoginAutomator.ResolveConfiguredLaunchTarget(),
+                    HasUsername = !string.IsNullOrWhiteSpace(loginInput?.Username),
+                    HasPassword = !string.IsNullOrWhiteSpace(loginInput?.Password)
+                });
+
                 var progress = CreateGtsProgressRecorder("gts-progress");
                 AppendWorkflowLine("DESKTOP", "Acquiring the desktop for the diagnostic workflow.");
                 // Desktop ownership is taken before any UI action. If the lease cannot be acquired
