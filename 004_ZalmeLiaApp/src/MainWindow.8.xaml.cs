@@ -37,11 +37,11 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, RadioButton> _scanCardButtons = new();
     // Module inventory loaded while the Designer module picker is open.
     private IReadOnlyList<KnownVehicleModule> _designerLoadedVehicleModules = [];
-    // Re-targeting slide-out state (NEW-2, NEW-8).
+    // Re-targeting slide-out state.
     private IReadOnlyList<KnownVehicleModule> _retargetLoadedModules = [];
     private IReadOnlyList<string> _retargetLoadedVinPrefixes = [];
     private List<ModuleSelection> _retargetSelections = [];
-    // VIN-mismatch dialog state (NEW-3).
+    // VIN-mismatch dialog state.
     private string _mismatchDescription = string.Empty;
     private readonly AutomationRequestGate _automationRequestGate = new();
     private readonly ObservableCollection<string> _workflowEvents = [];
@@ -464,7 +464,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // ── Workflow Designer slice 4 (NEW-2, NEW-3, NEW-8) ─────────────────────────
+    // ── Workflow Designer: re-targeting and VIN mismatch ──────────────────────────
 
     private async void RetargetDone_Click(object sender, RoutedEventArgs e)
     {
@@ -546,7 +546,7 @@ public partial class MainWindow : Window
         UpdateExecuteState();
     }
 
-    // NEW-3: pre-execute VIN mismatch check. Returns true when the run should proceed
+    // Pre-execute VIN mismatch check. Returns true when the run should proceed
     // against the armed saved workflow immediately, false otherwise.
     private async Task<bool> ConfirmVehicleMatchBeforeRunAsync(CustomWorkflow workflow, bool fromSmartScan)
     {

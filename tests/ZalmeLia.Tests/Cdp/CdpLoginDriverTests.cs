@@ -6,7 +6,7 @@ using ZalmeLia.Tests.Mfa;
 namespace ZalmeLia.Tests.Cdp;
 
 /// <summary>
-/// Job 7, GTS server login: CdpLoginDriver, as the login automator runs it (a started driver client attached
+/// GTS server login: CdpLoginDriver, as the login automator runs it (a started driver client attached
 /// over CDP to the GetResource/gts tab, the MainWindow's composite MFA provider, a deadline and a stop check),
 /// signs in on the stand-in sign-in service in headless Chromium; the stand-in mails its one-time code to a
 /// dovecot mailbox, where the provider finds it.

@@ -5,7 +5,7 @@ using ZalmeLia.Tests.Storage;
 namespace ZalmeLia.Tests.CompactMode;
 
 /// <summary>
-/// Job 19: the compact strip's Pause, Resume and Stop act on the run's WorkflowControl and on the
+/// The compact strip's Pause, Resume and Stop act on the run's WorkflowControl and on the
 /// AutomationRequestGate that admits one automation request at a time.
 /// </summary>
 public sealed class CompactModeControlTests : IDisposable

@@ -3,7 +3,7 @@ using ZalmeLia.Core;
 namespace ZalmeLia.Tests.Discovery;
 
 /// <summary>
-/// Job 6: the GTS release the home page shows and the run gate checks (GtsVersionDetector,
+/// The GTS release the home page shows and the run gate checks (GtsVersionDetector,
 /// GtsVersionPolicy), the vehicle interface choice, and the service list of the environment
 /// discovery; only their pure parts (the registry, process and WMI reads are Windows-only).
 /// </summary>

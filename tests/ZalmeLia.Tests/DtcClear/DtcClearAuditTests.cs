@@ -2,7 +2,7 @@ using ZalmeLia.Core;
 
 namespace ZalmeLia.Tests.DtcClear;
 
-/// <summary>Job 9: the DTC Clear receipt MainWindow's run disposition demands, the audit policy, and the prompt journal.</summary>
+/// <summary>The DTC Clear receipt MainWindow's run disposition demands, the audit policy, and the prompt journal.</summary>
 public sealed class DtcClearAuditTests : IDisposable
 {
     private const string Vin = "JTHKPAAYXMA100001";

@@ -3,7 +3,7 @@ using ZalmeLia.Core;
 
 namespace ZalmeLia.Tests.HealthCheck;
 
-/// <summary>Job 8: the scan data MainWindow saves per Health Check phase, and the before/after comparison of two of them.</summary>
+/// <summary>The scan data MainWindow saves per Health Check phase, and the before/after comparison of two of them.</summary>
 public sealed class ScanComparisonTests
 {
     private const string Connected = GtsHealthCheckRowPolicy.ConnectedClass;

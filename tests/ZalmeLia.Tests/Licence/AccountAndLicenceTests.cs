@@ -5,7 +5,7 @@ using ZalmeLia.Stubs.Backend;
 namespace ZalmeLia.Tests.Licence;
 
 /// <summary>
-/// Job 5, account and licence, joined as MainWindow joins it (LicenseClient, LicenseStore,
+/// Account and licence, joined as MainWindow joins it (LicenseClient, LicenseStore,
 /// LicenseTokenValidator, LicenseState), against the backend stand-in of stubs/backend.
 /// </summary>
 public sealed class AccountAndLicenceTests : IAsyncLifetime

@@ -4,7 +4,7 @@ using ZalmeLia.Tests.Storage;
 
 namespace ZalmeLia.Tests.LiveData;
 
-/// <summary>Job 17: MainWindow's module knowledge sync (catalog download, then the outbox drain) against the backend stand-in.</summary>
+/// <summary>MainWindow's module knowledge sync (catalog download, then the outbox drain) against the backend stand-in.</summary>
 public sealed class ModuleKnowledgeSyncTests : IAsyncLifetime
 {
     private const string LicenseId = "lic-0042";

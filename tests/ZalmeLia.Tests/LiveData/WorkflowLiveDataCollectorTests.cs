@@ -8,7 +8,7 @@ using ZalmeLia.Tests.VehicleExploration;
 namespace ZalmeLia.Tests.LiveData;
 
 /// <summary>
-/// Job 17, live-data upload: WorkflowLiveDataCollector as MainWindow calls it after a run, into the
+/// Live-data upload: WorkflowLiveDataCollector as MainWindow calls it after a run, into the
 /// outbox that ModuleKnowledgeSyncService drains to the backend stand-in.
 /// </summary>
 public sealed class WorkflowLiveDataCollectorTests : IDisposable

@@ -4,7 +4,7 @@ using ZalmeLia.Core;
 namespace ZalmeLia.Tests.Mfa;
 
 /// <summary>
-/// Job 7, MFA code by mail: the settings' mailbox test and the mailbox lookup of ImapMfaCodeProvider
+/// MFA code by mail: the settings' mailbox test and the mailbox lookup of ImapMfaCodeProvider
 /// against a real IMAP server (dovecot on loopback). The saved credentials are DPAPI-protected
 /// (Windows only), so the lookup is given them as the store would.
 /// </summary>

@@ -5,7 +5,7 @@ using ZalmeLia.Tests.Storage;
 namespace ZalmeLia.Tests.Recorders;
 
 /// <summary>
-/// Job 16, as MainWindow joins it: the teaching recorder saves a labelled session; the developer recorder
+/// As MainWindow joins it: the teaching recorder saves a labelled session; the developer recorder
 /// captures screens into a recording (the UI Automation tree comes from the automator's snapshot there,
 /// from a given element here), and Draft translates the recording and stores the draft beside it.
 /// </summary>

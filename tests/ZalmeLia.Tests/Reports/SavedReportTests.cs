@@ -7,7 +7,7 @@ using ZalmeLia.Tests.VehicleExploration;
 namespace ZalmeLia.Tests.Reports;
 
 /// <summary>
-/// Job 8's saved report: a Health Check run folder, written as the run writes it (ReportFileManager's run
+/// The saved report: a Health Check run folder, written as the run writes it (ReportFileManager's run
 /// folder, each phase's capture of the Health Check Result saved as MainWindow's capture step saves it),
 /// loads back through SavedAutomationReportLoader, as Reports' "Open report" hands the listed run to it,
 /// into the report ScanReportWindow shows; what belongs to another run or vehicle is refused with a warning.

@@ -3,7 +3,7 @@ using ZalmeLia.Tests.Storage;
 
 namespace ZalmeLia.Tests.Settings;
 
-/// <summary>Job 13: what the settings page saves (SaveShellSettings) and the next start loads (LoadShellStateAsync).</summary>
+/// <summary>What the settings page saves (SaveShellSettings) and the next start loads (LoadShellStateAsync).</summary>
 public sealed class AppSettingsStoreTests : IDisposable
 {
     private readonly TempDataFolder _folder = new();

@@ -4,7 +4,7 @@ using ZalmeLia.Tests.Storage;
 
 namespace ZalmeLia.Tests.Startup;
 
-/// <summary>Job 4: the legal notices MainWindow asks for at start-up, stores, and mirrors to the licence service.</summary>
+/// <summary>The legal notices MainWindow asks for at start-up, stores, and mirrors to the licence service.</summary>
 public sealed class LegalAcceptanceTests : IDisposable
 {
     private readonly TempDataFolder _folder = new();

@@ -2,7 +2,7 @@ using ZalmeLia.Core;
 
 namespace ZalmeLia.Tests.Storage;
 
-/// <summary>Job 17: the live-data outbox the module knowledge sync drains per licence.</summary>
+/// <summary>The live-data outbox the module knowledge sync drains per licence.</summary>
 public sealed class VehicleLiveDataCaptureOutboxStoreTests : IDisposable
 {
     private const string LicenseId = "lic-0042";

@@ -2,7 +2,7 @@ using ZalmeLia.Core;
 
 namespace ZalmeLia.Tests.Storage;
 
-/// <summary>Job 17: module knowledge as MainWindow records it after a Health Check and the sync service drains it.</summary>
+/// <summary>Module knowledge as MainWindow records it after a Health Check and the sync service drains it.</summary>
 public sealed class VehicleModuleKnowledgeStoreTests : IDisposable
 {
     private const string LicenseId = "lic-0042";

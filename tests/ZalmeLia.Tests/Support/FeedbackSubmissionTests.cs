@@ -4,7 +4,7 @@ using ZalmeLia.Tests.Storage;
 
 namespace ZalmeLia.Tests.Support;
 
-/// <summary>Job 15: FeedbackDialog's send, with the support bundle it made for the run selected in History.</summary>
+/// <summary>FeedbackDialog's send, with the support bundle it made for the run selected in History.</summary>
 public sealed class FeedbackSubmissionTests : IDisposable
 {
     private readonly TempDataFolder _folder = new();

@@ -7,7 +7,7 @@ using ZalmeLia.Tests.Storage;
 
 namespace ZalmeLia.Tests.Support;
 
-/// <summary>Job 15: the support bundle FeedbackDialog creates for the run selected in History.</summary>
+/// <summary>The support bundle FeedbackDialog creates for the run selected in History.</summary>
 public sealed class SafeSupportBundleServiceTests : IDisposable
 {
     private const string Vin = "JTHKPAAYXMA100001";

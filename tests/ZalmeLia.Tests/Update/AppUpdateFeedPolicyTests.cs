@@ -2,7 +2,7 @@ using ZalmeLia.Core;
 
 namespace ZalmeLia.Tests.Update;
 
-/// <summary>Job 18: the feed MainWindow's update monitor hands to the update manager (ZALMELIA_UPDATE_URL, then the installed channel).</summary>
+/// <summary>The feed MainWindow's update monitor hands to the update manager (ZALMELIA_UPDATE_URL, then the installed channel).</summary>
 public sealed class AppUpdateFeedPolicyTests
 {
     [Theory]

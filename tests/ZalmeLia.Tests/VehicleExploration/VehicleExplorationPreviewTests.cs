@@ -2,7 +2,7 @@ using ZalmeLia.Core.VehicleExploration;
 
 namespace ZalmeLia.Tests.VehicleExploration;
 
-/// <summary>Job 10: the simulation-mode preview as MainWindow runs it, from the shipped fixture to the HTML report.</summary>
+/// <summary>The simulation-mode preview as MainWindow runs it, from the shipped fixture to the HTML report.</summary>
 public sealed class VehicleExplorationPreviewTests : IDisposable
 {
     internal static readonly string FixturePath = Path.Combine(AppContext.BaseDirectory, "Fixtures", "vehicle-exploration.json");

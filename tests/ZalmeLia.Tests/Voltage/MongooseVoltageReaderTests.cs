@@ -4,7 +4,7 @@ using ZalmeLia.Core;
 namespace ZalmeLia.Tests.Voltage;
 
 /// <summary>
-/// Job 6: the vehicle voltage as MainWindow reads it, through MongooseVoltageReader and the
+/// The vehicle voltage as MainWindow reads it, through MongooseVoltageReader and the
 /// stand-in cable of stubs/j2534, which reads its settings from the native environment.
 /// </summary>
 public sealed class MongooseVoltageReaderTests : IDisposable

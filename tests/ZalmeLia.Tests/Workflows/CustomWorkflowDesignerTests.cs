@@ -5,7 +5,7 @@ using Exec = ZalmeLia.Core.CustomWorkflowExecutableStepKind;
 
 namespace ZalmeLia.Tests.Workflows;
 
-/// <summary>Job 11: the workflow designer's library (save, edit, reorder, delete, retarget) and the plan a run compiles.</summary>
+/// <summary>The workflow designer's library (save, edit, reorder, delete, retarget) and the plan a run compiles.</summary>
 public sealed class CustomWorkflowDesignerTests : IDisposable
 {
     private readonly TempDataFolder _folder = new();
