@@ -25,7 +25,7 @@ namespace ZalmeLia.Core;
 
 public sealed partial class GtsServerLoginAutomator
 {
-    private partial struct mu : IAsyncStateMachine
+    private partial struct ClearDtcsAndPrintStateMachine : IAsyncStateMachine
     {
         /// <summary>
         /// Resume states: -1 runs from the start, 0 resumes the destination observation, 1 the
@@ -35,8 +35,8 @@ public sealed partial class GtsServerLoginAutomator
         /// </summary>
         void IAsyncStateMachine.MoveNext()
         {
-            int num = fsq;
-            GtsServerLoginAutomator gtsServerLoginAutomator = fss;
+            int num = state;
+            GtsServerLoginAutomator gtsServerLoginAutomator = automator;
             GtsServerLoginResult? result = null;
             try
             {
@@ -57,21 +57,21 @@ public sealed partial class GtsServerLoginAutomator
                             // The baseline destination is read before anything is clicked, so the
                             // episode can be bound to the exact session and full VIN that were on
                             // screen before the clear.
-                            observationAwaiter = gtsServerLoginAutomator.ObserveDtcClearResultAsync(fst.scope.Context.RunDirectory, fst.launchTarget, null, cancellationToken).GetAwaiter();
+                            observationAwaiter = gtsServerLoginAutomator.ObserveDtcClearResultAsync(callbacks.scope.Context.RunDirectory, callbacks.launchTarget, null, cancellationToken).GetAwaiter();
                             if (!observationAwaiter.IsCompleted)
                             {
-                                num = (fsq = 0);
-                                fsw = observationAwaiter;
-                                fsr.AwaitUnsafeOnCompleted(ref observationAwaiter, ref this);
+                                num = (state = 0);
+                                pendingObservationAwaiter = observationAwaiter;
+                                builder.AwaitUnsafeOnCompleted(ref observationAwaiter, ref this);
                                 return;
                             }
                         }
                     }
                     else
                     {
-                        observationAwaiter = fsw;
-                        fsw = default;
-                        num = (fsq = -1);
+                        observationAwaiter = pendingObservationAwaiter;
+                        pendingObservationAwaiter = default;
+                        num = (state = -1);
                     }
 
                     // Reached both after a synchronous completion and after resuming from state 0;
@@ -99,15 +99,15 @@ public sealed partial class GtsServerLoginAutomator
                         bool awaitingPrint = num == 3;
                         if (awaitingDecline)
                         {
-                            declineAwaiter = fta;
-                            fta = default;
-                            num = (fsq = -1);
+                            declineAwaiter = pendingDeclineAwaiter;
+                            pendingDeclineAwaiter = default;
+                            num = (state = -1);
                         }
                         else if (awaitingPrint)
                         {
-                            printAwaiter = ftb;
-                            ftb = default;
-                            num = (fsq = -1);
+                            printAwaiter = pendingPrintAwaiter;
+                            pendingPrintAwaiter = default;
+                            num = (state = -1);
                         }
                         else
                         {
@@ -119,10 +119,10 @@ public sealed partial class GtsServerLoginAutomator
                                 // The same deadline covers the clear, the decline wait and the
                                 // post-clear print, so later phases get only what is left of it.
                                 TimeSpan completionTimeout = timeout ?? HealthCheckCompletionTimeout;
-                                fsx = DateTimeOffset.Now + completionTimeout;
+                                deadline = DateTimeOffset.Now + completionTimeout;
                                 // The evidence scope is tied to the baseline response; it is
                                 // disposed as soon as the clear wait ends, whatever its outcome.
-                                fsy = EnterObservationEvidenceScope(dtcClearDestinationObservation!.Response);
+                                evidenceScope = EnterObservationEvidenceScope(dtcClearDestinationObservation!.Response);
                             }
 
                             TaskAwaiter<bool> clearAwaiter;
@@ -131,20 +131,20 @@ public sealed partial class GtsServerLoginAutomator
                             {
                                 if (num != 1)
                                 {
-                                    clearAwaiter = WaitForAndExecuteClearAllDtcsAsync(fsx, gtsServerLoginAutomator.WorkflowStepExecution, fst.progress, cancellationToken).GetAwaiter();
+                                    clearAwaiter = WaitForAndExecuteClearAllDtcsAsync(deadline, gtsServerLoginAutomator.WorkflowStepExecution, callbacks.progress, cancellationToken).GetAwaiter();
                                     if (!clearAwaiter.IsCompleted)
                                     {
-                                        num = (fsq = 1);
-                                        fsz = clearAwaiter;
-                                        fsr.AwaitUnsafeOnCompleted(ref clearAwaiter, ref this);
+                                        num = (state = 1);
+                                        pendingClearAwaiter = clearAwaiter;
+                                        builder.AwaitUnsafeOnCompleted(ref clearAwaiter, ref this);
                                         return;
                                     }
                                 }
                                 else
                                 {
-                                    clearAwaiter = fsz;
-                                    fsz = default;
-                                    num = (fsq = -1);
+                                    clearAwaiter = pendingClearAwaiter;
+                                    pendingClearAwaiter = default;
+                                    num = (state = -1);
                                 }
 
                                 clearClicked = clearAwaiter.GetResult();
@@ -154,40 +154,40 @@ public sealed partial class GtsServerLoginAutomator
                                 // num is below zero only when the method is not suspended, so the
                                 // scope survives while awaiting and is disposed exactly once when
                                 // the wait ends or throws.
-                                if (num < 0 && fsy != null)
+                                if (num < 0 && evidenceScope != null)
                                 {
-                                    fsy.Dispose();
+                                    evidenceScope.Dispose();
                                 }
                             }
 
-                            fsy = null;
+                            evidenceScope = null;
                             // Quarantine is checked before the click result, so a quarantined
                             // session is always reported as not clicked, even if the click
                             // happened.
                             if (IsSensitiveUiaActionSessionQuarantined())
                             {
-                                result = CreateSensitiveUiaActionQuarantineResult(launched: false, fst.launchTarget);
+                                result = CreateSensitiveUiaActionQuarantineResult(launched: false, callbacks.launchTarget);
                             }
                             else if (!clearClicked)
                             {
                                 // No DTC write was confirmed here, so dtcClearClicked stays false
                                 // and the episode receipt is not attached.
-                                result = BuildResult(false, false, false, "Health Check Result screen was visible, but Clear All DTCs was not found or could not be clicked.", fst.launchTarget, LoginAutomationResult.Empty with
+                                result = BuildResult(false, false, false, "Health Check Result screen was visible, but Clear All DTCs was not found or could not be clicked.", callbacks.launchTarget, LoginAutomationResult.Empty with
                                 {
                                     Message = "Health Check Result screen was visible, but Clear All DTCs was not found or could not be clicked."
                                 });
                             }
-                            else if (!fst.episode.RefreshRequested)
+                            else if (!callbacks.episode.RefreshRequested)
                             {
-                                // The decline wait reports its outcome through fst.episode.Receipt
+                                // The decline wait reports its outcome through callbacks.episode.Receipt
                                 // rather than a return value; it can also throw
                                 // DtcClearWaitStoppedException.
-                                declineAwaiter = gtsServerLoginAutomator.WaitForDeclinedDtcRefreshAsync(fst.episode, fst.scope, fst.launchTarget, fsx, fst.progress, cancellationToken).GetAwaiter();
+                                declineAwaiter = gtsServerLoginAutomator.WaitForDeclinedDtcRefreshAsync(callbacks.episode, callbacks.scope, callbacks.launchTarget, deadline, callbacks.progress, cancellationToken).GetAwaiter();
                                 if (!declineAwaiter.IsCompleted)
                                 {
-                                    num = (fsq = 2);
-                                    fta = declineAwaiter;
-                                    fsr.AwaitUnsafeOnCompleted(ref declineAwaiter, ref this);
+                                    num = (state = 2);
+                                    pendingDeclineAwaiter = declineAwaiter;
+                                    builder.AwaitUnsafeOnCompleted(ref declineAwaiter, ref this);
                                     return;
                                 }
 
@@ -198,12 +198,12 @@ public sealed partial class GtsServerLoginAutomator
                                 // The report file name uses the run id, so the post-clear report
                                 // of each run gets a distinct name; a null scope yields a name
                                 // without it.
-                                printAwaiter = WaitForAndAcceptHealthCheckCompletionAndPrintAsync(fsx, gtsServerLoginAutomator.WorkflowStepExecution, "post-clear", fst.progress, cancellationToken, postClearHealthCheck.AdditionalInformationChoice, dtcClear.ConfirmClearPrompts, postClearHealthCheck.PrintReport, CreateHealthCheckReportFileName("post-clear", gtsServerLoginAutomator.WorkflowStepExecution?.Context.RunId), fst.VerifyDestinationAsync, fst.ObservePhaseAuthorityAsync).GetAwaiter();
+                                printAwaiter = WaitForAndAcceptHealthCheckCompletionAndPrintAsync(deadline, gtsServerLoginAutomator.WorkflowStepExecution, "post-clear", callbacks.progress, cancellationToken, postClearHealthCheck.AdditionalInformationChoice, dtcClear.ConfirmClearPrompts, postClearHealthCheck.PrintReport, CreateHealthCheckReportFileName("post-clear", gtsServerLoginAutomator.WorkflowStepExecution?.Context.RunId), callbacks.VerifyDestinationAsync, callbacks.ObservePhaseAuthorityAsync).GetAwaiter();
                                 if (!printAwaiter.IsCompleted)
                                 {
-                                    num = (fsq = 3);
-                                    ftb = printAwaiter;
-                                    fsr.AwaitUnsafeOnCompleted(ref printAwaiter, ref this);
+                                    num = (state = 3);
+                                    pendingPrintAwaiter = printAwaiter;
+                                    builder.AwaitUnsafeOnCompleted(ref printAwaiter, ref this);
                                     return;
                                 }
 
@@ -222,10 +222,10 @@ public sealed partial class GtsServerLoginAutomator
                                 // Once the clear was clicked, even a quarantine result keeps
                                 // DtcClearClicked and the receipt, so the clear is never repeated
                                 // automatically.
-                                result = CreateSensitiveUiaActionQuarantineResult(launched: false, fst.launchTarget) with
+                                result = CreateSensitiveUiaActionQuarantineResult(launched: false, callbacks.launchTarget) with
                                 {
                                     DtcClearClicked = true,
-                                    DtcClearReceipt = fst.episode.Receipt
+                                    DtcClearReceipt = callbacks.episode.Receipt
                                 };
                             }
                             else
@@ -233,10 +233,10 @@ public sealed partial class GtsServerLoginAutomator
                                 // Every decline outcome reports success false; a verified decline
                                 // still leaves the result unrefreshed, and an unverified one goes
                                 // to manual review.
-                                string reason = (fst.episode.Receipt.RefreshDeclinedVerified ? "Verified DTC Clear completion and the No refresh response; the existing result remains unrefreshed. No post-clear scan, capture or print was requested." : "DTC Clear refresh decline did not reach a verified same-session destination; preserve for manual review without repeating the clear.");
-                                result = new GtsServerLoginResult(false, false, false, reason, fst.launchTarget, new Dictionary<string, string>(), DtcClearClicked: true)
+                                string reason = (callbacks.episode.Receipt.RefreshDeclinedVerified ? "Verified DTC Clear completion and the No refresh response; the existing result remains unrefreshed. No post-clear scan, capture or print was requested." : "DTC Clear refresh decline did not reach a verified same-session destination; preserve for manual review without repeating the clear.");
+                                result = new GtsServerLoginResult(false, false, false, reason, callbacks.launchTarget, new Dictionary<string, string>(), DtcClearClicked: true)
                                 {
-                                    DtcClearReceipt = fst.episode.Receipt
+                                    DtcClearReceipt = callbacks.episode.Receipt
                                 };
                             }
                         }
@@ -247,7 +247,7 @@ public sealed partial class GtsServerLoginAutomator
                             bool item2 = printOutcome.PrintClicked;
                             if (IsSensitiveUiaActionSessionQuarantined())
                             {
-                                result = CreateSensitiveUiaActionQuarantineResult(launched: false, fst.launchTarget) with
+                                result = CreateSensitiveUiaActionQuarantineResult(launched: false, callbacks.launchTarget) with
                                 {
                                     DtcClearClicked = true
                                 };
@@ -258,12 +258,12 @@ public sealed partial class GtsServerLoginAutomator
                                 // clear-confirmation receipt and a completed post-clear scan on
                                 // the episode. A visible result screen alone is not enough.
                                 bool flag = HasVerifiedDtcClearConfirmation(gtsServerLoginAutomator.WorkflowStepExecution);
-                                item &= flag && fst.episode.Receipt.PostClearScanCompleted;
+                                item &= flag && callbacks.episode.Receipt.PostClearScanCompleted;
                                 // Message order follows the checks: missing confirmation first,
                                 // then unverified scan, then print clicked, print timed out, or
                                 // print disabled.
                                 string humanDetail = (!flag ? "Clear All DTCs was clicked, but this run has no verified clear-confirmation receipt. The visible result cannot prove a completed clear; the action will not be repeated automatically." : (item ? (item2 ? "Clicked Clear All DTCs, confirmed the clear, verified the post-clear Health Check result, and printed its report." : (postClearHealthCheck.PrintReport ? "Clicked Clear All DTCs, confirmed the clear and verified the post-clear Health Check result, but did not print before timeout." : "Clicked Clear All DTCs, confirmed the clear and verified the post-clear Health Check result; report printing was disabled for this workflow step.")) : "Clicked Clear All DTCs, but the requested post-clear scan and destination were not verified before the deadline."));
-                                result = BuildResult(false, false, false, humanDetail, fst.launchTarget, LoginAutomationResult.Empty with
+                                result = BuildResult(false, false, false, humanDetail, callbacks.launchTarget, LoginAutomationResult.Empty with
                                 {
                                     HealthCheckCompletionAccepted = item,
                                     HealthCheckPrintClicked = item2,
@@ -271,7 +271,7 @@ public sealed partial class GtsServerLoginAutomator
                                 }) with
                                 {
                                     DtcClearClicked = true,
-                                    DtcClearReceipt = fst.episode.Receipt
+                                    DtcClearReceipt = callbacks.episode.Receipt
                                 };
                             }
                         }
@@ -281,9 +281,9 @@ public sealed partial class GtsServerLoginAutomator
                         // A stopped wait still reports the clear as clicked, but drops the
                         // destination and its time, so no later step treats the stopped phase as
                         // verified.
-                        result = new GtsServerLoginResult(false, false, false, ex.Message, fst.launchTarget, new Dictionary<string, string>(), DtcClearClicked: true)
+                        result = new GtsServerLoginResult(false, false, false, ex.Message, callbacks.launchTarget, new Dictionary<string, string>(), DtcClearClicked: true)
                         {
-                            DtcClearReceipt = (fst.episode.Receipt with
+                            DtcClearReceipt = (callbacks.episode.Receipt with
                             {
                                 Destination = DtcClearDestination.Unverified,
                                 DestinationVerifiedAtUtc = null
@@ -296,7 +296,7 @@ public sealed partial class GtsServerLoginAutomator
                         // leaving, not when it suspends with the episode still active.
                         if (num < 0)
                         {
-                            CurrentDtcClearEpisode.Value = fsv;
+                            CurrentDtcClearEpisode.Value = previousEpisode;
                         }
                     }
                 }
@@ -305,19 +305,19 @@ public sealed partial class GtsServerLoginAutomator
             {
                 // Fields holding the closure, release and previous episode are cleared in both
                 // terminal paths so the finished state machine keeps no references.
-                fsq = -2;
-                fst = null;
-                fsu = null;
-                fsv = null;
-                fsr.SetException(exception);
+                state = -2;
+                callbacks = null;
+                gtsRelease = null;
+                previousEpisode = null;
+                builder.SetException(exception);
                 return;
             }
 
-            fsq = -2;
-            fst = null;
-            fsu = null;
-            fsv = null;
-            fsr.SetResult(result!);
+            state = -2;
+            callbacks = null;
+            gtsRelease = null;
+            previousEpisode = null;
+            builder.SetResult(result!);
         }
 
         /// <summary>
@@ -326,11 +326,11 @@ public sealed partial class GtsServerLoginAutomator
         /// </summary>
         private GtsServerLoginResult? PrepareDtcClear(GtsServerLoginAutomator gtsServerLoginAutomator)
         {
-            fst = new DtcClearPhaseCallbacks
+            callbacks = new DtcClearPhaseCallbacks
             {
-                automator = fss
+                automator = automator
             };
-            fst.progress = progress;
+            callbacks.progress = progress;
             HealthCheckStepConfig? healthCheckStepConfig = postClearHealthCheck;
             if (healthCheckStepConfig == null)
             {
@@ -341,25 +341,25 @@ public sealed partial class GtsServerLoginAutomator
 
             postClearHealthCheck = HealthCheckStepConfig.Normalize(healthCheckStepConfig);
             dtcClear = DtcClearStepConfig.Normalize(dtcClear);
-            fst.launchTarget = gtsServerLoginAutomator.ResolveConfiguredLaunchTarget();
+            callbacks.launchTarget = gtsServerLoginAutomator.ResolveConfiguredLaunchTarget();
             // Quarantine is checked before authorization, so a quarantined session is refused
             // without any workflow lookups.
             if (IsSensitiveUiaActionSessionQuarantined())
             {
-                return CreateSensitiveUiaActionQuarantineResult(launched: false, fst.launchTarget);
+                return CreateSensitiveUiaActionQuarantineResult(launched: false, callbacks.launchTarget);
             }
 
             if (!TryAuthorizeDtcClearWorkflow(gtsServerLoginAutomator.WorkflowStepExecution, dtcClear, out string declineLegacyProtocolReason))
             {
                 string humanDetail = "DTC Clear was not started: " + declineLegacyProtocolReason;
-                fst.progress?.Report(humanDetail);
-                return BuildResult(false, false, false, humanDetail, fst.launchTarget, LoginAutomationResult.Empty with
+                callbacks.progress?.Report(humanDetail);
+                return BuildResult(false, false, false, humanDetail, callbacks.launchTarget, LoginAutomationResult.Empty with
                 {
                     Message = humanDetail
                 });
             }
 
-            GtsServerLoginResult? gtsServerLoginResult2 = gtsServerLoginAutomator.CheckWorkflowVersion(fst.progress);
+            GtsServerLoginResult? gtsServerLoginResult2 = gtsServerLoginAutomator.CheckWorkflowVersion(callbacks.progress);
             if (gtsServerLoginResult2 != null)
             {
                 return gtsServerLoginResult2;
@@ -367,30 +367,30 @@ public sealed partial class GtsServerLoginAutomator
 
             // Declining the refresh is allowed only against the local mock target; real targets
             // are refused before version detection.
-            if (!dtcClear.PostClearHealthCheck && !IsLocalMockLaunchTarget(fst.launchTarget))
+            if (!dtcClear.PostClearHealthCheck && !IsLocalMockLaunchTarget(callbacks.launchTarget))
             {
-                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: declining the post-clear refresh is pending supervised destination promotion for real GTS. No vehicle write was dispatched; use manual review.", fst.launchTarget, new Dictionary<string, string> { ["dtcClear.noRefreshPromotionRequired"] = "True" });
+                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: declining the post-clear refresh is pending supervised destination promotion for real GTS. No vehicle write was dispatched; use manual review.", callbacks.launchTarget, new Dictionary<string, string> { ["dtcClear.noRefreshPromotionRequired"] = "True" });
             }
 
             // The mock target uses the configured simulation release instead of probing the
             // installed tool.
-            string text = (IsLocalMockLaunchTarget(fst.launchTarget) ? GtsVersionPolicy.Normalize(gtsServerLoginAutomator.SimulationGtsRelease) : gtsServerLoginAutomator.DetectVersion().Release);
-            fsu = text;
-            if (!GtsVersionPolicy.CanExecute(GtsVersionPolicy.Select(fsu)))
+            string text = (IsLocalMockLaunchTarget(callbacks.launchTarget) ? GtsVersionPolicy.Normalize(gtsServerLoginAutomator.SimulationGtsRelease) : gtsServerLoginAutomator.DetectVersion().Release);
+            gtsRelease = text;
+            if (!GtsVersionPolicy.CanExecute(GtsVersionPolicy.Select(gtsRelease)))
             {
-                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: the fixture has no explicitly supported GTS release binding.", fst.launchTarget, new Dictionary<string, string>());
+                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: the fixture has no explicitly supported GTS release binding.", callbacks.launchTarget, new Dictionary<string, string>());
             }
 
             // Refresh decline is accepted only for the one release profile with a reviewed decline
             // contract, even when another release can run.
-            if (!dtcClear.PostClearHealthCheck && GtsVersionPolicy.Select(fsu) != GtsWorkflowProfile.Release20260300202)
+            if (!dtcClear.PostClearHealthCheck && GtsVersionPolicy.Select(gtsRelease) != GtsWorkflowProfile.Release20260300202)
             {
-                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: this legacy protocol has no reviewed refresh-decline contract.", fst.launchTarget, new Dictionary<string, string>());
+                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: this legacy protocol has no reviewed refresh-decline contract.", callbacks.launchTarget, new Dictionary<string, string>());
             }
 
             // The scope is stored only after every refusal check has passed; later steps read
             // RunDirectory and RunId from it.
-            fst.scope = gtsServerLoginAutomator.WorkflowStepExecution;
+            callbacks.scope = gtsServerLoginAutomator.WorkflowStepExecution;
             return null;
         }
 
@@ -403,32 +403,32 @@ public sealed partial class GtsServerLoginAutomator
             DtcClearSessionBinding? dtcClearSessionBinding = ((dtcClearDestinationObservation == null) ? null : DtcClearPhasePolicy.ResultSession(dtcClearDestinationObservation.Response));
             if (dtcClearSessionBinding == null || dtcClearDestinationObservation == null || !dtcClearDestinationObservation.HeaderVerified || !DtcClearPhaseReceipt.IsFullVin(dtcClearDestinationObservation.VehicleVin))
             {
-                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: the current result has no complete exact-session and vehicle identity binding. Preserve it for manual review.", fst.launchTarget, new Dictionary<string, string>());
+                return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: the current result has no complete exact-session and vehicle identity binding. Preserve it for manual review.", callbacks.launchTarget, new Dictionary<string, string>());
             }
 
-            fst.episode = new DtcClearRuntimeEpisode(fst.scope.Context.RunId, fst.scope.Context.RunDirectory, dtcClear.PostClearHealthCheck, dtcClearSessionBinding, dtcClearDestinationObservation.VehicleVin, fsu, fst.launchTarget);
+            callbacks.episode = new DtcClearRuntimeEpisode(callbacks.scope.Context.RunId, callbacks.scope.Context.RunDirectory, dtcClear.PostClearHealthCheck, dtcClearSessionBinding, dtcClearDestinationObservation.VehicleVin, gtsRelease, callbacks.launchTarget);
             // The baseline entry records the pre-clear response and receipt, so later phase
             // entries can be compared with what was on screen before the clear.
-            fst.episode.Diagnostics.Append(new DtcClearPhaseDiagnosticEntry("autoemate.dtc-clear-phase-observation.v1", fst.episode.RunId, DateTimeOffset.UtcNow, fst.episode.Elapsed.Elapsed, "baseline", fst.episode.Receipt, null, null, dtcClearDestinationObservation.Response, dtcClearDestinationObservation, null, null));
+            callbacks.episode.Diagnostics.Append(new DtcClearPhaseDiagnosticEntry("autoemate.dtc-clear-phase-observation.v1", callbacks.episode.RunId, DateTimeOffset.UtcNow, callbacks.episode.Elapsed.Elapsed, "baseline", callbacks.episode.Receipt, null, null, dtcClearDestinationObservation.Response, dtcClearDestinationObservation, null, null));
             // The previous ambient episode is saved so the outer finally can restore it, including
             // for nested or overlapping runs.
-            fsv = CurrentDtcClearEpisode.Value;
-            CurrentDtcClearEpisode.Value = fst.episode;
+            previousEpisode = CurrentDtcClearEpisode.Value;
+            CurrentDtcClearEpisode.Value = callbacks.episode;
             return null;
         }
 
         [DebuggerHidden]
         void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
         {
-            fsr.SetStateMachine(stateMachine);
+            builder.SetStateMachine(stateMachine);
         }
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct nf : IAsyncStateMachine
+    private struct DtcClearPromptAcceptanceStateMachine : IAsyncStateMachine
     {
-        public int fvk;
-        public AsyncTaskMethodBuilder<bool> fvl;
+        public int state;
+        public AsyncTaskMethodBuilder<bool> builder;
         public IProgress<string>? progress;
         public GtsWorkflowStepExecutionScope? workflowStepExecution;
         public CancellationToken cancellationToken;
@@ -441,7 +441,7 @@ public sealed partial class GtsServerLoginAutomator
         /// </summary>
         void IAsyncStateMachine.MoveNext()
         {
-            int num = fvk;
+            int num = state;
             bool result;
             try
             {
@@ -470,9 +470,9 @@ public sealed partial class GtsServerLoginAutomator
                         awaiter = workflowStepExecution.ExecuteAsync(CustomWorkflowExecutableStepKind.AcceptDtcClearPrompts, null, progress, cancellationToken).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
-                            num = (fvk = 0);
+                            num = (state = 0);
                             executeAwaiter = awaiter;
-                            fvl.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                            builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                             return;
                         }
 
@@ -483,19 +483,19 @@ public sealed partial class GtsServerLoginAutomator
                 {
                     awaiter = executeAwaiter;
                     executeAwaiter = default;
-                    num = (fvk = -1);
+                    num = (state = -1);
                     result = CompletePromptStep(awaiter);
                 }
             }
             catch (Exception exception)
             {
-                fvk = -2;
-                fvl.SetException(exception);
+                state = -2;
+                builder.SetException(exception);
                 return;
             }
 
-            fvk = -2;
-            fvl.SetResult(result);
+            state = -2;
+            builder.SetResult(result);
         }
 
         /// <summary>
@@ -527,7 +527,7 @@ public sealed partial class GtsServerLoginAutomator
         [DebuggerHidden]
         void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
         {
-            fvl.SetStateMachine(stateMachine);
+            builder.SetStateMachine(stateMachine);
         }
     }
 
@@ -535,7 +535,7 @@ public sealed partial class GtsServerLoginAutomator
     /// Yields candidate windows only while holding an exclusive automation lease; the lease is
     /// released when enumeration ends, fails or is disposed.
     /// </summary>
-    private sealed class nl : IEnumerable<AutomationElement>, IEnumerable, IEnumerator<AutomationElement>, IEnumerator, IDisposable
+    private sealed class CandidateTopLevelWindowEnumerable : IEnumerable<AutomationElement>, IEnumerable, IEnumerator<AutomationElement>, IEnumerator, IDisposable
     {
         private int state;
 
@@ -566,7 +566,7 @@ public sealed partial class GtsServerLoginAutomator
         }
 
         [DebuggerHidden]
-        public nl(int initialState)
+        public CandidateTopLevelWindowEnumerable(int initialState)
         {
             state = initialState;
             initialThreadId = Environment.CurrentManagedThreadId;
@@ -711,20 +711,20 @@ public sealed partial class GtsServerLoginAutomator
         [DebuggerHidden]
         IEnumerator<AutomationElement> IEnumerable<AutomationElement>.GetEnumerator()
         {
-            nl nl;
+            CandidateTopLevelWindowEnumerable enumerator;
             // The first enumeration on the creating thread reuses this instance; any other call
             // gets a fresh enumerator in state 0 so two loops never share a lease.
             if (state == -2 && initialThreadId == Environment.CurrentManagedThreadId)
             {
                 state = 0;
-                nl = this;
+                enumerator = this;
             }
             else
             {
-                nl = new nl(0);
+                enumerator = new CandidateTopLevelWindowEnumerable(0);
             }
 
-            return nl;
+            return enumerator;
         }
 
         [DebuggerHidden]
@@ -738,7 +738,7 @@ public sealed partial class GtsServerLoginAutomator
     /// Enumerates possible session windows for one launch target, holding an exclusive automation
     /// lease for the whole walk.
     /// </summary>
-    private sealed class nq : IEnumerable<AutomationElement>, IEnumerable, IEnumerator<AutomationElement>, IEnumerator, IDisposable
+    private sealed class GtsSessionWindowEnumerable : IEnumerable<AutomationElement>, IEnumerable, IEnumerator<AutomationElement>, IEnumerator, IDisposable
     {
         private int state;
 
@@ -746,11 +746,11 @@ public sealed partial class GtsServerLoginAutomator
 
         private int initialThreadId;
 
-        public GtsServerLoginAutomator fxy = null!;
+        public GtsServerLoginAutomator automator = null!;
 
         private string launchTarget = null!;
 
-        public string fxz = null!;
+        public string launchTargetArgument = null!;
 
         private GtsServerLoginAutomator.GtsAutomationOperationLease? lease;
 
@@ -775,7 +775,7 @@ public sealed partial class GtsServerLoginAutomator
         }
 
         [DebuggerHidden]
-        public nq(int initialState)
+        public GtsSessionWindowEnumerable(int initialState)
         {
             state = initialState;
             initialThreadId = Environment.CurrentManagedThreadId;
@@ -808,7 +808,7 @@ public sealed partial class GtsServerLoginAutomator
         {
             try
             {
-                GtsServerLoginAutomator gtsServerLoginAutomator = fxy;
+                GtsServerLoginAutomator gtsServerLoginAutomator = automator;
                 switch (state)
                 {
                     case 0:
@@ -887,22 +887,22 @@ public sealed partial class GtsServerLoginAutomator
         [DebuggerHidden]
         IEnumerator<AutomationElement> IEnumerable<AutomationElement>.GetEnumerator()
         {
-            nq nq;
+            GtsSessionWindowEnumerable enumerator;
             if (state == -2 && initialThreadId == Environment.CurrentManagedThreadId)
             {
                 state = 0;
-                nq = this;
+                enumerator = this;
             }
             else
             {
-                nq = new nq(0);
-                nq.fxy = fxy;
+                enumerator = new GtsSessionWindowEnumerable(0);
+                enumerator.automator = automator;
             }
 
             // The launch target is copied on every GetEnumerator call, so each enumerator uses the
             // value set on the enumerable.
-            nq.launchTarget = fxz;
-            return nq;
+            enumerator.launchTarget = launchTargetArgument;
+            return enumerator;
         }
 
         [DebuggerHidden]

@@ -132,11 +132,11 @@ public sealed partial class GtsServerLoginAutomator
         /// <summary>
         /// Passes only with a bound affirmative pattern and a still-valid inventory.
         /// </summary>
-        internal bool fpq()
+        internal bool IsAffirmativeBoundAndInventoryValid()
             => boundaryInvoke is not null &&
                dispatch.CheckAtStage("validating inventory", dispatch.CheckInventory);
 
-        internal void fpu()
+        internal void InvokeAffirmative()
             => (boundaryInvoke ?? throw new InvalidOperationException(
                 "The reload prompt affirmative was not bound at its dispatch boundary.")).Invoke();
     }

@@ -23,17 +23,17 @@ public sealed partial class GtsServerLoginAutomator
         HealthCheckStepConfig? postClearHealthCheck,
         DtcClearStepConfig? dtcClear)
     {
-        mu stateMachine = default;
-        stateMachine.fsr = AsyncTaskMethodBuilder<GtsServerLoginResult>.Create();
-        stateMachine.fss = this;
+        ClearDtcsAndPrintStateMachine stateMachine = default;
+        stateMachine.builder = AsyncTaskMethodBuilder<GtsServerLoginResult>.Create();
+        stateMachine.automator = this;
         stateMachine.progress = progress;
         stateMachine.timeout = timeout;
         stateMachine.cancellationToken = cancellationToken;
         stateMachine.postClearHealthCheck = postClearHealthCheck;
         stateMachine.dtcClear = dtcClear;
-        stateMachine.fsq = -1;
-        stateMachine.fsr.Start(ref stateMachine);
-        return stateMachine.fsr.Task;
+        stateMachine.state = -1;
+        stateMachine.builder.Start(ref stateMachine);
+        return stateMachine.builder.Task;
     }
 
     /// <summary>
@@ -45,37 +45,37 @@ public sealed partial class GtsServerLoginAutomator
         IProgress<string>? progress,
         CancellationToken cancellationToken)
     {
-        nf stateMachine = default;
-        stateMachine.fvl = AsyncTaskMethodBuilder<bool>.Create();
+        DtcClearPromptAcceptanceStateMachine stateMachine = default;
+        stateMachine.builder = AsyncTaskMethodBuilder<bool>.Create();
         stateMachine.workflowStepExecution = workflowStepExecution;
         stateMachine.progress = progress;
         stateMachine.cancellationToken = cancellationToken;
-        stateMachine.fvk = -1;
-        stateMachine.fvl.Start(ref stateMachine);
-        return stateMachine.fvl.Task;
+        stateMachine.state = -1;
+        stateMachine.builder.Start(ref stateMachine);
+        return stateMachine.builder.Task;
     }
 
     /// <summary>Candidate top-level windows, read only while holding the automation lease.</summary>
-    private static IEnumerable<AutomationElement> FindCandidateTopLevelWindows() => new nl(-2);
+    private static IEnumerable<AutomationElement> FindCandidateTopLevelWindows() => new CandidateTopLevelWindowEnumerable(-2);
 
-    private partial struct mu
+    private partial struct ClearDtcsAndPrintStateMachine
     {
-        public int fsq;
-        public AsyncTaskMethodBuilder<GtsServerLoginResult> fsr;
-        public GtsServerLoginAutomator fss;
+        public int state;
+        public AsyncTaskMethodBuilder<GtsServerLoginResult> builder;
+        public GtsServerLoginAutomator automator;
         public IProgress<string>? progress;
         public TimeSpan? timeout;
         public CancellationToken cancellationToken;
         public HealthCheckStepConfig? postClearHealthCheck;
         public DtcClearStepConfig? dtcClear;
-        private DtcClearPhaseCallbacks? fst;
-        private string? fsu;
-        private DtcClearRuntimeEpisode? fsv;
-        private TaskAwaiter<DtcClearDestinationObservation?> fsw;
-        private DateTimeOffset fsx;
-        private IDisposable? fsy;
-        private TaskAwaiter<bool> fsz;
-        private TaskAwaiter fta;
-        private TaskAwaiter<(bool Found, bool PrintClicked)> ftb;
+        private DtcClearPhaseCallbacks? callbacks;
+        private string? gtsRelease;
+        private DtcClearRuntimeEpisode? previousEpisode;
+        private TaskAwaiter<DtcClearDestinationObservation?> pendingObservationAwaiter;
+        private DateTimeOffset deadline;
+        private IDisposable? evidenceScope;
+        private TaskAwaiter<bool> pendingClearAwaiter;
+        private TaskAwaiter pendingDeclineAwaiter;
+        private TaskAwaiter<(bool Found, bool PrintClicked)> pendingPrintAwaiter;
     }
 }

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
     ];
     private static readonly TimeSpan VoltageStaleAfter = TimeSpan.FromSeconds(30);
 
-    private void pg(string message)
+    private void ReportModuleSnapshotProgress(string message)
     {
         AppendWorkflowLine("MODULE SNAPSHOT", message);
         StepText.Text = message;
