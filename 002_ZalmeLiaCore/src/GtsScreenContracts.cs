@@ -1,103 +1,289 @@
 namespace ZalmeLia.Core;
 
-public sealed record GtsScreenContractAuditItem(
-    GtsWorkflowScreen Screen,
-    string ContractName,
-    GtsScreenContractDispatcherRole DispatcherRole,
-    IReadOnlyList<GtsScreenAction> AllowedActions,
-    bool RequiresDesktopLock,
-    bool IsVehicleWriteOperation,
-    GtsScreenContractCdpStatus CdpStatus,
-    string? PreferredCdpSelector,
-    IReadOnlyList<string> MissingDefinitionOfReadyFields)
+/// <summary>
+/// Static catalogue with one contract per known GTS screen. Each contract records how the screen is
+/// recognised, how it is reached, the actions allowed, the expected outcomes, the recovery rules,
+/// the time limit, the evidence to keep and a safety note. The class only holds data and enforces
+/// none of it. Safety comes from callers treating the allowed-action list as a hard limit and the
+/// safety note as binding. Changing an entry's allowed actions widens or narrows what automation
+/// may do on that screen, so write-capable actions need the same care as code changes.
+/// </summary>
+public static class GtsScreenContracts
 {
+    public static readonly IReadOnlyList<GtsScreenContract> All =
+    [
+        new(
+            GtsWorkflowScreen.ServerLogin,
+            "server-login",
+            ["GTS page is process-gated", "visible text/control contains Server Login", "loading text is absent or no longer dominant"],
+            ["Fresh GTS launch", "Resume from existing GTS main page"],
+            [GtsScreenAction.ReadState, GtsScreenAction.ClickServerLogin],
+            ["ForgeRock username/password window appears", "Selrozo login browser becomes visible"],
+            ["If loading signature stalls, close only the GTS browser page and relaunch the shortcut", "If duplicate launch warning appears, stop or resume instead of opening another session"],
+            TimeSpan.FromMinutes(3),
+            ["launch target", "window title", "URL", "visible text sample", "loading signature"],
+            "Fresh launch may close stale GTS browser tabs only after process/window gating."),
+        new(
+            GtsWorkflowScreen.UsernameEntry,
+            "forgerock-username",
+            ["ForgeRock Access Management title", "username field idToken1", "Selrozo sign-in text or ForgeRock URL"],
+            ["Server Login clicked", "Selrozo SSO session expired"],
+            [GtsScreenAction.ReadState, GtsScreenAction.EnterUsername],
+            ["Password field idToken2 appears", "same ForgeRock window advances to the password step"],
+            ["Clear stale/autofilled value and type GUI-stored username", "If the window cannot be foregrounded, pause before sending global input"],
+            TimeSpan.FromSeconds(45),
+            ["window title", "URL", "field automation IDs", "redacted field-presence flags"],
+            "Never log credentials, tokens, cookies, or typed values."),
+        new(
+            GtsWorkflowScreen.PasswordEntry,
+            "forgerock-password",
+            ["ForgeRock Access Management title", "password field idToken2", "loginButton_0 present or password form visible"],
+            ["Username accepted", "Saved browser credentials prefilled the form"],
+            [GtsScreenAction.ReadState, GtsScreenAction.EnterPassword],
+            ["MFA email delivery appears", "MFA code prompt appears", "Selrozo login window closes and GTS post-login state appears"],
+            ["Dismiss save-password prompts", "If the credential form remains visible after submit, return a specific login-not-advanced result"],
+            TimeSpan.FromSeconds(45),
+            ["window title", "URL", "field automation IDs", "redacted submit outcome"],
+            "Never log password text."),
+        new(
+            GtsWorkflowScreen.MfaEmailDelivery,
+            "mfa-email-delivery",
+            ["ForgeRock title", "Continue control", "email delivery or validation-method wording"],
+            ["Username/password submitted and email method is preselected"],
+            [GtsScreenAction.ReadState, GtsScreenAction.ClickMfaEmailContinue],
+            ["MFA code entry prompt appears", "Email code delivery is requested"],
+            ["If Continue is absent, wait briefly for the MFA step to settle", "If no code prompt appears, keep waiting for MFA clearance with evidence"],
+            TimeSpan.FromSeconds(15),
+            ["window title", "visible text sample", "delivery-method flags"],
+            "Only retrieve OTP codes from explicitly saved mailbox settings; never log codes."),
+        new(
+            GtsWorkflowScreen.MfaCodePrompt,
+            "mfa-code-prompt",
+            ["ForgeRock title", "one-time password or verification-code wording", "code entry field visible"],
+            ["MFA email delivery accepted", "Selrozo account requires email MFA"],
+            [GtsScreenAction.ReadState, GtsScreenAction.WaitForManualMfaCode],
+            ["Prompt clears and GTS post-login state appears"],
+            ["Retrieve and submit a fresh saved-mailbox OTP when configured", "Otherwise wait for the human to enter and submit the code", "If timeout expires, stop with MFA timeout evidence"],
+            TimeSpan.FromMinutes(5),
+            ["window title", "prompt type", "elapsed wait", "redacted code-source metadata"],
+            "Never log OTP codes; saved-mailbox failure falls back to manual entry."),
+        new(
+            GtsWorkflowScreen.LicenseCaution,
+            "license-caution",
+            ["Caution wording", "license-expiration wording", "OK/affirmative button"],
+            ["Post-login GTS state", "Cross-cutting popup during waits"],
+            [GtsScreenAction.ReadState, GtsScreenAction.AcceptLicenseCaution],
+            ["Caution dialog closes and previous GTS state is still detectable"],
+            ["Accept once, then resume the interrupted wait loop", "If the dialog cannot be foregrounded, pause with evidence"],
+            TimeSpan.FromSeconds(45),
+            ["dialog title", "visible text sample", "button names"],
+            "Cross-cutting browser popup; no vehicle write action."),
+        new(
+            GtsWorkflowScreen.UserInformationUnavailablePrompt,
+            "user-information-unavailable-prompt",
+            ["exact screen code S30101-DL-001", "exact body: Unable to read user information. Opening setting screen now.", "exactly one enabled OK button"],
+            ["Post-MFA diagnostic-app return", "Resume while the exact error remains visible"],
+            [GtsScreenAction.ReadState, GtsScreenAction.DismissUserInformationUnavailablePrompt],
+            ["Exact dialog closes", "User Configuration page appears"],
+            ["Dismiss at most once per automator session", "Require the exact code, exact body, and sole exact OK before invoking", "If User Configuration cannot be classified, stop without another affirmative action"],
+            TimeSpan.FromSeconds(20),
+            ["screen-code-present flag", "exact-body-present flag", "enabled exact-OK count", "attempt count"],
+            "Navigation-only recovery. Never log user/profile values; no profile field may be changed."),
+        new(
+            GtsWorkflowScreen.UserConfiguration,
+            "user-configuration-no-write",
+            ["field v_tx_uid present and populated", "field v_tx_name present and populated", "i_ra_brand_SELROZO selected", "field v_tx_language present and populated", "one v_next_btn named Decision"],
+            ["S30101-DL-001 exact OK dismissed", "Resume while User Configuration is already visible"],
+            [GtsScreenAction.ReadState, GtsScreenAction.PauseForManualTakeover],
+            ["Two redacted presence-only snapshots are stable", "Home and Connect to Vehicle would be required after any future unchanged Decision action"],
+            ["Do not persist or log profile values", "Do not change any field", "Real Decision dispatch stays disabled until exact required unit/snapshot default IDs and dirty/validation marker IDs are pinned by evidence"],
+            TimeSpan.FromSeconds(20),
+            ["known field presence/populated flags", "Selrozo-selected flag", "Decision identity/count", "snapshot-stability flag", "dispatch-disabled reason"],
+            "No-write detect-only contract. Decision is intentionally not an allowed action while required default and validation-marker IDs remain unproven."),
+        new(
+            GtsWorkflowScreen.ExistingSessionExitMenu,
+            "existing-session-exit-menu",
+            ["same exact configured-GTS document remains visible", "exact Exit to Home label is visible after h_common_btn_menu", "underlying eligible connected page remains classified"],
+            ["A new workflow opened the exact connected-session Hamburger control"],
+            [GtsScreenAction.ReadState, GtsScreenAction.ClickExitToHome],
+            ["Exact return-to-Home confirmation appears"],
+            ["Require the active new-workflow reset receipt", "Require one exact enabled Exit to Home action in the classified page document", "Never use a generic menu item or coordinate"],
+            TimeSpan.FromSeconds(20),
+            ["bound browser identity", "origin screen", "exact Exit to Home count", "one-shot action receipt"],
+            "Navigation-only but workflow-scoped. Ordinary Continue Automation must preserve this menu without selecting Exit."),
+        new(
+            GtsWorkflowScreen.ReturnToHomeConfirmation,
+            "return-to-home-confirmation",
+            ["exact Return to the Home screen title", "exact GTS+/vehicle-disconnected body", "exact enabled Yes and No dialog buttons"],
+            ["Exact Exit to Home action reached its reviewed postcondition"],
+            [GtsScreenAction.ReadState, GtsScreenAction.ConfirmReturnToHome],
+            ["Connect to Vehicle Home page appears in the same bound browser"],
+            ["Click Yes only when title, full body, and exact Yes/No set match", "Commit the one-shot receipt before dispatch", "Any ambiguity preserves the dialog without a generic affirmative"],
+            TimeSpan.FromSeconds(30),
+            ["bound browser identity", "exact-title flag", "exact-body flag", "enabled dialog buttons", "one-shot action receipt"],
+            "Yes intentionally disconnects the current GTS+/vehicle session. It is authorized only as preparation for an explicit new workflow, never generic resume."),
+        new(
+            GtsWorkflowScreen.ConnectToVehicle,
+            "connect-to-vehicle",
+            ["GTS home text", "Connect to Vehicle control", "no active VIN/voltage caution dialog"],
+            ["Selrozo login completed", "Resume from GTS home"],
+            [GtsScreenAction.ReadState, GtsScreenAction.ClickConnectToVehicle],
+            ["Vehicle VIN wizard appears", "Vehicle Connection confirmation appears", "Main Menu appears"],
+            ["Bounded retry only when the same home state remains", "If an unexpected popup appears, pause with screen evidence"],
+            TimeSpan.FromSeconds(45),
+            ["window title", "URL", "visible text sample", "control IDs"],
+            "Requires vehicle/VCI context for real validation."),
+        new(
+            GtsWorkflowScreen.VehicleVinWizard,
+            "vehicle-vin-wizard",
+            ["Vehicle Connection Wizard title/text", "VIN input wording", "low-voltage caution wording absent"],
+            ["Connect to Vehicle clicked", "Vehicle connection retry exposed the wizard"],
+            [GtsScreenAction.ReadState, GtsScreenAction.SubmitVehicleVin, GtsScreenAction.CancelVehicleWizard, GtsScreenAction.PauseForManualTakeover],
+            ["Valid VIN submission advances to Vehicle Connection or Main Menu", "Cancel returns to a retryable vehicle-connect state"],
+            ["For pre-2004/no-auto-VIN, collect VIN in ZalmeLia then submit", "For 2004+ connection issue, cancel and prompt user to inspect ignition/DLC/battery"],
+            TimeSpan.FromSeconds(75),
+            ["wizard title", "visible text sample", "VIN-input-present flag", "low-voltage-warning-absent flag"],
+            "Submit VIN only when the VIN input wizard is visible and the <8V chassis-component warning is absent."),
+        new(
+            GtsWorkflowScreen.BatteryVoltageLowWizard,
+            "battery-voltage-low-wizard",
+            ["Vehicle Connection Wizard title/text", "chassis-component low-voltage caution wording", "DTCs and Learning Values data-loss warning"],
+            ["Connect to Vehicle clicked", "Vehicle connection retry exposed the battery warning", "Battery warning appeared during a later GTS wait"],
+            [GtsScreenAction.ReadState, GtsScreenAction.CancelVehicleWizard, GtsScreenAction.PauseForManualTakeover],
+            ["Cancel returns to a retryable vehicle-connect state", "Technician resolves ignition/DLC/battery condition before retry"],
+            ["Click Cancel only", "Show the operator retry panel", "If the warning persists, keep manual/operator control"],
+            TimeSpan.FromSeconds(75),
+            ["wizard title", "visible text sample", "low-voltage-warning flag", "Cancel button presence"],
+            "Safety critical: never click Continue on the <8V chassis-component warning because DTCs/learning values may be cleared."),
+        new(
+            GtsWorkflowScreen.VehicleConnection,
+            "vehicle-connection-confirmation",
+            ["Vehicle Connection heading", "Confirm the Information and press Next", "Next control v_next_btn"],
+            ["Connect to Vehicle completed", "VIN wizard submitted successfully"],
+            [GtsScreenAction.ReadState, GtsScreenAction.ClickVehicleConnectionNext],
+            ["Main Menu appears", "Health Check entry becomes visible"],
+            ["Wait through busy overlay", "Retry Next only within the stage budget", "If Main Menu never appears, stop with Vehicle Connection stage failure"],
+            TimeSpan.FromMinutes(5),
+            ["window title", "visible text sample", "Next control identity", "busy-overlay flag"],
+            "Requires vehicle/VCI context for real validation."),
+        new(
+            GtsWorkflowScreen.MainMenu,
+            "main-menu-health-check",
+            ["Main Menu text", "Health Check entry", "System Select or Stored Data menu text"],
+            ["Vehicle Connection Next succeeded", "Resume from an already connected GTS session"],
+            [GtsScreenAction.ReadState, GtsScreenAction.ClickMainMenuHealthCheck, GtsScreenAction.OpenConnectedSessionMenu],
+            ["Health Check progress starts", "Health Check completion prompt eventually appears"],
+            ["If Health Check is missing, capture menu evidence and stop", "Do not start DTC Clear or write actions from Main Menu"],
+            TimeSpan.FromSeconds(45),
+            ["window title", "URL", "visible menu text", "Health Check control selector"],
+            "Read-only Health Check start; DTC Clear must wait for verified Health Check Result."),
+        new(
+            GtsWorkflowScreen.HealthCheckCompletionPrompt,
+            "health-check-completion-prompt",
+            ["HealthCheck has completed wording", "retrieve additional information prompt", "Yes/No buttons"],
+            ["Health Check scan finishes", "Post-clear Health Check finishes"],
+            [GtsScreenAction.ReadState, GtsScreenAction.AnswerHealthCheckCompletionPrompt],
+            ["Health Check Result screen appears", "Result table or module-read overlay becomes visible"],
+            ["Use the configured workflow step choice: Yes for initial scan, No for post-clear scan", "If prompt is not detected before timeout, stop with completion-prompt evidence"],
+            TimeSpan.FromMinutes(30),
+            ["prompt text", "button names", "configured additional-information choice"],
+            "The clicked button must come from the workflow step config, not hard-coded generic confirmation logic."),
+        new(
+            GtsWorkflowScreen.HealthCheckPreparation,
+            "health-check-preparation",
+            ["S30700-DL-023", "Standard or Quick Check, plus All Data radio options", "exact selection and OK/Cancel IDs"],
+            ["Health Check selected in GTS 2026.03.002.02", "Resume an active workflow's data-selection prompt"],
+            [GtsScreenAction.ReadState, GtsScreenAction.AnswerHealthCheckCompletionPrompt],
+            ["Configured radio option verified selected", "OK starts scan", "Final result is ready before print"],
+            ["Never invoke OK before verifying the configured selection", "Do not retry an uncertain OK dispatch", "Preserve unknown or ambiguous controls"],
+            TimeSpan.FromMinutes(30),
+            ["screen code", "selected data option", "OK dispatch result", "workflow phase"],
+            "Basic Health Check defaults to All Data only for this pre-scan dialog. Custom Retrieve maps to All Data; Skip maps to Quick Check when available, otherwise Standard. Leave the independent ECU-cache checkbox unchanged. Never treat this prompt as a completed result."),
+        new(
+            GtsWorkflowScreen.HealthCheckResult,
+            "health-check-result",
+            ["Health Check Result title", "System and DTC headers", "Print control", "module-read overlay absent before action"],
+            ["Health Check completion prompt accepted", "Resume from result screen"],
+            [GtsScreenAction.ReadState, GtsScreenAction.ReadStructuredHealthCheckData, GtsScreenAction.ClickHealthCheckResultPrint, GtsScreenAction.ClickClearAllDtcs, GtsScreenAction.OpenConnectedSessionMenu],
+            ["Structured scan data captured", "Print preview or Save Print Output As appears", "DTC Clear prompt appears after explicit clear action"],
+            ["If module-read overlay is present, wait instead of clicking underlying controls", "If Print/Clear All DTCs is missing, stop with control-missing evidence", "If an unknown dialog appears, pause instead of clicking a generic affirmative button"],
+            TimeSpan.FromMinutes(10),
+            ["screen title", "visible text sample", "DTC table headers", "button IDs/names", "structured capture summary"],
+            "Clear All DTCs is a guarded write operation: only allowed for the explicit Health Check / DTC Clear execution plan after before-scan evidence exists."),
+        new(
+            GtsWorkflowScreen.HealthCheckReusePrompt,
+            "health-check-reuse-prompt",
+            ["exact screen code S30700-DL-015", "last Health Check result question", "exact DISPLAY and AGAIN buttons"],
+            ["Read-only exploration opens Health Check while a prior result exists"],
+            [GtsScreenAction.ReadState, GtsScreenAction.DisplayLastHealthCheckResult, GtsScreenAction.PauseForManualTakeover],
+            ["Prior Health Check Result appears after DISPLAY"],
+            ["In a classified read-only exploration, DISPLAY is the only affirmative action", "Never invoke AGAIN from the read-only contract", "Without explicit read-only context, pause instead of choosing"],
+            TimeSpan.FromSeconds(20),
+            ["screen-code-present flag", "question-present flag", "exact button names", "read-only-context flag", "chosen-action flag"],
+            "Detect-only until the production deep-exploration executor is enabled. AGAIN starts vehicle communication and is forbidden by this read-only reuse contract."),
+        new(
+            GtsWorkflowScreen.RobCollectionFailurePrompt,
+            "rob-collection-failure-prompt",
+            ["exact screen code S316-DL-007", "exact data-collection-failed body", "exactly one enabled OK button"],
+            ["A classified RoB collection attempt terminates with the exact failure"],
+            [GtsScreenAction.ReadState, GtsScreenAction.DismissRobCollectionFailure],
+            ["Exact dialog closes", "RoB outcome is persisted as partial or unavailable"],
+            ["Dismiss the exact prompt once", "Do not automatically retry collection", "Return to the prior safe screen or manual control"],
+            TimeSpan.FromSeconds(20),
+            ["screen-code-present flag", "exact-body-present flag", "enabled exact-OK count", "terminal partial/unavailable outcome"],
+            "Terminal read-only failure. It does not authorize retry, ignition changes, Utility, Active Test, clearing, or any vehicle write."),
+        new(
+            GtsWorkflowScreen.DtcClearInterimPrompt,
+            "dtc-clear-interim-prompt",
+            ["Clear DTC or Clear All DTC wording", "DTCs will be cleared wording", "reviewed affirmative button"],
+            ["Clear All DTCs clicked from verified Health Check Result"],
+            [GtsScreenAction.ReadState, GtsScreenAction.AcceptDtcClearPrompt, GtsScreenAction.PauseForManualTakeover],
+            ["Prompt closes", "Post-clear Health Check completion prompt appears", "Post-clear scan progress starts"],
+            ["Accept only reviewed DTC-clear prompts", "Unknown prompt text pauses with evidence", "If no affirmative button is found, stop instead of pressing Enter"],
+            TimeSpan.FromSeconds(45),
+            ["dialog title", "visible text sample", "button names", "clear workflow/run id"],
+            "Write operation: requires explicit Health Check / DTC Clear workflow and operator/audit context before promotion to real vehicle use."),
+        new(
+            GtsWorkflowScreen.EdgePrintPreview,
+            "edge-print-preview",
+            ["Edge print preview window", "Destination or Printer control", "Print and Cancel buttons"],
+            ["Health Check Result Print clicked", "Existing matching print preview found during recovery"],
+            [GtsScreenAction.ReadState, GtsScreenAction.SelectMicrosoftPrintToPdf, GtsScreenAction.OpenWindowsSystemPrintDialog, GtsScreenAction.ClickWindowsPrint],
+            ["Microsoft Print to PDF selected", "Windows print dialog opens", "Save Print Output As appears"],
+            ["Select Microsoft Print to PDF before printing", "If stale preview is found, reuse only when it matches the current print flow", "If controls are missing, stop with dialog-control evidence"],
+            TimeSpan.FromMinutes(10),
+            ["window title", "destination/printer text", "button names", "current report filename"],
+            "Desktop lock required: native print UI is global and must not be driven by unattended agents."),
+        new(
+            GtsWorkflowScreen.WindowsPrintDialog,
+            "windows-print-dialog",
+            ["Windows Print or Microsoft Edge - Print window", "PrintButton automation ID or exact Print button"],
+            ["Print using system dialog clicked", "Print preview fallback opened native print"],
+            [GtsScreenAction.ReadState, GtsScreenAction.ClickWindowsPrint],
+            ["Save Print Output As appears", "PDF output path becomes pending"],
+            ["Click only the matched native Print button", "If the dialog cannot be foregrounded or Print is missing, stop with dialog evidence"],
+            TimeSpan.FromSeconds(45),
+            ["window title", "PrintButton presence", "control automation IDs"],
+            "Desktop lock required: native print UI is global."),
+        new(
+            GtsWorkflowScreen.SavePrintOutputAs,
+            "save-print-output-as",
+            ["Save Print Output As window", "filename edit automation ID 1001", "Save button automation ID 1 or exact Save"],
+            ["Microsoft Print to PDF accepted the print job"],
+            [GtsScreenAction.ReadState, GtsScreenAction.SavePdfFile],
+            ["Requested PDF path exists and is non-empty", "Overwrite confirmation is accepted when it matches the target file"],
+            ["Fill only the configured run/report path", "If filename edit or Save button is missing, stop with exact missing-control evidence", "If file is not visible before timeout, report save-not-verified"],
+            TimeSpan.FromSeconds(45),
+            ["window title", "target report path", "filename edit presence", "Save button presence", "file-exists/non-empty result"],
+            "Desktop lock required; do not report HealthCheckPrintClicked=true until output file verification succeeds.")
+    ];
+
     /// <summary>
-    /// A contract is ready only when no definition-of-ready field is missing. Any listed field,
-    /// duplicates included, counts against it.
+    /// Returns the first contract whose Screen equals the argument, scanning All in order. If two
+    /// entries share a screen, the earlier one wins and the later is never returned. If a
+    /// GtsWorkflowScreen value has no entry, First throws InvalidOperationException, so every
+    /// screen the automator can classify needs an entry before it is looked up here. The scan is
+    /// linear, which is negligible at the few dozen entries in this list.
     /// </summary>
-    public bool IsReady =>
-        MissingDefinitionOfReadyFields.Count == 0;
-}
-
-public sealed record GtsScreenContractAuditReport(
-    IReadOnlyList<GtsScreenContractAuditItem> Items,
-    IReadOnlyList<string> Gaps)
-{
-    /// <summary>
-    /// An empty report with no gaps counts as ready, because All is true over an empty list.
-    /// </summary>
-    public bool IsReady =>
-        Gaps.Count == 0 && Items.All(item => item.IsReady);
-
-    public string ToMarkdown()
-    {
-        var builder = new System.Text.StringBuilder();
-        builder.AppendLine("# GTS Screen Contract Audit");
-        builder.AppendLine();
-        builder.AppendLine($"- Ready: {IsReady}");
-        builder.AppendLine($"- Contracts: {Items.Count}");
-        builder.AppendLine($"- Gaps: {Gaps.Count}");
-        builder.AppendLine();
-        // The column order must match the cells written in the loop below.
-        builder.AppendLine("| Contract | Screen | Role | Actions | CDP | Desktop lock | Write op | Missing fields |");
-        builder.AppendLine("|---|---|---|---|---|---|---|---|");
-        foreach (var item in Items)
-        {
-            // Values are inserted without escaping, so a "|" inside a gap, selector or field name
-            // would split a table cell.
-            builder.AppendLine(
-                $"| `{item.ContractName}` | `{item.Screen}` | {FormatRole(item.DispatcherRole)} | " +
-                $"{FormatActions(item.AllowedActions)} | {FormatCdp(item)} | " +
-                $"{FormatBool(item.RequiresDesktopLock)} | {FormatBool(item.IsVehicleWriteOperation)} | " +
-                $"{FormatMissingFields(item.MissingDefinitionOfReadyFields)} |");
-        }
-
-        builder.AppendLine();
-        builder.AppendLine("## Gaps");
-        builder.AppendLine();
-        // Prints an explicit "None." so an empty gap list still renders as a visible section.
-        if (Gaps.Count == 0)
-        {
-            builder.AppendLine("- None.");
-        }
-        else
-        {
-            foreach (var gap in Gaps)
-            {
-                builder.AppendLine($"- {gap}");
-            }
-        }
-
-        return builder.ToString();
-    }
-
-    private static string FormatRole(GtsScreenContractDispatcherRole role) =>
-        role switch
-        {
-            GtsScreenContractDispatcherRole.TopLevelResume => "top-level resume",
-            GtsScreenContractDispatcherRole.CrossCuttingInterrupt => "cross-cutting interrupt",
-            _ => "specialized loop",
-        };
-
-    private static string FormatActions(IReadOnlyList<GtsScreenAction> actions) =>
-        string.Join(", ", actions.Select(action => $"`{action}`"));
-
-    /// <summary>
-    /// A drive-ready or detect-only status shows the selector in backticks. A null selector renders
-    /// as empty backticks.
-    /// </summary>
-    private static string FormatCdp(GtsScreenContractAuditItem item) =>
-        item.CdpStatus switch
-        {
-            GtsScreenContractCdpStatus.DriveReady => $"drive-ready `{item.PreferredCdpSelector}`",
-            GtsScreenContractCdpStatus.DetectOnly => $"detect-only `{item.PreferredCdpSelector}`",
-            GtsScreenContractCdpStatus.MissingCapability => "missing",
-            _ => "not tracked",
-        };
-
-    private static string FormatBool(bool value) =>
-        value ? "yes" : "no";
-
-    private static string FormatMissingFields(IReadOnlyList<string> fields) =>
-        fields.Count == 0 ? "none" : string.Join(", ", fields);
+    public static GtsScreenContract For(GtsWorkflowScreen screen) => All.First(contract => contract.Screen == screen);
 }

@@ -5,7 +5,7 @@ namespace ZalmeLia.Core;
 
 /// <summary>
 /// The workflow step scope of the current run, and the methods whose bodies stand as state
-/// machines in GtsServerLoginAutomator.32.cs, each starting its machine, with the locals of the
+/// machines in GtsServerLoginAutomator.StateMachines.cs, each starting its machine, with the locals of the
 /// DTC clear machine.
 /// </summary>
 public sealed partial class GtsServerLoginAutomator
