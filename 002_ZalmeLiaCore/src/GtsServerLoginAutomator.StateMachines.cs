@@ -374,8 +374,7 @@ public sealed partial class GtsServerLoginAutomator
 
             // The mock target uses the configured simulation release instead of probing the
             // installed tool.
-            string text = (IsLocalMockLaunchTarget(callbacks.launchTarget) ? GtsVersionPolicy.Normalize(gtsServerLoginAutomator.SimulationGtsRelease) : gtsServerLoginAutomator.DetectVersion().Release);
-            gtsRelease = text;
+            gtsRelease = IsLocalMockLaunchTarget(callbacks.launchTarget) ? GtsVersionPolicy.Normalize(gtsServerLoginAutomator.SimulationGtsRelease) : gtsServerLoginAutomator.DetectVersion().Release;
             if (!GtsVersionPolicy.CanExecute(GtsVersionPolicy.Select(gtsRelease)))
             {
                 return new GtsServerLoginResult(false, false, false, "DTC Clear was not started: the fixture has no explicitly supported GTS release binding.", callbacks.launchTarget, new Dictionary<string, string>());
