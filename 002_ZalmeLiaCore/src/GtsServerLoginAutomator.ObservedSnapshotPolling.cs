@@ -725,11 +725,7 @@ public sealed partial class GtsServerLoginAutomator
                     latestObservationRun.Response!,
                     launched,
                     launchTarget,
-                    "The isolated launch monitor reached its deadline without a verified destination. The last exact session snapshot was preserved.") switch
-                    {
-                        var deadlineResult when serverLoginClicked => deadlineResult with { ServerLoginClicked = true },
-                        var deadlineResult => deadlineResult
-                    };
+                    "The isolated launch monitor reached its deadline without a verified destination. The last exact session snapshot was preserved.") with { ServerLoginClicked = serverLoginClicked };
         }
         finally
         {
