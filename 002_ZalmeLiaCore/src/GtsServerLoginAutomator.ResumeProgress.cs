@@ -28,7 +28,8 @@ public sealed partial class GtsServerLoginAutomator
         var simulationTarget = IsLocalMockLaunchTarget(launchTarget);
         // For a loopback mock target, the port comes from the launch URL. Otherwise both location
         // checks use 35005.
-        var mockPort = simulationTarget && Uri.TryCreate(launchTarget, UriKind.Absolute, out var mock) && mock.IsLoopback
+        var mockPort = simulationTarget && TryResolveBrowserLaunchUrl(launchTarget, out var launchUrl)
+            && Uri.TryCreate(launchUrl, UriKind.Absolute, out var mock) && mock.IsLoopback
             ? mock.Port
             : 35005;
         var configuredEvidence = GetWindowBrowserLocationEvidence(
