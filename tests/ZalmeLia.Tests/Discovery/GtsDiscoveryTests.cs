@@ -3,7 +3,7 @@ using ZalmeLia.Core;
 namespace ZalmeLia.Tests.Discovery;
 
 /// <summary>
-/// Job 6: the GTS release the home page shows and the run gate checks (GtsVersionDetector,
+/// The GTS release the home page shows and the run gate checks (GtsVersionDetector,
 /// GtsVersionPolicy), the vehicle interface choice, and the service list of the environment
 /// discovery; only their pure parts (the registry, process and WMI reads are Windows-only).
 /// </summary>
@@ -133,5 +133,18 @@ public sealed class GtsDiscoveryTests
 
         Assert.Equal([new("DrewTechSvc", "DrewTechSvc", "RUNNING"), new ServiceSnapshot("GtsDataSync", "Data Sync Agent", "STOPPED")],
             SelrozoEnvironmentDiscovery.ParseScQueryOutput(output));
+    }
+
+    [Theory]
+    [InlineData("VCI not connected. VIN JTDKB20U093512345, battery 12.6 V", SelrozoWorkflowState.VciDisconnected, "Disconnected")]
+    [InlineData("Clear DTCs? Confirm to continue. A software update is available.", SelrozoWorkflowState.DtcClearConfirmation, null)]
+    [InlineData("Health Check results complete. Controller statistics", SelrozoWorkflowState.HealthCheckResults, null)]
+    public void TheScreenStateKeepsItsGatesAgainstLaterReadingsAndWordsInsideOtherWords(string text, SelrozoWorkflowState state, string? connection)
+    {
+        var environment = new SelrozoEnvironmentSnapshot(DateTimeOffset.Now, "bench", "tech", [], [], [], [], [], []);
+
+        var observation = new SelrozoStateDetector().Detect(environment, new BrowserObservation(null, null, text, null, new Dictionary<string, string>()));
+
+        Assert.Equal((state, connection), (observation.State, observation.Vehicle.ConnectionState));
     }
 }

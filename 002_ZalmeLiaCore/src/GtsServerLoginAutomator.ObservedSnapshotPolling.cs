@@ -725,7 +725,7 @@ public sealed partial class GtsServerLoginAutomator
                     latestObservationRun.Response!,
                     launched,
                     launchTarget,
-                    "The isolated launch monitor reached its deadline without a verified destination. The last exact session snapshot was preserved.");
+                    "The isolated launch monitor reached its deadline without a verified destination. The last exact session snapshot was preserved.") with { ServerLoginClicked = serverLoginClicked };
         }
         finally
         {
