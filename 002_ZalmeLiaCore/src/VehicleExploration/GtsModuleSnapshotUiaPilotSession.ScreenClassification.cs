@@ -343,8 +343,7 @@ public sealed partial class GtsModuleSnapshotUiaPilotSession : IGtsModuleSnapsho
         // Rows are matched by ID prefix, and only visible actionable rows count. A hidden row
         // does not route the result into the Data List branch.
         bool hasDataListRow = elements.Any(element =>
-            IsActionableSurface(element) && !element.Control.IsOffscreen
-            && element.Control.AutomationId.StartsWith("v_datalist_item_", StringComparison.Ordinal));
+            IsActionableSurface(element) && element.Control.AutomationId.StartsWith("v_datalist_item_", StringComparison.Ordinal));
         if (hasDataListRow || hasDataListTable)
         {
             // The Data List only counts when the pane title equals the expected controller name,
